@@ -121,6 +121,9 @@ public sealed class LogFileTailer : IDisposable
 				// 0..18928.
 				int readSize = (int)Math.Min(ReadChunkSize, position);
 				position -= readSize;
+				// Only the chunk at the end of the file can end in the empty tail after a trailing
+				// newline; in an earlier chunk an empty last part is a blank line of the file.
+				bool atFileEnd = position + readSize == stream.Length;
 				stream.Seek(position, System.IO.SeekOrigin.Begin);
 
 				var buf = new byte[readSize];
@@ -143,9 +146,9 @@ public sealed class LogFileTailer : IDisposable
 					for (int i = parts.Length - 1; i >= 1 && collected.Count < _maxLines; i--)
 					{
 						var line = parts[i].TrimEnd('\r');
-						// Only the last part can be the empty tail after a trailing newline; blank
-						// lines inside the file are kept.
-						if (line.Length > 0 || i < parts.Length - 1) // skip final empty from trailing newline
+						// Only the last part of the final chunk can be the empty tail after a trailing
+						// newline; blank lines inside the file are kept.
+						if (line.Length > 0 || i < parts.Length - 1 || !atFileEnd) // skip final empty from trailing newline
 							collected.Add(TruncateLine(line));
 					}
 				}
@@ -155,7 +158,7 @@ public sealed class LogFileTailer : IDisposable
 					for (int i = parts.Length - 1; i >= 0 && collected.Count < _maxLines; i--)
 					{
 						var line = parts[i].TrimEnd('\r');
-						if (line.Length > 0 || i < parts.Length - 1)
+						if (line.Length > 0 || i < parts.Length - 1 || !atFileEnd)
 							collected.Add(TruncateLine(line));
 					}
 				}

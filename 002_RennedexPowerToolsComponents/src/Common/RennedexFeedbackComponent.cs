@@ -50,7 +50,7 @@ public class RennedexFeedbackComponent : ComponentBase, IDisposable
         // disabled.
         builder.OpenComponent<HeadContent>(0);
         builder.AddComponentParameter(1, "ChildContent", (RenderFragment)(head =>
-            head.AddMarkupContent(2, "<link href=\"https://fonts.googleapis.com/css2?family=Space+Mono:ital,wght@0,400;0,700;1,400;1,700&display=swap\" rel=\"stylesheet\">")));
+            head.AddMarkupContent(2, $"<link href=\"{RennedexWebFonts.BaseUrl}css2?family=Space+Mono:ital,wght@0,400;0,700;1,400;1,700&display=swap\" rel=\"stylesheet\">")));
         builder.CloseComponent();
 
         if (Enabled)
@@ -92,12 +92,13 @@ public class RennedexFeedbackComponent : ComponentBase, IDisposable
 
     private async Task EvaluateMaxItems()
     {
-        // The pop runs only when Count exceeds MaxItems. It is marshalled through InvokeAsync so
+        // Pops run only while Count exceeds MaxItems. They are marshalled through InvokeAsync so
         // the change and the re-render happen on the renderer's context.
         if (_feedbackData.Count > MaxItems)
         {
             await InvokeAsync(() => {
-                _feedbackData.Pop();
+                while (_feedbackData.Count > MaxItems)
+                    _feedbackData.Pop();
                 StateHasChanged();
             });
         }

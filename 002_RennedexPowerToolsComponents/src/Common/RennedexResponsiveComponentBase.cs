@@ -1,4 +1,3 @@
-using Rennedex.Infrastructure;
 using Microsoft.AspNetCore.Components;
 
 namespace Rennedex.PowerTools.Components.Common;

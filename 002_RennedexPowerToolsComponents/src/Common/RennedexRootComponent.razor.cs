@@ -6,7 +6,7 @@ namespace Rennedex.PowerTools.Components.Common;
 
 /// <summary>
 /// Root container component for Rennedex PowerTools applications.
-/// Provides itself and, when error handling is enabled, the error state as
+/// Provides the culture state, itself and, when error handling is enabled, the error state as
 /// cascading values and wraps the content in an error boundary.
 /// Component CSS is emitted inline for cross-project compatibility.
 /// </summary>
@@ -22,33 +22,40 @@ public class RennedexRootComponent : RennedexRootComponentBase
             builder.CloseElement();
         }
 
-        // The root cascades itself by type, with no name.
-        builder.OpenComponent<CascadingValue<RennedexRootComponent>>(2);
-        builder.AddComponentParameter(3, "Value", this);
-        builder.AddComponentParameter(4, "ChildContent", (RenderFragment)(content =>
+        // The culture state is cascaded by type for every component that takes it.
+        builder.OpenComponent<CascadingValue<RennedexCultureState>>(16);
+        builder.AddComponentParameter(17, "Value", CultureState);
+        builder.AddComponentParameter(18, "ChildContent", (RenderFragment)(culture =>
         {
-            // The boundary and the named error cascade exist only when handling is enabled and an
-            // ErrorState is present. Otherwise the content renders bare.
-            if (EnableErrorHandling && ErrorState != null)
+            // The root cascades itself by type, with no name.
+            culture.OpenComponent<CascadingValue<RennedexRootComponent>>(2);
+            culture.AddComponentParameter(3, "Value", this);
+            culture.AddComponentParameter(4, "ChildContent", (RenderFragment)(content =>
             {
-                content.OpenComponent<CascadingValue<RennedexErrorState>>(5);
-                content.AddComponentParameter(6, "Value", ErrorState);
-                content.AddComponentParameter(7, "Name", "RennedexErrorState");
-                content.AddComponentParameter(8, "ChildContent", (RenderFragment)(inner =>
+                // The boundary and the named error cascade exist only when handling is enabled and an
+                // ErrorState is present. Otherwise the content renders bare.
+                if (EnableErrorHandling && ErrorState != null)
                 {
-                    inner.OpenComponent<RennedexErrorBoundary>(9);
-                    inner.AddComponentParameter(10, "ErrorState", ErrorState);
-                    inner.AddComponentParameter(11, "DisplayMode", ErrorDisplayMode);
-                    inner.AddComponentParameter(12, "OnError", EventCallback.Factory.Create<RennedexErrorEventArgs>(this, OnError));
-                    inner.AddComponentParameter(13, "ChildContent", (RenderFragment)(body => body.AddContent(14, ChildContent)));
-                    inner.CloseComponent();
-                }));
-                content.CloseComponent();
-                // Returning here keeps ChildContent from also being rendered by the plain path.
-                return;
-            }
+                    content.OpenComponent<CascadingValue<RennedexErrorState>>(5);
+                    content.AddComponentParameter(6, "Value", ErrorState);
+                    content.AddComponentParameter(7, "Name", "RennedexErrorState");
+                    content.AddComponentParameter(8, "ChildContent", (RenderFragment)(inner =>
+                    {
+                        inner.OpenComponent<RennedexErrorBoundary>(9);
+                        inner.AddComponentParameter(10, "ErrorState", ErrorState);
+                        inner.AddComponentParameter(11, "DisplayMode", ErrorDisplayMode);
+                        inner.AddComponentParameter(12, "OnError", EventCallback.Factory.Create<RennedexErrorEventArgs>(this, OnError));
+                        inner.AddComponentParameter(13, "ChildContent", (RenderFragment)(body => body.AddContent(14, ChildContent)));
+                        inner.CloseComponent();
+                    }));
+                    content.CloseComponent();
+                    // Returning here keeps ChildContent from also being rendered by the plain path.
+                    return;
+                }
 
-            content.AddContent(15, ChildContent);
+                content.AddContent(15, ChildContent);
+            }));
+            culture.CloseComponent();
         }));
         builder.CloseComponent();
     }

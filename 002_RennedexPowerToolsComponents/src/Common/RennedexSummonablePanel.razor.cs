@@ -114,8 +114,9 @@ public class RennedexSummonablePanel : ComponentBase, IAsyncDisposable
             // default applies when the close button is shown.
             builder.AddAttribute(10, "css-class", string.IsNullOrEmpty(CssClass) ? null : CssClass);
             builder.AddAttribute(11, "closable", ShowCloseButton ? null : "false");
-            builder.AddElementReferenceCapture(12, value => _element = value);
-            builder.AddContent(13, ChildContent);
+            builder.AddAttribute(12, "z-index", ZIndex.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            builder.AddElementReferenceCapture(13, value => _element = value);
+            builder.AddContent(14, ChildContent);
             builder.CloseElement();
         }
     }
@@ -212,16 +213,19 @@ public class RennedexSummonablePanel : ComponentBase, IAsyncDisposable
     {
         if (_changeHandle is not null)
         {
+            // Taken before the first await: two overlapping renders can both get here, and only
+            // one of them may release the handle.
+            var handle = _changeHandle;
+            _changeHandle = null;
             try
             {
                 if (_bridge is not null)
-                    await _bridge.InvokeVoidAsync("dispose", _changeHandle);
-                await _changeHandle.DisposeAsync();
+                    await _bridge.InvokeVoidAsync("dispose", handle);
+                await handle.DisposeAsync();
             }
             catch (JSDisconnectedException) { }
             catch (JSException) { }
             catch (InvalidOperationException) { }
-            _changeHandle = null;
         }
 
         _listening = false;

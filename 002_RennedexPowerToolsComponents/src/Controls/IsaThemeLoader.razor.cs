@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Theming;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -424,7 +425,7 @@ public class IsaThemeLoader : ComponentBase, IAsyncDisposable
         {
             // Take the first font family from the list (before the first comma)
             var primaryFont = fontFamily.Split(',')[0].Trim().Trim('"').Trim('\'');
-            var autoUrl = $"https://fonts.googleapis.com/css2?family={Uri.EscapeDataString(primaryFont)}:wght@300;400;500;600;700&display=swap";
+            var autoUrl = $"{RennedexWebFonts.BaseUrl}css2?family={Uri.EscapeDataString(primaryFont)}:wght@300;400;500;600;700&display=swap";
             await js.InvokeVoidAsync("injectFontLink", _instanceId, autoUrl);
             return;
         }

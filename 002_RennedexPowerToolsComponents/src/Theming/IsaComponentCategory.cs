@@ -12,6 +12,14 @@ namespace Rennedex.PowerTools.Components.Theming
 		Layout,
 		Display,
 		Navigation,
-		Feedback
+		Feedback,
+		Inputs,
+		Selection,
+		DateInput,
+		Progress,
+		Image,
+		Tools,
+		AI,
+		Charts
 	}
 }

@@ -11,6 +11,8 @@ namespace Rennedex.PowerTools.Components.Theming
 		Text,
 		Color,
 		Size,
-		Composite
+		Composite,
+		BackgroundColor,
+		ColorAlpha
 	}
 }

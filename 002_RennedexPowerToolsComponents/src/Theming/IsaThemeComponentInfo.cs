@@ -4,11 +4,16 @@ namespace Rennedex.PowerTools.Components.Theming
 	/// Metadata about a framework component for the theme builder UI.
 	/// </summary>
 	public record IsaThemeComponentInfo(
-		string Name,
+		string BlazorComponentName,
 		string DisplayName,
 		IsaComponentCategory Category,
-		string[] CssSelectors,
-		IsaOverridableProperty[] OverridableProperties,
-		IsaThemePreset[]? ThemePresets = null
-	);
+		string[] TargetSelectors,
+		IsaOverridableProperty[] Properties,
+		IsaThemePreset[]? Presets = null
+	)
+	{
+		public string Name => BlazorComponentName;
+		public string[] CssSelectors => TargetSelectors;
+		public IsaOverridableProperty[] OverridableProperties => Properties;
+	}
 }

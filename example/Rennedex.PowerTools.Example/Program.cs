@@ -1,0 +1,23 @@
+using Rennedex.PowerTools.Components.Common;
+using Rennedex.PowerTools.Example.Components;
+using Rennedex.WebFonts.StandIn;
+
+var builder = WebApplication.CreateBuilder(args);
+
+builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+builder.Services.AddBlazorPowerTools();
+
+// Web-font stylesheets come from the stand-in served below, not from a public host.
+RennedexWebFonts.BaseUrl = builder.Configuration["PowerTools:WebFontsBaseUrl"] ?? RennedexWebFonts.BaseUrl;
+
+var app = builder.Build();
+
+if (!app.Environment.IsDevelopment())
+    app.UseExceptionHandler("/Error", createScopeForErrors: true);
+
+app.UseAntiforgery();
+app.MapStaticAssets();
+app.MapWebFontStandIn("/stub-fonts");
+app.MapRazorComponents<HostPage>().AddInteractiveServerRenderMode();
+
+app.Run();
