@@ -1,7 +1,6 @@
 using Rennedex.PowerTools.Components.Common;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
-using Microsoft.AspNetCore.Components.Web;
 
 namespace Rennedex.PowerTools.Components.Controls;
 
@@ -57,13 +56,13 @@ public class RennedexErrorTemplates : ComponentBase
         builder.OpenElement(18, "button");
         builder.AddAttribute(19, "type", "button");
         builder.AddAttribute(20, "class", "rennedex-error-template-btn rennedex-error-template-btn-primary");
-        builder.AddAttribute(21, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnRecover.InvokeAsync()));
+        builder.AddAttribute(21, "onclick", OnRecover);
         builder.AddContent(22, L("Error_TryAgain", "Try again"));
         builder.CloseElement();
         builder.OpenElement(23, "button");
         builder.AddAttribute(24, "type", "button");
         builder.AddAttribute(25, "class", "rennedex-error-template-btn");
-        builder.AddAttribute(26, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnGoBack.InvokeAsync()));
+        builder.AddAttribute(26, "onclick", OnGoBack);
         builder.AddContent(27, L("Error_GoBack", "Go back"));
         builder.CloseElement();
         builder.CloseElement();
