@@ -1,4 +1,5 @@
 using Rennedex.PowerTools.Components.Common;
+using Rennedex.PowerTools.Components.Tools;
 using Rennedex.PowerTools.Example.Components;
 using Rennedex.WebFonts.StandIn;
 
@@ -19,5 +20,14 @@ app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapWebFontStandIn("/stub-fonts");
 app.MapRazorComponents<HostPage>().AddInteractiveServerRenderMode();
+app.MapRennedexServerMonitorHub();
+
+// The monitor tails the app's own log, the first of ServerMonitor:LogFiles; the app writes its start there.
+var ownLog = app.Configuration.GetSection("ServerMonitor:LogFiles").Get<string[]>()?.FirstOrDefault();
+if (ownLog is not null)
+{
+    Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ownLog))!);
+    File.AppendAllText(ownLog, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} INFO Example app started{Environment.NewLine}");
+}
 
 app.Run();

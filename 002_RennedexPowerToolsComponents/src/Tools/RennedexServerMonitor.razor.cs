@@ -197,8 +197,8 @@ public class RennedexServerMonitor : RennedexResponsiveComponentBase, IAsyncDisp
 
             if (EffectiveSandbox)
             {
-                // Generators are created only in sandbox mode. The log generator is created only
-                // if logs are shown at the time the states are built.
+                // Generators are created only in sandbox mode. The log generator is created here
+                // if logs are shown already, else by StartSandboxCollection once they are.
                 state.SyntheticGen = new SyntheticMetricsGenerator(config.FriendlyName);
                 if (ShowServerLogs)
                     state.SyntheticLogGen = new SyntheticLogGenerator(config.FriendlyName);
@@ -425,6 +425,12 @@ public class RennedexServerMonitor : RennedexResponsiveComponentBase, IAsyncDisp
         _timerCts = new CancellationTokenSource();
         var ct = _timerCts.Token;
         var interval = Math.Max(RefreshInterval, 1000);
+        // Turning logs on restarts this loop, so sandbox states get their log generator here.
+        if (ShowServerLogs)
+        {
+            foreach (var state in _orderedStates.Where(s => s.SyntheticGen is not null))
+                state.SyntheticLogGen ??= new SyntheticLogGenerator(state.FriendlyName);
+        }
         // The loop runs off the render context. Every change to server state, every callback and
         // every render goes through InvokeAsync.
         _ = Task.Run(async () =>
@@ -638,6 +644,17 @@ public class RennedexServerMonitor : RennedexResponsiveComponentBase, IAsyncDisp
                     await ScrollLogsToBottom(state);
                     StateHasChanged();
                 });
+            }
+        });
+
+        // After a reconnect the hub knows a new connection id with no monitoring session and no
+        // groups, so both are asked for again.
+        _hubConnection.Reconnected += _ => InvokeAsync(async () =>
+        {
+            if (!IsServerMode && !EffectiveSandbox) await StartHubMonitoring();
+            foreach (var s in _orderedStates.Where(s => !s.IsLocal))
+            {
+                try { await _hubConnection!.InvokeAsync("SubscribeToServer", s.ServerId); } catch { }
             }
         });
 
@@ -2423,8 +2440,8 @@ public class RennedexServerMonitor : RennedexResponsiveComponentBase, IAsyncDisp
                 color: var(--isa-mon-text);
             }
 
-            .rennedex-monitor-table th.sort-asc::after { content: " \u25B2"; font-size: 0.65rem; }
-            .rennedex-monitor-table th.sort-desc::after { content: " \u25BC"; font-size: 0.65rem; }
+            .rennedex-monitor-table th.sort-asc::after { content: " \25B2"; font-size: 0.65rem; }
+            .rennedex-monitor-table th.sort-desc::after { content: " \25BC"; font-size: 0.65rem; }
 
             .rennedex-monitor-table td {
                 padding: 4px 10px;
