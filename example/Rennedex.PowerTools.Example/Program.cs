@@ -21,6 +21,8 @@ app.MapStaticAssets();
 app.MapWebFontStandIn("/stub-fonts");
 app.MapRazorComponents<HostPage>().AddInteractiveServerRenderMode();
 app.MapRennedexServerMonitorHub();
+// The terminal hub hands out a shell on this machine: it answers on the loopback address only.
+app.MapRennedexTerminalHub().RequireHost("127.0.0.1:*", "localhost:*");
 
 // The monitor tails the app's own log, the first of ServerMonitor:LogFiles; the app writes its start there.
 var ownLog = app.Configuration.GetSection("ServerMonitor:LogFiles").Get<string[]>()?.FirstOrDefault();

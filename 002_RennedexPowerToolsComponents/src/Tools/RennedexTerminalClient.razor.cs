@@ -674,8 +674,9 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
 
     protected override async Task OnParametersSetAsync()
     {
-        // Track Enabled transitions: false→true triggers re-initialization.
-        if (Enabled && !_prevEnabled && _initialized)
+        // Track Enabled transitions: false→true triggers (re-)initialization, also when the
+        // terminal was disabled at its first render and so never initialized.
+        if (Enabled && !_prevEnabled)
         {
             _reinitPending = true;
         }
@@ -734,8 +735,8 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             }
         }
 
-        // CollapsedMode toggled off: force re-init so xterm.js renders to the live DOM.
-        if (!CollapsedMode && _prevCollapsedMode && !_collapsedVisible && _initialized)
+        // CollapsedMode toggled off: force (re-)init so xterm.js renders to the live DOM.
+        if (!CollapsedMode && _prevCollapsedMode && !_collapsedVisible)
         {
             _reinitPending = true;
         }
@@ -778,8 +779,9 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         // Re-init needed when Enabled transitions false→true after the component was built,
-        // or when collapsed/minimized terminals are shown again.
-        if (firstRender && Enabled || _reinitPending)
+        // or when collapsed/minimized terminals are shown again. In CollapsedMode only the icon is
+        // rendered at first, so the first session waits until the icon is clicked.
+        if (firstRender && Enabled && !CollapsedMode || _reinitPending)
         {
             _reinitPending = false;
 
@@ -948,6 +950,8 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
                 }
 
                 await StartHubSession(session);
+                // The hub starts the shell at a default size; give it the terminal's real one.
+                await OnTerminalResize(session.ContainerId, size.Cols, size.Rows);
             }
 
             await _jsModule.InvokeVoidAsync("focusTerminal", session.ContainerId);
@@ -1464,6 +1468,11 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             session.Process = process;
             var ct = cts.Token;
             var containerId = session.ContainerId;
+            // `script` gets no window size of its own; give its PTY the terminal's.
+            if (OperatingSystem.IsLinux())
+            {
+                _ = Task.Run(() => RennedexTerminalHub.SetPtySize(process, cols, rows), ct);
+            }
 
             // Stream stdout to xterm.js
             _ = Task.Run(async () =>
@@ -1652,6 +1661,16 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
                     await _jsModule.InvokeVoidAsync("writeOutput", session.ContainerId, data);
                 }
             });
+        });
+
+        // The hub killed this connection's shells when it dropped; after a reconnect every open
+        // tab gets a new shell under its old session id.
+        _hubConnection.Reconnected += _ => InvokeAsync(async () =>
+        {
+            foreach (var session in _sessions.Where(s => s.SandboxInstance == null))
+            {
+                await StartHubSession(session);
+            }
         });
 
         await _hubConnection.StartAsync();
@@ -2138,7 +2157,7 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
     /// Returns file system completions matching the partial input.
     /// Handles both simple prefixes and paths with directory separators.
     /// </summary>
-    private static List<string> GetFileSystemMatches(string partial, string cwd)
+    internal static List<string> GetFileSystemMatches(string partial, string cwd)
     {
         string searchDir;
         string prefix;
@@ -2507,6 +2526,11 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             if (session.ConPty != null)
             {
                 session.ConPty.Resize(cols, rows);
+            }
+            else if (session.Process != null && OperatingSystem.IsLinux())
+            {
+                var process = session.Process;
+                _ = Task.Run(() => RennedexTerminalHub.SetPtySize(process, cols, rows));
             }
         }
         else

@@ -17,6 +17,7 @@ namespace Rennedex.PowerTools.Tests.Tools;
 public sealed class ServerMonitorHubTests : BunitContext
 {
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
+    internal static readonly TimeSpan Reconnect = TimeSpan.FromSeconds(40);
     private static readonly string LogFile = Path.Combine(Path.GetTempPath(), $"sm-hub-{Environment.ProcessId}.log");
 
     public ServerMonitorHubTests()
@@ -27,15 +28,17 @@ public sealed class ServerMonitorHubTests : BunitContext
         File.WriteAllText(LogFile, "hub line\n");
     }
 
-    private static async Task<WebApplication> StartHost(string url = "http://127.0.0.1:0")
+    /// <summary>A host with both library hubs.</summary>
+    internal static async Task<WebApplication> StartHost(string url = "http://127.0.0.1:0")
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls(url);
+        builder.WebHost.UseUrls(url).UseShutdownTimeout(TimeSpan.FromSeconds(1));
         builder.Logging.ClearProviders();
         builder.Configuration["ServerMonitor:LogFiles:0"] = LogFile;
         builder.Services.AddSignalR();
         var app = builder.Build();
         app.MapRennedexServerMonitorHub();
+        app.MapRennedexTerminalHub();
         await app.StartAsync();
         return app;
     }
@@ -103,6 +106,7 @@ public sealed class ServerMonitorHubTests : BunitContext
         await PushUntil(agent2, 17.5, () => RemoteCpu() == "17.5%");
     }
 
+    /// <summary>Pushes until the component shows it; a reconnect can take until the client's 10 s retry.</summary>
     private static async Task PushUntil(HubConnection agent, double cpu, Func<bool> shown)
     {
         var snapshot = new ServerMetricsSnapshot { Cpu = new CpuMetrics { TotalPercent = cpu, PerCorePercent = [cpu], ProcessorCount = 1 } };
@@ -110,12 +114,13 @@ public sealed class ServerMonitorHubTests : BunitContext
         {
             agent.InvokeAsync("PushRemoteMetrics", "agent-t", snapshot).Wait();
             return shown();
-        });
+        }, Reconnect);
     }
 
-    private static async Task WaitUntil(Func<bool> condition)
+    /// <summary>Polls: data that reaches the browser side only through JS calls causes no render to wait for.</summary>
+    internal static async Task WaitUntil(Func<bool> condition, TimeSpan? timeout = null)
     {
-        var until = DateTime.UtcNow + Wait;
+        var until = DateTime.UtcNow + (timeout ?? Wait);
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < until, "timed out");
