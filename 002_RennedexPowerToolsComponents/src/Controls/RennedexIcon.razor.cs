@@ -151,9 +151,10 @@ public class RennedexIcon : ComponentBase, IAsyncDisposable
         if (Enabled && !string.IsNullOrEmpty(Icon))
         {
             var prefix = GetIconPrefix(Icon);
-            // After the first render, a check runs only when the module has loaded and the prefix
-            // has changed. Switching between icons of the same library therefore never re-checks.
-            if (firstRender || (_iconModule != null && prefix != _lastCheckedPrefix))
+            // After the first render, a check runs when the prefix has changed, also for an icon
+            // that was empty or disabled at first. Switching between icons of the same library
+            // therefore never re-checks.
+            if (firstRender || prefix != _lastCheckedPrefix)
             {
                 await CheckLibrary();
             }
@@ -194,8 +195,8 @@ public class RennedexIcon : ComponentBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// "bi bi-star" and "bi-star" give "bi", and "fa-solid fa-star" gives "fa". Anything else gives
-    /// null, which still counts as a prefix change.
+    /// "bi bi-star" and "bi-star" give "bi", and "fa-solid fa-star" or "fas fa-star" gives "fa".
+    /// Anything else gives null, which still counts as a prefix change.
     /// </summary>
     private static string? GetIconPrefix(string icon)
     {
@@ -204,7 +205,7 @@ public class RennedexIcon : ComponentBase, IAsyncDisposable
             return "bi";
         }
 
-        if (icon.StartsWith("fa-") || icon.StartsWith("fa "))
+        if (icon.StartsWith("fa-") || icon.StartsWith("fa ") || icon.StartsWith("fas ") || icon.StartsWith("far ") || icon.StartsWith("fab "))
         {
             return "fa";
         }

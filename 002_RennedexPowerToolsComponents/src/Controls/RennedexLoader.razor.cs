@@ -77,7 +77,8 @@ public partial class RennedexLoader : ComponentBase, IAsyncDisposable
 
     // ── Private State ──
 
-    private bool _prevIsLoading = true;
+    /// <summary>Null until the first parameter set, so only a real true-to-false change counts.</summary>
+    private bool? _prevIsLoading;
     /// <summary>
     /// Static, so one result is shared by every loader in the process. null renders the CSS path
     /// until the check runs. A false set by any instance's failure sends all later loaders to CSS.
@@ -185,11 +186,16 @@ public partial class RennedexLoader : ComponentBase, IAsyncDisposable
 
     protected override async Task OnParametersSetAsync()
     {
-        // Fires only on a true-to-false change. Because _prevIsLoading starts true, a loader first
-        // given IsLoading=false raises OnLoaderEnded on its first parameter set.
-        if (_prevIsLoading && !IsLoading)
+        // Fires only on a true-to-false change; a loader first given IsLoading=false raises nothing.
+        if (_prevIsLoading == true && !IsLoading)
         {
             await OnLoaderEnded.InvokeAsync();
+            // The canvas leaves the page with the loader, so the next load initialises a new one.
+            if (_webGLInitialized && _jsModule != null)
+            {
+                try { await _jsModule.InvokeVoidAsync("dispose", _canvasId); } catch { }
+            }
+            _webGLInitialized = false;
         }
         _prevIsLoading = IsLoading;
 
@@ -260,7 +266,9 @@ public partial class RennedexLoader : ComponentBase, IAsyncDisposable
 
         try
         {
-            if (firstRender)
+            // On the first render while loading, and on the first after a load ended or started
+            // late, when no canvas is initialised or waiting for its deferred init.
+            if (!_webGLInitialized && !_needsWebGLInit)
             {
                 // Import the JS module on first render
                 if (_jsModule is null)

@@ -304,6 +304,14 @@ public class RennedexNumericInput : ComponentBase, IAsyncDisposable
 
     protected override void OnParametersSet()
     {
+        // RennedexFilter passes IntegerOnly and IntegerAndDecimal; they follow the Integer and
+        // Decimal rules.
+        Validation = Validation switch
+        {
+            NumericValidation.IntegerOnly => NumericValidation.Integer,
+            NumericValidation.IntegerAndDecimal => NumericValidation.Decimal,
+            var mode => mode
+        };
         // Recomputed on each parameter set so a new Value or culture from the parent shows in the
         // preview.
         UpdateFormattedValue();
@@ -441,6 +449,8 @@ public class RennedexNumericInput : ComponentBase, IAsyncDisposable
         await OnValueEntered.InvokeAsync(Value);
         ValidateInput();
         UpdateFormattedValue();
+        // The parent's re-render ran before validation, so the message needs a render of its own.
+        StateHasChanged();
     }
 
     [JSInvokable]
@@ -456,6 +466,7 @@ public class RennedexNumericInput : ComponentBase, IAsyncDisposable
         // the field.
         ValidateInput();
         UpdateFormattedValue();
+        StateHasChanged();
         await OnFocusOut.InvokeAsync();
     }
 

@@ -193,9 +193,9 @@ public class RennedexProgressBar : ComponentBase, IAsyncDisposable
     {
         get
         {
-            // Accepts only #RRGGBB or #RGB; any other form falls through to Color. Non-hex digits
-            // after '#' make Convert.ToByte throw.
-            if (!string.IsNullOrEmpty(ColorHex) && ColorHex.StartsWith("#") && (ColorHex.Length == 7 || ColorHex.Length == 4))
+            // Accepts only #RRGGBB or #RGB; any other form, non-hex digits included, falls through
+            // to Color.
+            if (!string.IsNullOrEmpty(ColorHex) && ColorHex.StartsWith("#") && (ColorHex.Length == 7 || ColorHex.Length == 4) && ColorHex[1..].All(char.IsAsciiHexDigit))
             {
                 // Short form doubles each digit, e.g. "#0af" becomes "#00aaff".
                 var cleanHex = ColorHex.Length == 4
@@ -224,7 +224,7 @@ public class RennedexProgressBar : ComponentBase, IAsyncDisposable
         get
         {
             // Same parsing rules as EffectiveColorRgb.
-            if (!string.IsNullOrEmpty(GradientColorHex) && GradientColorHex.StartsWith("#") && (GradientColorHex.Length == 7 || GradientColorHex.Length == 4))
+            if (!string.IsNullOrEmpty(GradientColorHex) && GradientColorHex.StartsWith("#") && (GradientColorHex.Length == 7 || GradientColorHex.Length == 4) && GradientColorHex[1..].All(char.IsAsciiHexDigit))
             {
                 var cleanHex = GradientColorHex.Length == 4
                     ? $"#{GradientColorHex[1]}{GradientColorHex[1]}{GradientColorHex[2]}{GradientColorHex[2]}{GradientColorHex[3]}{GradientColorHex[3]}"

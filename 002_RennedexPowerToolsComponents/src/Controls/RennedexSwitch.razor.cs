@@ -157,9 +157,9 @@ public class RennedexSwitch : ComponentBase, IAsyncDisposable
         {
             try
             {
-                // Serialized as {"isChecked":true} or {"isChecked":false}, with the member name
-                // kept as written.
-                object props = new { isChecked = Value };
+                // Serialized as {"checked":true} or {"checked":false}, the property the element
+                // reads, as for the check box.
+                object props = new { @checked = Value };
                 string json = System.Text.Json.JsonSerializer.Serialize(props);
                 await _bridge!.InvokeVoidAsync("setProps", _element, json);
                 _lastPushedChecked = Value;

@@ -268,6 +268,8 @@ namespace Rennedex.PowerTools.Components.Controls
             await ValueChanged.InvokeAsync(Value);
             await OnCharacterEntered.InvokeAsync(Value);
             await ValidateInput();
+            // The parent's re-render ran before validation, so the message needs a render of its own.
+            StateHasChanged();
         }
 
         [JSInvokable]
@@ -281,6 +283,7 @@ namespace Rennedex.PowerTools.Components.Controls
         {
             // Validation runs before OnFocusOut, so OnInputValidated reaches the host first.
             await ValidateInput();
+            StateHasChanged();
             await OnFocusOut.InvokeAsync();
         }
 

@@ -1,4 +1,3 @@
-using Rennedex.PowerTools.Components.Tags;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;
@@ -170,9 +169,9 @@ namespace Rennedex.PowerTools.Components.Controls
         {
             get
             {
-                // Only "#RGB" and "#RRGGBB" are parsed. Any other length, or a value without a
-                // leading '#', falls through to Color.
-                if (!string.IsNullOrEmpty(ColorHex) && ColorHex.StartsWith("#"))
+                // Only "#RGB" and "#RRGGBB" are parsed. Any other length, a value without a
+                // leading '#' or with non-hex digits, falls through to Color.
+                if (!string.IsNullOrEmpty(ColorHex) && ColorHex.StartsWith("#") && ColorHex[1..].All(char.IsAsciiHexDigit))
                 {
                     // Short form doubles each digit: "#F53" becomes "#FF5533", which gives (255,
                     // 85, 51).
@@ -208,7 +207,7 @@ namespace Rennedex.PowerTools.Components.Controls
             {
                 // This follows the same rules as the primary colour: "#RGB" or "#RRGGBB" wins, and
                 // anything else falls through to GradientColor.
-                if (!string.IsNullOrEmpty(GradientColorHex) && GradientColorHex.StartsWith("#"))
+                if (!string.IsNullOrEmpty(GradientColorHex) && GradientColorHex.StartsWith("#") && GradientColorHex[1..].All(char.IsAsciiHexDigit))
                 {
                     string hex = GradientColorHex.Length == 4
                         ? $"#{GradientColorHex[1]}{GradientColorHex[1]}{GradientColorHex[2]}{GradientColorHex[2]}{GradientColorHex[3]}{GradientColorHex[3]}"

@@ -1,4 +1,3 @@
-using Rennedex.PowerTools.Components.Tags;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;

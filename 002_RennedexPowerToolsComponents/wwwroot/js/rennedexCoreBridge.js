@@ -2,7 +2,27 @@
 //
 // Components import this module, call ensureCore() once, then talk to their element through
 // listen/dispose (events), setProps (properties) and call (methods). Each custom element lives
-// in the `elements` table below; ensureCore defines whichever are not defined yet.
+// in the `elements` table below; ensureCore defines whichever are not defined yet. The elements
+// of the input and display controls each have a module of their own under elements/.
+
+import RennedexCheckbox from './elements/checkbox.js';
+import RennedexSwitch from './elements/switch.js';
+import RennedexChip from './elements/chip.js';
+import RennedexRating from './elements/rating.js';
+import RennedexIcon from './elements/icon.js';
+import RennedexColorSelector from './elements/color-selector.js';
+import RennedexSlider from './elements/slider.js';
+import RennedexNumericInput from './elements/numeric-input.js';
+import RennedexTextInput from './elements/text-input.js';
+import RennedexDateSelector from './elements/date-selector.js';
+import RennedexDateRangeSelector from './elements/date-range-selector.js';
+import RennedexDateTimeSelector from './elements/date-time-selector.js';
+import RennedexTimeSelector from './elements/time-selector.js';
+import RennedexDropdown from './elements/dropdown.js';
+import RennedexMultiSelect from './elements/multi-select.js';
+import RennedexProgressBar from './elements/progress-bar.js';
+import RennedexProgressCircle from './elements/progress-circle.js';
+import RennedexLoader from './elements/loader.js';
 
 // ---------------------------------------------------------------------------------------------
 // <rennedex-responsive-layout tablet-breakpoint mobile-breakpoint override>
@@ -230,6 +250,24 @@ class RennedexSummonablePanel extends HTMLElement {
 const elements = {
     'rennedex-responsive-layout': RennedexResponsiveLayout,
     'rennedex-summonable-panel': RennedexSummonablePanel,
+    'rennedex-checkbox': RennedexCheckbox,
+    'rennedex-switch': RennedexSwitch,
+    'rennedex-chip': RennedexChip,
+    'rennedex-rating': RennedexRating,
+    'rennedex-icon': RennedexIcon,
+    'rennedex-color-selector': RennedexColorSelector,
+    'rennedex-slider': RennedexSlider,
+    'rennedex-numeric-input': RennedexNumericInput,
+    'rennedex-text-input': RennedexTextInput,
+    'rennedex-date-selector': RennedexDateSelector,
+    'rennedex-date-range-selector': RennedexDateRangeSelector,
+    'rennedex-date-time-selector': RennedexDateTimeSelector,
+    'rennedex-time-selector': RennedexTimeSelector,
+    'rennedex-dropdown': RennedexDropdown,
+    'rennedex-multi-select': RennedexMultiSelect,
+    'rennedex-progress-bar': RennedexProgressBar,
+    'rennedex-progress-circle': RennedexProgressCircle,
+    'rennedex-loader': RennedexLoader,
 };
 
 /** Defines every <rennedex-*> element that is not defined yet. Safe to call repeatedly. */

@@ -1,0 +1,2 @@
+// calendar.js: PLACEHOLDER, shared month grid for the date elements, to be written.
+export {};

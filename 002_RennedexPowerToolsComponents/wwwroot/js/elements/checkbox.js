@@ -1,0 +1,3 @@
+// <rennedex-checkbox>: PLACEHOLDER, to be written.
+export default class RennedexCheckbox extends HTMLElement {
+}

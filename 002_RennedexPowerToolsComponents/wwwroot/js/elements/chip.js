@@ -1,0 +1,3 @@
+// <rennedex-chip>: PLACEHOLDER, to be written.
+export default class RennedexChip extends HTMLElement {
+}

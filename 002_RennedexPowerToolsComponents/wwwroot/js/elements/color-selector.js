@@ -1,0 +1,3 @@
+// <rennedex-color-selector>: PLACEHOLDER, to be written.
+export default class RennedexColorSelector extends HTMLElement {
+}

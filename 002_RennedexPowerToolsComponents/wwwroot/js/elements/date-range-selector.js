@@ -1,0 +1,3 @@
+// <rennedex-date-range-selector>: PLACEHOLDER, to be written.
+export default class RennedexDateRangeSelector extends HTMLElement {
+}

@@ -1,0 +1,3 @@
+// <rennedex-date-selector>: PLACEHOLDER, to be written.
+export default class RennedexDateSelector extends HTMLElement {
+}

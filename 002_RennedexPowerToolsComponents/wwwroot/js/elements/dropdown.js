@@ -1,0 +1,3 @@
+// <rennedex-dropdown>: PLACEHOLDER, to be written.
+export default class RennedexDropdown extends HTMLElement {
+}

@@ -1,0 +1,3 @@
+// <rennedex-icon>: PLACEHOLDER, to be written.
+export default class RennedexIcon extends HTMLElement {
+}

@@ -1,0 +1,3 @@
+// <rennedex-loader>: PLACEHOLDER, to be written.
+export default class RennedexLoader extends HTMLElement {
+}

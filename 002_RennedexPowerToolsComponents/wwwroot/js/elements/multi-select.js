@@ -1,0 +1,3 @@
+// <rennedex-multi-select>: PLACEHOLDER, to be written.
+export default class RennedexMultiSelect extends HTMLElement {
+}

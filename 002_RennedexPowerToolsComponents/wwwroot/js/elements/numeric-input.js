@@ -1,0 +1,3 @@
+// <rennedex-numeric-input>: PLACEHOLDER, to be written.
+export default class RennedexNumericInput extends HTMLElement {
+}

@@ -1,0 +1,3 @@
+// <rennedex-progress-bar>: PLACEHOLDER, to be written.
+export default class RennedexProgressBar extends HTMLElement {
+}

@@ -1,0 +1,3 @@
+// <rennedex-progress-circle>: PLACEHOLDER, to be written.
+export default class RennedexProgressCircle extends HTMLElement {
+}

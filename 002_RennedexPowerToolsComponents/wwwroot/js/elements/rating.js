@@ -1,0 +1,3 @@
+// <rennedex-rating>: PLACEHOLDER, to be written.
+export default class RennedexRating extends HTMLElement {
+}

@@ -1,0 +1,3 @@
+// <rennedex-slider>: PLACEHOLDER, to be written.
+export default class RennedexSlider extends HTMLElement {
+}

@@ -1,0 +1,3 @@
+// <rennedex-switch>: PLACEHOLDER, to be written.
+export default class RennedexSwitch extends HTMLElement {
+}

@@ -1,0 +1,3 @@
+// <rennedex-time-selector>: PLACEHOLDER, to be written.
+export default class RennedexTimeSelector extends HTMLElement {
+}

@@ -1,0 +1,2 @@
+// rennedexIcon.js: PLACEHOLDER, to be written.
+export function checkIconLibrary(iconClass, biCssPath, faCssPath) { }
