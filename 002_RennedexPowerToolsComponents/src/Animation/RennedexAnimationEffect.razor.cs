@@ -245,8 +245,8 @@ public class RennedexAnimationEffect : ComponentBase, IAsyncDisposable
         _effect is RennedexEffect.WaterRipple or RennedexEffect.SeaWater or RennedexEffect.Rain;
 
     /// <summary>
-    /// These fields are copied from the parameters once, in OnInitialized. Later changes to the
-    /// matching parameters are not rendered, except the four live geometry values.
+    /// These fields are copied from the parameters on every parameter set, so a host that re-renders
+    /// one instance with new settings gets them.
     /// </summary>
     private string _color = "";
     private string _renderer = "auto";
@@ -326,7 +326,7 @@ public class RennedexAnimationEffect : ComponentBase, IAsyncDisposable
         builder.CloseElement();
     }
 
-    protected override void OnInitialized()
+    protected override void OnParametersSet()
     {
         _effect = Effect;
         _color = Color;

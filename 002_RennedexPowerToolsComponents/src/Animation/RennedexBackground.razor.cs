@@ -44,14 +44,14 @@ public class RennedexBackground : ComponentBase, IAsyncDisposable
     /// Valid Values: Decimal
     /// </summary>
     [Parameter]
-    public double Speed { get; set; }
+    public double Speed { get; set; } = 1;
 
     /// <summary>
     /// Pattern scale.
     /// HTML attribute: <c>scale</c>.
     /// </summary>
     [Parameter]
-    public double Scale { get; set; }
+    public double Scale { get; set; } = 1;
 
     /// <summary>
     /// Noisy field noise amount.

@@ -60,10 +60,9 @@ public class RennedexChartBar : RennedexChartBase
                 DataItem = dp.DataItem
             });
         }
+        // Tooltips are left to the base, which applies ItemTemplate, TooltipContent or the label
+        // and value in DataLabelFormat.
         spec.Elements = elements;
-        spec.Tooltips = elements.ToDictionary(
-            e => e.Id,
-            e => e.Label + ": " + e.Value.ToString("G", System.Globalization.CultureInfo.InvariantCulture));
 
         var anonymousData = new
         {

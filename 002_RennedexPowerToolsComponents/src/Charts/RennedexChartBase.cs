@@ -179,7 +179,8 @@ namespace Rennedex.PowerTools.Components.Charts
             // aspect-ratio:600/400". The box shrinks with its parent but never grows past 600px.
             builder.AddAttribute(seq++, "style", Fit switch
             {
-                RennedexChartFit.Container => $"width:{Width}px; height:{Height}px; position:relative;",
+                // Container fills the parent in both directions.
+                RennedexChartFit.Container => "width:100%; height:100%; position:relative;",
                 // FitWidth fills only the parent width at the requested height.
                 RennedexChartFit.ContainerWidth => $"width:100%; height:{Height}px; position:relative;",
                 _ => $"width:100%; max-width:{Width}px; height:auto; aspect-ratio:{Width}/{Height}; position:relative;",

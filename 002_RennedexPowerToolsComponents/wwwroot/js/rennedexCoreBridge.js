@@ -23,6 +23,10 @@ import RennedexMultiSelect from './elements/multi-select.js';
 import RennedexProgressBar from './elements/progress-bar.js';
 import RennedexProgressCircle from './elements/progress-circle.js';
 import RennedexLoader from './elements/loader.js';
+import RennedexChart from './elements/chart.js';
+import RennedexAnimationEffect from './elements/animation-effect.js';
+import RennedexBackground from './elements/background.js';
+import RennedexLightningEffect from './elements/lightning-effect.js';
 
 // ---------------------------------------------------------------------------------------------
 // <rennedex-responsive-layout tablet-breakpoint mobile-breakpoint override>
@@ -268,6 +272,10 @@ const elements = {
     'rennedex-progress-bar': RennedexProgressBar,
     'rennedex-progress-circle': RennedexProgressCircle,
     'rennedex-loader': RennedexLoader,
+    'rennedex-chart': RennedexChart,
+    'rennedex-animation-effect': RennedexAnimationEffect,
+    'rennedex-background': RennedexBackground,
+    'rennedex-lightning-effect': RennedexLightningEffect,
 };
 
 /** Defines every <rennedex-*> element that is not defined yet. Safe to call repeatedly. */

@@ -1,0 +1,57 @@
+using System.Text.Json;
+using Rennedex.PowerTools.Components.Controls;
+
+namespace Rennedex.PowerTools.Tests.Controls;
+
+public class DisplayControlsTests : BunitContext
+{
+    public DisplayControlsTests()
+    {
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        JSInterop.SetupModule("./_content/Rennedex.PowerTools.Blazor/js/rennedexCoreBridge.js");
+    }
+
+    [Fact]
+    public async Task Icon_LoadsTheFontOfItsLibrary_AlsoWhenSetAfterAnEmptyStart_AndReportsClicks()
+    {
+        var fonts = JSInterop.SetupModule("./_content/Rennedex.PowerTools.Blazor/js/rennedexIcon.js");
+        var clicks = 0;
+        var cut = Render<RennedexIcon>(p => p.Add(i => i.Icon, "").Add(i => i.OnClick, () => clicks++));
+        Assert.Empty(fonts.Invocations["checkIconLibrary"]);
+
+        cut.Render(p => p.Add(i => i.Icon, "fa-solid fa-heart"));
+        cut.WaitForAssertion(() => Assert.Equal("fa-solid fa-heart", fonts.Invocations["checkIconLibrary"].Single().Arguments[0]));
+        cut.Render(p => p.Add(i => i.Icon, "bi bi-star-fill"));
+        cut.WaitForAssertion(() => Assert.Equal(2, fonts.Invocations["checkIconLibrary"].Count));
+        Assert.Equal("bi bi-star-fill", cut.Find("rennedex-icon").GetAttribute("icon"));
+
+        await cut.InvokeAsync(() => cut.Instance.HandleCoreClick(JsonDocument.Parse("{}").RootElement));
+        Assert.Equal(1, clicks);
+    }
+
+    [Fact]
+    public void ProgressBarAndCircle_ShowThePercentOfTheirRange_AndIgnoreAColourThatIsNoHex()
+    {
+        var bar = Render<RennedexProgressBar>(p => p.Add(b => b.Value, 30).Add(b => b.Min, 20).Add(b => b.Max, 70).Add(b => b.ColorHex, "#zzzzzz"));
+        Assert.Equal("20", bar.Find("rennedex-progress-bar").GetAttribute("percent"));
+
+        var circle = Render<RennedexProgressCircle>(p => p.Add(c => c.Value, 40).Add(c => c.ColorHex, "#12g456").Add(c => c.GradientColorHex, "#xyz"));
+        Assert.Equal("0.4", circle.Find("rennedex-progress-circle").GetAttribute("percent"));
+    }
+
+    [Fact]
+    public void Loader_ShowsOnlyWhileLoading_AndReportsTheEndOfALoadOnce()
+    {
+        var ended = 0;
+        var cut = Render<RennedexLoader>(p => p.Add(l => l.IsLoading, false).Add(l => l.OnLoaderEnded, () => ended++));
+        Assert.Equal(0, ended);
+        Assert.Empty(cut.FindAll("rennedex-loader"));
+
+        cut.Render(p => p.Add(l => l.IsLoading, true));
+        Assert.Single(cut.FindAll("rennedex-loader"));
+        cut.Render(p => p.Add(l => l.IsLoading, false));
+        cut.Render(p => p.Add(l => l.IsLoading, false));
+        Assert.Equal(1, ended);
+        Assert.Empty(cut.FindAll("rennedex-loader"));
+    }
+}
