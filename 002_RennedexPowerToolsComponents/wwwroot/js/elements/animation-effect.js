@@ -10,8 +10,9 @@
 // * water-ripple, sea-water, rain: drawn on a 2D canvas overlay until animation-start is removed.
 // Methods: getActiveRenderer() → 'css' | 'canvas2d'; getRendererState() → {webglSupported, renderer}.
 // Events: rennedex:animation-end {} when a one-shot effect finishes, or when a canvas effect is
-// stopped; rennedex:renderer-changed {renderer} when the active renderer differs from the requested
-// one; rennedex:webgl-not-supported {} when WebGL was wanted for a canvas effect but is missing.
+// stopped (animation-start removed and not re-added within 200 ms); rennedex:renderer-changed
+// {renderer} when the active renderer differs from the requested one; rennedex:webgl-not-supported {}
+// when WebGL was wanted for a canvas effect but is missing.
 
 const CANVAS_EFFECTS = ['water-ripple', 'sea-water', 'rain'];
 const GEOMETRY = ['angle', 'strength', 'zoom', 'depth', 'blur-level', 'transparency'];
@@ -85,9 +86,15 @@ export default class RennedexAnimationEffect extends HTMLElement {
     attributeChangedCallback(name, oldValue, newValue) {
         if (!this._canvas || oldValue === newValue) return;
         if (name === 'animation-start') {
-            // Blazor applies a render's attributes one by one: wait until all of them are in.
-            if (newValue !== null) queueMicrotask(() => this._play());
-            else if (this._running) this._stop(true);
+            // Blazor applies a render's attributes one by one: wait until all of them are in. A host
+            // restarts by removing and re-adding the attribute; that restart is not reported as an end.
+            clearTimeout(this._endTimer);
+            if (newValue !== null) {
+                queueMicrotask(() => this._play());
+            } else if (this._running) {
+                this._stop();
+                this._endTimer = setTimeout(() => this._fire('animation-end', {}), 200);
+            }
         } else if (name === 'effect') {
             this._reset();
             if (this.hasAttribute('animation-start') && CANVAS_EFFECTS.includes(oldValue)) {
@@ -143,7 +150,7 @@ export default class RennedexAnimationEffect extends HTMLElement {
         this._animations.forEach((animation) => animation.cancel());
         this._animations = [];
         this._posed = false;
-        if (this._running) this._stop(false);
+        if (this._running) this._stop();
     }
 
     _play() {
@@ -245,12 +252,12 @@ export default class RennedexAnimationEffect extends HTMLElement {
         }
     }
 
-    _stop(notify) {
+    _stop() {
         this._running = false;
         cancelAnimationFrame(this._frame);
         this._frame = 0;
         this._canvas.hidden = true;
-        if (notify) this._fire('animation-end', {});
+        this._ctx.clearRect(0, 0, this._w || 0, this._h || 0);
     }
 
     _startLoop() {
