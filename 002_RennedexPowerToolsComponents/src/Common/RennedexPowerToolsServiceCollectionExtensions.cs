@@ -4,6 +4,7 @@ using Rennedex.Licensing;
 using Rennedex.PowerTools.Ai;
 using Rennedex.PowerTools.Ai.Abstractions;
 using Rennedex.PowerTools.Components.Common;
+using Rennedex.PowerTools.Services.Interfaces;
 
 namespace Microsoft.Extensions.DependencyInjection;
 
@@ -19,6 +20,7 @@ public static class RennedexPowerToolsServiceCollectionExtensions
         services.TryAddScoped<RennedexCultureState>();
         services.TryAddSingleton<LicenseState>();
         services.TryAddSingleton<IAiAvailability>(new DefaultAiAvailability());
+        services.TryAddScoped<IJavascriptService, RennedexJavascriptService>();
         // Blazor Server registers no HttpClient; relative URLs resolve against the app's base address.
         services.TryAddScoped(sp => new HttpClient
         {

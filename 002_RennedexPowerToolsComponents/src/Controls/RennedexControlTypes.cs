@@ -43,3 +43,68 @@ public enum RennedexRatingPrecision { Full, Half }
 
 /// <summary>The {"value": …} object a control pushes to its element with setProps.</summary>
 public record PropsPayload<T>([property: JsonPropertyName("value")] T Value);
+
+// ── Grid ──────────────────────────────────────────────────────────────────────
+
+public enum RennedexGridSortDirection { None, Ascending, Descending }
+
+public enum RennedexGridSelectionMode { None, Single, Multi }
+
+public enum RennedexGridRenderMode { Table, Tiles }
+
+public enum RennedexGridTileSize { Small, Medium, Big }
+
+public class RennedexGridSortEventArgs
+{
+    public string PropertyName { get; set; } = "";
+    public RennedexGridSortDirection Direction { get; set; }
+}
+
+/// <summary>What a save reports: the changed rows, and per row its original and the changed properties.</summary>
+public class RennedexGridSaveEventArgs<T>
+{
+    public List<T> ChangedItems { get; set; } = [];
+    public List<RennedexGridRowChange<T>> Changes { get; set; } = [];
+}
+
+public class RennedexGridRowChange<T>
+{
+    public T Item { get; set; } = default!;
+    public T Original { get; set; } = default!;
+    public List<string> ChangedProperties { get; set; } = [];
+}
+
+// ── Dialogue and button ───────────────────────────────────────────────────────
+
+/// <summary>Why a dialogue closed: a dismissal (Escape, backdrop, ×) or one of its stripe buttons.</summary>
+public enum RennedexDialogueCloseReason { Escape, Backdrop, CloseButton, Yes, No, Cancel }
+
+public class RennedexDialogueResult
+{
+    public RennedexDialogueCloseReason Reason { get; set; }
+}
+
+public enum RennedexButtonVariant { Filled, Outlined }
+
+/// <summary>Standard is a filled or outlined button, TextOnly a borderless text button, HttpLink a link to Href styled as the button.</summary>
+public enum RennedexButtonMode { Standard, TextOnly, HttpLink }
+
+public enum RennedexButtonIconPosition { Left, Right }
+
+// ── Text area and tabs ────────────────────────────────────────────────────────
+
+public enum TextAreaRenderMode { TextArea, Div }
+
+public enum TextAreaAutoScale { None, Vertical, Horizontal, Both }
+
+public enum RennedexTabMode { Contained, Bar }
+
+public enum RennedexTabAlignment { Start, Center, End, Justify, Stretched }
+
+public enum RennedexTabPosition { Top, Bottom, Left, Right }
+
+public class RennedexTabChangedEventArgs
+{
+    public int TabIndex { get; set; }
+    public string Text { get; set; } = "";
+}

@@ -155,7 +155,8 @@ public partial class RennedexEmail : ComponentBase, IDisposable
 
     private async Task HandleSend()
     {
-        if (Disabled) return;
+        // An e-mail needs at least one recipient.
+        if (Disabled || _to.Count == 0) return;
         var model = BuildModel();
         await OnSend.InvokeAsync(model);
     }
@@ -228,11 +229,10 @@ public partial class RennedexEmail : ComponentBase, IDisposable
 
     private async Task HandleFilesSelected(InputFileChangeEventArgs e)
     {
-        // OpenReadStream throws for a file over this limit. GetMultipleFiles throws when more than
-        // 10 files are selected.
+        // OpenReadStream throws for a file over this limit. Every selected file is taken.
         const long maxFileSize = 10 * 1024 * 1024; // 10 MB
 
-        foreach (var file in e.GetMultipleFiles(10))
+        foreach (var file in e.GetMultipleFiles(e.FileCount))
         {
             using var stream = file.OpenReadStream(maxFileSize);
             using var ms = new MemoryStream();

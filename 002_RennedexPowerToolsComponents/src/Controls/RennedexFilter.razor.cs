@@ -245,7 +245,8 @@ public partial class RennedexFilter : IDisposable
         await NotifyChanged(col);
     }
 
-    async Task HandleNumericChanged(IsaFilterColumn col, decimal value)
+    /// <summary>Null when the box was emptied.</summary>
+    async Task HandleNumericChanged(IsaFilterColumn col, decimal? value)
     {
         bool hadValue = col.HasValue();
         col.NumericValue = value;

@@ -17,6 +17,7 @@ namespace Rennedex.PowerTools.Components.Controls;
 /// filtering, paging and an optional tiles layout.
 /// Supports both in-memory collections and IQueryable sources.
 /// </summary>
+[CascadingTypeParameter(nameof(T))]
 public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
 {
     [Inject] private IJSRuntime JSRuntime { get; set; } = null!;
@@ -248,13 +249,14 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
     private RennedexGridSortDirection _sortDirection = RennedexGridSortDirection.None;
 
     // Edit state — snapshot of original values for undo/cancel, and redo buffer
-    private Dictionary<int, T> _originalSnapshots = [];
+    private Dictionary<object, T> _originalSnapshots = new(ReferenceEqualityComparer.Instance);
     /// <summary>
-    /// The snapshot, redo and changed collections are all keyed by row position in _displayItems on
-    /// the current page, not by item identity. Each row holds at most one redo state.
+    /// The snapshot, redo and changed collections are all keyed by the item itself (by reference),
+    /// so sorting, paging and refreshes in edit mode keep each row's state with its row. Each row
+    /// holds at most one redo state.
     /// </summary>
-    private Dictionary<int, T> _redoBuffer = [];
-    private HashSet<int> _changedRows = [];
+    private Dictionary<object, T> _redoBuffer = new(ReferenceEqualityComparer.Instance);
+    private HashSet<object> _changedRows = new(ReferenceEqualityComparer.Instance);
 
     // Selection state — select-all header checkbox
     private bool _allSelected;
@@ -695,17 +697,14 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
         }
     }
 
-    private async Task HandleFilterRemoved(RennedexFilterEventArgs args)
+    /// <summary>
+    /// The filter follows a removal with OnFilterApplied, which refreshes the rows and tells the
+    /// parent; raising it here as well would report the removal twice.
+    /// </summary>
+    private Task HandleFilterRemoved(RennedexFilterEventArgs args)
     {
         _appliedFilters = args.AppliedFilters;
-        CurrentPage = 1;
-        RefreshDisplayItems();
-
-        if (OnFilterApplied.HasDelegate)
-        {
-            // Fire filter event so parent can re-query with remaining filters
-            await OnFilterApplied.InvokeAsync(args);
-        }
+        return Task.CompletedTask;
     }
 
     // ── Selection ────────────────────────────────────────────────────
@@ -823,7 +822,7 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
         {
             // Every row on the current page is snapshotted up front, keyed by its index, so undo
             // and cancel can restore any of them later.
-            _originalSnapshots[i] = CloneItem(_displayItems[i]);
+            _originalSnapshots[_displayItems[i]!] = CloneItem(_displayItems[i]);
         }
 
         if (EditModeChanged.HasDelegate)
@@ -842,12 +841,12 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
             // not guaranteed to match row order.
             var args = new RennedexGridSaveEventArgs<T>
             {
-                ChangedItems = _changedRows.Select(i => _displayItems[i]).ToList(),
-                Changes = _changedRows.Select(i => new RennedexGridRowChange<T>
+                ChangedItems = _changedRows.Select(k => (T)k).ToList(),
+                Changes = _changedRows.Select(k => new RennedexGridRowChange<T>
                 {
-                    Item = _displayItems[i],
-                    Original = _originalSnapshots.GetValueOrDefault(i) ?? _displayItems[i],
-                    ChangedProperties = GetChangedProperties(_displayItems[i], _originalSnapshots.GetValueOrDefault(i))
+                    Item = (T)k,
+                    Original = _originalSnapshots.GetValueOrDefault(k) ?? (T)k,
+                    ChangedProperties = GetChangedProperties((T)k, _originalSnapshots.GetValueOrDefault(k))
                 }).ToList()
             };
 
@@ -869,12 +868,8 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
         // Restore all rows to original snapshot values
         foreach (var kvp in _originalSnapshots)
         {
-            // Snapshots are matched to rows by position; indexes past the current row count are
-            // skipped.
-            if (kvp.Key < _displayItems.Count)
-            {
-                CopyProperties(_displayItems[kvp.Key], kvp.Value);
-            }
+            // Snapshots belong to their items, so rows edited on another page are restored too.
+            CopyProperties((T)kvp.Key, kvp.Value);
         }
 
         // Runs after the restore loop, because it clears the snapshots that loop reads.
@@ -904,22 +899,24 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
     {
         // Undo needs a snapshot for the row. The current state goes into the redo slot first and
         // replaces any earlier redo state, so only one step can be redone.
-        if (!_originalSnapshots.ContainsKey(rowIndex) || rowIndex >= _displayItems.Count) return;
+        if (rowIndex >= _displayItems.Count || !_originalSnapshots.ContainsKey(_displayItems[rowIndex]!)) return;
 
-        _redoBuffer[rowIndex] = CloneItem(_displayItems[rowIndex]);
-        CopyProperties(_displayItems[rowIndex], _originalSnapshots[rowIndex]);
+        var item = _displayItems[rowIndex]!;
+        _redoBuffer[item] = CloneItem(_displayItems[rowIndex]);
+        CopyProperties(_displayItems[rowIndex], _originalSnapshots[item]);
         // After the restore the row equals its snapshot, so it leaves the changed set.
-        _changedRows.Remove(rowIndex);
+        _changedRows.Remove(item);
     }
 
     private void RedoRow(int rowIndex)
     {
-        if (!_redoBuffer.ContainsKey(rowIndex) || rowIndex >= _displayItems.Count) return;
+        if (rowIndex >= _displayItems.Count || !_redoBuffer.ContainsKey(_displayItems[rowIndex]!)) return;
 
-        CopyProperties(_displayItems[rowIndex], _redoBuffer[rowIndex]);
-        _redoBuffer.Remove(rowIndex);
+        var item = _displayItems[rowIndex]!;
+        CopyProperties(_displayItems[rowIndex], _redoBuffer[item]);
+        _redoBuffer.Remove(item);
         // The row is marked changed again without comparing it to the snapshot.
-        _changedRows.Add(rowIndex);
+        _changedRows.Add(item);
     }
 
     /// <summary>
@@ -928,8 +925,8 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
     /// </summary>
     private void SetPropertyValue(T item, RennedexGridColumn<T> col, object? value, int rowIndex)
     {
-        // rowIndex is the row's position in _displayItems, the same key the snapshot, redo and
-        // changed sets use.
+        // The item is the key of the snapshot, redo and changed sets; rowIndex is its position on
+        // the current page.
         if (col.Property is null) return;
 
         Expression body = col.Property.Body;
@@ -985,16 +982,19 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
                     converted = Convert.ChangeType(value, targetType);
                 }
 
+                // A row first shown after edit mode began (another page) is snapshotted before its
+                // first edit.
+                _originalSnapshots.TryAdd(item!, CloneItem(item));
+
                 // This line is reached only after conversion succeeded, so a failed parse leaves
                 // both the item and the change tracking untouched.
                 propInfo.SetValue(item, converted);
 
                 // Track change — clear redo buffer since we've made a new edit
-                _redoBuffer.Remove(rowIndex);
-                // A row with no snapshot is still written, but it is not tracked as changed.
-                if (_originalSnapshots.ContainsKey(rowIndex))
+                _redoBuffer.Remove(item!);
+                if (_originalSnapshots.ContainsKey(item!))
                 {
-                    var original = _originalSnapshots[rowIndex];
+                    var original = _originalSnapshots[item!];
                     var originalValue = propInfo.GetValue(original);
                     // A value that differs from the original marks the row changed at once. A
                     // value equal to the original unmarks the row only when every column matches
@@ -1003,7 +1003,7 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
                     // so int 5 equals int 5 but not long 5.
                     if (!Equals(converted, originalValue))
                     {
-                        _changedRows.Add(rowIndex);
+                        _changedRows.Add(item!);
                     }
                     else
                     {
@@ -1014,7 +1014,7 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
                             var cvo = c.CompiledProperty(original);
                             if (!Equals(cv, cvo)) { anyDiff = true; break; }
                         }
-                        if (!anyDiff) _changedRows.Remove(rowIndex);
+                        if (!anyDiff) _changedRows.Remove(item!);
                     }
                 }
             }
@@ -1447,7 +1447,7 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
                             // rowCounter moves on after they are created.
                             var rowIndex = rowCounter;
                             var selected = IsRowSelected(item);
-                            var isChanged = _changedRows.Contains(rowIndex);
+                            var isChanged = _changedRows.Contains(item!);
 
                             builder.OpenElement(116, "tr");
                             // Striping uses the index within the page, so the 2nd, 4th and later
@@ -1523,7 +1523,7 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
                                             builder.CloseElement();
                                         }
 
-                                        if (_redoBuffer.ContainsKey(rowIndex))
+                                        if (_redoBuffer.ContainsKey(item!))
                                         {
                                             builder.OpenElement(140, "button");
                                             builder.AddAttribute(141, "class", "rennedex-grid-row-action-btn");

@@ -114,6 +114,10 @@ public class RennedexNumericInput : ComponentBase, IAsyncDisposable
     /// </summary>
     [Parameter]
     public EventCallback<decimal> OnValueEntered { get; set; }
+
+    /// <summary>Raised when the user empties the box.</summary>
+    [Parameter]
+    public EventCallback OnValueCleared { get; set; }
     /// <summary>
     /// Gets and sets a callback fired when the input receives focus.
     /// </summary>
@@ -425,6 +429,18 @@ public class RennedexNumericInput : ComponentBase, IAsyncDisposable
     [JSInvokable]
     public async Task HandleCoreChange(JsonElement detail)
     {
+        // An emptied box reports null. Value becomes 0 and counts as pushed, so a host that binds
+        // 0 for "no value" (as RennedexFilter does) leaves the box empty; others push their value
+        // back.
+        if (detail.TryGetProperty("value", out var cleared) && cleared.ValueKind == JsonValueKind.Null)
+        {
+            Value = 0;
+            _lastPushedValue = 0;
+            _pushedInitial = true;
+            await OnValueCleared.InvokeAsync();
+            return;
+        }
+
         // Events whose detail has no numeric value are ignored and leave Value unchanged.
         // GetDecimal throws a FormatException when the number cannot be represented as a decimal.
         decimal newValue;

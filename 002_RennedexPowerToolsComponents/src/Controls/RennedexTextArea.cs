@@ -364,12 +364,18 @@ namespace Rennedex.PowerTools.Components.Controls
         }
 
         /// <summary>
+        /// The element the font tools scale: the div in div mode, else the custom element, whose
+        /// inner textarea the script scales.
+        /// </summary>
+        private ElementReference ScaleTarget => RenderMode == TextAreaRenderMode.Div ? _elementRef : _element;
+
+        /// <summary>
         /// In textarea mode an inner textarea is preferred, and otherwise the captured element
         /// itself is used.
         /// </summary>
         private string FontScaleSelector => RenderMode == TextAreaRenderMode.Div
             ? $"document.querySelector('[_bl_{_elementRef.Id}]')"
-            : $"document.querySelector('[_bl_{_element.Id}] textarea, [_bl_{_element.Id}]')";
+            : $"(document.querySelector('[_bl_{_element.Id}] textarea') || document.querySelector('[_bl_{_element.Id}]'))";
 
         // ============================================================
         // Event Handlers
@@ -419,7 +425,7 @@ namespace Rennedex.PowerTools.Components.Controls
             if (key is "Backspace" or "Delete")
             {
                 // Deleting — try to scale back up to the appropriate max
-                var newSize = await JavaScriptService.TextAutoScaleUp(_elementRef, null, AutoscaleUpMaxFontSize, true);
+                var newSize = await JavaScriptService.TextAutoScaleUp(ScaleTarget, null, AutoscaleUpMaxFontSize, true);
                 if (newSize > 0)
                 {
                     // A result above the cap is clamped, and the clamped size is written back to
@@ -434,7 +440,7 @@ namespace Rennedex.PowerTools.Components.Controls
             }
             else
             {
-                var newSize = await JavaScriptService.TextAutoScaleDown(_elementRef, key, EffectiveMinFontSize, false);
+                var newSize = await JavaScriptService.TextAutoScaleDown(ScaleTarget, key, EffectiveMinFontSize, false);
                 // Zero or less means no size was reported, and the last known size is kept.
                 if (newSize > 0) _currentFontSize = newSize;
             }
@@ -457,7 +463,7 @@ namespace Rennedex.PowerTools.Components.Controls
             _maximizeFontWasUsed = true;
             await EnsureElementFixedForFontScaling();
             await StripChildFontSizes();
-            var currentSize = await JavaScriptService.TextAutoScaleUp(_elementRef, null, MaxFontSize, true);
+            var currentSize = await JavaScriptService.TextAutoScaleUp(ScaleTarget, null, MaxFontSize, true);
             if (currentSize > 0)
             {
                 _currentFontSize = currentSize;
@@ -475,7 +481,7 @@ namespace Rennedex.PowerTools.Components.Controls
                 // Immediately shrink to fit current content
                 await EnsureElementFixedForFontScaling();
                 await StripChildFontSizes(); // Strip any outlier font-sizes from innerHTML nesting
-                var shrunk = await JavaScriptService.TextAutoScaleDown(_elementRef, null, EffectiveMinFontSize, false);
+                var shrunk = await JavaScriptService.TextAutoScaleDown(ScaleTarget, null, EffectiveMinFontSize, false);
                 if (shrunk > 0)
                 {
                     _currentFontSize = shrunk;

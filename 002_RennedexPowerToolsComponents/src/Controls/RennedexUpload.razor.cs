@@ -159,7 +159,7 @@ public partial class RennedexUpload : ComponentBase, IDisposable
     private async Task HandleFilesSelected(InputFileChangeEventArgs e)
     {
         // With AllowMultiple off, only the first selected file is taken.
-        var files = AllowMultiple ? e.GetMultipleFiles() : new[] { e.File };
+        var files = AllowMultiple ? e.GetMultipleFiles(e.FileCount) : new[] { e.File };
 
         foreach (var file in files)
         {
@@ -240,8 +240,13 @@ public partial class RennedexUpload : ComponentBase, IDisposable
         // size check is skipped, so oversized files end up in the catch as a processing error.
         try
         {
-            // Open stream and verify file header magic bytes to get the real MIME type
-            using var stream = uploadFile.BrowserFile!.OpenReadStream(MaxFileSize);
+            // Open stream and verify file header magic bytes to get the real MIME type. The
+            // browser stream cannot seek, so the file is read once into memory for the header
+            // check and the preview.
+            using var browserStream = uploadFile.BrowserFile!.OpenReadStream(MaxFileSize);
+            using var stream = new MemoryStream();
+            await browserStream.CopyToAsync(stream);
+            stream.Position = 0;
 
             uploadFile.VerifiedContentType = await MimeTypeValidator.VerifyMimeType(
                 stream, uploadFile.ContentType);

@@ -27,6 +27,8 @@ import RennedexChart from './elements/chart.js';
 import RennedexAnimationEffect from './elements/animation-effect.js';
 import RennedexBackground from './elements/background.js';
 import RennedexLightningEffect from './elements/lightning-effect.js';
+import RennedexTextArea from './elements/text-area.js';
+import RennedexTab from './elements/tab.js';
 
 // ---------------------------------------------------------------------------------------------
 // <rennedex-responsive-layout tablet-breakpoint mobile-breakpoint override>
@@ -276,6 +278,8 @@ const elements = {
     'rennedex-animation-effect': RennedexAnimationEffect,
     'rennedex-background': RennedexBackground,
     'rennedex-lightning-effect': RennedexLightningEffect,
+    'rennedex-text-area': RennedexTextArea,
+    'rennedex-tab': RennedexTab,
 };
 
 /** Defines every <rennedex-*> element that is not defined yet. Safe to call repeatedly. */

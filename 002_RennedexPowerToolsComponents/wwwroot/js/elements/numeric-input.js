@@ -2,8 +2,8 @@
 // A native number box (class .rennedex-numeric-input, plus valid/invalid). Numbers in the attributes
 // use the invariant culture. The C# renders the label, message, preview and slider around it.
 // Property: value (number, set without an event).
-// Events: `rennedex:change` {value: number} whenever the text is a valid number; `rennedex:focus` {};
-// `rennedex:blur` {}.
+// Events: `rennedex:change` {value: number} whenever the text is a valid number, {value: null} when
+// the box is emptied; `rennedex:focus` {}; `rennedex:blur` {}.
 export default class RennedexNumericInput extends HTMLElement {
     static get observedAttributes() {
         return ['valid', 'css-class', 'input-style', 'value', 'placeholder', 'disabled', 'min', 'max', 'step'];
@@ -15,8 +15,11 @@ export default class RennedexNumericInput extends HTMLElement {
         input.type = 'number';
         input.inputMode = 'decimal';
         input.addEventListener('input', () => {
-            // An empty or half-typed number ("-", "1e") reads as "" and is not sent.
-            if (input.value === '') return;
+            // A half-typed number ("-", "1e") also reads as "", but as bad input: it is not sent.
+            if (input.value === '') {
+                if (!input.validity.badInput) this._emit('change', { value: null });
+                return;
+            }
             const n = Number(input.value);
             if (Number.isFinite(n)) this._emit('change', { value: n });
         });
