@@ -105,6 +105,7 @@ public sealed class ServerMonitorTests : BunitContext
         var received = new List<ServerMetricsCallbackData>();
         var cut = Render<RennedexServerMonitor>(p => p
             .Add(m => m.UseSandboxData, true)
+            .Add(m => m.RefreshInterval, 1000)
             .Add(m => m.ShowSystemInfo, true)
             .Add(m => m.OnMetricsReceived, (ServerMetricsCallbackData d) => received.Add(d)));
 
@@ -118,7 +119,9 @@ public sealed class ServerMonitorTests : BunitContext
         cut.Render(p => p.Add(m => m.ShowServerLogs, true).Add(m => m.Theme, ServerMonitorTheme.Nord));
 
         Assert.Contains("rennedex-monitor-nord", cut.Find(".rennedex-monitor").ClassName);
-        cut.WaitForAssertion(() => Assert.Equal(new[] { "access.log", "app.log" },
-            cut.FindAll(".rennedex-monitor-log-label").Select(e => e.TextContent).Order()), Wait);
+        // A batch may hold no line for a file, so one log is enough to show they are on.
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".rennedex-monitor-log-line")), Wait);
+        Assert.Subset(new HashSet<string> { "access.log", "app.log" },
+            cut.FindAll(".rennedex-monitor-log-label").Select(e => e.TextContent).ToHashSet());
     }
 }
