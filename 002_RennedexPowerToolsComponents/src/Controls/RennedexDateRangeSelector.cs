@@ -215,12 +215,13 @@ public class RennedexDateRangeSelector : ComponentBase, IAsyncDisposable
         _pushedInitial = true;
 
         // Both change callbacks fire on every accepted change, even for the side that did not
-        // change.
-        await StartDateChanged.InvokeAsync(StartDate);
-        await EndDateChanged.InvokeAsync(EndDate);
+        // change. They pass the picked values, not the properties: the parent's re-render after
+        // the first callback sets the properties back to the parent's not yet updated end.
+        await StartDateChanged.InvokeAsync(start);
+        await EndDateChanged.InvokeAsync(end);
         if (startJustPicked)
         {
-            await OnStartDateSelected.InvokeAsync(StartDate);
+            await OnStartDateSelected.InvokeAsync(start);
         }
 
         if (rangeNowComplete)
@@ -230,7 +231,7 @@ public class RennedexDateRangeSelector : ComponentBase, IAsyncDisposable
 
         if (endJustPicked)
         {
-            await OnEndDateSelected.InvokeAsync(EndDate);
+            await OnEndDateSelected.InvokeAsync(end);
         }
     }
 

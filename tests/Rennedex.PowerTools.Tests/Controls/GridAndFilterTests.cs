@@ -20,16 +20,17 @@ public class GridAndFilterTests : BunitContext
         public string Name { get; set; } = "";
         public int Level { get; set; }
         public bool Active { get; set; }
+        public DateTime Joined { get; set; }
     }
 
     private static List<Staff> People(int count) =>
-        Enumerable.Range(1, count).Select(i => new Staff { Id = i, Name = $"P{(i * 7) % count:D2}", Level = 1 + i % 5, Active = i % 2 == 0 }).ToList();
+        Enumerable.Range(1, count).Select(i => new Staff { Id = i, Name = $"P{(i * 7) % count:D2}", Level = 1 + i % 5, Active = i % 2 == 0, Joined = new DateTime(2020, 1, 1).AddDays(i) }).ToList();
 
     private IRenderedComponent<RennedexGrid<Staff>> Grid(List<Staff> items, Action<ComponentParameterCollectionBuilder<RennedexGrid<Staff>>>? more = null) =>
         Render<RennedexGrid<Staff>>(p =>
         {
             p.Add(g => g.Items, items);
-            foreach (var (title, property) in new (string, Expression<Func<Staff, object>>)[] { ("Id", s => s.Id), ("Name", s => s.Name), ("Level", s => s.Level), ("Active", s => s.Active) })
+            foreach (var (title, property) in new (string, Expression<Func<Staff, object>>)[] { ("Id", s => s.Id), ("Name", s => s.Name), ("Level", s => s.Level), ("Active", s => s.Active), ("Joined", s => s.Joined) })
                 p.AddChildContent<RennedexGridColumn<Staff>>(c => c.Add(x => x.Title, title).Add(x => x.Property, property));
             more?.Invoke(p);
         });
@@ -133,7 +134,8 @@ public class GridAndFilterTests : BunitContext
         {
             new() { Id = "Name", HeaderName = "Name", DataType = RennedexFilterDataType.String },
             new() { Id = "Level", HeaderName = "Level", DataType = RennedexFilterDataType.Integer, MinValue = 1m, MaxValue = 5m },
-            new() { Id = "Active", HeaderName = "Active", DataType = RennedexFilterDataType.Boolean }
+            new() { Id = "Active", HeaderName = "Active", DataType = RennedexFilterDataType.Boolean },
+            new() { Id = "Joined", HeaderName = "Joined", DataType = RennedexFilterDataType.DateRange }
         };
         var applied = 0;
         var cut = Grid(People(30), p => p.Add(g => g.FilterColumns, filters).Add(g => g.OnFilterApplied, _ => applied++));
@@ -165,6 +167,16 @@ public class GridAndFilterTests : BunitContext
         Apply();
         Assert.Equal(new[] { "Active: ✓" }, cut.FindAll("rennedex-chip").Select(c => c.GetAttribute("text")));
         Assert.Equal(10, Column(cut, 0).Count);
+
+        // A range picked in the dialogue keeps both ends through the filter's re-render.
+        cut.Find(".rennedex-filter-btn").Click();
+        var range = cut.FindComponent<RennedexDateRangeSelector>();
+        await cut.InvokeAsync(() => range.Instance.HandleCoreChange(JsonDocument.Parse("""{"value":{"start":"2020-01-03","end":""}}""").RootElement));
+        await cut.InvokeAsync(() => range.Instance.HandleCoreChange(JsonDocument.Parse("""{"value":{"start":"2020-01-03","end":"2020-01-08"}}""").RootElement));
+        cut.FindAll(".rennedex-filter-actions button").First(b => b.TextContent.Contains("Apply")).Click();
+        Assert.Equal(new[] { "2", "4", "6" }, Column(cut, 0));
+        (filters[3].DateRangeValue, filters[3].IsActive) = (null, false);
+        Apply();
 
         applied = 0;
         var chip = cut.FindComponents<RennedexChip>().Single();
