@@ -60,8 +60,10 @@ public sealed class ServerMonitorTests : BunitContext
         List<string> Column(int index) => cut.FindAll(".rennedex-monitor-table tbody tr").Select(r => r.Children[index].TextContent).ToList();
         void Click(string header) => cut.FindAll(".rennedex-monitor-table th").First(th => th.TextContent == header).Click();
 
-        // CPU descending is the starting order.
-        Assert.Equal(Column(2).OrderByDescending(double.Parse), Column(2));
+        // CPU descending is the starting order. Each column is read once: a refresh may come
+        // between two reads.
+        var cpu = Column(2);
+        Assert.Equal(cpu.OrderByDescending(double.Parse), cpu);
         Assert.Equal("sort-desc", cut.FindAll("th")[2].ClassName);
 
         Click("PID");
@@ -73,7 +75,8 @@ public sealed class ServerMonitorTests : BunitContext
         Assert.Equal("sort-desc", cut.FindAll("th")[0].ClassName);
 
         Click("Name");
-        Assert.Equal(Column(1).Order(StringComparer.OrdinalIgnoreCase), Column(1));
+        var names = Column(1);
+        Assert.Equal(names.Order(StringComparer.OrdinalIgnoreCase), names);
         Click("Status");
         Assert.Equal("sort-asc", cut.FindAll("th")[4].ClassName);
         Click("Memory");
