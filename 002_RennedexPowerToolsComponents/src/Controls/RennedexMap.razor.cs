@@ -105,6 +105,8 @@ public partial class RennedexMap : ComponentBase, IAsyncDisposable
     private readonly List<RennedexMapMarker> _markers = [];
     private readonly List<RennedexMapShape> _shapes = [];
     private readonly Dictionary<string, RennedexGeoJsonOptions> _geoJsonLayers = [];
+    // Loads asked for before init, sent once the map exists.
+    private readonly Dictionary<string, Func<Task>> _pendingGeoJson = [];
 
     private RennedexLatLng _currentCenter = new(0, 0);
 
@@ -212,12 +214,17 @@ public partial class RennedexMap : ComponentBase, IAsyncDisposable
             // Push any shapes that were added before JS was ready.
             foreach (var shape in _shapes)
                 await PushShapeToJs(shape);
+            foreach (var load in _pendingGeoJson.Values.ToList())
+                await load();
+            _pendingGeoJson.Clear();
 
             // Initialize plugins.
             foreach (var plugin in _plugins)
                 await plugin.OnMapInitialized();
         }
         catch (InvalidOperationException) { }
+        // A script that fails to load or start leaves the map blank instead of ending the circuit.
+        catch (JSException) { }
     }
 
     #endregion
@@ -526,9 +533,11 @@ public partial class RennedexMap : ComponentBase, IAsyncDisposable
     public async Task LoadGeoJson(string geoJson, RennedexGeoJsonOptions? options = null)
     {
         options ??= new RennedexGeoJsonOptions();
-        // A second load with the same LayerId replaces the stored options. Before init, nothing is
-        // sent to JS.
+        // A second load with the same LayerId replaces the stored options. Before init, the load is
+        // kept and sent after init.
         _geoJsonLayers[options.LayerId] = options;
+        if (!_jsInitialized)
+            _pendingGeoJson[options.LayerId] = () => LoadGeoJson(geoJson, options);
 
         if (_jsInitialized)
         {
@@ -554,6 +563,8 @@ public partial class RennedexMap : ComponentBase, IAsyncDisposable
     {
         options ??= new RennedexGeoJsonOptions();
         _geoJsonLayers[options.LayerId] = options;
+        if (!_jsInitialized)
+            _pendingGeoJson[options.LayerId] = () => LoadGeoJsonFromUrl(url, options);
 
         if (_jsInitialized)
         {
@@ -578,6 +589,7 @@ public partial class RennedexMap : ComponentBase, IAsyncDisposable
     public async Task RemoveGeoJson(string layerId)
     {
         _geoJsonLayers.Remove(layerId);
+        _pendingGeoJson.Remove(layerId);
         if (_jsInitialized)
         {
             await _jsModule!.InvokeVoidAsync("removeGeoJsonLayer", _containerId, layerId);

@@ -587,7 +587,8 @@ public class RennedexMapDatapoints<T> : ComponentBase, IAsyncDisposable
 
         _dotNetRef ??= DotNetObjectReference.Create(this);
 
-        // Give the canvas one frame to be attached to the DOM
+        // The canvas is rendered only once _bgMapReady is set below; the script draws on it when it
+        // appears.
         await Task.Yield();
 
         await _bgJsModule.InvokeVoidAsync("init",
@@ -606,6 +607,7 @@ public class RennedexMapDatapoints<T> : ComponentBase, IAsyncDisposable
         _bgMapReady = true;
         // Refreshed after _bgMapReady is set, because the refresh does nothing before that.
         BarGraphRefreshBars();
+        StateHasChanged();
     }
 
     private async Task DisposeBarGraph()
@@ -808,11 +810,15 @@ public class RennedexMapDatapoints<T> : ComponentBase, IAsyncDisposable
         if (index < 0 || index >= _bgCurrentBars.Count) return;
         var bar = _bgCurrentBars[index];
 
-        // Hour is the leaf level, so no drill state is pushed and the breadcrumb stays as it is.
-        // Clicking another hour bar just replaces the filter.
+        // Hour is the leaf level: the click stays at Hour, but is pushed as a step of its own
+        // (replacing an earlier hour's), so Back undoes it even when Hour is the root level.
         if (_bgCurrentResolution == RennedexBarGraphResolution.Hour)
         {
             // Leaf level — filter the timeline to this range
+            if (_bgDrillStack.TryPeek(out var top) && top.Resolution == RennedexBarGraphResolution.Hour)
+                _bgDrillStack.Pop();
+            _bgDrillStack.Push(new BarGraphDrillState(_bgCurrentResolution, bar.Label, bar.Start, bar.End));
+            BarGraphUpdateBreadcrumb();
             SetTimeFilter(bar.Start, bar.End);
 
             if (OnBarGraphFilterChanged.HasDelegate)
@@ -822,6 +828,7 @@ public class RennedexMapDatapoints<T> : ComponentBase, IAsyncDisposable
                     End = bar.End,
                     Resolution = _bgCurrentResolution
                 });
+            StateHasChanged();
             return;
         }
 

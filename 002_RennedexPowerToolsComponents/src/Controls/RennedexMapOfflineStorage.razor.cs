@@ -600,8 +600,9 @@ namespace Rennedex.PowerTools.Components.Controls
             // are fetched.
             StateHasChanged();
 
-            // This returns when download completes
-            var result = await _jsModule.InvokeAsync<DownloadResult>("startDownload",
+            // This returns when download completes, which may take longer than the default
+            // interop timeout: the call is made without one.
+            var result = await _jsModule.InvokeAsync<DownloadResult>("startDownload", CancellationToken.None, new object[] {
                 ParentMap.MapContainerId,
                 areaId,
                 new
@@ -612,7 +613,7 @@ namespace Rennedex.PowerTools.Components.Controls
                     east = _selectedBounds.East
                 },
                 _confirmMinZoom,
-                _confirmMaxZoom);
+                _confirmMaxZoom });
 
             // Update area with final results
             var updatedArea = area with
