@@ -5,7 +5,9 @@ using Rennedex.WebFonts.StandIn;
 
 var builder = WebApplication.CreateBuilder(args);
 
-builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+// RennedexImageAnalysis sends a loaded picture's pixels to the server as one message (about 2.3 MB for 480×320).
+builder.Services.AddRazorComponents().AddInteractiveServerComponents()
+    .AddHubOptions(o => o.MaximumReceiveMessageSize = 8 * 1024 * 1024);
 builder.Services.AddBlazorPowerTools();
 
 // Web-font stylesheets come from the stand-in served below, not from a public host.

@@ -209,6 +209,18 @@ namespace Rennedex.PowerTools.Components.Image
             StateHasChanged();
         }
 
+        /// <summary>A removed item's slide goes with it; a selection past the end moves to the last slide.</summary>
+        internal void RemoveItem(RennedexCarouselItem item)
+        {
+            if (!_items.Remove(item)) return;
+            if (SelectedIndex >= ItemCount && ItemCount > 0)
+            {
+                SelectedIndex = _trackIndex = ItemCount - 1;
+                _ = SelectedIndexChanged.InvokeAsync(SelectedIndex);
+            }
+            StateHasChanged();
+        }
+
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
             builder.OpenElement(0, "div");

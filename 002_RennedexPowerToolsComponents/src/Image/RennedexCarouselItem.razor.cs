@@ -8,7 +8,7 @@ namespace Rennedex.PowerTools.Components.Image;
 /// Renders no markup of its own. Its only job is to register itself with a cascading
 /// RennedexCarousel and carry per-slide settings.
 /// </summary>
-public class RennedexCarouselItem : ComponentBase
+public class RennedexCarouselItem : ComponentBase, IDisposable
 {
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
@@ -54,10 +54,12 @@ public class RennedexCarouselItem : ComponentBase
 
     protected override void OnInitialized()
     {
-        // Registration happens once, at initialization. Without a cascading parent the item is
-        // silently not registered.
+        // Registration happens once, at initialization, and is undone on disposal. Without a
+        // cascading parent the item is silently not registered.
         Parent?.AddItem(this);
     }
+
+    public void Dispose() => Parent?.RemoveItem(this);
 
     #endregion
 }

@@ -651,9 +651,10 @@ public class RennedexImage : ComponentBase, IAsyncDisposable
                 var mode = Mode;
                 if (mode == RennedexImageMode.BodyBackground)
                 {
+                    // Cast so the array goes as one argument, not as the argument list.
                     await _jsModule.InvokeVoidAsync(
                         "removeBackgroundFromBody",
-                        properties);
+                        (object)properties);
                 }
                 else if (mode == RennedexImageMode.ElementBackground &&
                          !string.IsNullOrEmpty(AssignToClassName))

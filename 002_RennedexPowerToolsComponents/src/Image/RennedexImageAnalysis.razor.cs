@@ -1056,12 +1056,53 @@ public partial class RennedexImageAnalysis : ComponentBase, IAsyncDisposable
     {
         // LoadImage only sends the new source. The pixels arrive later through HandleImageLoaded,
         // which renders with whatever settings are current by then.
-        if (pattern.ImageSrc != _loadedSrc)
-        {
-            Src = pattern.ImageSrc;
+        var newSrc = pattern.ImageSrc != _loadedSrc;
+        if (_loadedPattern == null)
+            _parentValuesAtLoad = SettingValues();
+        _loadedPattern = pattern;
+        ApplyPatternSettings(pattern);
+        if (newSrc)
             await LoadImage();
+
+        // Copied so edits to the live selection never reach the stored pattern.
+        _selectionPoints = pattern.SelectionPoints?.ToList();
+
+        // The mask is rebuilt from the dimensions of the image loaded at this point.
+        if (_selectionPoints != null && _selectionPoints.Count >= 3)
+        {
+            GenerateSelectionMask();
+            await PushAnalysis(new
+            {
+                selection = _selectionPoints.Select(p => new { x = p.X, y = p.Y }).ToArray()
+            });
+        }
+        else
+        {
+            _selectionMask = null;
+            await PushAnalysis(new { selection = (object?)null });
         }
 
+        await ProcessAndRender();
+    }
+
+    private SavedPattern? _loadedPattern;
+    private object?[]? _parentValuesAtLoad;
+
+    private object?[] SettingValues() =>
+    [
+        Src, Transparency, LineDetectEnabled, LineDetectSensitivity, LineDetectColor, LineDetectAntiAlias, LineDetectNoiseRemoval,
+        CannyEdgeDetectEnabled, CannyEdgeDetectSigma, CannyEdgeDetectLowThreshold, CannyEdgeDetectHighThreshold, CannyEdgeDetectColor,
+        CannyEdgeDetectAntiAlias, ContourFinderEnabled, ContourFinderThreshold, ContourFinderColor, ContourFinderAntiAlias,
+        ContourFinderLineWidth, SkeletonizeEnabled, SkeletonizeThreshold, SkeletonizeColor
+    ];
+
+    /// <summary>
+    /// Writes a pattern's source and settings over the parameters. OnParametersSetAsync writes them again after a
+    /// parent render that changed none of them, so such a render does not undo the pattern.
+    /// </summary>
+    private void ApplyPatternSettings(SavedPattern pattern)
+    {
+        Src = pattern.ImageSrc;
         Transparency = pattern.Transparency;
         LineDetectEnabled = pattern.LineDetectEnabled;
         LineDetectSensitivity = pattern.LineDetectSensitivity;
@@ -1082,25 +1123,6 @@ public partial class RennedexImageAnalysis : ComponentBase, IAsyncDisposable
         SkeletonizeEnabled = pattern.SkeletonizeEnabled;
         SkeletonizeThreshold = pattern.SkeletonizeThreshold;
         SkeletonizeColor = pattern.SkeletonizeColor;
-        // Copied so edits to the live selection never reach the stored pattern.
-        _selectionPoints = pattern.SelectionPoints?.ToList();
-
-        // The mask is rebuilt from the dimensions of the image loaded at this point.
-        if (_selectionPoints != null && _selectionPoints.Count >= 3)
-        {
-            GenerateSelectionMask();
-            await PushAnalysis(new
-            {
-                selection = _selectionPoints.Select(p => new { x = p.X, y = p.Y }).ToArray()
-            });
-        }
-        else
-        {
-            _selectionMask = null;
-            await PushAnalysis(new { selection = (object?)null });
-        }
-
-        await ProcessAndRender();
     }
 
     /// <summary>
@@ -1566,6 +1588,12 @@ public partial class RennedexImageAnalysis : ComponentBase, IAsyncDisposable
         // Parameter sets that arrive before the JS wiring completes are ignored;
         // OnAfterRenderAsync loads Src itself.
         if (!_firstRenderComplete || !_coreReady) return;
+        // A loaded pattern's settings are written back while the parent passes the values it passed when the pattern
+        // was loaded; a value of the parent's own ends the pattern's hold.
+        if (_loadedPattern is { IsActive: true } && SettingValues().SequenceEqual(_parentValuesAtLoad!))
+            ApplyPatternSettings(_loadedPattern);
+        else
+            _loadedPattern = null;
         if (!string.IsNullOrEmpty(Src) && Src != _loadedSrc)
         {
             await LoadImage();

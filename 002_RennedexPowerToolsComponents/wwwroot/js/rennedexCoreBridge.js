@@ -29,6 +29,7 @@ import RennedexBackground from './elements/background.js';
 import RennedexLightningEffect from './elements/lightning-effect.js';
 import RennedexTextArea from './elements/text-area.js';
 import RennedexTab from './elements/tab.js';
+import RennedexImageAnalysis from './elements/image-analysis.js';
 
 // ---------------------------------------------------------------------------------------------
 // <rennedex-responsive-layout tablet-breakpoint mobile-breakpoint override>
@@ -280,6 +281,7 @@ const elements = {
     'rennedex-lightning-effect': RennedexLightningEffect,
     'rennedex-text-area': RennedexTextArea,
     'rennedex-tab': RennedexTab,
+    'rennedex-image-analysis': RennedexImageAnalysis,
 };
 
 /** Defines every <rennedex-*> element that is not defined yet. Safe to call repeatedly. */
