@@ -1,3 +1,6 @@
+using Rennedex.Ai.StandIn;
+using Rennedex.PowerTools.Ai;
+using Rennedex.PowerTools.Ai.Abstractions;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Tools;
 using Rennedex.PowerTools.Example.Components;
@@ -9,6 +12,10 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddRazorComponents().AddInteractiveServerComponents()
     .AddHubOptions(o => o.MaximumReceiveMessageSize = 8 * 1024 * 1024);
 builder.Services.AddBlazorPowerTools();
+// AI: the stand-in vendors (stubs/Rennedex.Ai.StandIn) make clients from a key pasted in the connect card; the map of
+// capabilities to providers is what IAiAvailability reports (vision is left unmapped).
+builder.Services.AddRennedexAi(o => o.UseProviderFor("Claude", AiCapability.Text).UseProviderFor("OpenAI", AiCapability.ImageGen)
+    .Services.AddStandInAiVendors());
 
 // Web-font stylesheets come from the stand-in served below, not from a public host.
 RennedexWebFonts.BaseUrl = builder.Configuration["PowerTools:WebFontsBaseUrl"] ?? RennedexWebFonts.BaseUrl;

@@ -50,8 +50,9 @@ public static class AiKeyResolver
             return await ResolveViaProxyAsync(services, js, want, localize);
         }
 
-        // ToDictionary throws if two factories share a ProviderName that differs only in case.
+        // Of several factories with one ProviderName (case aside), the first registered is used.
         var factories = services.GetServices<IAiClientFactory>()
+                                .DistinctBy(f => f.ProviderName, StringComparer.OrdinalIgnoreCase)
                                 .ToDictionary(f => f.ProviderName, StringComparer.OrdinalIgnoreCase);
         bool wantText = want.HasFlag(AiCapabilities.Text);
         bool wantVision = want.HasFlag(AiCapabilities.Vision);
@@ -241,6 +242,7 @@ public static class AiKeyResolver
         catch { status = null; }
 
         var factories = services.GetServices<IAiClientFactory>()
+                                .DistinctBy(f => f.ProviderName, StringComparer.OrdinalIgnoreCase)
                                 .ToDictionary(f => f.ProviderName, StringComparer.OrdinalIgnoreCase);
         var resolvedKeys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var proxyLabel = localize("RennedexAiChat_KeySource_Proxy", "via proxy");

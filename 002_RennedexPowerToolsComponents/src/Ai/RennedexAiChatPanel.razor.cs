@@ -594,6 +594,9 @@ public class RennedexAiChatPanel : ComponentBase, IAsyncDisposable
         // Re-routing rereads the keys from the resolver. Once any client resolves, the connect
         // card gives way to the thread and composer.
         await RouteCapabilities();
+        // A key that gives no client for any capability the panel offers leaves the card up, so it says why.
+        if (!_aiAnyProviderActive)
+            _aiChatError = string.Format(L("RennedexAiChat_KeyGaveNoClient", "The {0} key gives no client for what this panel offers."), pair.vendor);
         StateHasChanged();
     }
 

@@ -117,9 +117,12 @@ public partial class RennedexAiConnectCard : ComponentBase, IAsyncDisposable
         string key = AsciiSanitizer.CleanAscii(_pasteKey);
         _pasteKey = "";
 
-        // If cleaning leaves nothing, nothing is stored and OnKeyActivated is not raised.
+        // If cleaning leaves nothing, nothing is stored, OnKeyActivated is not raised and the card says why.
         if (string.IsNullOrEmpty(key))
+        {
+            ErrorMessage = L("RennedexAiChat_KeyNotAscii", "An API key is made of printable ASCII characters; this one has none.");
             return;
+        }
 
         var proxyMarker = Services.GetService<Rennedex.PowerTools.Ai.Abstractions.IRennedexAiProxyMarker>();
         if (proxyMarker is not null)
