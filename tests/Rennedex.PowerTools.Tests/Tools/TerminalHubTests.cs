@@ -69,8 +69,13 @@ public sealed class TerminalHubTests : BunitContext
         var id = cut.WaitForElement(".rennedex-terminal-container").Id;
         Task Type(string text) => cut.InvokeAsync(() => cut.Instance.OnTerminalInput(id, text));
         await WaitUntil(() => TerminalTests.Output(module, id).Contains("# "));
-        await Type("stty size\r");
-        await WaitUntil(() => TerminalTests.Output(module, id).Contains("25 90"));
+        // The hub sizes the terminal just after the shell starts, so the first stty may still see the old size.
+        await WaitUntil(() =>
+        {
+            Type("stty size\r").Wait();
+            Thread.Sleep(300);
+            return TerminalTests.Output(module, id).Contains("25 90");
+        });
 
         await host.StopAsync();
         await host.DisposeAsync();

@@ -53,10 +53,11 @@ public sealed class TerminalTests : BunitContext
         await WaitUntil(() => Output(_module, id).Contains("30 100"));
 
         // Ctrl+C drops the half-typed line; Up brings back the last command from the shell's history.
+        bool Prompted(string after) => Output(_module, id).Split(after).Last().TrimEnd() is var rest && (rest.EndsWith('#') || rest.EndsWith('$'));
         await Type("echo par''tial");
-        await Task.Delay(300);
+        await WaitUntil(() => Output(_module, id).EndsWith("par''tial"));
         await Type("\x03");
-        await Task.Delay(300);
+        await WaitUntil(() => Prompted("par''tial"));
         await Type("\x1b[A\r");
         await WaitUntil(() => Output(_module, id).Split("stty size").Last().Contains("30 100"));
         Assert.DoesNotContain("partial\r\n", Output(_module, id));
