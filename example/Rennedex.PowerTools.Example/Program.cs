@@ -4,6 +4,7 @@ using Rennedex.PowerTools.Ai.Abstractions;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Tools;
 using Rennedex.PowerTools.Example.Components;
+using Rennedex.Llm.StandIn;
 using Rennedex.WebFonts.StandIn;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -28,8 +29,11 @@ if (!app.Environment.IsDevelopment())
 app.UseAntiforgery();
 app.MapStaticAssets();
 app.MapWebFontStandIn("/stub-fonts");
+// The rich-text editor's translations go to this stand-in LLM endpoint (setting RichText:LlmEndpointUrl).
+app.MapLlmStandIn("/stub-llm");
 app.MapRazorComponents<HostPage>().AddInteractiveServerRenderMode();
 app.MapRennedexServerMonitorHub();
+app.MapRennedexRichTextEditorHub();
 // The terminal hub hands out a shell on this machine: it answers on the loopback address only.
 app.MapRennedexTerminalHub().RequireHost("127.0.0.1:*", "localhost:*");
 

@@ -135,8 +135,10 @@ namespace Rennedex.PowerTools.Components.Controls
                     // last value pushed or received. A null Value is sent as "".
                     if (!_pushedInitial || _lastPushedValue != Value)
                     {
-                        await _bridge!.InvokeVoidAsync("setProps", _element, JsonSerializer.Serialize(new { value = Value ?? "" }));
-                        _lastPushedValue = Value ?? "";
+                        // Taken before the await: a render that overlaps it compares against what was sent.
+                        var value = Value ?? "";
+                        await _bridge!.InvokeVoidAsync("setProps", _element, JsonSerializer.Serialize(new { value }));
+                        _lastPushedValue = value;
                         _pushedInitial = true;
                     }
                 }

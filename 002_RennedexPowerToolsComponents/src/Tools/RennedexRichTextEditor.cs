@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Rennedex.PowerTools.Ai.Abstractions;
 using Rennedex.PowerTools.Components.Ai;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Controls;
@@ -161,7 +162,7 @@ public class RennedexRichTextEditor : ComponentBase, IAsyncDisposable
     #region State
     private IJSObjectReference? _jsModule;
     private DotNetObjectReference<RennedexRichTextEditor>? _dotNetRef;
-    private readonly string _editorId;
+    private readonly string _editorId = $"rennedex-rte-{Guid.NewGuid():N}";
     private bool _jsInitialized;
     private bool _isFullscreen;
     private InputFile? _importFileInput;
@@ -577,9 +578,7 @@ public class RennedexRichTextEditor : ComponentBase, IAsyncDisposable
             }
 
             // The language bar needs LanguageMode other than Off and at least two languages.
-            // AvailableLanguages must be non-null whenever LanguageMode is not Off, because Count
-            // is read through the null-forgiving operator.
-            if (LanguageMode != RteLanguageMode.Off && AvailableLanguages!.Count > 1)
+            if (LanguageMode != RteLanguageMode.Off && AvailableLanguages?.Count > 1)
             {
                 builder.AddMarkupContent(228, "<span class=\"rennedex-rte-sep\"></span>\n                ");
                 builder.OpenElement(229, "div");
@@ -1000,8 +999,7 @@ public class RennedexRichTextEditor : ComponentBase, IAsyncDisposable
     /// <summary>
     /// LanguageContent and the display names are copied once, here. Later changes to the
     /// LanguageContent or AvailableLanguages parameters do not reach _languageStore or the
-    /// dropdown. AvailableLanguages must be set by first initialisation, since
-    /// InitLanguageDisplayNames reads it without a null check.
+    /// dropdown. Without an ActiveLanguage the first available language is active.
     /// </summary>
     protected override void OnInitialized()
     {
@@ -1010,7 +1008,7 @@ public class RennedexRichTextEditor : ComponentBase, IAsyncDisposable
             RennedexAppState.CultureChanged += OnCultureChanged;
         }
 
-        _activeLanguageInternal = ActiveLanguage;
+        _activeLanguageInternal = ActiveLanguage ?? AvailableLanguages?.FirstOrDefault();
         InitLanguageDisplayNames();
 
         if (LanguageContent != null)
@@ -1461,6 +1459,19 @@ public class RennedexRichTextEditor : ComponentBase, IAsyncDisposable
                         };
                         break;
                     }
+                case RteExportFormat.Pdf:
+                    {
+                        // Built in .NET from the editor's HTML, by the converter the hub uses too.
+                        var html = await _jsModule.InvokeAsync<string>("getHtml", _editorId);
+                        result = new RteExportResult
+                        {
+                            Format = format,
+                            Data = new Services.DocumentExport.RennedexHtmlToPdfConverter().ConvertToBytes(html, "Document"),
+                            FileName = "document.pdf",
+                            MimeType = "application/pdf"
+                        };
+                        break;
+                    }
                 default:
                     return;
             }
@@ -1557,7 +1568,7 @@ public class RennedexRichTextEditor : ComponentBase, IAsyncDisposable
     private void InitLanguageDisplayNames()
     {
         _languageDisplayNames.Clear();
-        foreach (var lang in AvailableLanguages!)
+        foreach (var lang in AvailableLanguages ?? [])
         {
             _languageDisplayNames.Add(GetLanguageDisplayName(lang));
         }
@@ -1704,14 +1715,14 @@ public class RennedexRichTextEditor : ComponentBase, IAsyncDisposable
 
     /// <summary>
     /// The active language's entry is refreshed from the editor before the copy is taken. Before
-    /// the JS module loads, the store is returned as it stands.
+    /// the JS module loads, or with no language, the store is returned as it stands.
     /// </summary>
     public async Task<Dictionary<string, string>> GetAllLanguageContentAsync()
     {
-        if (_jsModule != null)
+        if (_jsModule != null && _activeLanguageInternal != null)
         {
             var currentHtml = await _jsModule.InvokeAsync<string>("getHtml", _editorId);
-            _languageStore[_activeLanguageInternal!] = currentHtml;
+            _languageStore[_activeLanguageInternal] = currentHtml;
         }
         return new Dictionary<string, string>(_languageStore);
     }
@@ -1721,7 +1732,7 @@ public class RennedexRichTextEditor : ComponentBase, IAsyncDisposable
     /// </summary>
     public async Task SetActiveLanguageAsync(string languageCode)
     {
-        if (AvailableLanguages!.Contains(languageCode))
+        if (AvailableLanguages?.Contains(languageCode) == true)
             await SwitchLanguageAsync(languageCode);
     }
 

@@ -47,9 +47,12 @@ public class RennedexRichTextEditorHub : Hub
     public async Task TranslateContent(string html, string targetLanguage, string apiKey, string? endpointUrl, string? modelName, string? systemPrompt)
     {
         var translator = new RennedexLlmTranslator();
+        // Progress runs on the thread pool, possibly after this call ends and the hub is disposed, so the caller is
+        // taken now.
+        var caller = Clients.Caller;
         var progressReporter = new Progress<LlmTranslationProgress>(p =>
         {
-            Clients.Caller.SendAsync("TranslationProgress", p);
+            caller.SendAsync("TranslationProgress", p);
         });
 
         var translated = await translator.TranslateHtmlAsync(

@@ -3,6 +3,39 @@ using System.Collections.Generic;
 
 namespace Rennedex.PowerTools.Components.Tools;
 
+/// <summary>Widget: a toolbar above the editor (Quill's snow theme). InPlace: no toolbar, a floating bubble.</summary>
+public enum RteMode { Widget, InPlace }
+
+public enum RteExportFormat { HtmlBlob, HtmlPage, Pdf, Docx }
+
+/// <summary>
+/// Off: one text. OneShot: a translation replaces what the editor shows. Multilingual: one text per language, each
+/// reached through the language switch.
+/// </summary>
+public enum RteLanguageMode { Off, OneShot, Multilingual }
+
+/// <summary>The toolbar's groups; Default is all of them.</summary>
+[Flags]
+public enum RteToolbarGroup
+{
+    None = 0,
+    UndoRedo = 1 << 0,
+    TextFormat = 1 << 1,
+    BlockFormat = 1 << 2,
+    Lists = 1 << 3,
+    Indentation = 1 << 4,
+    FontFamily = 1 << 5,
+    FontSize = 1 << 6,
+    TextColor = 1 << 7,
+    Alignment = 1 << 8,
+    Media = 1 << 9,
+    CleanFormat = 1 << 10,
+    Export = 1 << 11,
+    Import = 1 << 12,
+    Fullscreen = 1 << 13,
+    Default = (1 << 14) - 1
+}
+
 /// <summary>
 /// Result of a document export (PDF or DOCX).
 /// </summary>

@@ -296,6 +296,10 @@ export function ensureCore() {
  * Forwards `eventName` on `el` to `dotNetRef.invokeMethodAsync(methodName, detail)`.
  * Returns a handle for dispose(); .NET receives it as an IJSObjectReference.
  */
+// One listener per element, event and .NET method: a component that subscribes again (its renders
+// can overlap while it awaits its first subscription) replaces its earlier listener.
+const listeners = new WeakMap();
+
 export function listen(el, eventName, dotNetRef, methodName) {
     if (!el) throw new Error(`rennedexCoreBridge.listen: no element for "${eventName}"`);
     const handler = (event) => {
@@ -303,8 +307,13 @@ export function listen(el, eventName, dotNetRef, methodName) {
             console.error(`rennedexCoreBridge: ${methodName} failed for "${eventName}"`, err);
         });
     };
+    const own = listeners.get(el) ?? new Map();
+    listeners.set(el, own);
+    dispose(own.get(eventName + '|' + methodName));
     el.addEventListener(eventName, handler);
-    return { el, eventName, handler };
+    const handle = { el, eventName, handler };
+    own.set(eventName + '|' + methodName, handle);
+    return handle;
 }
 
 /** Removes the listener added by listen(). Safe to call twice. */

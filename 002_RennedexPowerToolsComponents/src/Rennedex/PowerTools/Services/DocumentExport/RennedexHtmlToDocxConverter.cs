@@ -231,9 +231,9 @@ public partial class RennedexHtmlToDocxConverter
         var p = _doc.AddParagraph();
         p.SpaceBeforeTwips = 120;
         p.SpaceAfterTwips = 120;
-        p.LeftBorder = null;
-        // The empty run gives the paragraph content. 120 twips before and after is 6 pt of space
-        // on each side.
+        // The rule is the paragraph's bottom border: 6 eighths of a point is 0.75 pt. The empty run
+        // gives the paragraph content. 120 twips before and after is 6 pt of space on each side.
+        p.BottomBorder = new DocxBorder { Color = "CCCCCC", SizePt8 = 6, SpacePt = 1 };
         p.AddRun("");
     }
 
@@ -667,7 +667,10 @@ public partial class RennedexHtmlToDocxConverter
     private record HtmlBlock(string Tag, string Attributes, string InnerHtml);
 
     // Generated regexes
-    [GeneratedRegex(@"<(h[1-6]|p|div|blockquote|pre|ol|ul|table|hr|img)(\s[^>]*)?>(?:([\s\S]*?)</\1>|(\s*/?>))", RegexOptions.IgnoreCase)]
+    /// <summary>
+    /// hr and img, which have no close tag, end at their own "&gt;" or "/&gt;" (group 4).
+    /// </summary>
+    [GeneratedRegex(@"<(h[1-6]|p|div|blockquote|pre|ol|ul|table|hr|img)(\s[^>]*)?(?:>([\s\S]*?)</\1>|(?<=<(?:hr|img)[^>]*)(/?>))", RegexOptions.IgnoreCase)]
     private static partial Regex BlockRegex();
 
     /// <summary>

@@ -55,8 +55,8 @@ public partial class RennedexHtmlToPdfConverter
 
     private void EnsureSpace(float height)
     {
-        // Starts at most one new page and never splits content. Callers pass only the height they
-        // know about before drawing.
+        // Starts at most one new page. Text is laid out line by line, each line checking its own
+        // height, so wrapped text continues on the next page.
         if (_cursorY - height < _currentPage.MarginBottom)
         {
             NewPage();
@@ -94,8 +94,8 @@ public partial class RennedexHtmlToPdfConverter
         var spaceBefore = fontSize * 0.8f;
         var spaceAfter = fontSize * 0.4f;
 
-        // For h1 this reserves 36 + 19.2 + 9.6 = 64.8 points, which covers only the first line of
-        // a wrapped heading.
+        // For h1 this reserves 36 + 19.2 + 9.6 = 64.8 points, so the first line stays with its
+        // space. Further lines of a wrapped heading check their own space.
         EnsureSpace(lineHeight + spaceBefore + spaceAfter);
         _cursorY -= spaceBefore;
 
@@ -135,20 +135,27 @@ public partial class RennedexHtmlToPdfConverter
 
         EnsureSpace(lineHeight + spaceAfter);
         var startY = _cursorY;
+        var startPage = _doc.Pages.Count - 1;
 
         var fontName = PdfFont.ResolveBuiltInName("Helvetica", italic: true);
         var text = StripInlineHtml(block.InnerHtml);
         RenderWrappedText(text, fontName, fontSize, ContentLeft + indent, ContentWidth - indent, "#555555");
 
         // The bar is drawn after the text because its height is known only once the text has moved
-        // the cursor. Its rectangle runs from endY up to startY.
+        // the cursor. It runs from endY up to startY, with one piece on each page a long quote
+        // covers.
         var endY = _cursorY;
 
         // Draw blue bar on left
-        var barStream = _currentPage.ContentStream;
-        barStream.SetFillColorHex("#0d6efd");
-        barStream.Rectangle(ContentLeft, endY, barWidth, startY - endY);
-        barStream.Fill();
+        for (var i = startPage; i < _doc.Pages.Count; i++)
+        {
+            var page = _doc.Pages[i];
+            var top = i == startPage ? startY : page.Height - page.MarginTop;
+            var bottom = i == _doc.Pages.Count - 1 ? endY : page.MarginBottom;
+            page.ContentStream.SetFillColorHex("#0d6efd");
+            page.ContentStream.Rectangle(ContentLeft, bottom, barWidth, top - bottom);
+            page.ContentStream.Fill();
+        }
 
         _cursorY -= spaceAfter;
     }
@@ -239,9 +246,9 @@ public partial class RennedexHtmlToPdfConverter
 
     private void RenderImage(HtmlBlock block)
     {
-        // Images are shown as a labelled placeholder box
-        var lineHeight = _defaultFontSize * _lineSpacingFactor;
-        EnsureSpace(lineHeight);
+        // Images are shown as a labelled placeholder box. The whole box and its gap are reserved,
+        // so the label never lands below the bottom margin.
+        EnsureSpace(66);
 
         var content = _currentPage.ContentStream;
         content.SetStrokeColor(0.8f, 0.8f, 0.8f);
@@ -333,49 +340,40 @@ public partial class RennedexHtmlToPdfConverter
 
     private void RenderWrappedText(string text, string fontName, float fontSize, float x, float maxWidth, string colorHex = "#000000")
     {
-        var lineHeight = fontSize * _lineSpacingFactor;
         var lines = WrapText(text, fontName, fontSize, maxWidth);
+        RenderLines(lines, fontName, fontSize, x, colorHex);
+    }
 
-        // The content stream is captured once, so all wrapped lines go to the current page.
-        // Callers are responsible for EnsureSpace.
-        var content = _currentPage.ContentStream;
-        content.BeginText();
-        content.SetFont(fontName, fontSize);
-        content.SetLeading(lineHeight);
-        content.SetFillColorHex(colorHex);
-        // Places the first baseline one font size below the cursor, so text hangs from the cursor
-        // rather than sitting on it.
-        content.MoveTextTo(x, _cursorY - fontSize);
+    private void RenderLines(List<string> lines, string fontName, float fontSize, float x, string colorHex)
+    {
+        var lineHeight = fontSize * _lineSpacingFactor;
 
-        for (var i = 0; i < lines.Count; i++)
+        foreach (var line in lines)
         {
-            if (i == 0)
-            {
-                content.ShowText(lines[i]);
-            }
-            else
-            {
-                content.NextLineShowText(lines[i]);
-            }
+            // Each line checks its own space, so a line that would cross the bottom margin starts a
+            // new page.
+            EnsureSpace(lineHeight);
+            var content = _currentPage.ContentStream;
+            content.BeginText();
+            content.SetFont(fontName, fontSize);
+            content.SetFillColorHex(colorHex);
+            // Places the baseline one font size below the cursor, so text hangs from the cursor
+            // rather than sitting on it.
+            content.MoveTextTo(x, _cursorY - fontSize);
+            content.ShowText(line);
+            content.EndText();
+            _cursorY -= lineHeight;
         }
-
-        content.EndText();
-        _cursorY -= lines.Count * lineHeight;
     }
 
     private void RenderInlineSpans(List<InlineSpan> spans, float fontSize, float x, float maxWidth)
     {
-        var lineHeight = fontSize * _lineSpacingFactor;
-
         // For simplicity, concatenate plain text from spans with font styling from first span
         var fullText = string.Join("", spans.Select(s => s.Text));
         var lines = WrapText(fullText, "Helvetica", fontSize, maxWidth);
 
-        // Returning before EnsureSpace means an empty paragraph uses only its trailing spacing.
+        // An empty paragraph draws nothing and uses only its trailing spacing.
         if (lines.Count == 0) return;
-
-        EnsureSpace(lines.Count * lineHeight);
-        var content = _currentPage.ContentStream;
 
         // Use the first span's formatting for the whole block
         // (simplified — true inline styling with mixed fonts requires more complex layout)
@@ -391,26 +389,7 @@ public partial class RennedexHtmlToPdfConverter
             colorHex = spans[0].Color ?? "#000000";
         }
 
-        content.BeginText();
-        content.SetFont(fontName, fontSize);
-        content.SetLeading(lineHeight);
-        content.SetFillColorHex(colorHex);
-        content.MoveTextTo(x, _cursorY - fontSize);
-
-        for (var i = 0; i < lines.Count; i++)
-        {
-            if (i == 0)
-            {
-                content.ShowText(lines[i]);
-            }
-            else
-            {
-                content.NextLineShowText(lines[i]);
-            }
-        }
-
-        content.EndText();
-        _cursorY -= lines.Count * lineHeight;
+        RenderLines(lines, fontName, fontSize, x, colorHex);
     }
 
     /// <summary>
