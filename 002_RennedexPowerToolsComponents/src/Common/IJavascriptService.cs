@@ -10,4 +10,9 @@ public interface IJavascriptService
 
     /// <summary>Shrinks the element's font while its text overflows, down to minFontSize; returns the size in px (0 when there is no element).</summary>
     Task<int> TextAutoScaleDown(ElementReference element, string? key, int minFontSize, bool fill);
+
+    /// <summary>The browser window's inner size in CSS pixels.</summary>
+    Task<BrowserDimensions> GetBrowserDimensions();
 }
+
+public record BrowserDimensions(int Width, int Height);

@@ -19,6 +19,9 @@ public sealed class RennedexJavascriptService(IJSRuntime jsRuntime) : IJavascrip
     public async Task<int> TextAutoScaleDown(ElementReference element, string? key, int minFontSize, bool fill) =>
         await (await Module()).InvokeAsync<int>("textAutoScaleDown", element, key, minFontSize, fill);
 
+    public async Task<BrowserDimensions> GetBrowserDimensions() =>
+        await (await Module()).InvokeAsync<BrowserDimensions>("getBrowserDimensions");
+
     public async ValueTask DisposeAsync()
     {
         if (_module is null) return;

@@ -23,7 +23,7 @@ public class RennedexButton : ComponentBase
     [Parameter] public string? ButtonFontColor { get; set; }
     [Parameter] public bool Disabled { get; set; }
     [Parameter] public string CssClass { get; set; } = "";
-    [Parameter] public EventCallback<MouseEventArgs> OnClick { get; set; }
+    [Parameter] public EventCallback OnClick { get; set; }
     [Parameter] public RenderFragment? ChildContent { get; set; }
 
     private string CssClasses
@@ -74,7 +74,7 @@ public class RennedexButton : ComponentBase
             builder.AddAttribute(6, "type", "button");
             builder.AddAttribute(7, "disabled", Disabled);
         }
-        builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, e => Disabled ? Task.CompletedTask : OnClick.InvokeAsync(e)));
+        builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, _ => Disabled ? Task.CompletedTask : OnClick.InvokeAsync()));
 
         if (!string.IsNullOrEmpty(Icon) && IconPosition == RennedexButtonIconPosition.Left)
             AddIcon(builder, 9);

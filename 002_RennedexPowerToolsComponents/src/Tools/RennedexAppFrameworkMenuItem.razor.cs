@@ -311,7 +311,8 @@ namespace Rennedex.PowerTools.Components.Tools
                 // A parent item only toggles here. The leaf check below keeps it from navigating
                 // even when Href is set.
                 _expanded = !_expanded;
-                StateHasChanged();
+                // The button is drawn by the menu, so the menu re-renders.
+                ParentMenu?.RequestRender();
             }
 
             // OnClick runs for parents and leaves alike, before the active state is raised and
@@ -324,6 +325,7 @@ namespace Rennedex.PowerTools.Components.Tools
                 // Set locally before notifying, so the item shows as active even if the caller
                 // does not bind the value back. The caller's next parameter update replaces it.
                 IsActive = true;
+                ParentMenu?.RequestRender();
                 await IsActiveChanged.InvokeAsync(true);
             }
 

@@ -1,5 +1,6 @@
 // rennedexJavascriptService.js: browser side of RennedexJavascriptService (IJavascriptService).
-// The font scaling works on the element itself, or on the textarea inside a <rennedex-text-area>.
+// The font scaling works on the element itself, or on the textarea inside a <rennedex-text-area>;
+// getBrowserDimensions reports the window's inner size.
 
 function target(el) {
     if (!el) return null;
@@ -41,4 +42,8 @@ export function textAutoScaleDown(el, key, minFont, fill) {
         t.style.fontSize = `${size}px`;
     }
     return size;
+}
+
+export function getBrowserDimensions() {
+    return { width: window.innerWidth, height: window.innerHeight };
 }

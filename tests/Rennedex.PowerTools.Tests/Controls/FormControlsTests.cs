@@ -116,6 +116,7 @@ public class FormControlsTests : BunitContext
         public List<ElementReference> Elements { get; } = [];
         public Task<int> TextAutoScaleUp(ElementReference element, string? key, int maxFontSize, bool fill) { Elements.Add(element); return Task.FromResult(40); }
         public Task<int> TextAutoScaleDown(ElementReference element, string? key, int minFontSize, bool fill) { Elements.Add(element); return Task.FromResult(12); }
+        public Task<BrowserDimensions> GetBrowserDimensions() => Task.FromResult(new BrowserDimensions(1280, 800));
     }
 
     [Fact]
