@@ -31,7 +31,8 @@ public sealed class TerminalTests : BunitContext
     }
 
     internal static string Output(BunitJSModuleInterop module, string containerId) =>
-        string.Concat(module.Invocations["writeOutput"].Where(i => (string)i.Arguments[0]! == containerId).Select(i => (string)i.Arguments[1]!));
+        // Copied first: the shell's output keeps arriving on another thread.
+        string.Concat(module.Invocations["writeOutput"].ToArray().Where(i => (string)i.Arguments[0]! == containerId).Select(i => (string)i.Arguments[1]!));
 
     private string ContainerId(IRenderedComponent<RennedexTerminalClient> cut) =>
         cut.WaitForElement(".rennedex-terminal-container:not([style*='none'])").Id;
