@@ -182,12 +182,13 @@ public class BannerTemplate
                 if (sharedAsset == null)
                     continue;
 
-                // The shared layer instance itself is used, not a copy, so changes made through
-                // this document reach the asset and every banner that references it.
-                layer = sharedAsset.Layer;
+                // Each banner gets its own deep copy of the shared layer, with this ref's overrides
+                // applied, so edits made through this document leave the asset, the template and
+                // the other banners unchanged, and rebuilding restores the template's state.
+                layer = IsatSerializer.CopyLayer(sharedAsset.Layer);
+                ApplyOverrides(layer, layerRef);
             }
 
-            // Two refs to the same asset put the same layer instance into the list more than once.
             document.Layers.Add(layer);
         }
 
@@ -201,5 +202,31 @@ public class BannerTemplate
 
         // ActiveLayerIndex stays 0, so the bottom layer starts out active.
         return document;
+    }
+
+    /// <summary>
+    /// Applies a ref's overrides to its copy of the shared layer. Position and size act on the
+    /// layer's content box (the bounds of its objects): OverrideX/Y move its top-left corner there,
+    /// OverrideWidth/Height scale it to that size.
+    /// </summary>
+    private static void ApplyOverrides(EditorLayer layer, BannerLayerRef layerRef)
+    {
+        if (layerRef.OverrideOpacity is double opacity) layer.Opacity = opacity;
+        if (layerRef.OverrideVisible is bool visible) layer.IsVisible = visible;
+        if (layer.Objects.Count == 0) return;
+
+        double left = layer.Objects.Min(o => o.X), top = layer.Objects.Min(o => o.Y);
+        double width = layer.Objects.Max(o => o.X + o.Width) - left;
+        double height = layer.Objects.Max(o => o.Y + o.Height) - top;
+        double scaleX = layerRef.OverrideWidth is double w && width > 0 ? w / width : 1;
+        double scaleY = layerRef.OverrideHeight is double h && height > 0 ? h / height : 1;
+        double newLeft = layerRef.OverrideX ?? left, newTop = layerRef.OverrideY ?? top;
+        foreach (var obj in layer.Objects)
+        {
+            obj.X = newLeft + (obj.X - left) * scaleX;
+            obj.Y = newTop + (obj.Y - top) * scaleY;
+            obj.Width *= scaleX;
+            obj.Height *= scaleY;
+        }
     }
 }

@@ -16,6 +16,11 @@ public class IsaiObject
 
     public string Type { get; set; } = "";
     /// <summary>
+    /// The object's id in "N" form, so references to it (a text's AttachedPathId) survive a save
+    /// and load. Files without it give the object a new id.
+    /// </summary>
+    public string? Id { get; set; }
+    /// <summary>
     /// Position, size and rotation are plain doubles, not nullable, so every object carries them
     /// and a missing value reads back as 0.
     /// </summary>

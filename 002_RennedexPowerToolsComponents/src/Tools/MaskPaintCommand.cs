@@ -43,6 +43,8 @@ public class CompositeCommand : IEditorCommand
 {
     private readonly List<IEditorCommand> _commands;
     public string Description { get; }
+    /// <summary>The grouped commands in the order Execute runs them.</summary>
+    public IReadOnlyList<IEditorCommand> Commands => _commands;
 
     public CompositeCommand(string description, List<IEditorCommand> commands)
     {

@@ -4,6 +4,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Rennedex.PowerTools.Components.Common;
+using RennedexEditableShapeWrapper = Rennedex.PowerTools.Components.Tools.WebComponentObject;
+using RennedexEditableTextWrapper = Rennedex.PowerTools.Components.Tools.TextObject;
 
 namespace Rennedex.PowerTools.Components.Tools;
 

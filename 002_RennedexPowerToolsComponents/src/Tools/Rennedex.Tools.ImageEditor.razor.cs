@@ -63,8 +63,8 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             await RestoreMaskBitmap(maskId, base64);
 
         await SyncAllPresetLayersToJs();
-        // Passes false so rendering does not push preset history while moving through history.
-        await RenderCanvas(pushHistoryForPresets: false);
+        // A full redraw (not fast mode), so thumbnails and selection follow the restored state.
+        await RenderCanvas(false);
     }
 
     private async Task RestoreSelectionPolygon(List<PathPoint>? polygon)
@@ -160,10 +160,10 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             var afterB64 = await jsFill.InvokeAsync<string?>("getImageAsBase64", imgObj.ImageId) ?? "";
             // The fill was already applied by the JS call, so the command is only pushed onto
             // history. A failed read of the new bitmap is stored as an empty string.
-            _undoRedo.Push(new CloneStampCommand(_doc.ActiveLayer.Id, beforeB64, afterB64));
+            _undoRedo.Push(new CloneStampCommand(_doc.ActiveLayer.Id, imgObj.ImageId, beforeB64, afterB64));
         }
 
-        await RenderCanvas(pushHistoryForPresets: false);
+        await RenderCanvas(false);
         StateHasChanged();
     }
 
@@ -265,7 +265,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 _undoRedo.Execute(moveCmd, _doc);
             }
         }
-        await RenderCanvas(pushHistoryForPresets: false);
+        await RenderCanvas(false);
         StateHasChanged();
     }
 
@@ -325,7 +325,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         dup.IsSelected = true;
         _selectedObject = dup;
         _selectionMode = _smMove;
-        await RenderCanvas(pushHistoryForPresets: false);
+        await RenderCanvas(false);
         StateHasChanged();
     }
 
@@ -356,7 +356,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         _doc.ClearSelection();
         obj.IsSelected = true;
         _selectedObject = obj;
-        await RenderCanvas(pushHistoryForPresets: false);
+        await RenderCanvas(false);
         StateHasChanged();
     }
 
@@ -390,7 +390,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         var composite = new CompositeCommand("Delete selected", commands);
         _undoRedo.Execute(composite, _doc);
         _selectedObject = null;
-        await RenderCanvas(pushHistoryForPresets: false);
+        await RenderCanvas(false);
     }
 
     private async Task AlignObjects(AlignmentType alignType)
@@ -400,7 +400,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
         var cmd = new AlignObjectsCommand(alignType, selected);
         _undoRedo.Execute(cmd, _doc);
-        await RenderCanvas(pushHistoryForPresets: false);
+        await RenderCanvas(false);
     }
 
     private async Task DistributeObjects(DistributionType distType)
@@ -411,7 +411,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
         var cmd = new DistributeObjectsCommand(distType, selected);
         _undoRedo.Execute(cmd, _doc);
-        await RenderCanvas(pushHistoryForPresets: false);
+        await RenderCanvas(false);
     }
 
     /// <summary>
@@ -434,7 +434,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         };
 
         layer.SmartFilters.Add(new SmartFilter { Type = type, Parameters = defaultParams });
-        await RenderCanvas(pushHistoryForPresets: false);
+        await RenderCanvas(false);
         StateHasChanged();
     }
 
@@ -452,29 +452,6 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             if (double.TryParse(val?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out var parsed)) return parsed;
         }
         return defaultValue;
-    }
-
-    private object? GetAttachedPathData(TextObject text)
-    {
-        if (string.IsNullOrEmpty(text.AttachedPathId)) return null;
-        foreach (var layer in _doc.Layers)
-        {
-            // AttachedPathId must hold the path Id in "N" form, which is 32 hex digits without
-            // hyphens. The first match in layer order is used.
-            var pathObj = layer.Objects.OfType<PathObject>().FirstOrDefault(o => o.Id.ToString("N") == text.AttachedPathId);
-            if (pathObj != null)
-            {
-                // Bezier nodes take precedence. Plain points are used only when there are none.
-                if (pathObj.BezierNodes?.Count > 0)
-                    return new
-                    {
-                        bezierNodes = pathObj.BezierNodes.Select(n => new { x = n.X, y = n.Y, cp1X = n.Cp1X, cp1Y = n.Cp1Y, cp2X = n.Cp2X, cp2Y = n.Cp2Y }).ToArray(),
-                        isClosed = pathObj.IsClosed
-                    };
-                return new { points = pathObj.Points.Select(p => new { x = p.X, y = p.Y }).ToArray(), isClosed = pathObj.IsClosed };
-            }
-        }
-        return null;
     }
 
     /// <summary>
@@ -520,7 +497,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         resultImg.IsSelected = true;
         _selectedObject = resultImg;
         _selectionMode = _smMove;
-        await RenderCanvas(pushHistoryForPresets: false);
+        await RenderCanvas(false);
         StateHasChanged();
     }
 
@@ -573,7 +550,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
         _selectedObject = null;
         _doc.ClearSelection();
-        await RenderCanvas(pushHistoryForPresets: false);
+        await RenderCanvas(false);
     }
 
     /// <summary>

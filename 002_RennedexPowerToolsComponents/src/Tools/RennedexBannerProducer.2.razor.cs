@@ -184,7 +184,7 @@ public partial class RennedexBannerProducer : RennedexResponsiveComponentBase, I
     /// The frame is drawn only when the toggle is on, the active banner has a social spec, and its
     /// layout is not None.
     /// </summary>
-    private bool _showFrameChrome => _socialFrameOn && _activeSpec is not null && _activeSpec.Layout != BannerSocialLayout.None;
+    private bool _showFrameChrome => _socialFrameOn && _activeSpec is not null && _activeSpec.Layout != BannerFrameLayout.None;
 
     private string _stageProviderClass => _activeSpec is null ? "" : $"rennedex-bp-frame-{_activeSpec.Provider.ToString().ToLowerInvariant()}";
     private string _stageLayoutClass => _activeSpec is null ? "" : $"rennedex-bp-frame-layout-{_activeSpec.Layout.ToString().ToLowerInvariant()}";

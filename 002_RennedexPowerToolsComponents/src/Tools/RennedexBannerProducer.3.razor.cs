@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
+using Rennedex.PowerTools.Components.Common;
 
 namespace Rennedex.PowerTools.Components.Tools;
 

@@ -3,20 +3,15 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
-using Darkgaze.Podium;
 using Rennedex.Licensing;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Services;
-using Rennedex.PowerTools.Services.Defaults;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.FluentUI.AspNetCore.Components;
 using Microsoft.JSInterop;
-using Semver;
-using Stellarium.Abstractions.Models;
 
 namespace Rennedex.PowerTools.Components.Tools
 {
@@ -71,8 +66,8 @@ namespace Rennedex.PowerTools.Components.Tools
                 {
                     imageValues[entry.GetProperty("id").GetString() ?? ""] = (
                         entry.GetProperty("imageId").GetString() ?? "",
-                        entry.GetProperty("w").GetInt32(),
-                        entry.GetProperty("h").GetInt32()
+                        entry.GetProperty("srcW").GetInt32(),
+                        entry.GetProperty("srcH").GetInt32()
                     );
                 }
 

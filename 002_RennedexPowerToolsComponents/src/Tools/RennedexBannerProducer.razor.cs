@@ -1,7 +1,4 @@
 using System.Text.Json;
-using Rennedex.PowerTools.Blazor.Ai;
-using Rennedex.PowerTools.Blazor.Ai.Configuration;
-using Rennedex.PowerTools.Blazor.Ai.Services;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Services;
 using Microsoft.AspNetCore.Components;
@@ -60,11 +57,6 @@ public partial class RennedexBannerProducer : RennedexResponsiveComponentBase, I
 
     // AI assistant panel.
     private bool _showAiChatPanel;
-    /// <summary>
-    /// Single is the first member, so a fresh _aiScope starts as Single because enum fields default
-    /// to zero. Reordering the members changes that starting scope.
-    /// </summary>
-    private enum AiBannerScope { Single, AllShared }
     private AiBannerScope _aiScope;
 
     // Tool-specific scope guardrail for the AI assistant.

@@ -2,9 +2,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using Rennedex.PowerTools.Blazor.Components.ImageEditor;
 using Rennedex.PowerTools.Components.Common;
-using Rennedex.PowerTools.Blazor.Services;
 
 namespace Rennedex.PowerTools.Components.Tools;
 

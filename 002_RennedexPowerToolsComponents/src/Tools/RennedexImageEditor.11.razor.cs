@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Rennedex.PowerTools.Components.Common;
-using Rennedex.PowerTools.Components.Forms;
 
 namespace Rennedex.PowerTools.Components.Tools;
 

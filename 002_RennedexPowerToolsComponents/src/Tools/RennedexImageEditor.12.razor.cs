@@ -7,13 +7,10 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using SkiaSharp;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Controls;
-using Rennedex.PowerTools.Models;
 using System.Text.Json;
 using Rennedex.PowerTools.Ai.Abstractions;
-using Rennedex.PowerTools.Ai.Abstractions.Images;
 using Rennedex.PowerTools.Components.Ai;
 using System.Runtime.CompilerServices;
 
@@ -134,6 +131,15 @@ namespace Rennedex.PowerTools.Components.Tools
         private void SetMobileToolGrid(bool visible)
         {
             _mobileToolGrid = visible;
+        }
+
+        private Task OnMobileToolEntryClick(ToolDef entry) => SetTool(entry.Tool);
+
+        // Picking a tool from the grid closes the grid.
+        private async Task OnMobileToolGridItemClick(ToolDef tool)
+        {
+            _mobileToolGrid = false;
+            await SetTool(tool.Tool);
         }
 
         private void RenderMobileToolGrid(RenderTreeBuilder builder)

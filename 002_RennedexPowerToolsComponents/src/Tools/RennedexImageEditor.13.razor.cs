@@ -1,5 +1,4 @@
 using Rennedex.PowerTools.Components.Common;
-using Rennedex.PowerTools.Core;
 using Microsoft.AspNetCore.Components;
 using System.Globalization;
 
@@ -12,6 +11,9 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 {
     // ── Adjustment updaters ──────────────────────────────────────────────────
 
+    // The same job as SetLayerAdjustment: change the active layer if it is editable, then redraw.
+    private Task MutateSelectedLayer(Action<EditorLayer> mutate) => SetLayerAdjustment(mutate);
+
     private void OnLevelsGammaChanged(ChangeEventArgs e)
     {
         double val;
@@ -19,11 +21,6 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         // to 1.0.
         MutateSelectedLayer(l => l.AdjLevelsGamma = double.TryParse(e.Value?.ToString(),
             NumberStyles.Any, CultureInfo.InvariantCulture, out val) ? val : 1.0);
-    }
-
-    private async Task SetToolbarStrokeWidth(double val)
-    {
-        await Editor!.SetToolbarStrokeWidth(val);
     }
 
     private void OnLevelsInputWhiteChanged(ChangeEventArgs e)
@@ -70,7 +67,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         // A null value counts as unchecked; any other non-bool value throws InvalidCastException.
         fx.DropShadow.Enabled = (bool)(e.Value ?? false);
 
-        await Editor!.RenderCanvas(false);
+        await RenderCanvas(false);
     }
 
     private async Task OnDropShadowColorChanged(LayerEffects fx, ChangeEventArgs e)
@@ -78,7 +75,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         // A null value keeps the current color.
         fx.DropShadow.Color = e.Value?.ToString() ?? fx.DropShadow.Color;
 
-        await Editor!.RenderCanvas(false);
+        await RenderCanvas(false);
     }
 
     private async Task OnDropShadowOffsetXChanged(LayerEffects fx, ChangeEventArgs e)
@@ -88,7 +85,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         if (double.TryParse(e.Value?.ToString(), out var val))
         {
             fx.DropShadow.OffsetX = val;
-            await Editor!.RenderCanvas(false);
+            await RenderCanvas(false);
         }
     }
 
@@ -97,7 +94,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         if (double.TryParse(e.Value?.ToString(), out var val))
         {
             fx.DropShadow.OffsetY = val;
-            await Editor!.RenderCanvas(false);
+            await RenderCanvas(false);
         }
     }
 
@@ -106,7 +103,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         if (double.TryParse(e.Value?.ToString(), out var val))
         {
             fx.DropShadow.Blur = val;
-            await Editor!.RenderCanvas(false);
+            await RenderCanvas(false);
         }
     }
 
@@ -117,13 +114,13 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         fx.OuterGlow ??= new OuterGlowEffect();
         fx.OuterGlow.Enabled = (bool)(e.Value ?? false);
 
-        await Editor!.RenderCanvas(false);
+        await RenderCanvas(false);
     }
     private async Task OnOuterGlowColorChanged(LayerEffects fx, ChangeEventArgs e)
     {
         fx.OuterGlow.Color = e.Value?.ToString() ?? fx.OuterGlow.Color;
 
-        await Editor!.RenderCanvas(false);
+        await RenderCanvas(false);
     }
 
     private async Task OnOuterGlowSizeChanged(LayerEffects fx, ChangeEventArgs e)
@@ -131,7 +128,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         if (double.TryParse(e.Value?.ToString(), out var val))
         {
             fx.OuterGlow.Size = val;
-            await Editor!.RenderCanvas(false);
+            await RenderCanvas(false);
         }
     }
 
@@ -141,7 +138,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         {
             // The input gives a percentage, while the effect stores a fraction, so 40 becomes 0.4.
             fx.OuterGlow.Opacity = val / 100.0;
-            await Editor!.RenderCanvas(false);
+            await RenderCanvas(false);
         }
     }
 
@@ -149,6 +146,6 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     {
         // The value is stored as given, with no check against known positions.
         fx.Stroke.Position = __value;
-        await Editor!.RenderCanvas(false);
+        await RenderCanvas(false);
     }
 }

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
 using Rennedex.PowerTools.Components.Common;
-using Rennedex.PowerTools.Components.Tools.Configurations;
 using System.Text.Json;
 
 namespace Rennedex.PowerTools.Components.Tools
@@ -17,14 +16,14 @@ namespace Rennedex.PowerTools.Components.Tools
             fx.Stroke ??= new StrokeEffect();
             // A null checkbox value counts as unchecked.
             fx.Stroke.Enabled = (bool)(e.Value ?? false);
-            await euk.RenderCanvas(showCaretOverlay: false);
+            await RenderCanvas(false);
         }
 
         private async Task OnStrokeColorChanged(LayerEffects fx, ChangeEventArgs e)
         {
             // A null value keeps the current colour.
             fx.Stroke.Color = e.Value?.ToString() ?? fx.Stroke.Color;
-            await euk.RenderCanvas(showCaretOverlay: false);
+            await RenderCanvas(false);
         }
 
         private async Task OnStrokeWidthChanged(LayerEffects fx, ChangeEventArgs e)
@@ -34,7 +33,7 @@ namespace Rennedex.PowerTools.Components.Tools
             if (double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out double width))
             {
                 fx.Stroke.Width = width;
-                await euk.RenderCanvas(showCaretOverlay: false);
+                await RenderCanvas(false);
             }
         }
         private async Task OnBevelEnabledChanged(LayerEffects fx, ChangeEventArgs e)
@@ -43,7 +42,7 @@ namespace Rennedex.PowerTools.Components.Tools
             // rely on this line having created it first.
             fx.Bevel ??= new BevelEffect();
             fx.Bevel.Enabled = (bool)(e.Value ?? false);
-            await euk.RenderCanvas(showCaretOverlay: false);
+            await RenderCanvas(false);
         }
 
         private async Task OnBevelDepthChanged(LayerEffects fx, ChangeEventArgs e)
@@ -51,7 +50,7 @@ namespace Rennedex.PowerTools.Components.Tools
             if (double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out double depth))
             {
                 fx.Bevel.Depth = depth;
-                await euk.RenderCanvas(showCaretOverlay: false);
+                await RenderCanvas(false);
             }
         }
 
@@ -60,7 +59,7 @@ namespace Rennedex.PowerTools.Components.Tools
             if (double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out double angle))
             {
                 fx.Bevel.Angle = angle;
-                await euk.RenderCanvas(showCaretOverlay: false);
+                await RenderCanvas(false);
             }
         }
 
@@ -69,13 +68,13 @@ namespace Rennedex.PowerTools.Components.Tools
             if (double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out double soft))
             {
                 fx.Bevel.Softness = soft;
-                await euk.RenderCanvas(showCaretOverlay: false);
+                await RenderCanvas(false);
             }
         }
         private async Task ToggleSmartFilter(SmartFilter filter, ChangeEventArgs e)
         {
             filter.Enabled = (bool)(e.Value ?? false);
-            await euk.RenderCanvas(showCaretOverlay: false);
+            await RenderCanvas(false);
         }
 
         private async Task RemoveSmartFilter(EditorLayer sfLayer, int sfIdx)
@@ -83,17 +82,17 @@ namespace Rennedex.PowerTools.Components.Tools
             // Filters after sfIdx shift down by one, so indices captured before the removal no
             // longer match the same filter. An out-of-range index throws before any redraw.
             sfLayer.SmartFilters.RemoveAt(sfIdx);
-            await euk.RenderCanvas(showCaretOverlay: false);
+            await RenderCanvas(false);
         }
 
         private async Task OnBlurFilterChanged(SmartFilter filter, ChangeEventArgs e)
         {
             if (double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out double radius))
             {
-                // Each filter kind stores its value under its own key: "radius" here, "amount" for
-                // vignette and sepia, "intensity" for fog.
+                // Each filter kind stores its value under its own key, the one AddSmartFilter's
+                // defaults use: "radius" here, "strength" for vignette, "intensity" for sepia and fog.
                 filter.Parameters["radius"] = radius;
-                await euk.RenderCanvas(showCaretOverlay: false);
+                await RenderCanvas(false);
             }
         }
 
@@ -101,8 +100,8 @@ namespace Rennedex.PowerTools.Components.Tools
         {
             if (double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out double amount))
             {
-                filter.Parameters["amount"] = amount;
-                await euk.RenderCanvas(showCaretOverlay: false);
+                filter.Parameters["strength"] = amount;
+                await RenderCanvas(false);
             }
         }
 
@@ -110,8 +109,8 @@ namespace Rennedex.PowerTools.Components.Tools
         {
             if (double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out double amount))
             {
-                filter.Parameters["amount"] = amount;
-                await euk.RenderCanvas(showCaretOverlay: false);
+                filter.Parameters["intensity"] = amount;
+                await RenderCanvas(false);
             }
         }
 
@@ -120,7 +119,7 @@ namespace Rennedex.PowerTools.Components.Tools
             if (double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out double intensity))
             {
                 filter.Parameters["intensity"] = intensity;
-                await euk.RenderCanvas(showCaretOverlay: false);
+                await RenderCanvas(false);
             }
         }
     }

@@ -11,7 +11,7 @@ namespace Rennedex.PowerTools.Components.Tools;
 
 public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsyncDisposable
 {
-    private async Task OnStrengthApply(ChangeEventArgs e)
+    private async Task OnStrengthApply(SmartFilter filter, ChangeEventArgs e)
     {
         // Invariant culture makes "0.5" parse the same in every user locale; input that fails to
         // parse leaves the filter as it was and skips the redraw.
@@ -22,7 +22,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         }
     }
 
-    private async Task OnOpacityChange(ChangeEventArgs e)
+    private async Task OnOpacityChange(SmartFilter filter, ChangeEventArgs e)
     {
         if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var val))
         {
@@ -91,7 +91,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     {
         // A change of type resets the label, width and height to that type's defaults, replacing
         // any edits made under the old type.
-        if (Enum.TryParse<Web.WebComponentType>(e.Value?.ToString(), out var type))
+        if (Enum.TryParse<WebComponentType>(e.Value?.ToString(), out var type))
         {
             wc.ComponentType = type;
             wc.Label = _webComponentLabels[type];

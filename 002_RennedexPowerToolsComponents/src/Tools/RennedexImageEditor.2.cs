@@ -596,12 +596,13 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             SourceHeight = (int)_doc.CanvasHeight
         });
 
-        // Undo/redo composite: remove active, remove below, add result
+        // Undo/redo composite: add result, remove active, remove below (adding first, so neither
+        // removal meets the last layer, which RemoveLayerCommand refuses)
         var cmds = new List<IEditorCommand>
         {
+            new AddLayerCommand(resultLayer),
             new RemoveLayerCommand(activeLayer.Id),
             new RemoveLayerCommand(belowLayer.Id),
-            new AddLayerCommand(resultLayer),
         };
         // All three steps run as one composite, so a single undo restores both source layers.
         var mergeCmd = new CompositeCommand("Merge down", cmds);
@@ -609,7 +610,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
         // Move result layer to where the lower layer was (same relative position)
         var resultIdx = _doc.Layers.IndexOf(resultLayer);
-        // After two removals and one add, the result may not be at belowIdx. It is moved back
+        // After one add and two removals, the result may not be at belowIdx. It is moved back
         // there, clamped to the last index.
         if (resultIdx != belowIdx && resultIdx >= 0)
         {
@@ -658,14 +659,14 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             SourceHeight = (int)_doc.CanvasHeight
         });
 
-        // Composite command: remove all visible layers, add merged result
-        var cmds = new List<IEditorCommand>();
+        // Composite command: add merged result, remove all visible layers (adding first, so no
+        // removal meets the last layer, which RemoveLayerCommand refuses)
+        var cmds = new List<IEditorCommand> { new AddLayerCommand(resultLayer) };
         // Positions are captured before anything is removed. The lowest one marks where the merged
         // layer is placed.
         var indices = visibleLayers.Select(l => _doc.Layers.IndexOf(l)).OrderByDescending(i => i).ToList();
         foreach (var i in indices)
             cmds.Add(new RemoveLayerCommand(_doc.Layers[i].Id));
-        cmds.Add(new AddLayerCommand(resultLayer));
         var firstIdx = indices.Min();
         var mergeCmd = new CompositeCommand("Merge visible", cmds);
         _undoRedo.Execute(mergeCmd, _doc);
@@ -697,20 +698,9 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             // Objects are drawn in ascending ZOrder.
             foreach (var o in l.Objects.OrderBy(o => o.ZOrder))
                 objs.Add(SerializeObject(o));
-            list.Add(new
-            {
-                visible = l.IsVisible,
-                opacity = l.Opacity,
-                composite = BlendModeToComposite(l.BlendMode),
-                objects = objs,
-                hasMask = l.HasMask && l.IsMaskVisible,
-                maskImageId = l.MaskImageId,
-                maskOffsetX = l.MaskOffsetX,
-                maskOffsetY = l.MaskOffsetY,
-                adj = l.AdjustmentsEnabled && l.HasAdjustments ? SerializeAdjustments(l) : null,
-                effects = l.AdjustmentsEnabled && l.Effects?.HasAnyEnabled == true ? SerializeLayerEffects(l.Effects) : null,
-                smartFilters = l.AdjustmentsEnabled ? l.SmartFilters?.Where(f => f.Enabled).Select(f => new { f.Type, f.Parameters, f.Opacity, f.BlendMode }).ToArray() : null
-            });
+            // The same layer payload as renderBatch's, so mergeLayers reads the adjustments,
+            // effects and filters under the same keys.
+            list.Add(IsatSerializer.SerializeLayerForJs(l, objs));
         }
         return list.ToArray();
     }

@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using Rennedex.PowerTools.Components.Common;
-using Rennedex.PowerTools.Components.Models;
-using Rennedex.PowerTools.Models.Http;
 using Rennedex.PowerTools.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

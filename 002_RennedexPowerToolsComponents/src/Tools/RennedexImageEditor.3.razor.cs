@@ -401,7 +401,7 @@ public partial class RennedexImageEditor
             // Get after-state
             string afterB64 = await jsModule.InvokeAsync<string>("getImageAsBase64", imgObj.ImageId) ?? "";
 
-            var cmd = new CloneStampCommand(activeLayer.Id, beforeB64, afterB64);
+            var cmd = new CloneStampCommand(activeLayer.Id, imgObj.ImageId, beforeB64, afterB64);
             _undoRedo.Push(cmd);
         }
 

@@ -715,12 +715,18 @@ namespace Rennedex.PowerTools.Components.Tools
         {
             var cmd = _undoRedo.Undo(_doc);
             _selectedObject = null;
-            // The selection polygon and mask pixels are restored here from the command's
-            // snapshots. Undo uses the old or before state, and redo uses the new or after state.
+            // The selection polygon and the pixels of masks and images are restored here from the
+            // command's snapshots, also from those inside a composite (mask rotate/scale), last
+            // first. Undo uses the old or before state, and redo uses the new or after state.
             if (cmd is SelectionChangeCommand selCmd)
                 await RestoreSelectionPolygon(selCmd.OldPolygon);
-            if (cmd is MaskPaintCommand maskCmd)
-                await RestoreMaskBitmap(maskCmd.MaskId, maskCmd.BeforeBase64);
+            foreach (var step in Flatten(cmd).Reverse())
+            {
+                if (step is MaskPaintCommand maskCmd)
+                    await RestoreMaskBitmap(maskCmd.MaskId, maskCmd.BeforeBase64);
+                if (step is CloneStampCommand stampCmd)
+                    await RestoreMaskBitmap(stampCmd.ImageId, stampCmd.BeforeBase64);
+            }
             await SyncAllPresetLayersToJs();
             await RenderCanvas(false);
         }
@@ -731,11 +737,24 @@ namespace Rennedex.PowerTools.Components.Tools
             _selectedObject = null;
             if (cmd is SelectionChangeCommand selCmd)
                 await RestoreSelectionPolygon(selCmd.NewPolygon);
-            if (cmd is MaskPaintCommand maskCmd)
-                await RestoreMaskBitmap(maskCmd.MaskId, maskCmd.AfterBase64);
+            foreach (var step in Flatten(cmd))
+            {
+                if (step is MaskPaintCommand maskCmd)
+                    await RestoreMaskBitmap(maskCmd.MaskId, maskCmd.AfterBase64);
+                if (step is CloneStampCommand stampCmd)
+                    await RestoreMaskBitmap(stampCmd.ImageId, stampCmd.AfterBase64);
+            }
             await SyncAllPresetLayersToJs();
             await RenderCanvas(false);
         }
+
+        /// <summary>The command itself and, for a composite, the commands it groups, in run order.</summary>
+        private static IEnumerable<IEditorCommand> Flatten(IEditorCommand? cmd) => cmd switch
+        {
+            CompositeCommand composite => composite.Commands.SelectMany(Flatten),
+            null => Enumerable.Empty<IEditorCommand>(),
+            _ => new[] { cmd }
+        };
 
         private async Task CaptureHistoryThumbnail()
         {

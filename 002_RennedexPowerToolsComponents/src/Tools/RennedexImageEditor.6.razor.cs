@@ -1,4 +1,3 @@
-using Rennedex.PowerTools.Blazor.Services;
 using Rennedex.PowerTools.Components.Common;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
@@ -665,7 +664,7 @@ namespace Rennedex.PowerTools.Components.Tools
                     double drawWidth = width * scale;
                     double drawHeight = height * scale;
 
-                    var imgObj = new ImageObject
+                    var newImgObj = new ImageObject
                     {
                         ImageId = imageId,
                         SourceWidth = width,
@@ -676,8 +675,8 @@ namespace Rennedex.PowerTools.Components.Tools
                         Height = drawHeight
                     };
 
-                    _doc.ActiveLayer.Objects.Add(imgObj);
-                    _undoRedo.Push(new AddObjectCommand(imgObj, _doc.ActiveLayer.Id));
+                    _doc.ActiveLayer.Objects.Add(newImgObj);
+                    _undoRedo.Push(new AddObjectCommand(newImgObj, _doc.ActiveLayer.Id));
                 }
 
                 await RenderCanvas();

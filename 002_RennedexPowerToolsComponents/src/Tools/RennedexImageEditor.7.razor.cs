@@ -352,11 +352,11 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         // and masks of the merged layers are not carried over, and the result is always visible.
         merged.Objects.AddRange(allObjects);
 
-        // Remove old layers in reverse order, then add the merged layer
-        var cmds = new List<IEditorCommand>();
+        // Add the merged layer, then remove the old layers in reverse order (adding first, so no
+        // removal meets the last layer, which RemoveLayerCommand refuses)
+        var cmds = new List<IEditorCommand> { new AddLayerCommand(merged) };
         foreach (int idx in indices.OrderByDescending(i => i))
             cmds.Add(new RemoveLayerCommand(_doc.Layers[idx].Id));
-        cmds.Add(new AddLayerCommand(merged));
 
         var composite = new CompositeCommand("Merge layers", cmds);
         _undoRedo.Execute(composite, _doc);

@@ -64,9 +64,9 @@ public partial class RennedexImageEditor
                         // An object deleted during the drag is skipped.
                         var obj = _doc.Layers.SelectMany(l => l.Objects).FirstOrDefault(o => o.Id == id);
                         if (obj == null) continue;
-                        double toX = startPos.StartX + deltaX, toY = startPos.StartY + deltaY;
-                        obj.X = startPos.StartX; obj.Y = startPos.StartY;
-                        commands.Add(new MoveObjectCommand(id, startPos.StartX, startPos.StartY, toX, toY));
+                        double toX = startPos.x + deltaX, toY = startPos.y + deltaY;
+                        obj.X = startPos.x; obj.Y = startPos.y;
+                        commands.Add(new MoveObjectCommand(id, startPos.x, startPos.y, toX, toY));
                     }
                 }
 
@@ -213,10 +213,10 @@ public partial class RennedexImageEditor
                 _undoRedo.Execute(resizeCmd, _doc);
         }
 
-        // The overlay is cleared, then the canvas redraws in non-interactive mode.
+        // The overlay is cleared, then the canvas redraws in full (not fast) mode.
         var jsModule1 = await GetJsModule();
         await jsModule1.InvokeVoidAsync("clearOverlay", _canvasRef);
-        await RenderCanvas(interactive: false);
+        await RenderCanvas(false);
     }
 
     // ---- Bezier Path Node Drag ----
@@ -305,7 +305,7 @@ public partial class RennedexImageEditor
             }
         }
 
-        await RenderCanvas(interactive: false);
+        await RenderCanvas(false);
         // RenderCanvas only redraws the canvas. This call updates the node handles drawn in
         // markup.
         StateHasChanged(); // re-render node handle positions
@@ -364,7 +364,7 @@ public partial class RennedexImageEditor
         _pathDragNodeIndex = -1;
         _pathDragTarget = "";
         _pathNodeSnapshotNodes = null;
-        await RenderCanvas(interactive: false);
+        await RenderCanvas(false);
     }
 
     // ---- Drag handle detection ----

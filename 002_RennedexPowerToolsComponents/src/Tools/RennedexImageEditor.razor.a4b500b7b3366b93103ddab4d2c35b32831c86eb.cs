@@ -557,7 +557,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             }
         }
 
-        ClearHideExtrasIfNeeded();
+        ClearHideExtrasIfNeeded(null);
 
         RebuildBannerDocument(newBanner);
         _selectedObject = null;

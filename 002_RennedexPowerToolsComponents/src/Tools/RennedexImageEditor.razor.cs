@@ -82,6 +82,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
 
 	private bool _showImageAnalysisDialog = false;
+	private const int AntiAliasBackground = 1;  // image-analysis anti-aliasing mode handed to applyImageAnalysis
 	private int _analysisAntiAlias = AntiAliasBackground;
 
 	// ── Image adjustments ──────────────────────────────────────────────────────
@@ -390,5 +391,5 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 	/// <summary>
 	/// Format version for .isai content files.
 	/// </summary>
-	private const string IsaiFormatVersion = "2.0";
+	private const string IsaiFormatVersion = IsatSerializer.IsaiFormatVersion;
 }
