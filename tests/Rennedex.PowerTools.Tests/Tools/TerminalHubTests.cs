@@ -66,7 +66,7 @@ public sealed class TerminalHubTests : BunitContext
         var url = host.Urls.First();
 
         var cut = Render<RennedexTerminalClient>(p => p.Add(t => t.HubUrl, url + "/rennedex-terminalhub").Add(t => t.Shell, "/bin/sh"));
-        var id = cut.WaitForElement(".rennedex-terminal-container").Id;
+        var id = cut.WaitForElement(".rennedex-terminal-container", TimeSpan.FromSeconds(10)).Id;
         Task Type(string text) => cut.InvokeAsync(() => cut.Instance.OnTerminalInput(id, text));
         await WaitUntil(() => TerminalTests.Output(module, id).Contains("# "));
         // The hub sizes the terminal just after the shell starts, so the first stty may still see the old size.

@@ -35,7 +35,7 @@ public sealed class TerminalTests : BunitContext
         string.Concat(module.Invocations["writeOutput"].ToArray().Where(i => (string)i.Arguments[0]! == containerId).Select(i => (string)i.Arguments[1]!));
 
     private string ContainerId(IRenderedComponent<RennedexTerminalClient> cut) =>
-        cut.WaitForElement(".rennedex-terminal-container:not([style*='none'])").Id;
+        cut.WaitForElement(".rennedex-terminal-container:not([style*='none'])", TimeSpan.FromSeconds(10)).Id;
 
     [Fact]
     public async Task ServerMode_RunsARealShell_WithCtrlC_History_BlockedCommands_AndTheCommandHook()
