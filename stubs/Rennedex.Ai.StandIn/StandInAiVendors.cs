@@ -1,8 +1,11 @@
 // STAND-IN for the AI vendors' services (Anthropic Claude, OpenAI, Google Gemini), which can't be reached from here.
 // One IAiClientFactory per vendor name the library knows; AiKeyResolver makes its clients from a pasted key, which the
-// stand-in accepts as it is. Each client computes its answer from the request: text from the prompt, a description
+// stand-in accepts as it is. Each client computes its answer from the request: text from the prompt (for the landing
+// page's Clone with AI, the JSON its prompts ask for, built from the page and templates they carry), a description
 // from the posted image's real size and colours (decoded with SkiaSharp), and an image drawn from the prompt. Claude
 // makes no images, as in AiModelCatalog.
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Rennedex.PowerTools.Ai.Abstractions;
 using SkiaSharp;
@@ -55,6 +58,8 @@ internal sealed class StandInClient(string vendor) : ITextAiClient, IVisionAiCli
 
     Task<AiResult<string>> ITextAiClient.GenerateAsync(string prompt, AiCallOptions options)
     {
+        if (CloneAnswer(prompt) is { } clone)
+            return Task.FromResult(Cut(clone, options));
         var request = Request(prompt);
         var words = Words(request);
         var keyWords = words.Distinct(StringComparer.OrdinalIgnoreCase).OrderByDescending(w => w.Length).Take(3);
@@ -64,6 +69,88 @@ internal sealed class StandInClient(string vendor) : ITextAiClient, IVisionAiCli
             $"{Speaker(options)}:{instructions} you asked “{request}”. That is {words.Length} words and {request.Length} characters; " +
             $"its key words are {string.Join(", ", keyWords)}.", options));
     }
+
+    // ── Clone with AI (landing page): its two prompts carry their data as JSON after fixed "--- …" lines ──
+    private const string CatalogueMarker = "--- Templates available (catalogue):";
+    private const string SchemaMarker = "--- Template schema";
+    private const string SourceMarker = "--- Source page (extracted from URL):";
+    private const string AnswersMarker = "--- User's answers to the clarifying questions:";
+    private static readonly HashSet<string> CopyKeys = ["heading", "title", "subtitle", "text", "content", "body", "description", "quote", "caption"];
+
+    /// <summary>The analysis object or the generated sections for a clone prompt; null for any other prompt.</summary>
+    private static string? CloneAnswer(string prompt)
+    {
+        if (!prompt.Contains(SourceMarker, StringComparison.Ordinal)) return null;
+        var source = JsonNode.Parse(Block(prompt, SourceMarker))!;
+        string Str(string name) => source[name]?.GetValue<string>() ?? "";
+        var headings = source["Headings"]?.AsArray().Select(h => h!.GetValue<string>()).ToList() ?? [];
+        var sourceWords = Words($"{Str("Title")} {Str("Description")} {string.Join(" ", headings)} {Str("Text")}")
+            .Select(w => w.ToLowerInvariant()).ToHashSet();
+
+        if (prompt.Contains(CatalogueMarker, StringComparison.Ordinal))
+        {
+            // Of the templates with sections to fill, the one sharing the most words with the page; one question on
+            // tone, one on the lead topic.
+            var best = JsonNode.Parse(Block(prompt, CatalogueMarker))!.AsArray()
+                .Where(t => t!["SectionLabels"]!.AsArray().Count > 0)
+                .Select(t => (Id: t!["Id"]!.GetValue<string>(), Name: t["Name"]!.GetValue<string>(),
+                    Shared: Words($"{t["Name"]} {t["Description"]} {string.Join(" ", t["SectionLabels"]!.AsArray())}")
+                        .Select(w => w.ToLowerInvariant()).Distinct().Count(sourceWords.Contains)))
+                .OrderByDescending(t => t.Shared).First();
+            var questions = new JsonArray(Question("tone", "Which tone should the page have?", [("formal", "Formal"), ("friendly", "Friendly")]));
+            if (headings.Count >= 2)
+                questions.Add(Question("lead", "Which topic should lead the page?",
+                    headings.Take(4).Select((h, i) => ($"heading_{i + 1}", h)).ToList()));
+            return new JsonObject
+            {
+                ["suggestedTemplateId"] = best.Id,
+                ["rationale"] = $"The page “{Str("Title")}” shares {best.Shared} words with the template “{best.Name}”.",
+                ["clarifyingQuestions"] = questions,
+            }.ToJsonString();
+        }
+        if (!prompt.Contains(SchemaMarker, StringComparison.Ordinal)) return null;
+
+        // The template's sections with every copy field filled, in order, from the page: the chosen lead topic
+        // first, then title, description, headings and the text's sentences.
+        var lead = JsonNode.Parse(Block(prompt, AnswersMarker))!.AsArray()
+            .FirstOrDefault(a => a!["questionId"]?.GetValue<string>() == "lead")?["answer"]?.GetValue<string>();
+        var pieces = new[] { lead ?? "", Str("Title"), Str("Description") }.Concat(headings)
+            .Concat(Str("Text").Split(". ", StringSplitOptions.TrimEntries))
+            .Where(p => p.Length > 0).Distinct().ToList();
+        var sections = JsonNode.Parse(Block(prompt, SchemaMarker))!;
+        var next = 0;
+        foreach (var field in Descendants(sections).Where(n => n["Key"] is not null && n["Value"] is not null))
+        {
+            var value = field["Value"]!.GetValue<string>();
+            if (!CopyKeys.Contains(field["Key"]!.GetValue<string>()) || value.Length == 0 || pieces.Count == 0) continue;
+            var piece = pieces[next++ % pieces.Count];
+            // Markup keeps its first element: "<h2>Old</h2>" becomes "<h2>New</h2>".
+            field["Value"] = value.StartsWith('<') ? Regex.Replace(value, ">[^<]*<", ">" + piece + "<", RegexOptions.None, TimeSpan.FromSeconds(1)) : piece;
+        }
+        return sections.ToJsonString();
+    }
+
+    /// <summary>The text after the marker's line, up to the next "--- " line.</summary>
+    private static string Block(string prompt, string marker)
+    {
+        var start = prompt.IndexOf('\n', prompt.IndexOf(marker, StringComparison.Ordinal)) + 1;
+        var end = prompt.IndexOf("\n--- ", start, StringComparison.Ordinal);
+        return prompt[start..(end < 0 ? prompt.Length : end)].Trim();
+    }
+
+    private static JsonObject Question(string id, string text, List<(string Id, string Text)> options) => new()
+    {
+        ["id"] = id,
+        ["text"] = text,
+        ["options"] = new JsonArray(options.Select(o => (JsonNode)new JsonObject { ["id"] = o.Id, ["text"] = o.Text }).ToArray()),
+    };
+
+    private static IEnumerable<JsonObject> Descendants(JsonNode? node) => node switch
+    {
+        JsonObject o => o.SelectMany(p => Descendants(p.Value)).Prepend(o),
+        JsonArray a => a.SelectMany(Descendants),
+        _ => [],
+    };
 
     Task<AiResult<string>> IVisionAiClient.DescribeAsync(byte[] image, string mimeType, string prompt, AiCallOptions options)
     {

@@ -4,6 +4,7 @@ using Rennedex.Licensing;
 using Rennedex.PowerTools.Ai;
 using Rennedex.PowerTools.Ai.Abstractions;
 using Rennedex.PowerTools.Components.Common;
+using Rennedex.PowerTools.Components.Tools.Abstractions;
 using Rennedex.PowerTools.Services.Interfaces;
 
 namespace Microsoft.Extensions.DependencyInjection;
@@ -26,6 +27,8 @@ public static class RennedexPowerToolsServiceCollectionExtensions
         {
             BaseAddress = new Uri(sp.GetRequiredService<NavigationManager>().BaseUri)
         });
+        // The landing page's Clone with AI reads the page to copy through it.
+        services.TryAddScoped<ILandingPageCloneFetcher, LandingPageCloneFetcher>();
         return services;
     }
 }

@@ -17,6 +17,10 @@ public class RennedexButton : ComponentBase
     [Parameter] public RennedexButtonVariant Variant { get; set; }
     [Parameter] public RennedexComponentSize Size { get; set; } = RennedexComponentSize.Medium;
     [Parameter] public RennedexButtonMode Mode { get; set; }
+    [Parameter] public RennedexButtonTextStyle TextStyle { get; set; }
+    /// <summary>Adds the animated-border classes for AnimationMode.</summary>
+    [Parameter] public bool AnimatedBorder { get; set; }
+    [Parameter] public RennedexButtonAnimationMode AnimationMode { get; set; }
     [Parameter] public string? Href { get; set; }
     [Parameter] public bool OpenInNewTab { get; set; }
     [Parameter] public string? ButtonBaseColor { get; set; }
@@ -34,7 +38,8 @@ public class RennedexButton : ComponentBase
                 : Variant == RennedexButtonVariant.Outlined ? "rennedex-button-outlined" : "rennedex-button-filled";
             var size = Size switch { RennedexComponentSize.Small => "rennedex-button-sm", RennedexComponentSize.Large => "rennedex-button-lg", _ => "rennedex-button-md" };
             var link = Mode == RennedexButtonMode.HttpLink ? " rennedex-button-link" : "";
-            return $"rennedex-button {look} {size}{link} {CssClass}".Trim();
+            var animated = AnimatedBorder ? $" rennedex-button-animated rennedex-button-anim-{AnimationMode.ToString().ToLowerInvariant()}" : "";
+            return $"rennedex-button {look} {size}{link}{animated} {CssClass}".Trim();
         }
     }
 
@@ -82,12 +87,19 @@ public class RennedexButton : ComponentBase
         {
             builder.OpenElement(11, "span");
             builder.AddAttribute(12, "class", "rennedex-button-text");
-            builder.AddContent(13, Text);
+            builder.AddAttribute(13, "style", TextStyle switch
+            {
+                RennedexButtonTextStyle.Bold => "font-weight:bold",
+                RennedexButtonTextStyle.Italic => "font-style:italic",
+                RennedexButtonTextStyle.BoldAndItalic => "font-weight:bold;font-style:italic",
+                _ => null,
+            });
+            builder.AddContent(14, Text);
             builder.CloseElement();
         }
-        builder.AddContent(14, ChildContent);
+        builder.AddContent(15, ChildContent);
         if (!string.IsNullOrEmpty(Icon) && IconPosition == RennedexButtonIconPosition.Right)
-            AddIcon(builder, 15);
+            AddIcon(builder, 16);
         builder.CloseElement();
     }
 

@@ -91,6 +91,11 @@ public enum RennedexButtonMode { Standard, TextOnly, HttpLink }
 
 public enum RennedexButtonIconPosition { Left, Right }
 
+public enum RennedexButtonTextStyle { Normal, Bold, Italic, BoldAndItalic }
+
+/// <summary>How an animated border moves: always, or only while the pointer is over the button.</summary>
+public enum RennedexButtonAnimationMode { Circle, DiagonalSwipe, CircleOnHover, DiagonalSwipeOnHover }
+
 // ── Text area and tabs ────────────────────────────────────────────────────────
 
 public enum TextAreaRenderMode { TextArea, Div }

@@ -35,5 +35,11 @@ namespace Rennedex.PowerTools.Components.Tools
         // "{BaseUrl}/{Slug}". Set this explicitly to override or for absolute
         // external canonicals.
         public string? CanonicalUrl { get; set; }
+        // The page's address within the project, shown on its tab.
+        public string Url { get; set; } = "";
+        // Whether this page is anchored to another page (ToPage) or another page's component to
+        // this page (ToComponent); AnchorTargetId is the page or component id.
+        public AnchorMode AnchorMode { get; set; }
+        public string? AnchorTargetId { get; set; }
     }
 }

@@ -345,12 +345,13 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         var project = BuildProjectFromTabs();
         byte[] data = IsalSerializer.Serialize(project);
 
-        // With Both mode and no subscriber, only the download happens.
-        bool doCallback = SaveMode is LandingPageSaveMode.Callback or LandingPageSaveMode.Both;
+        // With Both mode and no subscriber, only the download happens. Auto calls back when there
+        // is a subscriber and downloads otherwise.
+        bool doCallback = SaveMode is LandingPageSaveMode.Callback or LandingPageSaveMode.Both or LandingPageSaveMode.Auto;
         bool doDownload = forceDownload || SaveMode is LandingPageSaveMode.Download or LandingPageSaveMode.Both;
 
-        // If callback mode but no subscriber, fall back to download
-        if (SaveMode == LandingPageSaveMode.Callback && !OnSaveIsal.HasDelegate)
+        // If callback (or auto) mode but no subscriber, fall back to download
+        if (SaveMode is LandingPageSaveMode.Callback or LandingPageSaveMode.Auto && !OnSaveIsal.HasDelegate)
             doDownload = true;
 
         if (doCallback && OnSaveIsal.HasDelegate)

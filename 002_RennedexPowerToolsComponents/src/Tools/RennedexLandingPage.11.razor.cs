@@ -1,7 +1,6 @@
 using System.Globalization;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Controls;
-using Rennedex.PowerTools.Models.LandingPage;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

@@ -7,6 +7,7 @@ using System.Text.Json;
 using Rennedex.PowerTools.Components.Controls;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Ai;
+using Rennedex.PowerTools.Ai.Abstractions;
 
 namespace Rennedex.PowerTools.Components.Tools
 {
@@ -29,6 +30,10 @@ namespace Rennedex.PowerTools.Components.Tools
         }
 
         private void CloseMobileSavePanel() => _mobileSavePanelOpen = false;
+
+        private Task SaveAsync() => SaveIsal(false);
+
+        private Task ExportCurrentPageHtmlAsync() => ExportHtml();
 
         private void OpenMobileSectionsPanel() => OpenMobilePanel("sections");
 

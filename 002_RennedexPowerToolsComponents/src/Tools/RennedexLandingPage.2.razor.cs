@@ -416,6 +416,9 @@ namespace Rennedex.PowerTools.Components.Tools
             }
         }
 
+        // Records the chosen option for a clarifying question, replacing an earlier choice.
+        private void SelectCloneAnswer(string questionId, string optionId) => _cloneSelectedAnswers[questionId] = optionId;
+
         // Returns true when all clarifying questions have a selected answer.
         private bool AllClarifyingQuestionsAnswered() {
             // With no analysis result nothing blocks, and an empty question list also yields true.

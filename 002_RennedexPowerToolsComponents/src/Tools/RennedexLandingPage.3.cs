@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Rennedex.PowerTools.Components.Common;
-using Rennedex.PowerTools.Components.Buttons;
-using Rennedex.PowerTools.Components.Toggle;
 
 
 namespace Rennedex.PowerTools.Components.Tools;

@@ -234,8 +234,8 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     _cloneSelectedAnswers.Clear();
     _cloneChosenTemplateId = "";
     _cloneErrorMessage = null;
-    // Popup templates are never offered as clone targets.
-    _cloneTemplateChoices = _templates.Where(t => t.Behavior != LandingPageBehavior.Popup).Select(t => t.Id).ToList();
+    // Popup templates, and templates with no sections of their own, are never offered as clone targets.
+    _cloneTemplateChoices = _templates.Where(t => t.Behavior != LandingPageBehavior.Popup && t.Sections.Count > 0).Select(t => t.Id).ToList();
     _showCloneWithAiDialog = true;
   }
 
@@ -306,7 +306,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     var resolution = await AiKeyResolver.ResolveAsync(
       Services,
       JS,
-      null,
+      AiKeys,
       RennedexAppState?.AiVendorKeys,
       AiCapabilities.Text,
       L);
@@ -409,7 +409,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     var resolution = await AiKeyResolver.ResolveAsync(
       Services,
       JS,
-      null,
+      AiKeys,
       RennedexAppState?.AiVendorKeys,
       AiCapabilities.Text,
       L);
@@ -477,11 +477,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
       L("LandingPage_CloneWithAi_UndoDescription", "Clone from URL"),
       _doc,
       sections,
-      template.Id,
-      pageName: null,
-      internalTitle: null,
-      description: null,
-      siteId: null);
+      template.Id);
     _undoRedo.Execute(command, _doc);
     NotifyDocumentChanged();
     _showCloneWithAiDialog = false;
@@ -552,7 +548,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
   private List<CloneTemplateCatalogEntry> BuildCloneTemplateCatalog()
   {
     var list = new List<CloneTemplateCatalogEntry>();
-    foreach (var t in _templates.Where(t => t.Behavior != LandingPageBehavior.Popup))
+    foreach (var t in _templates.Where(t => t.Behavior != LandingPageBehavior.Popup && t.Sections.Count > 0))
     {
       var sectionLabels = t.Sections
         .Select(s => s.Label ?? string.Empty)

@@ -22,8 +22,8 @@ namespace Rennedex.PowerTools.Components.Tools
                 return;
             }
             var type = _paletteDragComponentType;
-            // Grid cells accept only header, paragraph and button elements.
-            if (type != LandingPageComponentType.Header && type != LandingPageComponentType.Paragraph && type != LandingPageComponentType.Button)
+            // Grid cells accept only text (headings, paragraphs) and button elements.
+            if (type != LandingPageComponentType.Text && type != LandingPageComponentType.Button)
             {
                 _paletteDragType = null;
                 return;
@@ -59,8 +59,7 @@ namespace Rennedex.PowerTools.Components.Tools
             var toSec = _doc.Sections.FirstOrDefault(s => s.Id == targetId);
             if (fromSec != null && toSec != null)
             {
-                // These indices are positions in the Sections list as stored, not positions after
-                // sorting by Order as the move buttons use.
+                // These indices are positions in the Sections list as stored.
                 int fromIdx = _doc.Sections.IndexOf(fromSec);
                 int toIdx = _doc.Sections.IndexOf(toSec);
                 if (fromIdx != toIdx)
@@ -129,8 +128,8 @@ namespace Rennedex.PowerTools.Components.Tools
                 int idx = ordered.IndexOf(sec);
                 if (idx > 0)
                 {
-                    // The indices passed are positions in the Order-sorted list.
-                    var cmd = new LpReorderSectionCommand(idx, idx - 1, sec.Label);
+                    // The neighbour is found in the Order-sorted list; the command moves by list position.
+                    var cmd = new LpReorderSectionCommand(_doc.Sections.IndexOf(sec), _doc.Sections.IndexOf(ordered[idx - 1]), sec.Label);
                     _undoRedo.Execute(cmd, _doc);
                     NotifyDocumentChanged();
                 }
@@ -147,7 +146,7 @@ namespace Rennedex.PowerTools.Components.Tools
                     int idx = ordered.IndexOf(sub);
                     if (idx > 0)
                     {
-                        var cmd = new LpReorderSubComponentCommand(s.Id, idx, idx - 1, sub.Label);
+                        var cmd = new LpReorderSubComponentCommand(s.Id, s.SubComponents.IndexOf(sub), s.SubComponents.IndexOf(ordered[idx - 1]), sub.Label);
                         _undoRedo.Execute(cmd, _doc);
                         NotifyDocumentChanged();
                     }
@@ -166,7 +165,7 @@ namespace Rennedex.PowerTools.Components.Tools
                 int idx = ordered.IndexOf(sec);
                 if (idx < ordered.Count - 1)
                 {
-                    var cmd = new LpReorderSectionCommand(idx, idx + 1, sec.Label);
+                    var cmd = new LpReorderSectionCommand(_doc.Sections.IndexOf(sec), _doc.Sections.IndexOf(ordered[idx + 1]), sec.Label);
                     _undoRedo.Execute(cmd, _doc);
                     NotifyDocumentChanged();
                 }
@@ -181,7 +180,7 @@ namespace Rennedex.PowerTools.Components.Tools
                     int idx = ordered.IndexOf(sub);
                     if (idx < ordered.Count - 1)
                     {
-                        var cmd = new LpReorderSubComponentCommand(s.Id, idx, idx + 1, sub.Label);
+                        var cmd = new LpReorderSubComponentCommand(s.Id, s.SubComponents.IndexOf(sub), s.SubComponents.IndexOf(ordered[idx + 1]), sub.Label);
                         _undoRedo.Execute(cmd, _doc);
                         NotifyDocumentChanged();
                     }

@@ -1,9 +1,6 @@
 #pragma warning disable BL0006 // Do not use RenderTree types
 
-using Rennedex.PowerTools.Blazor.Common.Modern.Templates;
 using Rennedex.PowerTools.Components.Common;
-using Rennedex.PowerTools.Components.Input;
-using Rennedex.PowerTools.Blazor.Tools.Enumerations;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.JSInterop;

@@ -78,6 +78,9 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         NotifyDocumentChanged();
     }
 
+    private void UpdateSubComponentField(LandingPageSubComponent sc, LandingPageField field, string newValue) =>
+        UpdateGridField(sc, field.Key, field.Label, newValue);
+
     // ── Popover toggles (mutually exclusive, matching the style/font popovers) ──
     private Task ToggleGridColsPopover()
     {
@@ -278,6 +281,14 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         return Task.CompletedTask;
     }
 
+    /// <summary>True while a modal dialog or popup of the designer is showing.</summary>
+    private bool IsAnyDialogOpen() =>
+        _showCloneWithAiDialog || _showTemplateConfirm || _showNewPagePopup || _showNewProjectConfirm
+        || _showStartupTemplatePopup || _showProjectSettings || _showIconPicker || _showImageEditorPopup
+        || _showImageLibraryPicker || _showCarouselImagePicker || _showSectionDeleteDialogue
+        || _showSubCompDeleteDialogue || _showBgImageDeleteDialogue || _showDemoFileOpsDialog
+        || _showJsEditor || _showBgImageEditor || _activeHelpTopic != null;
+
     /// <summary>Global keydown router for Ctrl shortcuts. Bails while a modal/dialog is open, and bails on
     /// undo/redo/save/open/new when ReadOnly. The Ctrl+, project-settings toggle is also suppressed
     /// while in the minified view.</summary>
@@ -373,9 +384,9 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         if (ContentThemeIsolation)
             _doc.ContentThemeCss = BuildPortableThemeCss();
         var themeCss = ContentThemeIsolation ? _doc.ContentThemeCss : "";
-        // The scripts tuple is null when the document has no Scripts, and that null is passed on
-        // to the script call as is.
-        var scripts = _doc.Scripts is { } sp ? (sp.HeaderScripts, sp.TopJs, sp.BottomJs) : ((List<string> HeaderScripts, string TopJs, string BottomJs)?)null;
+        // The scripts ({headerScripts, topJs, bottomJs}) are null when the document has no Scripts,
+        // and that null is passed on to the script call as is.
+        var scripts = _doc.Scripts;
         // A remote GDPR URL is passed only for Popup documents; pages get null.
         var gdprUrl = _doc.Behavior == LandingPageBehavior.Popup ? _doc.RemoteGdprUrl : null;
         var html = await _jsModule.InvokeAsync<string>(
@@ -485,9 +496,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
                 if (ContentThemeIsolation)
                     _doc.ContentThemeCss = BuildPortableThemeCss();
                 var themeCss = ContentThemeIsolation ? _doc.ContentThemeCss : "";
-                var scripts = _doc.Scripts is { } sp
-                    ? (sp.HeaderScripts, sp.TopJs, sp.BottomJs)
-                    : ((List<string> HeaderScripts, string TopJs, string BottomJs)?)null;
+                var scripts = _doc.Scripts;
                 var gdprUrl = _doc.Behavior == LandingPageBehavior.Popup ? _doc.RemoteGdprUrl : null;
                 var html = await _jsModule.InvokeAsync<string>(
                     "exportFullHtml", _editorId, _doc.Metadata.Title, _doc.GlobalCss, themeCss, scripts, popupSnapshots, gdprUrl);

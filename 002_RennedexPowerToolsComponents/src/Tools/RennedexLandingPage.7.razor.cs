@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Rennedex.Licensing.Client;
-using Rennedex.Licensing.Contracts;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Theming;
 using Rennedex.PowerTools.Entities;

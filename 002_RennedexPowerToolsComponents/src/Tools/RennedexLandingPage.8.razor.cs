@@ -7,15 +7,8 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Rennedex.PowerTools.Blazor.Models.Core.LandingPage;
-using Rennedex.PowerTools.Blazor.Models.Core.Common;
 using Rennedex.PowerTools.Components.Common;
-using Rennedex.PowerTools.Components.InputTools;
-using Rennedex.PowerTools.Services.Core.LandingPage;
 using Rennedex.PowerTools.Services.Interfaces;
-using Rennedex.PowerTools.Services.Interfaces.Animated;
-using Rennedex.PowerTools.Services.Interfaces.LandingPage;
-using Rennedex.PowerTools.Services.Services.LandingPage;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
@@ -192,32 +185,6 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         RenderSubComponentsList(s,
             s.SubComponents.Where(sc => string.IsNullOrEmpty(sc.ParentSubComponentId)).ToList());
 
-    private RenderFragment RenderSubComponentsList(LandingPageSection s, List<LandingPageSubComponent> source) => builder =>
-    {
-        for (var i = 0; i < source.Count; i++)
-        {
-            var sc = source[i];
-            builder.OpenElement(0, "div");
-            builder.AddAttribute(1, "key", sc.Id);
-            builder.AddAttribute(2, "data-lp-select", sc.Id);
-            if (!string.IsNullOrEmpty(sc.InlineStyle))
-                builder.AddAttribute(3, "style", $"text-align:{sc.InlineStyle}");
-
-            builder.OpenElement(4, "div");
-            builder.AddAttribute(5, "class", "rennedex-lp-preview-toolbar");
-            builder.AddContent(6, RenderToolbarButtons(s, sc));
-
-            builder.CloseElement();
-
-            builder.OpenElement(10, "div");
-            builder.AddAttribute(11, "class", "rennedex-lp-preview-comp-inner");
-            builder.AddContent(12, RenderSubComponentInner(s, sc));
-            builder.CloseElement();
-
-            builder.CloseElement();
-        }
-    };
-
     private static Animation.RennedexBackgroundStyle ParseBgStyle(string styleName)
     {
         return Enum.TryParse<Animation.RennedexBackgroundStyle>(styleName, out var s)
@@ -266,7 +233,8 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         "Scroll" => "scroll",
         "Fixed" => "fixed",
         "Local" => "local",
-        _ => fallback
+        // The model stores raw CSS (e.g. "cover", "center center", "fixed"): it passes through.
+        _ => string.IsNullOrWhiteSpace(enumName) ? fallback : enumName
     };
 
     private void OnBackgroundEnabledChanged(bool enabled)
@@ -289,6 +257,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     private void SetBackgroundMode(LandingPageBackgroundMode mode)
     {
         if (_doc.Background == null) return;
+        _bgBeforeEdit ??= _doc.Background.Clone();
         _doc.Background.Mode = mode;
         OnBackgroundPropertyChanged();
     }
@@ -296,6 +265,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     private void OnBgAnimationStyleChanged(string style)
     {
         if (_doc.Background == null) return;
+        _bgBeforeEdit ??= _doc.Background.Clone();
         _doc.Background.AnimationStyle = style;
         OnBackgroundPropertyChanged();
     }
@@ -303,6 +273,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     private void OnBgSpeedChangedSlider(double v)
     {
         if (_doc.Background == null) return;
+        _bgBeforeEdit ??= _doc.Background.Clone();
         _doc.Background.Speed = v;
         OnBackgroundPropertyChanged();
     }
@@ -310,6 +281,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     private void OnBgScaleChangedSlider(double v)
     {
         if (_doc.Background == null) return;
+        _bgBeforeEdit ??= _doc.Background.Clone();
         _doc.Background.Scale = v;
         OnBackgroundPropertyChanged();
     }
@@ -317,6 +289,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     private void OnBgIntensityChangedSlider(double v)
     {
         if (_doc.Background == null) return;
+        _bgBeforeEdit ??= _doc.Background.Clone();
         _doc.Background.Intensity = v;
         OnBackgroundPropertyChanged();
     }
@@ -334,7 +307,9 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
             {
                 _ = InvokeAsync(() =>
                 {
-                    var cmd = new LpChangeBackgroundCommand(null, snapshotAfter);
+                    // Undo restores the background as it was before the first tweak of this burst.
+                    var cmd = new LpChangeBackgroundCommand(_bgBeforeEdit, snapshotAfter);
+                    _bgBeforeEdit = null;
                     _undoRedo.Push(cmd);
                     NotifyDocumentChanged();
                     StateHasChanged();

@@ -257,7 +257,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     private void OnMenuItemLinkTargetChanged(LandingPageMenuItem item, string v)
     {
         // Other link types take the value as typed, no binding to track.
-        if (item.LinkType != LandingPageMenuLinkType.Link)
+        if (item.LinkType != MenuLinkType.Anchor)
         {
             item.LinkTarget = v;
             NotifyDocumentChanged();

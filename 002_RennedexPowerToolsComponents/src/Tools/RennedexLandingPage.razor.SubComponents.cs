@@ -1,4 +1,3 @@
-using Rennedex.PowerTools.Blazor.ServerMonitor.Models;
 using Rennedex.PowerTools.Components.Controls;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -12,11 +11,11 @@ namespace Rennedex.PowerTools.Components.Tools
 	{
 		private RenderFragment RenderSubComponentsList(LandingPageSection section, List<LandingPageSubComponent> subComps) => builder =>
 		{
-			// Only render visible sub-components.
+			// Only render visible sub-components. Callers pass either the top-level items or one
+			// grid cell's children.
 			var visible = subComps
 				.Where(sc => sc.IsVisible || Mode == LandingPageMode.Edit)
-				.Where(sc => sc.ParentSubComponentId is null || string.IsNullOrWhiteSpace(sc.ParentSubComponentId))
-				.OrderBy(sc => sc.OrderIndex)
+				.OrderBy(sc => sc.Order)
 				.ToList();
 
 			if (visible.Count == 0)
@@ -157,7 +156,7 @@ namespace Rennedex.PowerTools.Components.Tools
 					{
 						var cellChildren = section.SubComponents
 							.Where(x => x.ParentSubComponentId == sc.Id && x.CellIndex == ci)
-							.OrderBy(x => x.OrderIndex)
+							.OrderBy(x => x.Order)
 							.ToList();
 
 						var capturedSec = section;

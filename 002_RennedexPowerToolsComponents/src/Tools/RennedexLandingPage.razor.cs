@@ -5,8 +5,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Web;
-using Rennedex.PowerTools.Blazor.Components.LandingPage;
-using Rennedex.PowerTools.Blazor.Components.LandingPage.Templates;
 using Rennedex.PowerTools.Blazor.ServerMonitor;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Tools.Abstractions;
@@ -307,6 +305,9 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     /// <summary>Debounce timer for background live preview.</summary>
     private CancellationTokenSource? _bgDebounceTimer;
 
+    /// <summary>The background before the first tweak of the current debounce burst.</summary>
+    private LandingPageBackgroundConfig? _bgBeforeEdit;
+
     /// <summary>
     /// Animation-style options for backgrounds.
     /// </summary>
@@ -543,9 +544,9 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
 
     #region Code validation regexes
 
-    /// <summary>Matches valid JavaScript identifiers (letters, digits, underscores, $).</summary>
+    /// <summary>Matches valid JavaScript identifiers (letters, digits, underscores, $); group 1 is the name.</summary>
     private static readonly Regex JsIdentifierRegex =
-        new(@"^[a-zA-Z_$][a-zA-Z0-9_$]*$", RegexOptions.Compiled);
+        new(@"^([a-zA-Z_$][a-zA-Z0-9_$]*)$", RegexOptions.Compiled);
 
     #endregion
 
@@ -568,6 +569,29 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
 
     /// <summary>Unit suffixes for <see cref="LandingPagePopupOverlay"/> width/height and open/close transitions.</summary>
     private static readonly string[] PopupSizeUnitOptions = { "px", "rem", "em", "%", "vw", "vh", "ch" };
+
+    /// <summary>
+    /// Fills the option lists declared without an initializer. The labels match the converters
+    /// (LabelToLayout, LabelToMobileMode, LabelToMenuLinkType), the enum-style background lists
+    /// the names BgEnumToCss maps, and the *Css lists the raw CSS the model stores.
+    /// </summary>
+    static RennedexLandingPage()
+    {
+        _pageLayoutOptions = ["None", "Left menu", "Top menu"];
+        _menuMobileOptions = ["Hamburger (top bar)", "Bottom bar (icons)"];
+        _menuLinkTypeOptions = ["Anchor", "External URL", "JavaScript", "Page"];
+        _menuLinkTargetOptions = ["_self", "_blank"];
+        _layoutDisplayOptions = ["", "block", "flex", "grid", "inline-block", "none"];
+        _layoutJustifyOptions = ["", "flex-start", "center", "flex-end", "space-between", "space-around", "space-evenly"];
+        _bgSizeOptions = ["Cover", "Contain", "Auto"];
+        _bgPositionOptions = ["Center", "Top", "Bottom", "Left", "Right", "TopLeft", "TopRight", "BottomLeft", "BottomRight"];
+        _bgRepeatOptions = ["NoRepeat", "Repeat", "RepeatX", "RepeatY", "Space", "Round"];
+        _bgAttachmentOptions = ["Scroll", "Fixed", "Local"];
+        _bgSizeCssOptions = ["cover", "contain", "auto", "100% 100%"];
+        _bgRepeatCssOptions = ["no-repeat", "repeat", "repeat-x", "repeat-y"];
+        _bgPositionCssOptions = ["center", "top", "bottom", "left", "right", "top left", "top right"];
+        _pageBehaviorOptions = ["Page", "Popup"];
+    }
 
     #endregion
 
