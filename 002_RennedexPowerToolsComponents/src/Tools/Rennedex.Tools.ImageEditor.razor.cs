@@ -27,6 +27,9 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     {
         _undoRedo.GoToState(index, _doc);
         _selectedObject = null;
+        _doc.ClearSelection();
+        // A crop in the jumped-over steps changes the canvas size.
+        await ResizeJsCanvas();
 
         // Find which mask commands changed and restore their bitmap state
         var processedMasks = new Dictionary<string, string?>();

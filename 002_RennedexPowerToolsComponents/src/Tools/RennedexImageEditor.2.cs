@@ -250,7 +250,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             _dotNetRef?.Dispose();
             _dotNetRef = DotNetObjectReference.Create(this);
             var isDemo = IsDemoHost();
-            await module.InvokeVoidAsync("init", _canvasRef, _overlayCanvasRef, 800, 600, _dotNetRef, isDemo);
+            await module.InvokeVoidAsync("init", _canvasRef, _overlayCanvasRef, 800, 600, _dotNetRef, isDemo, RennedexWebFonts.BaseUrl);
         }
         // Reset banner template to defaults
         InitBannerTemplate();

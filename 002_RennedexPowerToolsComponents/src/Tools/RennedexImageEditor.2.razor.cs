@@ -433,9 +433,8 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 }
             }
 
-            // Handle hit-testing — only for shapes (Rect/Ellipse).
-            if (_selectedObject is ShapeObject s &&
-                    (s.ShapeType == ShapeType.Rectangle || s.ShapeType == ShapeType.Ellipse))
+            // Handle hit-testing — only for shapes with corner handles (GetHandleAtPoint).
+            if (_selectedObject is ShapeObject { ShapeType: ShapeType.Rectangle or ShapeType.Ellipse or ShapeType.Triangle or ShapeType.Diamond })
             {
                 _dragHandle = GetHandleAtPoint(x, y, _selectedObject);
 

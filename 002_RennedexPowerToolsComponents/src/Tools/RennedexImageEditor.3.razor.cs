@@ -382,18 +382,23 @@ public partial class RennedexImageEditor
             {
                 ImageId = clonedImageId,
                 Width = _doc.CanvasWidth,
-                Height = _doc.CanvasHeight
+                Height = _doc.CanvasHeight,
+                SourceWidth = (int)_doc.CanvasWidth,
+                SourceHeight = (int)_doc.CanvasHeight
             };
             activeLayer.Objects.Clear();
             activeLayer.Objects.Add(imgObj);
         }
 
-        var jsPts = _currentDrawPoints.Select(p => new { p.X, p.Y }).ToArray();
+        // The stamp paints in the image's own pixels, so canvas points and offsets are converted.
+        var scaleX = imgObj.Width > 0 ? (double)imgObj.SourceWidth / imgObj.Width : 1;
+        var scaleY = imgObj.Height > 0 ? (double)imgObj.SourceHeight / imgObj.Height : 1;
+        var jsPts = _currentDrawPoints.Select(p => new { X = (p.X - imgObj.X) * scaleX, Y = (p.Y - imgObj.Y) * scaleY }).ToArray();
 
         // Perform the clone stamp on the offscreen image
         string? beforeB64 = await jsModule.InvokeAsync<string>("cloneStampPaint",
             _canvasRef, imgObj.ImageId, imgObj.ImageId,
-            jsPts, _cloneOffsetX, _cloneOffsetY,
+            jsPts, _cloneOffsetX * scaleX, _cloneOffsetY * scaleY,
             _drawWidth, _brushHardness, _cloneOpacity, _brushFalloffCurve);
 
         if (beforeB64 != null)

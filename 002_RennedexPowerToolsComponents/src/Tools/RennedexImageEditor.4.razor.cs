@@ -574,6 +574,50 @@ namespace Rennedex.PowerTools.Components.Tools
             await js.InvokeVoidAsync("clearOverlay", _canvasRef);
         }
 
+        /// <summary>
+        /// Crops the document to the rectangle EndCrop stored: the canvas takes its size and every
+        /// object moves by its top-left corner, as one undo step.
+        /// </summary>
+        private async Task ApplyCrop()
+        {
+            _showCropConfirm = false;
+            _undoRedo.Execute(new CropCanvasCommand(Math.Round(_pendingCropX), Math.Round(_pendingCropY), _doc.CanvasWidth, _doc.CanvasHeight,
+                Math.Round(_pendingCropW), Math.Round(_pendingCropH)), _doc);
+            var js = await GetJsModule();
+            await js.InvokeVoidAsync("clearOverlay", _canvasRef);
+            await ResizeJsCanvas();
+            await RenderCanvas();
+        }
+
+        private async Task ResizeJsCanvas() => await (await GetJsModule()).InvokeVoidAsync("resize",
+            _canvasRef, _overlayCanvasRef, (int)_doc.CanvasWidth, (int)_doc.CanvasHeight);
+
+        /// <summary>Sets the canvas size and shifts objects, path points and masks by (-x, -y); undo reverses both.</summary>
+        private sealed class CropCanvasCommand(double x, double y, double oldW, double oldH, double newW, double newH) : IEditorCommand
+        {
+            public string Description => "Crop";
+            public void Execute(EditorDocument doc) => Apply(doc, -x, -y, newW, newH);
+            public void Undo(EditorDocument doc) => Apply(doc, x, y, oldW, oldH);
+
+            private static void Apply(EditorDocument doc, double dx, double dy, double w, double h)
+            {
+                doc.CanvasWidth = w;
+                doc.CanvasHeight = h;
+                foreach (var layer in doc.Layers)
+                {
+                    if (layer.HasMask) { layer.MaskOffsetX += dx; layer.MaskOffsetY += dy; }
+                    foreach (var obj in layer.Objects)
+                    {
+                        obj.X += dx;
+                        obj.Y += dy;
+                        // Path points are absolute, as in ApplyResize.
+                        if (obj is PathObject path)
+                            path.Points = path.Points.Select(p => new PathPoint(p.X + dx, p.Y + dy)).ToList();
+                    }
+                }
+            }
+        }
+
         private void StartLasso(double x, double y)
         {
             _isLassoing = true;
@@ -715,6 +759,8 @@ namespace Rennedex.PowerTools.Components.Tools
         {
             var cmd = _undoRedo.Undo(_doc);
             _selectedObject = null;
+            _doc.ClearSelection();
+            if (Flatten(cmd).Any(c => c is CropCanvasCommand)) await ResizeJsCanvas();
             // The selection polygon and the pixels of masks and images are restored here from the
             // command's snapshots, also from those inside a composite (mask rotate/scale), last
             // first. Undo uses the old or before state, and redo uses the new or after state.
@@ -735,6 +781,8 @@ namespace Rennedex.PowerTools.Components.Tools
         {
             var cmd = _undoRedo.Redo(_doc);
             _selectedObject = null;
+            _doc.ClearSelection();
+            if (Flatten(cmd).Any(c => c is CropCanvasCommand)) await ResizeJsCanvas();
             if (cmd is SelectionChangeCommand selCmd)
                 await RestoreSelectionPolygon(selCmd.NewPolygon);
             foreach (var step in Flatten(cmd))

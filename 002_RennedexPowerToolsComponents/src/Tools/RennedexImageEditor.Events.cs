@@ -19,7 +19,7 @@ public partial class RennedexImageEditor
         var jsModule = await GetJsModule();
         await jsModule.InvokeVoidAsync("clearDragSnapshots", _canvasRef);
 
-        if (_dragHandle == 9 || _dragHandle == 10) // Triangle/diamond corner handle → resize
+        if (_dragHandle == 9 || _dragHandle == 10) // Shape corner handle → resize
         {
             double newPX = _selectedObject.X, newPY = _selectedObject.Y;
             double newPW = _selectedObject.Width, newPH = _selectedObject.Height;
@@ -375,10 +375,10 @@ public partial class RennedexImageEditor
         const double HIT_RADIUS = 10;
         double x = obj.X, y = obj.Y, w = obj.Width, h = obj.Height;
 
-        // Corner handles only for Triangle/Diamond
-        if (obj is ShapeObject { ShapeType: ShapeType.Triangle or ShapeType.Diamond })
+        // Corner handles only for rectangles, ellipses, triangles and diamonds (HandleSelectDown)
+        if (obj is ShapeObject { ShapeType: ShapeType.Rectangle or ShapeType.Ellipse or ShapeType.Triangle or ShapeType.Diamond })
         {
-            // These two shapes are tested unrotated and offer only these corner handles. The
+            // These shapes are tested unrotated and offer only these corner handles. The
             // rotate handle and the box handles never come up for them.
             if (System.Math.Abs(px - x) < HIT_RADIUS && System.Math.Abs(py - y) < HIT_RADIUS) return 9;
             if (System.Math.Abs(px - (x + w)) < HIT_RADIUS && System.Math.Abs(py - (y + h)) < HIT_RADIUS) return 10;

@@ -201,7 +201,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         var js = await GetJsModule();
         _dotNetRef = DotNetObjectReference.Create(this);
         bool demoHost = IsDemoHost();
-        await js.InvokeVoidAsync("init", _canvasRef, _overlayCanvasRef, (int)_doc.CanvasWidth, (int)_doc.CanvasHeight, _dotNetRef, demoHost);
+        await js.InvokeVoidAsync("init", _canvasRef, _overlayCanvasRef, (int)_doc.CanvasWidth, (int)_doc.CanvasHeight, _dotNetRef, demoHost, RennedexWebFonts.BaseUrl);
         _jsInitialized = true;
         await SyncToolAndCursorToJs();
         await LoadAdjustmentPanelState();

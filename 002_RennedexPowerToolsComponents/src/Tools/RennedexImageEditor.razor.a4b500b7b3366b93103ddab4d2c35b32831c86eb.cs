@@ -78,7 +78,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         await js.InvokeVoidAsync("renderGradientToImage", imageId,
             _gradientStartX, _gradientStartY, _gradientEndX, _gradientEndY,
             _foregroundColor, _backgroundColor, _gradientType,
-            (int)_doc.CanvasWidth, (int)_doc.CanvasHeight, p);
+            (int)_doc.CanvasWidth, (int)_doc.CanvasHeight, p?.Select(pt => new { x = pt.X, y = pt.Y }));
 
         // The gradient becomes a new full-canvas image object with ZOrder equal to the current
         // object count. Adding it through the undo stack makes it undoable as a single step.
@@ -522,11 +522,11 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             banner.Width, banner.Height, thumbW, thumbH, banner.BackgroundColor);
     }
 
-    private async Task SwitchBanner(int index)
+    private async Task SwitchBanner(int index, bool force = false)
     {
         if (_bannerTemplate is null || index < 0 || index >= _bannerTemplate.Banners.Count)
             return;
-        if (index == _bannerTemplate.ActiveBannerIndex) return;
+        if (index == _bannerTemplate.ActiveBannerIndex && !force) return;
 
         // Update thumbnail for the banner we're leaving
         await UpdateActiveBannerThumbnail();
@@ -671,11 +671,15 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
         _bannerTemplate.Banners.RemoveAt(index);
 
-        // Adjust active index
+        // Adjust active index: a banner removed before the active one shifts it down by one
+        if (index < _bannerTemplate.ActiveBannerIndex)
+            _bannerTemplate.ActiveBannerIndex--;
         if (_bannerTemplate.ActiveBannerIndex >= _bannerTemplate.Banners.Count)
             _bannerTemplate.ActiveBannerIndex = _bannerTemplate.Banners.Count - 1;
 
-        await SwitchBanner(_bannerTemplate.ActiveBannerIndex);
+        // The index can stay the same while the banner at it changed, so the document is rebuilt
+        // even then.
+        await SwitchBanner(_bannerTemplate.ActiveBannerIndex, force: true);
     }
 
     private void ToggleSyncEditing()

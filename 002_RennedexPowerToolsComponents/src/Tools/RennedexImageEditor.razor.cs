@@ -53,6 +53,10 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 	private Guid _activeTabId;
 	private bool _showFileMenu = false;
 	private bool _showImageMenu = false;
+	/// <summary>
+	/// Which of the view's Edit, Layer, View and Insert menus is open; null when none is.
+	/// </summary>
+	private string? _openMenu;
 	private bool _showExpandContractDialog = false;
 	private bool _showCloseTabConfirm = false;
 	/// <summary>
