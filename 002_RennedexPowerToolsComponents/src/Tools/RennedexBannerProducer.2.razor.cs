@@ -215,6 +215,9 @@ public partial class RennedexBannerProducer : RennedexResponsiveComponentBase, I
         {
             _jsInitialized = true;
             await _jsModule.InvokeVoidAsync("initProducer", _canvasRef, _overlayCanvasRef, 800, 600, _dotNetRef);
+            // A template passed as a parameter arrived before the module was there: load it now.
+            if (TemplateData is not null) await LoadTemplate(TemplateData);
+            else if (Template is not null) await LoadIsatDocument(Template);
         }
     }
 
@@ -282,10 +285,12 @@ public partial class RennedexBannerProducer : RennedexResponsiveComponentBase, I
         }
 
         _bannerTemplate = IsatSerializer.BuildBannerTemplate(isat);
-        // Undo entries hold banner indices from the previous template, so they are dropped along
-        // with the old states.
+        // Undo entries hold banner indices from the previous template, and the selection an object
+        // of its documents, so they are dropped along with the old states.
         _aiUndoStack.Clear();
         _showAiChatPanel = false;
+        _selectedObject = null;
+        _selectedObjectId = null;
 
         // Auto-select all banners on load.
         _bannerStates.Clear();

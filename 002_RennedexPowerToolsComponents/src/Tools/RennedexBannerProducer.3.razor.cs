@@ -182,7 +182,7 @@ public partial class RennedexBannerProducer : RennedexResponsiveComponentBase, I
                 }
                 else
                 {
-                    var zipItems = result.Select(b => new { Name = b.BannerName, Bytes = b.PngBytes }).ToArray();
+                    var zipItems = result.Select(b => new { Name = b.BannerName + ".png", Bytes = b.PngBytes }).ToArray();
                     await _jsModule.InvokeVoidAsync("downloadBannersAsZip", zipItems, "banners.zip");
                 }
             }
