@@ -551,9 +551,9 @@ public static class LandingPageTemplates
             ],
             SubComponents =
             [
-                CreateCarouselItem(0, "https://placehold.co/800x400/1a1a2e/e0e0e0?text=Slide+1", "Slide 1"),
-                CreateCarouselItem(1, "https://placehold.co/800x400/2d2d44/e0e0e0?text=Slide+2", "Slide 2"),
-                CreateCarouselItem(2, "https://placehold.co/800x400/3d3d5c/e0e0e0?text=Slide+3", "Slide 3")
+                CreateCarouselItem(0, Placeholder(800, 400, "1a1a2e", "e0e0e0", "Slide 1"), "Slide 1"),
+                CreateCarouselItem(1, Placeholder(800, 400, "2d2d44", "e0e0e0", "Slide 2"), "Slide 2"),
+                CreateCarouselItem(2, Placeholder(800, 400, "3d3d5c", "e0e0e0", "Slide 3"), "Slide 3")
             ]
         };
 
@@ -590,7 +590,7 @@ public static class LandingPageTemplates
         section.SubComponents.Add(grid);
 
         // Company logo image — 30%
-        var logo = CreateImageBlock(1, "https://placehold.co/220x120/ffffff/0b3d91?text=Logo", "Customer logo", "rennedex-lp-recruit-logo");
+        var logo = CreateImageBlock(1, Placeholder(220, 120, "ffffff", "0b3d91", "Logo"), "Customer logo", "rennedex-lp-recruit-logo");
         logo.ParentSubComponentId = grid.Id;
         logo.CellIndex = 0;
         section.SubComponents.Add(logo);
@@ -700,7 +700,7 @@ public static class LandingPageTemplates
         var grid = CreateGridBlock(0, "Company Layout", columns: 2, rows: 1, columnWidths: "30,70", cssClass: "rennedex-lp-recruit-company-grid");
         section.SubComponents.Add(grid);
 
-        var logo = CreateImageBlock(1, "https://placehold.co/220x120/eeeeee/333333?text=Logo", "Recruiting company logo", "rennedex-lp-recruit-company-logo");
+        var logo = CreateImageBlock(1, Placeholder(220, 120, "eeeeee", "333333", "Logo"), "Recruiting company logo", "rennedex-lp-recruit-company-logo");
         logo.ParentSubComponentId = grid.Id;
         logo.CellIndex = 0;
         section.SubComponents.Add(logo);
@@ -1138,6 +1138,11 @@ public static class LandingPageTemplates
         };
 
     // ── Component Palette ───────────────────────────────────────
+
+    /// <summary>A placeholder picture drawn as an inline SVG, so templates load nothing from the internet.</summary>
+    private static string Placeholder(int width, int height, string background, string foreground, string text) =>
+        $"data:image/svg+xml,%3Csvg xmlns='http://www.w3.org/2000/svg' width='{width}' height='{height}'%3E%3Crect width='100%25' height='100%25' fill='%23{background}'/%3E" +
+        $"%3Ctext x='50%25' y='50%25' fill='%23{foreground}' font-family='sans-serif' font-size='{height / 6}' text-anchor='middle' dominant-baseline='middle'%3E{Uri.EscapeDataString(text)}%3C/text%3E%3C/svg%3E";
 
     public static List<LandingPageComponentDescriptor> GetComponentPalette() =>
     [

@@ -370,6 +370,9 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
             builder.AddAttribute(46, "spellcheck", "false");
             builder.AddAttribute(47, "value", _htmlEditorContent);
             builder.AddAttribute(48, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnHtmlEditorInput));
+            // The browser already holds what was typed: without this the re-render after each
+            // keystroke writes the value back and the caret jumps to the end.
+            builder.SetUpdatesAttributeName("value");
             builder.AddAttribute(49, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnHtmlEditorClick));
             // The key includes _htmlEditorVersion, so when the version changes Blazor throws away
             // this textarea and builds a new one rather than patching the existing element.
@@ -440,6 +443,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         builder.AddAttribute(30, "spellcheck", "false");
         builder.AddAttribute(31, "value", _cssEditorContent);
         builder.AddAttribute(32, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, OnCssEditorInput));
+        builder.SetUpdatesAttributeName("value");
         // The key includes _cssEditorVersion, so when the version changes Blazor replaces this
         // textarea with a fresh element rather than patching the old one.
         builder.SetKey($"mob-css-{_cssEditorVersion}");

@@ -515,5 +515,41 @@ namespace Rennedex.PowerTools.Components.Tools
         // Image library picker
 
         private void CloseImageLibraryPicker() => _showImageLibraryPicker = false;
+
+        // View helpers
+
+        /// <summary>Device preview sizes: the page frame's max width (0 = the canvas width).</summary>
+        private static readonly (string Kind, string Label, int Px)[] _viewports =
+            [("responsive", "Responsive", 0), ("desktop", "Desktop 1280", 1280), ("tablet", "Tablet 768", 768), ("mobile", "Mobile 375", 375)];
+
+        /// <summary>An input's value as a number (invariant culture), 0 when it does not parse.</summary>
+        private static double Num(ChangeEventArgs e) =>
+            double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0;
+
+        /// <summary>One page-background edit, undoable like the slider tweaks.</summary>
+        private void EditBackground(Action<LandingPageBackgroundConfig> edit)
+        {
+            if (_doc.Background == null) return;
+            _bgBeforeEdit ??= _doc.Background.Clone();
+            edit(_doc.Background);
+            OnBackgroundPropertyChanged();
+        }
+
+        /// <summary>Inline style of a section on the canvas: padding (8 px steps), height, layout, colour and background image.</summary>
+        private string BuildSectionStyle(LandingPageSection s)
+        {
+            var bgImage = GetFieldValue(s, "bgImage");
+            var bgColor = GetFieldValue(s, "bgColor");
+            if (string.IsNullOrWhiteSpace(bgColor)) bgColor = s.BackgroundColor;
+            var style = $"padding:{s.PaddingVertical * 8}px {s.PaddingHorizontal * 8}px;";
+            if (s.StandardHeight > 0) style += $"min-height:{s.StandardHeight}px;";
+            if (!string.IsNullOrWhiteSpace(s.Display)) style += $"display:{s.Display};";
+            if (!string.IsNullOrWhiteSpace(s.JustifyContent)) style += $"justify-content:{s.JustifyContent};";
+            if (!string.IsNullOrWhiteSpace(bgColor)) style += $"background-color:{bgColor};";
+            if (!string.IsNullOrWhiteSpace(bgImage))
+                style += $"background-image:url('{bgImage}');background-size:{GetFieldValue(s, "bgSize")};" +
+                         $"background-repeat:{GetFieldValue(s, "bgRepeat")};background-position:{GetFieldValue(s, "bgPosition")};";
+            return style;
+        }
     }
 }

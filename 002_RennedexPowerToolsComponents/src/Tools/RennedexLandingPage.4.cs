@@ -410,8 +410,13 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         foreach (var s in tab.ExpandedSections) _expandedSections.Add(s);
         _pendingFieldCommand = tab.PendingFieldCommand;
 
-        if (ContentThemeIsolation && string.IsNullOrEmpty(_contentThemeCss))
+        // A tab that has not built its theme CSS yet (opened from a file, new or duplicated) builds it
+        // now, from the theme its page was saved or created with.
+        if (string.IsNullOrEmpty(_contentThemeCss))
+        {
+            if (!string.IsNullOrEmpty(_doc.ContentThemeId)) _activeContentTheme = _doc.ContentThemeId;
             RebuildContentThemeCss();
+        }
     }
 
     private void BeginTabRename(LandingPageTab tab)

@@ -493,7 +493,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
                 var scField = sc.Fields.FirstOrDefault(f => f.Key == fieldKey);
                 if (scField is not null)
                 {
-                    scField.Value = cleanHtml;
+                    _undoRedo.Execute(new LpChangeFieldValueCommand(sc.Id, fieldKey, scField.Label ?? fieldKey, scField.Value ?? "", cleanHtml), _doc);
                     NotifyDocumentChanged();
                 }
             }
@@ -505,7 +505,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         var field = section.Fields.FirstOrDefault(f => f.Key == fieldKey);
         if (field is not null)
         {
-            field.Value = cleanHtml;
+            _undoRedo.Execute(new LpChangeFieldValueCommand(section.Id, fieldKey, field.Label ?? fieldKey, field.Value ?? "", cleanHtml), _doc);
             NotifyDocumentChanged();
         }
     }

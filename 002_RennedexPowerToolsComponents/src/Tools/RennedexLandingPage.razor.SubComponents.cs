@@ -341,7 +341,9 @@ namespace Rennedex.PowerTools.Components.Tools
 						href = btnLinkUrl;
 					}
 
-					var renderedHref = Mode == LandingPageMode.Edit ? "javascript:void(0)" : href;
+					// The real link is rendered in every mode, so an export taken in Edit mode keeps it; the
+					// browser module stops link clicks on the canvas while editing.
+					var renderedHref = href;
 
 					builder.OpenElement(currentSeq++, "div");
 					builder.AddAttribute(currentSeq++, "data-subcomponent-id", btnSc.Id);
@@ -372,7 +374,7 @@ namespace Rennedex.PowerTools.Components.Tools
 					builder.AddAttribute(currentSeq++, nameof(RennedexButton.Mode), RennedexButtonMode.HttpLink);
 					builder.AddAttribute(currentSeq++, nameof(RennedexButton.Text), GetSubFieldValue(btnSc, "text"));
 					builder.AddAttribute(currentSeq++, nameof(RennedexButton.Href), renderedHref);
-					builder.AddAttribute(currentSeq++, nameof(RennedexButton.OpenInNewTab), openInNewTab && Mode != LandingPageMode.Edit);
+					builder.AddAttribute(currentSeq++, nameof(RennedexButton.OpenInNewTab), openInNewTab);
 					builder.AddAttribute(currentSeq++, nameof(RennedexButton.Variant), variant);
 					builder.AddAttribute(currentSeq++, nameof(RennedexButton.Size), size);
 					builder.AddAttribute(currentSeq++, nameof(RennedexButton.TextStyle), textStyle);

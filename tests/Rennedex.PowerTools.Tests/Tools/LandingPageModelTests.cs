@@ -11,14 +11,16 @@ using Microsoft.Extensions.Logging;
 using Rennedex.Ai.StandIn;
 using Rennedex.PowerTools.Ai;
 using Rennedex.PowerTools.Ai.Abstractions;
+using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Controls;
 using Rennedex.PowerTools.Components.Tools;
 using Rennedex.PowerTools.Components.Tools.Abstractions;
+using Rennedex.PowerTools.Services.Interfaces;
 
 namespace Rennedex.PowerTools.Tests.Tools;
 
 /// <summary>
-/// The landing page designer has no markup yet (issue 19), so its handlers are reached by name on the real component,
+/// The landing page designer's handlers are reached by name on the real component,
 /// with the services AddBlazorPowerTools registers, the stand-in AI vendors and a stand-in browser module.
 /// </summary>
 public class LandingPageModelTests : BunitContext
@@ -30,6 +32,8 @@ public class LandingPageModelTests : BunitContext
         JSInterop.Mode = JSRuntimeMode.Loose;
         Services.AddBlazorPowerTools();
         Services.AddScoped(_ => new HttpClient()); // in place of bunit's placeholder, which AddBlazorPowerTools leaves standing
+        // The view's input controls use it; a given instance is not disposed by the container (it only disposes asynchronously).
+        Services.AddSingleton<IJavascriptService>(new RennedexJavascriptService(JSInterop.JSRuntime));
         Services.AddRennedexAi(o => o.UseProviderFor("Claude", AiCapability.Text).Services.AddStandInAiVendors());
         _js = JSInterop.SetupModule("./_content/Rennedex.PowerTools.Blazor/js/rennedexLandingPage.js");
     }
