@@ -21,13 +21,13 @@
 // the pointer, or OnObjectDeselected() when there is none; a double click on a text calls OnTextDoubleClick(id).
 
 import { compositeLayers, downloadBlob } from './rennedexImageEditor.js';
+import { loadJsZip } from './rennedexImageLibrary.js';
 
 export {
     uploadImage, uploadImageFromBase64, getImageAsBase64, loadWebFont,
     renderBannerThumbnail, exportBannerAsPng, downloadBlob
 } from './rennedexImageEditor.js';
 
-const here = new URL('.', import.meta.url);
 const producers = new Map();   // main canvas -> { overlay, dotNetRef, objects, w, h, listeners }
 
 export function initProducer(canvas, overlay, w, h, dotNetRef) {
@@ -123,18 +123,6 @@ function hitTest(st, e) {
         if (Math.abs(lx) <= Math.abs(o.width) / 2 && Math.abs(ly) <= Math.abs(o.height) / 2) return o;
     }
     return null;
-}
-
-let jszip;
-function loadJsZip() {
-    jszip ??= new Promise((resolve, reject) => {
-        const script = document.createElement('script');
-        script.src = new URL('../lib/jszip/jszip.min.js', here).href;
-        script.onload = () => resolve(window.JSZip);
-        script.onerror = () => reject(new Error('jszip did not load'));
-        document.head.appendChild(script);
-    });
-    return jszip;
 }
 
 export async function downloadBannersAsZip(entries, zipName) {

@@ -57,7 +57,8 @@ export async function downloadImage(url, fileName) {
 }
 
 let jszip;
-function loadJsZip() {
+// JSZip from npm (lib/jszip), loaded once; the banner producer uses it too.
+export function loadJsZip() {
     jszip ??= new Promise((resolve, reject) => {
         const script = document.createElement('script');
         script.src = new URL('../lib/jszip/jszip.min.js', here).href;
