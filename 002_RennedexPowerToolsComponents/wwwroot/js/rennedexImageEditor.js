@@ -1454,7 +1454,8 @@ function drawSelectionMarks(ctx, st, layers) {
                 ctx.fillStyle = '#fff'; ctx.fill(); ctx.stroke();
             };
             const st2 = String(o.shapeType || '').toLowerCase();
-            if (o.type === 'shape' && (st2 === 'triangle' || st2 === 'diamond')) {
+            // Shapes resize by their top-left and bottom-right corners (handles 9 and 10 in the C#).
+            if (o.type === 'shape' && ['triangle', 'diamond', 'rectangle', 'ellipse'].includes(st2)) {
                 box(s.x, s.y); box(s.x + s.width, s.y + s.height);
             } else if (mode === 'transform') {
                 for (const [px, py] of handlePoints(s)) box(px, py);
