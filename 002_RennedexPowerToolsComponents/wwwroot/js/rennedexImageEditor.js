@@ -25,6 +25,8 @@
 //
 // All coordinates are canvas pixels. Objects rotate about their centre (degrees).
 
+import { saveBlob } from './rennedexImageLibrary.js';
+
 export const images = new Map();      // id -> canvas with the decoded pixels (masks too, white = shown)
 const editors = new Map();            // main canvas -> editor state
 let fontsBase = null;                 // absolute URL of the web-font stand-in, set by init
@@ -1982,15 +1984,7 @@ export function exportBannerAsPng(canvas, layers, w, h, background) {
 }
 
 export function downloadBlob(bytes, fileName, mime) {
-    const blob = new Blob([bytes], { type: mime || 'application/octet-stream' });
-    const url = URL.createObjectURL(blob);
-    const a = document.createElement('a');
-    a.href = url;
-    a.download = fileName || 'download';
-    document.body.appendChild(a);
-    a.click();
-    a.remove();
-    setTimeout(() => URL.revokeObjectURL(url), 10000);
+    saveBlob(new Blob([bytes], { type: mime || 'application/octet-stream' }), fileName);
 }
 
 let fileHandle = null;    // File System Access handle from the last Save As

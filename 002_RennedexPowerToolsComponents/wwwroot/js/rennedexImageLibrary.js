@@ -3,7 +3,7 @@
 // attachPreviewSplitter(el): dragging the splitter sets --isa-il-preview-w (the preview panel's width) on its parent
 //   and marks it .rennedex-il-preview-splitter-active meanwhile; the preview sits right of it, so dragging left widens.
 // downloadImage(url, fileName); downloadAsZip([{url, fileName}], zipName) (JSZip, served locally);
-// fetchImageAsBytes(url) → Uint8Array (.NET byte[]).
+// fetchImageAsBytes(url) → Uint8Array (.NET byte[]). Shared with the other modules: saveBlob(blob, fileName), loadJsZip().
 
 const here = new URL('.', import.meta.url);
 
@@ -35,11 +35,12 @@ export function attachPreviewSplitter(splitter) {
     });
 }
 
-function save(blob, fileName) {
+// Saves a blob as a download; the editor, the banner producer and the landing page use it too.
+export function saveBlob(blob, fileName) {
     const url = URL.createObjectURL(blob);
     const a = document.createElement('a');
     a.href = url;
-    a.download = fileName;
+    a.download = fileName || 'download';
     document.body.appendChild(a);
     a.click();
     a.remove();
@@ -53,7 +54,7 @@ async function fetchBlob(url) {
 }
 
 export async function downloadImage(url, fileName) {
-    save(await fetchBlob(url), fileName);
+    saveBlob(await fetchBlob(url), fileName);
 }
 
 let jszip;
@@ -73,7 +74,7 @@ export async function downloadAsZip(entries, zipName) {
     const JSZip = await loadJsZip();
     const zip = new JSZip();
     for (const { url, fileName } of entries) zip.file(fileName, await fetchBlob(url));
-    save(await zip.generateAsync({ type: 'blob' }), zipName);
+    saveBlob(await zip.generateAsync({ type: 'blob' }), zipName);
 }
 
 export async function fetchImageAsBytes(url) {

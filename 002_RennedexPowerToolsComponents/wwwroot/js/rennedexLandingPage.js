@@ -35,6 +35,8 @@
 // waitForRender, capturePopupContent, exportFullHtml, buildGdprModule, downloadHtml, downloadText,
 // downloadIsal, downloadBytesBase64.
 
+import { saveBlob } from './rennedexImageLibrary.js';
+
 const editors = new Map();
 
 const CHROME = '.rennedex-lp-drag-handle, .rennedex-lp-object-toolbar, .rennedex-lp-format-toolbar, '
@@ -1475,33 +1477,21 @@ export function buildGdprModule(snapshot, themeCss) {
 
 // ── Downloads ───────────────────────────────────────────────────────────
 
-function download(blob, fileName) {
-    const url = URL.createObjectURL(blob);
-    const a = document.createElement('a');
-    a.href = url;
-    a.download = fileName || 'download';
-    a.style.display = 'none';
-    document.body.appendChild(a);
-    a.click();
-    a.remove();
-    setTimeout(() => URL.revokeObjectURL(url), 2000);
-}
-
 export function downloadHtml(html, fileName) {
-    download(new Blob([html], { type: 'text/html;charset=utf-8' }), fileName);
+    saveBlob(new Blob([html], { type: 'text/html;charset=utf-8' }), fileName);
 }
 
 export function downloadText(text, fileName, mime) {
-    download(new Blob([text], { type: mime || 'text/plain;charset=utf-8' }), fileName);
+    saveBlob(new Blob([text], { type: mime || 'text/plain;charset=utf-8' }), fileName);
 }
 
 export function downloadIsal(json, fileName) {
-    download(new Blob([json], { type: 'application/json;charset=utf-8' }), fileName);
+    saveBlob(new Blob([json], { type: 'application/json;charset=utf-8' }), fileName);
 }
 
 export function downloadBytesBase64(base64, fileName, mime) {
     const bin = atob(base64 || '');
     const bytes = new Uint8Array(bin.length);
     for (let i = 0; i < bin.length; i++) bytes[i] = bin.charCodeAt(i);
-    download(new Blob([bytes], { type: mime || 'application/octet-stream' }), fileName);
+    saveBlob(new Blob([bytes], { type: mime || 'application/octet-stream' }), fileName);
 }
