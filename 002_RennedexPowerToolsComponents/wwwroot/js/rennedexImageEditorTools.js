@@ -20,6 +20,7 @@
 
 import * as editor from './rennedexImageEditor.js';
 import { images, newCanvas, drawObjects, compositeLayers, canvasToBase64 } from './rennedexImageEditor.js';
+import { drawBackgroundStyle, mulberry32 } from './elements/background.js';
 
 // ── Small helpers ───────────────────────────────────────────────────────
 
@@ -971,16 +972,6 @@ export function renderMaskThumbnail(id, tw, th) {
 const presets = new Map(); // layer id -> instance
 const pendingInits = new Map(); // layer id -> animation frame of a retried init
 
-function mulberry32(seed) {
-    let a = seed >>> 0;
-    return () => {
-        a = (a + 0x6D2B79F5) >>> 0;
-        let t = Math.imul(a ^ (a >>> 15), a | 1);
-        t ^= t + Math.imul(t ^ (t >>> 7), t | 61);
-        return ((t ^ (t >>> 14)) >>> 0) / 4294967296;
-    };
-}
-
 // Per-instance random values, rebuilt when the count or seed changes.
 function randoms(inst, key, count, seed) {
     const k = key + ':' + count + ':' + seed;
@@ -1009,80 +1000,17 @@ function presetCanvas(inst) {
     return inst.canvas.getContext('2d');
 }
 
+// The <rennedex-background> element's painters, over the preset's background colour.
 function drawBackground(ctx, w, h, o, t, inst) {
     const colors = Array.isArray(o.colors) && o.colors.length ? o.colors : ['rgba(100, 150, 255, 0.6)'];
-    const speed = num(o.speed, 1), scale = Math.max(0.1, num(o.scale, 1)), inten = Math.max(0, num(o.intensity, 1));
-    const seed = num(o.seed, 0), tt = t * speed, rnd = mulberry32(seed + 1);
+    const seed = Math.trunc(num(o.seed, 0));
+    if (inst.bgSeed !== seed) inst.bgRand = Array.from({ length: 400 }, mulberry32(inst.bgSeed = seed));
     ctx.fillStyle = o.backgroundColor || '#1a1a2e';
     ctx.fillRect(0, 0, w, h);
-    const style = String(o.style || 'waves').toLowerCase();
-    if (style === 'gradient') {
-        const a = tt * 0.2 + rnd() * Math.PI * 2, r = Math.hypot(w, h) / 2;
-        const g = ctx.createLinearGradient(w / 2 - Math.cos(a) * r, h / 2 - Math.sin(a) * r, w / 2 + Math.cos(a) * r, h / 2 + Math.sin(a) * r);
-        colors.forEach((c, i) => g.addColorStop(colors.length > 1 ? i / (colors.length - 1) : 0, c));
-        ctx.fillStyle = g;
-        ctx.fillRect(0, 0, w, h);
-    } else if (style === 'noise') {
-        // Low-resolution value noise, scaled up smoothly.
-        const gw = Math.max(2, Math.round(12 / scale)), gh = Math.max(2, Math.round(gw * h / w)), sm = newCanvas(gw, gh), sctx = sm.getContext('2d');
-        const cells = randoms(inst, 'noise', (gw + 1) * (gh + 1) * colors.length, seed + 7);
-        for (let ci = 0; ci < colors.length; ci++) {
-            for (let y = 0; y < gh; y++) for (let x = 0; x < gw; x++) {
-                const r4 = cells[(ci * (gh + 1) + y) * (gw + 1) + x];
-                const a = clamp((0.5 + 0.5 * Math.sin(tt * (0.3 + r4[1]) + r4[0] * 6.283)) * inten * r4[2], 0, 1);
-                sctx.globalAlpha = a;
-                sctx.fillStyle = colors[ci];
-                sctx.fillRect(x, y, 1, 1);
-            }
-        }
-        ctx.imageSmoothingEnabled = true;
-        ctx.drawImage(sm, 0, 0, w, h);
-    } else if (style === 'circles' || style === 'bubbles' || style === 'bokeh' || style === 'snow') {
-        const count = Math.round(clamp(30 * inten, 3, 150)), list = randoms(inst, style, count, seed + 3);
-        list.forEach((r4, i) => {
-            const rad = (style === 'snow' ? 2 + r4[2] * 3 : 10 + r4[2] * 50) * scale;
-            const vy = (style === 'snow' ? 30 : -20) * (0.5 + r4[3]);
-            const y = (((r4[1] * (h + 2 * rad) + vy * tt) % (h + 2 * rad)) + h + 2 * rad) % (h + 2 * rad) - rad;
-            const x = r4[0] * w + Math.sin(tt * 0.5 + i) * 15 * scale;
-            ctx.globalAlpha = style === 'snow' ? 0.8 : 0.35 + 0.4 * r4[3];
-            ctx.fillStyle = style === 'snow' ? '#ffffff' : colors[i % colors.length];
-            ctx.beginPath();
-            ctx.arc(x, y, rad, 0, Math.PI * 2);
-            if (style === 'circles') { ctx.lineWidth = 2; ctx.strokeStyle = ctx.fillStyle; ctx.stroke(); } else ctx.fill();
-        });
-        ctx.globalAlpha = 1;
-    } else if (style === 'aurora') {
-        ctx.save();
-        ctx.filter = `blur(${Math.round(Math.max(w, h) / 30)}px)`;
-        colors.forEach((c, i) => {
-            ctx.strokeStyle = c;
-            ctx.lineWidth = h * 0.18 * scale;
-            ctx.globalAlpha = clamp(0.5 * inten, 0, 1);
-            ctx.beginPath();
-            for (let x = -20; x <= w + 20; x += 10) {
-                const y = h * (0.25 + 0.15 * i) + Math.sin(x / (w * 0.25 * scale) + tt * 0.6 + i * 1.7) * h * 0.08 + Math.sin(x / (w * 0.11) - tt * 0.4 + i) * h * 0.03;
-                if (x === -20) ctx.moveTo(x, y); else ctx.lineTo(x, y);
-            }
-            ctx.stroke();
-        });
-        ctx.restore();
-    } else {
-        // waves: one filled sine band per colour.
-        colors.forEach((c, i) => {
-            const base = h * (0.35 + 0.5 * (i + 1) / (colors.length + 1)), amp = h * 0.07 * inten, len = w * 0.5 * scale;
-            const ph = i * 2.1 + seed;
-            ctx.fillStyle = c;
-            ctx.beginPath();
-            ctx.moveTo(0, h);
-            for (let x = 0; x <= w + 8; x += 8) {
-                ctx.lineTo(x, base + Math.sin((x / len) * Math.PI * 2 + tt * (0.8 + 0.3 * i) + ph) * amp
-                    + Math.sin((x / len) * Math.PI * 5 - tt * 0.7 + ph) * amp * 0.25);
-            }
-            ctx.lineTo(w, h);
-            ctx.closePath();
-            ctx.fill();
-        });
-    }
+    drawBackgroundStyle(ctx, w, h, t * num(o.speed, 1), String(o.style || 'waves').toLowerCase(), {
+        colors, color: (i) => colors[i % colors.length], scale: Math.max(0.1, num(o.scale, 1)), r: inst.bgRand,
+        seed, intensity: Math.max(0, num(o.intensity, 1)), base: false,
+    });
 }
 
 // Expanding rings; with a content image (setPresetContentImage, the main canvas) the picture

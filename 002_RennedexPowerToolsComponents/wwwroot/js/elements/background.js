@@ -28,7 +28,7 @@ const ATTRS = {
 const DEFAULT_COLORS = ['#6366f1', '#ec4899', '#22d3ee'];
 const ACTIVE = 'canvas2d';
 
-function mulberry32(seed) {
+export function mulberry32(seed) {
     let a = seed >>> 0;
     return () => {
         a = (a + 0x6D2B79F5) >>> 0;
@@ -163,6 +163,13 @@ const STYLES = {
         }
     },
 };
+
+// Draws frame t of a style; the image editor's background preset layers paint with it too.
+export function drawBackgroundStyle(ctx, w, h, t, style, o) {
+    ctx.save();
+    (STYLES[style] || STYLES.circles)(ctx, w, h, t, o);
+    ctx.restore();
+}
 
 export default class RennedexBackground extends HTMLElement {
     static get observedAttributes() {
@@ -353,8 +360,6 @@ export default class RennedexBackground extends HTMLElement {
             colors, color: (i) => colors[i % colors.length], scale: c.scale > 0 ? c.scale : 1, r: this._rand,
             seed: c.seed, intensity: c.intensity, base: !c.backgroundColor && !c.imageSrc,
         };
-        ctx.save();
-        (STYLES[c.style] || STYLES.circles)(ctx, w, h, this._t, o);
-        ctx.restore();
+        drawBackgroundStyle(ctx, w, h, this._t, c.style, o);
     }
 }
