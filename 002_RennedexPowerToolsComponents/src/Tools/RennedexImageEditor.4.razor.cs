@@ -603,19 +603,28 @@ namespace Rennedex.PowerTools.Components.Tools
             {
                 doc.CanvasWidth = w;
                 doc.CanvasHeight = h;
-                foreach (var layer in doc.Layers)
+                ShiftAllObjects(doc, dx, dy);
+                foreach (var layer in doc.Layers.Where(l => l.HasMask))
                 {
-                    if (layer.HasMask) { layer.MaskOffsetX += dx; layer.MaskOffsetY += dy; }
-                    foreach (var obj in layer.Objects)
-                    {
-                        obj.X += dx;
-                        obj.Y += dy;
-                        // Path points are absolute, as in ApplyResize.
-                        if (obj is PathObject path)
-                            path.Points = path.Points.Select(p => new PathPoint(p.X + dx, p.Y + dy)).ToList();
-                    }
+                    layer.MaskOffsetX += dx;
+                    layer.MaskOffsetY += dy;
                 }
             }
+        }
+
+        /// <summary>Moves every object of every layer by (dx, dy), as a canvas crop or resize needs.</summary>
+        private static void ShiftAllObjects(EditorDocument doc, double dx, double dy)
+        {
+            foreach (var layer in doc.Layers)
+                foreach (var obj in layer.Objects)
+                {
+                    obj.X += dx;
+                    obj.Y += dy;
+                    // Path points are positioned on their own, so they get the same shift as
+                    // the object's X and Y.
+                    if (obj is PathObject path)
+                        path.Points = path.Points.Select(p => new PathPoint(p.X + dx, p.Y + dy)).ToList();
+                }
         }
 
         private void StartLasso(double x, double y)

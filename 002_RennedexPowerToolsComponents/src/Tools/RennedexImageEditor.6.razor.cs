@@ -404,18 +404,7 @@ namespace Rennedex.PowerTools.Components.Tools
 
             // Shift all objects based on anchor
             if (Math.Abs(offsetX) > 0.001 || Math.Abs(offsetY) > 0.001)
-            {
-                foreach (var layer in _doc.Layers)
-                    foreach (var obj in layer.Objects)
-                    {
-                        obj.X += offsetX;
-                        obj.Y += offsetY;
-                        // Path points are positioned on their own, so they get the same shift as
-                        // the object's X and Y.
-                        if (obj is PathObject path)
-                            path.Points = path.Points.Select(p => new PathPoint(p.X + offsetX, p.Y + offsetY)).ToList();
-                    }
-            }
+                ShiftAllObjects(_doc, offsetX, offsetY);
 
             // Resize JS canvases
             var js = await GetJsModule();
