@@ -21,8 +21,8 @@ public class MapTests : BunitContext
 
     private static object?[] Args(BunitJSModuleInterop module, string identifier) => module.Invocations[identifier].Last().Arguments.ToArray();
 
-    /// <summary>Plans a result of one of a component's private payload types, given as JSON.</summary>
-    private static void Returns(BunitJSModuleInterop module, string identifier, Type type, string json)
+    /// <summary>Plans a result of one of a component's private payload types, given as JSON (the editor and terminal tests use it too).</summary>
+    internal static void Returns(BunitJSModuleInterop module, string identifier, Type type, string json)
     {
         var setup = typeof(BunitJSInteropSetupExtensions).GetMethods()
             .Single(m => m.Name == "Setup" && m.GetParameters().Select(p => p.ParameterType).SequenceEqual([typeof(BunitJSInterop), typeof(string), typeof(InvocationMatcher)]));

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components;
 using Rennedex.PowerTools.Ai;
 using Rennedex.PowerTools.Ai.Abstractions;
 using Rennedex.PowerTools.Components.Tools;
+using Rennedex.PowerTools.Tests.Controls;
 
 namespace Rennedex.PowerTools.Tests.Tools;
 
@@ -26,16 +27,18 @@ public class EditorModelTests : BunitContext
 
     private (IRenderedComponent<RennedexImageEditor>, BunitJSModuleInterop) RenderEditor()
     {
-        var js = JSInterop.SetupModule(Js + "rennedexImageEditor.js");
-        // getFileState answers a private record; the editor reads it on its first render.
-        var fileState = typeof(RennedexImageEditor).GetNestedType("FileStateResult", BindingFlags.NonPublic)!;
-        var setup = typeof(BunitJSInterop).Assembly.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static))
-            .Single(m => m.Name == "Setup" && m.IsGenericMethod
-                && m.GetParameters().Select(p => p.ParameterType).SequenceEqual([typeof(BunitJSInterop), typeof(string), typeof(object[])]));
-        var handler = setup.MakeGenericMethod(fileState).Invoke(null, [js, "getFileState", Array.Empty<object>()])!;
-        handler.GetType().GetMethod("SetResult")!.Invoke(handler, [Activator.CreateInstance(fileState, false, "", false)]);
+        var js = SetupEditorModule(JSInterop);
         js.Setup<string?>("mergeLayers", _ => true).SetResult("merged");
         return (Render<RennedexImageEditor>(), js);
+    }
+
+    /// <summary>The editor's module, answering getFileState (a private record the editor reads on its first render).</summary>
+    internal static BunitJSModuleInterop SetupEditorModule(BunitJSInterop interop)
+    {
+        var js = interop.SetupModule(Js + "rennedexImageEditor.js");
+        MapTests.Returns(js, "getFileState", typeof(RennedexImageEditor).GetNestedType("FileStateResult", BindingFlags.NonPublic)!,
+            """{"hasHandle":false,"fileName":"","hasFileSystemAccess":false}""");
+        return js;
     }
 
     private static string Sig(EditorDocument d) => string.Join(" | ", d.Layers.Select(l =>

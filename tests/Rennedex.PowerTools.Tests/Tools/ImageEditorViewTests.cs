@@ -26,14 +26,7 @@ public class ImageEditorViewTests : BunitContext
 
     private IRenderedComponent<RennedexImageEditor> RenderEditor(EditorMode mode = EditorMode.PhotoEditor)
     {
-        _js = JSInterop.SetupModule("./_content/Rennedex.PowerTools.Blazor/js/rennedexImageEditor.js");
-        // getFileState answers a private record, read on the first render.
-        var fileState = typeof(RennedexImageEditor).GetNestedType("FileStateResult", BindingFlags.NonPublic)!;
-        var setup = typeof(BunitJSInterop).Assembly.GetTypes().SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static))
-            .Single(m => m.Name == "Setup" && m.IsGenericMethod
-                && m.GetParameters().Select(p => p.ParameterType).SequenceEqual([typeof(BunitJSInterop), typeof(string), typeof(object[])]));
-        var handler = setup.MakeGenericMethod(fileState).Invoke(null, [_js, "getFileState", Array.Empty<object>()])!;
-        handler.GetType().GetMethod("SetResult")!.Invoke(handler, [Activator.CreateInstance(fileState, false, "", false)]);
+        _js = EditorModelTests.SetupEditorModule(JSInterop);
         return Render<RennedexImageEditor>(p => p.Add(e => e.EditorMode, mode));
     }
 

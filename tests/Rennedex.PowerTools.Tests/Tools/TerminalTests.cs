@@ -22,12 +22,8 @@ public sealed class TerminalTests : BunitContext
     /// <summary>createTerminal answers with the component's private TerminalSize record.</summary>
     internal static void ReturnTerminalSize(BunitJSModuleInterop module, int cols, int rows)
     {
-        var sizeType = typeof(RennedexTerminalClient).GetNestedType("TerminalSize", BindingFlags.NonPublic)!;
-        var setup = typeof(BunitJSInteropSetupExtensions).GetMethods()
-            .Single(m => m.Name == "Setup" && m.GetParameters().Select(p => p.ParameterType).SequenceEqual([typeof(BunitJSInterop), typeof(string), typeof(InvocationMatcher)]))
-            .MakeGenericMethod(sizeType);
-        var handler = setup.Invoke(null, [module, "createTerminal", (InvocationMatcher)(_ => true)])!;
-        handler.GetType().GetMethod("SetResult")!.Invoke(handler, [Activator.CreateInstance(sizeType, cols, rows)]);
+        Controls.MapTests.Returns(module, "createTerminal", typeof(RennedexTerminalClient).GetNestedType("TerminalSize", BindingFlags.NonPublic)!,
+            $$"""{"cols":{{cols}},"rows":{{rows}}}""");
     }
 
     internal static string Output(BunitJSModuleInterop module, string containerId) =>
