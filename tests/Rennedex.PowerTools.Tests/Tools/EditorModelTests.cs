@@ -19,10 +19,10 @@ public class EditorModelTests : BunitContext
         Services.AddRennedexAi(_ => { });
     }
 
-    // ── helpers: the components have no view yet, so their handlers are reached by name ──
-    private static T Get<T>(object o, string field) =>
+    // ── helpers: private fields and handlers are reached by name (ImageEditorViewTests uses them too) ──
+    internal static T Get<T>(object o, string field) =>
         (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
-    private static Task Call<T>(IRenderedComponent<T> cut, string method, params object[] args) where T : IComponent =>
+    internal static Task Call<T>(IRenderedComponent<T> cut, string method, params object[] args) where T : IComponent =>
         cut.InvokeAsync(() => (Task)typeof(T).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(cut.Instance, args)!);
 
     private (IRenderedComponent<RennedexImageEditor>, BunitJSModuleInterop) RenderEditor()

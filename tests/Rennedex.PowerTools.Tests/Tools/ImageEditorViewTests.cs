@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Components;
 using Rennedex.PowerTools.Ai;
 using Rennedex.PowerTools.Components.Common;
 using Rennedex.PowerTools.Components.Tools;
+using static Rennedex.PowerTools.Tests.Tools.EditorModelTests;
 
 namespace Rennedex.PowerTools.Tests.Tools;
 
@@ -17,12 +18,8 @@ public class ImageEditorViewTests : BunitContext
         Services.AddRennedexAi(_ => { });
     }
 
-    private static T Get<T>(object o, string field) =>
-        (T)o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(o)!;
     private static void Set(object o, string field, object? value) =>
         o.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(o, value);
-    private static Task Call(IRenderedComponent<RennedexImageEditor> cut, string method, params object[] args) =>
-        cut.InvokeAsync(() => (Task)typeof(RennedexImageEditor).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(cut.Instance, args)!);
 
     private IRenderedComponent<RennedexImageEditor> RenderEditor(EditorMode mode = EditorMode.PhotoEditor)
     {
