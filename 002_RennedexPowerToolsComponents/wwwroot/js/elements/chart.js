@@ -9,6 +9,8 @@
 // Events (bubbles:false): rennedex:element-hover {elementId, seriesName, label, value} once per bar
 //   entered, rennedex:hover-end {} when the pointer leaves all bars, rennedex:element-click (same detail).
 
+import { upgradeProp } from './calendar.js';
+
 const DEFAULT_COLORS = ['#0d6efd', '#fd7e14', '#198754', '#dc3545', '#6f42c1', '#20c997', '#ffc107', '#d63384'];
 const DASHES = { Solid: [], Dashed: [6, 4], Dotted: [1, 3] };
 const ANIMATION_MS = 450;
@@ -66,11 +68,7 @@ export default class RennedexChart extends HTMLElement {
     }
 
     connectedCallback() {
-        if (Object.prototype.hasOwnProperty.call(this, 'spec')) {
-            const value = this.spec;
-            delete this.spec;
-            this.spec = value;
-        }
+        upgradeProp(this, 'spec');
         if (!this._tooltip) {
             this._titleProbe = document.createElement('span');
             this._titleProbe.className = 'rennedex-chart-title';

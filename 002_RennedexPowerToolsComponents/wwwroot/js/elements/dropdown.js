@@ -7,6 +7,8 @@
 // Events: rennedex:change {value} when the user picks another item (click, or Up/Down + Enter).
 // Blazor renders nothing inside the element, so it owns its children.
 
+import { upgradeProp } from './calendar.js';
+
 export default class RennedexDropdown extends HTMLElement {
     static get observedAttributes() {
         return ['placeholder', 'filterable', 'min-filter-length', 'disabled', 'css-class', 'force-open',
@@ -38,14 +40,8 @@ export default class RennedexDropdown extends HTMLElement {
     }
 
     connectedCallback() {
-        // A property assigned before the element was upgraded shadows the accessor; re-apply it.
-        for (const key of ['items', 'value']) {
-            if (Object.prototype.hasOwnProperty.call(this, key)) {
-                const v = this[key];
-                delete this[key];
-                this[key] = v;
-            }
-        }
+        upgradeProp(this, 'items');
+        upgradeProp(this, 'value');
         if (!this._trigger) this._build();
         this._render();
         this._renderList();

@@ -15,6 +15,8 @@
 //   downloadDataUrl(url, name), getSnapshotDataUrl() → PNG data URL of the pixels the canvas shows
 //   (the selection outline lies on an overlay and is not part of it).
 
+import { upgradeProp } from './calendar.js';
+
 const SVG_NS = 'http://www.w3.org/2000/svg';
 // Four corner brackets; currentColor follows the button's text colour.
 const FULLSCREEN_ICON = '<svg viewBox="0 0 16 16" width="16" height="16" aria-hidden="true" fill="none" '
@@ -66,12 +68,7 @@ export default class RennedexImageAnalysis extends HTMLElement {
         document.addEventListener('keydown', this._onKeyDown);
         this._applySize();
         if (this.hasAttribute('full-screen')) this._setFullscreen(true);
-        // A value assigned before the element was upgraded shadows the setter; apply it again.
-        if (Object.prototype.hasOwnProperty.call(this, 'analysis')) {
-            const value = this.analysis;
-            delete this.analysis;
-            this.analysis = value;
-        }
+        upgradeProp(this, 'analysis');
     }
 
     disconnectedCallback() {
