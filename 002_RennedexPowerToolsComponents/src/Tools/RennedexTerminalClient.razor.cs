@@ -1471,7 +1471,7 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             // `script` gets no window size of its own; give its PTY the terminal's.
             if (OperatingSystem.IsLinux())
             {
-                _ = Task.Run(() => RennedexTerminalHub.SetPtySize(process, cols, rows), ct);
+                RennedexTerminalHub.SetPtySize(process, cols, rows);
             }
 
             // Stream stdout to xterm.js
@@ -2530,7 +2530,7 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             else if (session.Process != null && OperatingSystem.IsLinux())
             {
                 var process = session.Process;
-                _ = Task.Run(() => RennedexTerminalHub.SetPtySize(process, cols, rows));
+                RennedexTerminalHub.SetPtySize(process, cols, rows);
             }
         }
         else

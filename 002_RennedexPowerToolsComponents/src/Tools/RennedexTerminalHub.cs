@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Microsoft.AspNetCore.SignalR;
 
@@ -19,6 +20,9 @@ public class RennedexTerminalHub : Hub
     private const int DefaultCols = 80, DefaultRows = 24;
 
     private static readonly ConcurrentDictionary<string, ConcurrentDictionary<string, HubSession>> _sessions = new();
+
+    /// <summary>The size last asked for per `script` process, for <see cref="SetPtySize"/>.</summary>
+    private static readonly ConditionalWeakTable<Process, StrongBox<(int Cols, int Rows)>> _ptySizes = new();
 
     public bool GetServerIsWindows() => OperatingSystem.IsWindows();
 
@@ -76,7 +80,7 @@ public class RennedexTerminalHub : Hub
         if (session.ConPty is not null)
             session.ConPty.Resize(cols, rows);
         else if (OperatingSystem.IsLinux())
-            _ = Task.Run(() => ApplyTtySize(session));
+            ApplyTtySize(session);
     }
 
     public void DestroySession(string sessionId)
@@ -161,7 +165,7 @@ public class RennedexTerminalHub : Hub
         Pump(process.StandardOutput.BaseStream, send, ct);
         Pump(process.StandardError.BaseStream, send, ct);
         if (OperatingSystem.IsLinux())
-            _ = Task.Run(() => ApplyTtySize(session), ct);
+            ApplyTtySize(session);
     }
 
     private static void Pump(Stream stream, Func<string, Task> send, CancellationToken ct) => _ = Task.Run(async () =>
@@ -191,23 +195,32 @@ public class RennedexTerminalHub : Hub
     /// <summary>
     /// `script` holds the PTY's master side; its child, the shell, has the terminal device.
     /// Setting the size there makes the kernel signal SIGWINCH to whatever runs in the foreground.
-    /// Linux only; the shell may still be starting, so it is looked for for up to two seconds.
+    /// Linux only; the shell may still be starting, so it is looked for in the background for up to
+    /// two seconds. The start's search and a resize's may overlap: each sets the size asked for last.
     /// </summary>
     internal static void SetPtySize(Process script, int cols, int rows)
     {
-        for (var attempt = 0; attempt < 20; attempt++)
+        var wanted = _ptySizes.GetOrCreateValue(script);
+        lock (wanted) wanted.Value = (cols, rows);
+        _ = Task.Run(() =>
         {
-            var children = $"/proc/{script.Id}/task/{script.Id}/children";
-            var shellPid = File.Exists(children) ? File.ReadAllText(children).Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() : null;
-            var tty = shellPid is null ? null : new FileInfo($"/proc/{shellPid}/fd/0").LinkTarget;
-            if (tty is not null && tty.StartsWith("/dev/pts/", StringComparison.Ordinal))
+            for (var attempt = 0; attempt < 20; attempt++)
             {
-                using var stty = Process.Start("stty", ["-F", tty, "cols", cols.ToString(), "rows", rows.ToString()]);
-                stty.WaitForExit(2000);
-                return;
+                var children = $"/proc/{script.Id}/task/{script.Id}/children";
+                var shellPid = File.Exists(children) ? File.ReadAllText(children).Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() : null;
+                var tty = shellPid is null ? null : new FileInfo($"/proc/{shellPid}/fd/0").LinkTarget;
+                if (tty is not null && tty.StartsWith("/dev/pts/", StringComparison.Ordinal))
+                {
+                    lock (wanted)
+                    {
+                        using var stty = Process.Start("stty", ["-F", tty, "cols", wanted.Value.Cols.ToString(), "rows", wanted.Value.Rows.ToString()]);
+                        stty.WaitForExit(2000);
+                    }
+                    return;
+                }
+                Thread.Sleep(100);
             }
-            Thread.Sleep(100);
-        }
+        });
     }
 
     /// <summary>A shell the hub offers; the client reads the Value and Label properties.</summary>

@@ -293,7 +293,7 @@ public class LandingPageModelTests : BunitContext
         await Call(cut, "OnBackgroundEnabledChanged", true);
         await Call(cut, "OnBgSpeedChangedSlider", 2.5);
         await Call(cut, "OnBgScaleChangedSlider", 3.0);
-        await Task.Delay(900); // the tweaks land on the undo stack as one step after 500 ms
+        await ServerMonitorHubTests.WaitUntil(() => Undo(cut).UndoCount > 1); // the tweaks land on the undo stack as one step after 500 ms
         Assert.Equal(2, Undo(cut).UndoCount);
         await Call(cut, "PerformUndo");
         var bg = Doc(cut).Background!;

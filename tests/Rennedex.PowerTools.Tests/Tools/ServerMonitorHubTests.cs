@@ -110,18 +110,22 @@ public sealed class ServerMonitorHubTests : BunitContext
     private static async Task PushUntil(HubConnection agent, double cpu, Func<bool> shown)
     {
         var snapshot = new ServerMetricsSnapshot { Cpu = new CpuMetrics { TotalPercent = cpu, PerCorePercent = [cpu], ProcessorCount = 1 } };
-        await WaitUntil(() =>
+        await WaitUntil(async () =>
         {
-            agent.InvokeAsync("PushRemoteMetrics", "agent-t", snapshot).Wait();
+            await agent.InvokeAsync("PushRemoteMetrics", "agent-t", snapshot);
             return shown();
         }, Reconnect);
     }
 
     /// <summary>Polls: data that reaches the browser side only through JS calls causes no render to wait for.</summary>
-    internal static async Task WaitUntil(Func<bool> condition, TimeSpan? timeout = null)
+    internal static Task WaitUntil(Func<bool> condition, TimeSpan? timeout = null) =>
+        WaitUntil(() => Task.FromResult(condition()), timeout);
+
+    /// <summary>Polls with a condition that awaits, so no pool thread is blocked while the suite runs in parallel.</summary>
+    internal static async Task WaitUntil(Func<Task<bool>> condition, TimeSpan? timeout = null)
     {
         var until = DateTime.UtcNow + (timeout ?? Wait);
-        while (!condition())
+        while (!await condition())
         {
             Assert.True(DateTime.UtcNow < until, "timed out");
             await Task.Delay(200);

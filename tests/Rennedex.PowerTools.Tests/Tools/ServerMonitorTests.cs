@@ -58,7 +58,12 @@ public sealed class ServerMonitorTests : BunitContext
         cut.WaitForAssertion(() => Assert.Matches(@"\(showing 5 of \d+\)", cut.Find(".rennedex-monitor-process-count").TextContent), Wait);
 
         List<string> Column(int index) => cut.FindAll(".rennedex-monitor-table tbody tr").Select(r => r.Children[index].TextContent).ToList();
-        void Click(string header) => cut.FindAll(".rennedex-monitor-table th").First(th => th.TextContent == header).Click();
+        // Clicks and refreshes reach the renderer on its own thread, so each sort is waited for.
+        void Click(string header, int index, string sort)
+        {
+            cut.FindAll(".rennedex-monitor-table th").First(th => th.TextContent == header).Click();
+            cut.WaitForAssertion(() => Assert.Contains(sort, cut.FindAll("th")[index].ClassList), Wait);
+        }
 
         // CPU descending is the starting order. Each column is read once: a refresh may come
         // between two reads.
@@ -66,21 +71,18 @@ public sealed class ServerMonitorTests : BunitContext
         Assert.Equal(cpu.OrderByDescending(double.Parse), cpu);
         Assert.Equal("sort-desc", cut.FindAll("th")[2].ClassName);
 
-        Click("PID");
+        Click("PID", 0, "sort-asc");
         var pids = Column(0).Select(int.Parse).ToList();
         Assert.Equal(pids.Order(), pids);
-        Click("PID");
+        Click("PID", 0, "sort-desc");
         pids = Column(0).Select(int.Parse).ToList();
         Assert.Equal(pids.OrderDescending(), pids);
-        Assert.Equal("sort-desc", cut.FindAll("th")[0].ClassName);
 
-        Click("Name");
+        Click("Name", 1, "sort-asc");
         var names = Column(1);
         Assert.Equal(names.Order(StringComparer.OrdinalIgnoreCase), names);
-        Click("Status");
-        Assert.Equal("sort-asc", cut.FindAll("th")[4].ClassName);
-        Click("Memory");
-        Assert.Equal("sort-desc", cut.FindAll("th")[3].ClassName);
+        Click("Status", 4, "sort-asc");
+        Click("Memory", 3, "sort-desc");
     }
 
     [Fact]

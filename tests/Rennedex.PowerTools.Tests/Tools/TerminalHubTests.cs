@@ -38,9 +38,13 @@ public sealed class TerminalHubTests : BunitContext
         await client.InvokeAsync("SendInput", "t1", "echo hi''there\n");
         await WaitUntil(() => Of("t1").Contains("hithere\r\n"));
         await client.InvokeAsync("ResizeSession", "t1", 120, 40);
-        await Task.Delay(500);
-        await client.InvokeAsync("SendInput", "t1", "stty size\n");
-        await WaitUntil(() => Of("t1").Contains("40 120"));
+        // The new size reaches the tty a moment later, so stty is asked until it sees it.
+        await WaitUntil(async () =>
+        {
+            await client.InvokeAsync("SendInput", "t1", "stty size\n");
+            await Task.Delay(300);
+            return Of("t1").Contains("40 120");
+        });
 
         await client.InvokeAsync("DestroySession", "t1");
         await client.InvokeAsync("SendInput", "t1", "echo still''here\n");
@@ -70,21 +74,21 @@ public sealed class TerminalHubTests : BunitContext
         Task Type(string text) => cut.InvokeAsync(() => cut.Instance.OnTerminalInput(id, text));
         await WaitUntil(() => TerminalTests.Output(module, id).Contains("# "));
         // The hub sizes the terminal just after the shell starts, so the first stty may still see the old size.
-        await WaitUntil(() =>
+        await WaitUntil(async () =>
         {
-            Type("stty size\r").Wait();
-            Thread.Sleep(300);
+            await Type("stty size\r");
+            await Task.Delay(300);
             return TerminalTests.Output(module, id).Contains("25 90");
         });
 
         await host.StopAsync();
         await host.DisposeAsync();
         await using var again = await StartHost(url);
-        await WaitUntil(() =>
+        await WaitUntil(async () =>
         {
             // Until the connection is back, input is refused.
-            try { Type("echo a''gain\r").Wait(); } catch (AggregateException) { }
-            Thread.Sleep(300);
+            try { await Type("echo a''gain\r"); } catch (InvalidOperationException) { }
+            await Task.Delay(300);
             return TerminalTests.Output(module, id).Contains("again\r\n");
         }, Reconnect);
     }

@@ -101,11 +101,12 @@ public sealed class TerminalTests : BunitContext
         cut.WaitForAssertion(() => Assert.Equal(new[] { "Terminal 1", "Terminal 2" }, cut.FindAll(".rennedex-terminal-tab-title").Select(t => t.TextContent)));
         Assert.Equal("Terminal 2", cut.Find(".rennedex-terminal-tab-active").TextContent.TrimEnd('×'));
 
+        await WaitUntil(() => created == 2);
+        // Clicks reach the renderer on its own thread, so the switched tab is waited for.
         cut.FindAll(".rennedex-terminal-tab")[0].Click();
-        Assert.Equal("Terminal 1", cut.Find(".rennedex-terminal-tab-active .rennedex-terminal-tab-title").TextContent);
+        cut.WaitForAssertion(() => Assert.Equal("Terminal 1", cut.Find(".rennedex-terminal-tab-active .rennedex-terminal-tab-title").TextContent));
         Assert.Single(cut.FindAll(".rennedex-terminal-container:not([style*='none'])"));
 
-        await WaitUntil(() => created == 2);
         cut.FindAll(".rennedex-terminal-tab-close")[1].Click();
         await WaitUntil(() => closed == 1);
         Assert.Single(cut.FindAll(".rennedex-terminal-tab-title"));
