@@ -2529,8 +2529,7 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             }
             else if (session.Process != null && OperatingSystem.IsLinux())
             {
-                var process = session.Process;
-                RennedexTerminalHub.SetPtySize(process, cols, rows);
+                RennedexTerminalHub.SetPtySize(session.Process, cols, rows);
             }
         }
         else
