@@ -12,6 +12,8 @@ var builder = WebApplication.CreateBuilder(args);
 // RennedexImageAnalysis sends a loaded picture's pixels to the server as one message (about 2.3 MB for 480×320).
 builder.Services.AddRazorComponents().AddInteractiveServerComponents()
     .AddHubOptions(o => o.MaximumReceiveMessageSize = 8 * 1024 * 1024);
+// The rich-text hub takes whole documents in one message (ImportDocx of a DOCX with pictures, ExportPdf of a long text).
+builder.Services.AddSignalR().AddHubOptions<RennedexRichTextEditorHub>(o => o.MaximumReceiveMessageSize = 8 * 1024 * 1024);
 builder.Services.AddBlazorPowerTools();
 // AI: the stand-in vendors (stubs/Rennedex.Ai.StandIn) make clients from a key pasted in the connect card; the map of
 // capabilities to providers is what IAiAvailability reports (vision is left unmapped).

@@ -339,8 +339,13 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
 
     // ── Lifecycle ────────────────────────────────────────────────────
 
+    // The size picked in the pager stays until the host passes a different PageSize.
+    private int _hostPageSize, _pickedPageSize;
+
     protected override void OnParametersSet()
     {
+        if (PageSize != _hostPageSize) _hostPageSize = _pickedPageSize = PageSize;
+        else PageSize = _pickedPageSize;
         // Every parameter set rebuilds the rows, which runs a Queryable again.
         RefreshDisplayItems();
     }
@@ -624,7 +629,7 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
         // Option values that do not parse as numbers are ignored.
         if (int.TryParse(e.Value?.ToString(), out var newSize))
         {
-            PageSize = newSize;
+            PageSize = _pickedPageSize = newSize;
             // Resets to page 1. Otherwise page 5 at size 5 (items 21–25) would point at items
             // 201–250 after switching to size 50.
             CurrentPage = 1;

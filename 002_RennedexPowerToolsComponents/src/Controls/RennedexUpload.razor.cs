@@ -160,6 +160,7 @@ public partial class RennedexUpload : ComponentBase, IDisposable
     {
         // With AllowMultiple off, only the first selected file is taken.
         var files = AllowMultiple ? e.GetMultipleFiles(e.FileCount) : new[] { e.File };
+        var checks = new List<Task>();
 
         foreach (var file in files)
         {
@@ -178,10 +179,9 @@ public partial class RennedexUpload : ComponentBase, IDisposable
             if (AllowAllFiles || ValidateFile(uploadFile))
             {
                 UploadedFiles.Add(uploadFile);
-                // Processing is started without awaiting it, so OnFilesUploaded below fires before
-                // verification and previews finish. Their results reach the UI through
+                // The files are processed side by side; their progress reaches the UI through
                 // StateHasChanged calls inside ProcessFile.
-                _ = ProcessFile(uploadFile);
+                checks.Add(ProcessFile(uploadFile));
             }
             else
             {
@@ -191,8 +191,10 @@ public partial class RennedexUpload : ComponentBase, IDisposable
             }
         }
 
-        // This passes the component's own list, not a copy, so later additions, removals and
-        // processing results show up in whatever the caller holds.
+        // OnFilesUploaded fires once verification and previews have finished. This passes the
+        // component's own list, not a copy, so later additions, removals and renames show up in
+        // whatever the caller holds.
+        await Task.WhenAll(checks);
         await OnFilesUploaded.InvokeAsync(UploadedFiles);
         StateHasChanged();
     }

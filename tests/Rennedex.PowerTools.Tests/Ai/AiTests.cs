@@ -58,13 +58,13 @@ public class AiTests : BunitContext
         var cut = Render<RennedexAiConnectCard>(p => p.Add(c => c.OnKeyActivated, k => activated = k));
         Assert.True(cut.Find(".rennedex-ai-connect-activate").HasAttribute("disabled"));
 
-        cut.Find(".rennedex-ai-connect-paste input").Change("ключ");
+        cut.Find(".rennedex-ai-connect-paste input").Input("ключ");
         cut.Find(".rennedex-ai-connect-activate").Click();
         Assert.Contains("printable ASCII", cut.Find(".rennedex-ai-connect-error").TextContent);
         Assert.Null(activated);
 
         cut.Find(".rennedex-ai-connect-paste select").Change("OpenAI");
-        cut.Find(".rennedex-ai-connect-paste input").Change(" sk-open ai\n");
+        cut.Find(".rennedex-ai-connect-paste input").Input(" sk-open ai\n");
         cut.Find(".rennedex-ai-connect-activate").Click();
         Assert.Equal(("OpenAI", "sk-openai"), activated);
         Assert.Equal(["rennedex.ai.byok.openai", "sk-openai"], JSInterop.Invocations["sessionStorage.setItem"].Single().Arguments);
@@ -122,13 +122,13 @@ public class AiTests : BunitContext
     {
         var cut = Panel(AiCapabilities.ImageGen, []);
         SessionKey("claude", "sk-claude");
-        cut.Find(".rennedex-ai-connect-paste input").Change("sk-claude");
+        cut.Find(".rennedex-ai-connect-paste input").Input("sk-claude");
         cut.Find(".rennedex-ai-connect-activate").Click();
         Assert.Contains("The Claude key gives no client", cut.Find(".rennedex-ai-connect-error").TextContent); // Claude makes no images
 
         SessionKey("openai", "sk-openai");
         cut.Find(".rennedex-ai-connect-paste select").Change("OpenAI");
-        cut.Find(".rennedex-ai-connect-paste input").Change("sk-openai");
+        cut.Find(".rennedex-ai-connect-paste input").Input("sk-openai");
         cut.Find(".rennedex-ai-connect-activate").Click();
         Assert.Empty(cut.FindAll(".rennedex-ai-connect"));
 

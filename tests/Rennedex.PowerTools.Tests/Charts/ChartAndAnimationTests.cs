@@ -58,6 +58,7 @@ public class ChartAndAnimationTests : BunitContext
         cut.WaitForAssertion(() => Assert.NotEmpty(_bridge.Invocations["setProps"]));
         var spec = LastSpec();
         Assert.Equal(-2, spec.GetProperty("yScale").GetProperty("domainMin").GetDouble());
+        Assert.Equal(new[] { "0", "5", "10" }, spec.GetProperty("yScale").GetProperty("tickLabels").EnumerateArray().Select(t => t.GetString()));
         Assert.Equal(new[] { 4.0, -2 }, spec.GetProperty("payload").GetProperty("low").EnumerateArray().Select(v => v.GetDouble()));
         Assert.Equal("Mon spans 7", spec.GetProperty("tooltips").GetProperty("0").GetString());
         Assert.StartsWith("width:100%; height:100%;", cut.Find("rennedex-chart").GetAttribute("style"));

@@ -58,6 +58,38 @@ public class FormControlsTests : BunitContext
         Assert.Equal(11, reported.Count);
     }
 
+    [Fact]
+    public async Task Upload_TellsTheHostOnceThePickedFilesAreChecked()
+    {
+        string[]? invalidWhenReported = null;
+        var cut = Render<RennedexUpload>(p => p
+            .Add(u => u.AllowedMimeTypes, new[] { "image/png" })
+            .Add(u => u.OnFilesUploaded, f => invalidWhenReported = [.. f.Where(x => !x.IsValid).Select(x => x.Name)]));
+
+        // The browser's file streams answer later, as these do.
+        await cut.InvokeAsync(() => cut.FindComponent<InputFile>().Instance.OnChange.InvokeAsync(
+            new InputFileChangeEventArgs([new LateFile(Png, "red.png"), new LateFile(Pdf, "fake.png")])));
+        cut.WaitForAssertion(() => Assert.Equal(new[] { "fake.png" }, invalidWhenReported));
+    }
+
+    private sealed class LateFile(byte[] bytes, string name) : IBrowserFile
+    {
+        public string Name => name;
+        public DateTimeOffset LastModified => default;
+        public long Size => bytes.Length;
+        public string ContentType => "image/png";
+        public Stream OpenReadStream(long maxAllowedSize = 512000, CancellationToken cancellationToken = default) => new LateStream(bytes);
+    }
+
+    private sealed class LateStream(byte[] bytes) : MemoryStream(bytes)
+    {
+        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
+        {
+            await Task.Yield();
+            return await base.ReadAsync(buffer, cancellationToken);
+        }
+    }
+
     [Theory]
     [InlineData("image/png", "image/png")]
     [InlineData("application/vnd.openxmlformats-officedocument.wordprocessingml.document", "application/vnd.openxmlformats-officedocument.wordprocessingml.document")]

@@ -44,7 +44,7 @@ public class GridAndFilterTests : BunitContext
     [Fact]
     public void Grid_SortsThroughAscDescNone_Pages_ChangesPageSize_AndShowsTheEmptyTemplate()
     {
-        var cut = Grid(People(32));
+        var cut = Grid(People(32), p => p.Add(g => g.PageSize, 10));
         Assert.Equal(Enumerable.Range(1, 10).Select(i => i.ToString()), Column(cut, 0));
 
         ClickHeader(cut, "Name");
@@ -59,6 +59,11 @@ public class GridAndFilterTests : BunitContext
         cut.Find(".rennedex-grid-paging-size select").Change("25");
         Assert.Equal(25, Column(cut, 0).Count);
         Assert.Contains("Showing 1–25 of 32", cut.Markup);
+        // The host renders again with its own size: the picked size stays until the host passes another.
+        cut.Render(p => p.Add(g => g.PageSize, 10));
+        Assert.Equal(25, Column(cut, 0).Count);
+        cut.Render(p => p.Add(g => g.PageSize, 5));
+        Assert.Equal(5, Column(cut, 0).Count);
 
         var empty = Grid([], p => p.Add(g => g.EmptyTemplate, b => b.AddMarkupContent(0, "<p id=\"none\">Nothing</p>")));
         Assert.Equal("Nothing", empty.Find("#none").TextContent);

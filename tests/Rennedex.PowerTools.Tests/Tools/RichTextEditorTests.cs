@@ -5,6 +5,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Logging;
 using Rennedex.Llm.StandIn;
 using Rennedex.PowerTools.Components.Controls;
@@ -129,6 +131,21 @@ public class RichTextEditorTests : BunitContext
         await client.InvokeAsync("TranslateContent", "<p>Hi</p>", "fr", "", url + "/stub-llm/v1/chat/completions", null, null);
         Assert.Equal("<p>[fr] Hi</p>", await done.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         await ServerMonitorHubTests.WaitUntil(() => { lock (progress) return progress.Contains(1); }, TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task ExampleApp_HubTakesMessagesOverSignalRsDefault32KB()
+    {
+        await using var example = new WebApplicationFactory<Program>();
+        var server = example.Server;
+        await using var client = new HubConnectionBuilder().WithUrl(new Uri(server.BaseAddress, "rennedex-rtehub"), o =>
+        {
+            o.Transports = HttpTransportType.LongPolling;
+            o.HttpMessageHandlerFactory = _ => server.CreateHandler();
+        }).Build();
+        await client.StartAsync();
+        var longDocument = string.Concat(Enumerable.Repeat("<p>A paragraph of a long document.</p>", 1500));
+        Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(await client.InvokeAsync<byte[]>("ExportPdf", longDocument, "Long")));
     }
 
     [Fact]
