@@ -597,25 +597,20 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         });
 
         // Undo/redo composite: add result, remove active, remove below (adding first, so neither
-        // removal meets the last layer, which RemoveLayerCommand refuses)
+        // removal meets the last layer, which RemoveLayerCommand refuses), then move the result,
+        // now last of one layer fewer, to where the lower layer was
         var cmds = new List<IEditorCommand>
         {
             new AddLayerCommand(resultLayer),
             new RemoveLayerCommand(activeLayer.Id),
             new RemoveLayerCommand(belowLayer.Id),
+            new ReorderLayerCommand(_doc.Layers.Count - 2, belowIdx),
         };
-        // All three steps run as one composite, so a single undo restores both source layers.
+        // All four steps run as one composite, so a single undo restores both source layers and
+        // their order, and a redo puts the result back in place.
         var mergeCmd = new CompositeCommand("Merge down", cmds);
         _undoRedo.Execute(mergeCmd, _doc);
 
-        // Move result layer to where the lower layer was (same relative position)
-        var resultIdx = _doc.Layers.IndexOf(resultLayer);
-        // After one add and two removals, the result may not be at belowIdx. It is moved back
-        // there, clamped to the last index.
-        if (resultIdx != belowIdx && resultIdx >= 0)
-        {
-            _doc.MoveLayer(resultIdx, Math.Min(belowIdx, _doc.Layers.Count - 1));
-        }
         _doc.ActiveLayerIndex = _doc.Layers.IndexOf(resultLayer);
         _selectedLayerIndices.Clear();
         _selectedLayerIndices.Add(_doc.ActiveLayerIndex);
@@ -668,15 +663,12 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         foreach (var i in indices)
             cmds.Add(new RemoveLayerCommand(_doc.Layers[i].Id));
         var firstIdx = indices.Min();
+        // Move result to where the first visible layer was, inside the same undoable step: after
+        // the removals it is the last layer
+        cmds.Add(new ReorderLayerCommand(_doc.Layers.Count - indices.Count, firstIdx));
         var mergeCmd = new CompositeCommand("Merge visible", cmds);
         _undoRedo.Execute(mergeCmd, _doc);
 
-        // Move result to where the first visible layer was
-        var resultIdx = _doc.Layers.IndexOf(resultLayer);
-        if (resultIdx != firstIdx && resultIdx >= 0)
-        {
-            _doc.MoveLayer(resultIdx, Math.Min(firstIdx, _doc.Layers.Count - 1));
-        }
         _doc.ActiveLayerIndex = _doc.Layers.IndexOf(resultLayer);
         _selectedLayerIndices.Clear();
         _selectedLayerIndices.Add(_doc.ActiveLayerIndex);

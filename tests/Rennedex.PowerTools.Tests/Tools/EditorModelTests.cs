@@ -212,6 +212,32 @@ public class EditorModelTests : BunitContext
     }
 
     [Fact]
+    public async Task MergeDownAndMergeVisible_UndoAndRedo_KeepTheLayerOrder()
+    {
+        var (cut, _) = RenderEditor();
+        var doc = Get<EditorDocument>(cut.Instance, "_doc");
+        doc.Layers[0].Name = "Sky";
+        foreach (var name in new[] { "Hills", "House", "Caption" })
+            doc.Layers.Add(new EditorLayer { Name = name, Objects = { Box(0, 10) } });
+        doc.ActiveLayerIndex = 2;
+        string[] all = ["Sky", "Hills", "House", "Caption"];
+
+        await Call(cut, "MergeDown");
+        Assert.Equal(["Sky", "Hills", "Caption"], doc.Layers.Select(l => l.Name));
+        await Call(cut, "Undo");
+        Assert.Equal(all, doc.Layers.Select(l => l.Name));
+        await Call(cut, "Redo");
+        Assert.Equal(["Sky", "Hills", "Caption"], doc.Layers.Select(l => l.Name));
+
+        await Call(cut, "Undo");
+        doc.Layers[1].IsVisible = false;
+        await Call(cut, "MergeVisibleLayers");
+        Assert.Equal(["Merged Visible", "Hills"], doc.Layers.Select(l => l.Name));
+        await Call(cut, "Undo");
+        Assert.Equal(all, doc.Layers.Select(l => l.Name));
+    }
+
+    [Fact]
     public async Task Undo_UploadsTheBeforePixels_OfACloneStamp_AndOfAMaskScaledInsideAComposite()
     {
         var (cut, js) = RenderEditor();
