@@ -146,9 +146,10 @@ public class BannerTemplate
 
     /// <summary>
     /// Builds an EditorDocument for rendering a specific banner,
-    /// combining shared asset layers and detached banner-specific layers.
+    /// combining shared asset layers and detached banner-specific layers. With copyShared (the
+    /// banner producer) each shared layer is a copy with the ref's overrides applied.
     /// </summary>
-    public EditorDocument BuildDocumentForBanner(BannerFormat banner)
+    public EditorDocument BuildDocumentForBanner(BannerFormat banner, bool copyShared = false)
     {
         // Size and background come from the banner, not the assets, so each banner renders its
         // shared assets on its own canvas. The default format gives 1200×628 pixels.
@@ -182,13 +183,17 @@ public class BannerTemplate
                 if (sharedAsset == null)
                     continue;
 
-                // Each banner gets its own deep copy of the shared layer, with this ref's overrides
-                // applied, so edits made through this document leave the asset, the template and
-                // the other banners unchanged, and rebuilding restores the template's state.
-                layer = IsatSerializer.CopyLayer(sharedAsset.Layer);
-                ApplyOverrides(layer, layerRef);
+                // The shared layer instance itself is used, not a copy, so changes made through
+                // this document reach the asset and every banner that references it. With
+                // copyShared each banner gets its own deep copy, with this ref's overrides applied,
+                // so edits made through this document leave the asset, the template and the other
+                // banners unchanged, and rebuilding restores the template's state.
+                layer = copyShared ? IsatSerializer.CopyLayer(sharedAsset.Layer) : sharedAsset.Layer;
+                if (copyShared) ApplyOverrides(layer, layerRef);
             }
 
+            // Without copyShared, two refs to the same asset put the same layer instance into the
+            // list more than once.
             document.Layers.Add(layer);
         }
 

@@ -296,7 +296,7 @@ public partial class RennedexBannerProducer : RennedexResponsiveComponentBase, I
         _bannerStates.Clear();
         foreach (var fmt in _bannerTemplate.Banners)
         {
-            var resolvedDoc = _bannerTemplate.BuildDocumentForBanner(fmt);
+            var resolvedDoc = _bannerTemplate.BuildDocumentForBanner(fmt, copyShared: true);
             _bannerStates.Add(new ProducerBannerState
             {
                 Banner = fmt,

@@ -569,7 +569,7 @@ public partial class RennedexBannerProducer : RennedexResponsiveComponentBase, I
 
         // Rebuilds the document from the template for this banner only. Other banners keep their
         // overrides.
-        active.ResolvedDocument = _bannerTemplate.BuildDocumentForBanner(active.Banner);
+        active.ResolvedDocument = _bannerTemplate.BuildDocumentForBanner(active.Banner, copyShared: true);
 
         // Drop any ad-copy edits too.
         active.AdCopy.Clear();

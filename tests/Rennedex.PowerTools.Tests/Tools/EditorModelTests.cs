@@ -135,7 +135,7 @@ public class EditorModelTests : BunitContext
         Assert.Same(loaded.Layers[0].Objects[0], loaded.Layers[0].Objects.OfType<PathObject>().Single(p => p.Id.ToString("N") == text.AttachedPathId));
     }
 
-    private static byte[] Isat(double? overrideX = null)
+    internal static byte[] Isat(double? overrideX = null)
     {
         var headline = new TextObject { X = 40, Y = 30, Width = 200, Height = 50, Text = "Sale" };
         var isat = new IsatDocument
@@ -154,7 +154,7 @@ public class EditorModelTests : BunitContext
     public void Job3_ATemplateBuildsOneDocumentPerBanner_SharedAssetsSync_AndSocialSpecsResolvePerFormat()
     {
         var template = IsatSerializer.BuildBannerTemplate(IsatSerializer.DeserializeIsat(Isat())!);
-        var docs = template.Banners.Select(template.BuildDocumentForBanner).ToList();
+        var docs = template.Banners.Select(b => template.BuildDocumentForBanner(b)).ToList();
         Assert.Equal([(1200.0, 628.0), (1080, 1920), (728, 90)], docs.Select(d => (d.CanvasWidth, d.CanvasHeight)));
         Assert.All(docs, d => Assert.Equal("Sale", d.Layers.Single().Objects.OfType<TextObject>().Single().Text));
 
@@ -174,18 +174,18 @@ public class EditorModelTests : BunitContext
     }
 
     [Fact]
-    public void BannerDocuments_HoldCopiesOfTheSharedLayer_WithTheirOverrides_SoAnEditStaysInOneBanner_AndRebuildResets()
+    public void ProducerBannerDocuments_HoldCopiesOfTheSharedLayer_WithTheirOverrides_SoAnEditStaysInOneBanner_AndRebuildResets()
     {
         var template = IsatSerializer.BuildBannerTemplate(IsatSerializer.DeserializeIsat(Isat(overrideX: 500))!);
-        var feed = template.BuildDocumentForBanner(template.Banners[0]);
-        var story = template.BuildDocumentForBanner(template.Banners[1]);
+        var feed = template.BuildDocumentForBanner(template.Banners[0], copyShared: true);
+        var story = template.BuildDocumentForBanner(template.Banners[1], copyShared: true);
 
         feed.Layers[0].Objects.OfType<TextObject>().Single().Text = "Edited";
         Assert.Equal("Sale", story.Layers[0].Objects.OfType<TextObject>().Single().Text);
         Assert.Equal("Sale", template.SharedAssets[0].Layer.Objects.OfType<TextObject>().Single().Text);
-        Assert.Equal("Sale", template.BuildDocumentForBanner(template.Banners[0]).Layers[0].Objects.OfType<TextObject>().Single().Text);
+        Assert.Equal("Sale", template.BuildDocumentForBanner(template.Banners[0], copyShared: true).Layers[0].Objects.OfType<TextObject>().Single().Text);
 
-        Assert.Equal(500, template.BuildDocumentForBanner(template.Banners[2]).Layers[0].Objects[0].X);
+        Assert.Equal(500, template.BuildDocumentForBanner(template.Banners[2], copyShared: true).Layers[0].Objects[0].X);
         Assert.Equal(40, story.Layers[0].Objects[0].X);
         Assert.Equal(40, template.SharedAssets[0].Layer.Objects[0].X);
     }

@@ -113,6 +113,33 @@ public class ImageEditorViewTests : BunitContext
     }
 
     [Fact]
+    public async Task WithSyncEditing_AnEditOfASharedObject_ReachesTheOtherBanners_StaysAfterSwitchingBack_AndIsSaved()
+    {
+        SetupEditorModule(JSInterop);
+        ImageEditorSaveResult? saved = null;
+        var cut = Render<RennedexImageEditor>(p => p.Add(e => e.EditorMode, EditorMode.BannerEditor).Add(e => e.PreloadIsatData, Isat())
+            .Add(e => e.SaveBehaviour, SaveBehaviour.ReturnAsCallbackEvent).Add(e => e.OnSave, r => saved = r));
+        cut.WaitForAssertion(() => Assert.Equal(3, cut.FindAll(".rennedex-ie-banner-row").Count));
+        await cut.InvokeAsync(() => cut.Instance.OnPointerDown(60, 50, 0, false));
+        await cut.InvokeAsync(() => cut.Instance.OnPointerUp(60, 50));
+        cut.FindAll(".rennedex-ie-props-common input")[0].Change("300");
+        cut.FindAll(".rennedex-ie-props-common input")[1].Change("200");
+        cut.Find(".rennedex-ie-props-text input[type=color]").Input("#ff0000");
+
+        foreach (var banner in new[] { 1, 0 })
+        {
+            await cut.InvokeAsync(() => cut.FindAll(".rennedex-ie-banner-row")[banner].Click());
+            cut.WaitForAssertion(() => Assert.Equal((300.0, 200.0, "#ff0000"), Get<EditorDocument>(cut.Instance, "_doc").Layers.Single()
+                .Objects.OfType<TextObject>().Select(t => (t.X, t.Y, t.Color)).Single()));
+        }
+        cut.Find(".rennedex-ie-menu-btn").Click(); // File
+        cut.FindAll(".rennedex-ie-menu-list button").Single(b => b.TextContent == "Save").Click();
+        cut.WaitForAssertion(() => Assert.NotNull(saved));
+        var headline = IsatSerializer.DeserializeIsat(saved!.Data)!.SharedAssets.Single().Layer.Objects.Single();
+        Assert.Equal((300.0, 200.0, "#ff0000"), (headline.X, headline.Y, headline.Color));
+    }
+
+    [Fact]
     public async Task UndoAndRedo_LeaveNoObjectDrawnSelected()
     {
         var cut = RenderEditor();
