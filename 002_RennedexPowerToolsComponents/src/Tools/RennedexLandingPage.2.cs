@@ -71,11 +71,14 @@ namespace Rennedex.PowerTools.Components.Tools
 					TranslateNewSubComponentLabel(sub);
 			}
 
-			var doc = new LandingPageDocument
-			{
-				Sections = clonedSections,
-				Metadata = new LandingPageMetadata { Title = template.Name }
-			};
+			// As in CreateNewPageTab: a template authored as a whole page (the GDPR popup) brings its
+			// page settings, the others their behaviour (a popup page). The sections are those cloned above.
+			var doc = template.Document != null
+				? JsonSerializer.Deserialize<LandingPageDocument>(JsonSerializer.Serialize(template.Document, opts), opts)!
+				: new LandingPageDocument { Behavior = template.Behavior };
+			doc.Id = Guid.NewGuid().ToString("N");
+			doc.Sections = clonedSections;
+			doc.Metadata.Title = template.Name;
 
 			var project = new LandingPageProject
 			{

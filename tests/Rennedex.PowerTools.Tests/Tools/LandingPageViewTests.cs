@@ -2,6 +2,7 @@ using System.Text.Json;
 using AngleSharp.Dom;
 using Microsoft.Extensions.DependencyInjection;
 using Rennedex.PowerTools.Components.Common;
+using Rennedex.PowerTools.Components.Controls;
 using Rennedex.PowerTools.Components.Tools;
 using Rennedex.PowerTools.Services.Interfaces;
 
@@ -55,6 +56,19 @@ public class LandingPageViewTests : BunitContext
         Assert.Equal(grid.GetAttribute("data-subcomponent-id"), cut.Find(".rennedex-lp-dashboard-card.selected").GetAttribute("data-tree-id"));
         Button(cut, "↺ Undo").Click();
         Assert.Empty(cut.FindAll(".rennedex-lp-preview .rennedex-lp-grid-block"));
+    }
+
+    [Fact]
+    public void PopupTemplates_FromTheStartPicker_OpenAsPopupPages_TheGdprOneWithItsConsentSettings()
+    {
+        foreach (var (template, gdpr) in new[] { ("Empty Popup page", false), ("GDPR popup", true) })
+        {
+            LandingPageProject? project = null;
+            var cut = Start(template, p => p.Add(x => x.ValueChanged, v => project = v));
+            Assert.Contains("rennedex-lp-page-popup", cut.Find(".rennedex-lp-preview").ClassName);
+            Assert.Equal("popup", cut.Find(".rennedex-lp-tab-active .rennedex-lp-tab-badge").TextContent);
+            Assert.Equal(gdpr, project!.Pages.Single().IsGdpr);
+        }
     }
 
     [Fact]
