@@ -103,7 +103,25 @@ namespace Rennedex.PowerTools.Components.Tools
 
 		private void OnFieldChanged(LandingPageField field, string value)
 		{
+			// Edits of one field are one pending command until a 500 ms pause in typing records it
+			// as one undo step; an edit of another field records the pending one first.
+			var ownerId = FindSubComponentOwningField(field)?.Id ?? _doc.Sections.FirstOrDefault(s => s.Fields.Contains(field))?.Id ?? "";
+			if (_pendingFieldCommand == null || _pendingFieldCommand.EntityId != ownerId || _pendingFieldCommand.FieldKey != field.Key)
+			{
+				FlushPendingFieldCommand();
+				_pendingFieldCommand = new LpChangeFieldValueCommand(ownerId, field.Key, field.Label ?? field.Key, field.Value ?? "", value);
+			}
+			_pendingFieldCommand.NewValue = value;
 			field.Value = value;
+			_fieldDebounceTimer?.Cancel();
+			_fieldDebounceTimer = new CancellationTokenSource();
+			var token = _fieldDebounceTimer.Token;
+			_ = Task.Delay(500, token).ContinueWith(_ => InvokeAsync(() =>
+			{
+				if (token.IsCancellationRequested) return;
+				FlushPendingFieldCommand();
+				StateHasChanged();
+			}), token);
 			NotifyDocumentChanged();
 
 			// Auto-detect image dimensions when src changes

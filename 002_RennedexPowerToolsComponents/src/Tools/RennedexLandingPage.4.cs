@@ -369,7 +369,8 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
 
     private LandingPageProject BuildProjectFromTabs()
     {
-        SaveTabState();
+        // The pages are the tabs' own documents. No SaveTabState here: it records a pending field
+        // edit, and this runs on every keystroke, which would make each one its own undo step.
         _project.Pages = _tabs.Select(t => t.Document).ToList();
         return _project;
     }

@@ -592,9 +592,9 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     private static string StripHtml(string html)
     {
         if (string.IsNullOrEmpty(html)) return html;
-        // Everything from "<" to the next ">" is removed and the result is trimmed. "<p>Hi</p> "
-        // gives "Hi". Null and empty input come back unchanged.
-        return System.Text.RegularExpressions.Regex.Replace(html, @"<[^>]*>", "").Trim();
+        // Everything from "<" to the next ">" is removed; spaces stay, since the properties box shows
+        // this while the user types. "<p>Hi </p>" gives "Hi ". Null and empty input come back unchanged.
+        return System.Text.RegularExpressions.Regex.Replace(html, @"<[^>]*>", "");
     }
 
     /// <summary>

@@ -72,6 +72,28 @@ public class LandingPageViewTests : BunitContext
     }
 
     [Fact]
+    public async Task APropertiesTextBox_KeepsTheSpacesTyped_AndOneBurstOfTypingIsOneUndoStep()
+    {
+        var cut = Start("Minimal", p => p.Add(x => x.ValueChanged, _ => { })); // bound, as a host binds it
+        Palette(cut, "Pricing");
+        cut.FindAll("[data-tree-id]").First(r => r.TextContent.Contains("Heading")).Click();
+        var box = cut.FindComponents<RennedexTextArea>().Single(); // the heading's Content
+        var typed = "";
+        foreach (var key in "ab cd ef") // the first key replaces the selected text; each later one adds to what the box shows now
+        {
+            typed = (typed == "" ? "" : box.Find("rennedex-text-area").GetAttribute("value")) + key;
+            await box.InvokeAsync(() => box.Instance.HandleCoreInput(JsonDocument.Parse(JsonSerializer.Serialize(new { value = typed })).RootElement));
+        }
+        string Heading() => cut.Find(".rennedex-lp-preview section.rennedex-lp-section-header h1").TextContent;
+        Assert.Equal("ab cd ef", Heading());
+
+        Button(cut, "↺ Undo").Click();
+        Assert.Equal(("Welcome to our site", "pricing"), (Heading(), Sections(cut).Last()));
+        Button(cut, "↺ Undo").Click();
+        Assert.Equal(["header", "content", "footer"], Sections(cut));
+    }
+
+    [Fact]
     public void PropertiesPanel_EditsGridColumns_ImageSize_AndButtonLink()
     {
         LandingPageProject? project = null;
