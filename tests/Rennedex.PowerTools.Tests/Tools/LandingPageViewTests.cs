@@ -94,6 +94,19 @@ public class LandingPageViewTests : BunitContext
     }
 
     [Fact]
+    public void TreeRename_TypedAndCommittedWithEnter_RenamesSectionsAndElements()
+    {
+        var cut = Start("Minimal");
+        foreach (var (row, name) in new[] { ("Content", "Our story"), ("Heading", "Big title") }) // a section, an element
+        {
+            cut.FindAll("[data-tree-id]").First(r => r.TextContent.Contains(row)).QuerySelector(".rennedex-lp-dashboard-card-title")!.DoubleClick();
+            cut.Find(".rennedex-lp-tree-rename-input").Input(name);
+            cut.Find(".rennedex-lp-tree-rename-input").KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" });
+            Assert.Contains(cut.FindAll("[data-tree-id] .rennedex-lp-dashboard-card-title"), t => t.TextContent.Trim().EndsWith(" " + name));
+        }
+    }
+
+    [Fact]
     public void PropertiesPanel_EditsGridColumns_ImageSize_AndButtonLink()
     {
         LandingPageProject? project = null;
