@@ -363,6 +363,11 @@ export function initInlineEditing(editorId) {
         }
     });
     listen(st, 'inline', document, 'click', e => onCanvasClick(st, e));
+    // A link on the canvas goes nowhere while editing. In the capture phase, so this comes before
+    // Blazor's own link handling also when a mode switch has added the listeners again.
+    listen(st, 'inline', document, 'click', e => {
+        if (!st.picker && inCanvas(st, e.target) && e.target.closest('a[href]')) e.preventDefault();
+    }, true);
     listen(st, 'inline', document, 'selectionchange', () => {
         clearTimeout(st.selTimer);
         st.selTimer = setTimeout(() => onSelectionChange(st), 80);
@@ -447,8 +452,6 @@ function commitEdit(st) {
 function onCanvasClick(st, e) {
     if (st.picker || !inCanvas(st, e.target)) return;
     const t = e.target;
-    const link = t.closest('a[href]');
-    if (link) e.preventDefault();
     const img = t.closest('img[data-image-field-key]');
     const sec = sectionOf(t);
     if (img) {
