@@ -78,12 +78,15 @@ public class LandingPageViewTests : BunitContext
         Palette(cut, "Pricing");
         cut.FindAll("[data-tree-id]").First(r => r.TextContent.Contains("Heading")).Click();
         var box = cut.FindComponents<RennedexTextArea>().Single(); // the heading's Content
-        var typed = "";
-        foreach (var key in "ab cd ef") // the first key replaces the selected text; each later one adds to what the box shows now
+        await box.InvokeAsync(async () => // in one go on the renderer, so the debounce's pause cannot come between the keys
         {
-            typed = (typed == "" ? "" : box.Find("rennedex-text-area").GetAttribute("value")) + key;
-            await box.InvokeAsync(() => box.Instance.HandleCoreInput(JsonDocument.Parse(JsonSerializer.Serialize(new { value = typed })).RootElement));
-        }
+            var typed = "";
+            foreach (var key in "ab cd ef") // the first key replaces the selected text; each later one adds to what the box shows now
+            {
+                typed = (typed == "" ? "" : box.Find("rennedex-text-area").GetAttribute("value")) + key;
+                await box.Instance.HandleCoreInput(JsonDocument.Parse(JsonSerializer.Serialize(new { value = typed })).RootElement);
+            }
+        });
         string Heading() => cut.Find(".rennedex-lp-preview section.rennedex-lp-section-header h1").TextContent;
         Assert.Equal("ab cd ef", Heading());
 
