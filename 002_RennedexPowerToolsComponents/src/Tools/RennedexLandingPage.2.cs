@@ -71,11 +71,14 @@ namespace Rennedex.PowerTools.Components.Tools
 					TranslateNewSubComponentLabel(sub);
 			}
 
-			var doc = new LandingPageDocument
-			{
-				Sections = clonedSections,
-				Metadata = new LandingPageMetadata { Title = template.Name }
-			};
+			// As in CreateNewPageTab: a template authored as a whole page (the GDPR popup) brings its
+			// page settings, the others their behaviour (a popup page). The sections are those cloned above.
+			var doc = template.Document != null
+				? JsonSerializer.Deserialize<LandingPageDocument>(JsonSerializer.Serialize(template.Document, opts), opts)!
+				: new LandingPageDocument { Behavior = template.Behavior };
+			doc.Id = Guid.NewGuid().ToString("N");
+			doc.Sections = clonedSections;
+			doc.Metadata.Title = template.Name;
 
 			var project = new LandingPageProject
 			{
@@ -100,7 +103,25 @@ namespace Rennedex.PowerTools.Components.Tools
 
 		private void OnFieldChanged(LandingPageField field, string value)
 		{
+			// Edits of one field are one pending command until a 500 ms pause in typing records it
+			// as one undo step; an edit of another field records the pending one first.
+			var ownerId = FindSubComponentOwningField(field)?.Id ?? _doc.Sections.FirstOrDefault(s => s.Fields.Contains(field))?.Id ?? "";
+			if (_pendingFieldCommand == null || _pendingFieldCommand.EntityId != ownerId || _pendingFieldCommand.FieldKey != field.Key)
+			{
+				FlushPendingFieldCommand();
+				_pendingFieldCommand = new LpChangeFieldValueCommand(ownerId, field.Key, field.Label ?? field.Key, field.Value ?? "", value);
+			}
+			_pendingFieldCommand.NewValue = value;
 			field.Value = value;
+			_fieldDebounceTimer?.Cancel();
+			_fieldDebounceTimer = new CancellationTokenSource();
+			var token = _fieldDebounceTimer.Token;
+			_ = Task.Delay(500, token).ContinueWith(_ => InvokeAsync(() =>
+			{
+				if (token.IsCancellationRequested) return;
+				FlushPendingFieldCommand();
+				StateHasChanged();
+			}), token);
 			NotifyDocumentChanged();
 
 			// Auto-detect image dimensions when src changes

@@ -2,6 +2,7 @@ using System.Text.Json;
 using AngleSharp.Dom;
 using Microsoft.Extensions.DependencyInjection;
 using Rennedex.PowerTools.Components.Common;
+using Rennedex.PowerTools.Components.Controls;
 using Rennedex.PowerTools.Components.Tools;
 using Rennedex.PowerTools.Services.Interfaces;
 
@@ -55,6 +56,57 @@ public class LandingPageViewTests : BunitContext
         Assert.Equal(grid.GetAttribute("data-subcomponent-id"), cut.Find(".rennedex-lp-dashboard-card.selected").GetAttribute("data-tree-id"));
         Button(cut, "↺ Undo").Click();
         Assert.Empty(cut.FindAll(".rennedex-lp-preview .rennedex-lp-grid-block"));
+    }
+
+    [Fact]
+    public void PopupTemplates_FromTheStartPicker_OpenAsPopupPages_TheGdprOneWithItsConsentSettings()
+    {
+        foreach (var (template, gdpr) in new[] { ("Empty Popup page", false), ("GDPR popup", true) })
+        {
+            LandingPageProject? project = null;
+            var cut = Start(template, p => p.Add(x => x.ValueChanged, v => project = v));
+            Assert.Contains("rennedex-lp-page-popup", cut.Find(".rennedex-lp-preview").ClassName);
+            Assert.Equal("popup", cut.Find(".rennedex-lp-tab-active .rennedex-lp-tab-badge").TextContent);
+            Assert.Equal(gdpr, project!.Pages.Single().IsGdpr);
+        }
+    }
+
+    [Fact]
+    public async Task APropertiesTextBox_KeepsTheSpacesTyped_AndOneBurstOfTypingIsOneUndoStep()
+    {
+        var cut = Start("Minimal", p => p.Add(x => x.ValueChanged, _ => { })); // bound, as a host binds it
+        Palette(cut, "Pricing");
+        cut.FindAll("[data-tree-id]").First(r => r.TextContent.Contains("Heading")).Click();
+        var box = cut.FindComponents<RennedexTextArea>().Single(); // the heading's Content
+        await box.InvokeAsync(async () => // in one go on the renderer, so the debounce's pause cannot come between the keys
+        {
+            var typed = "";
+            foreach (var key in "ab cd ef") // the first key replaces the selected text; each later one adds to what the box shows now
+            {
+                typed = (typed == "" ? "" : box.Find("rennedex-text-area").GetAttribute("value")) + key;
+                await box.Instance.HandleCoreInput(JsonDocument.Parse(JsonSerializer.Serialize(new { value = typed })).RootElement);
+            }
+        });
+        string Heading() => cut.Find(".rennedex-lp-preview section.rennedex-lp-section-header h1").TextContent;
+        Assert.Equal("ab cd ef", Heading());
+
+        Button(cut, "↺ Undo").Click();
+        Assert.Equal(("Welcome to our site", "pricing"), (Heading(), Sections(cut).Last()));
+        Button(cut, "↺ Undo").Click();
+        Assert.Equal(["header", "content", "footer"], Sections(cut));
+    }
+
+    [Fact]
+    public void TreeRename_TypedAndCommittedWithEnter_RenamesSectionsAndElements()
+    {
+        var cut = Start("Minimal");
+        foreach (var (row, name) in new[] { ("Content", "Our story"), ("Heading", "Big title") }) // a section, an element
+        {
+            cut.FindAll("[data-tree-id]").First(r => r.TextContent.Contains(row)).QuerySelector(".rennedex-lp-dashboard-card-title")!.DoubleClick();
+            cut.Find(".rennedex-lp-tree-rename-input").Input(name);
+            cut.Find(".rennedex-lp-tree-rename-input").KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Enter" });
+            Assert.Contains(cut.FindAll("[data-tree-id] .rennedex-lp-dashboard-card-title"), t => t.TextContent.Trim().EndsWith(" " + name));
+        }
     }
 
     [Fact]
