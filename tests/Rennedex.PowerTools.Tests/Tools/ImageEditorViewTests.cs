@@ -133,6 +133,7 @@ public class ImageEditorViewTests : BunitContext
                 .Objects.OfType<TextObject>().Select(t => (t.X, t.Y, t.Color)).Single()));
         }
         cut.Find(".rennedex-ie-menu-btn").Click(); // File
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(".rennedex-ie-menu-list button"), b => b.TextContent == "Save"));
         cut.FindAll(".rennedex-ie-menu-list button").Single(b => b.TextContent == "Save").Click();
         cut.WaitForAssertion(() => Assert.NotNull(saved));
         var headline = IsatSerializer.DeserializeIsat(saved!.Data)!.SharedAssets.Single().Layer.Objects.Single();
