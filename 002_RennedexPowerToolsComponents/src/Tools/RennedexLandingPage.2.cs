@@ -105,7 +105,8 @@ namespace Rennedex.PowerTools.Components.Tools
 		{
 			// Edits of one field are one pending command until a 500 ms pause in typing records it
 			// as one undo step; an edit of another field records the pending one first.
-			var ownerId = FindSubComponentOwningField(field)?.Id ?? _doc.Sections.FirstOrDefault(s => s.Fields.Contains(field))?.Id ?? "";
+			var parentSub = FindSubComponentOwningField(field);
+			var ownerId = parentSub?.Id ?? _doc.Sections.FirstOrDefault(s => s.Fields.Contains(field))?.Id ?? "";
 			if (_pendingFieldCommand == null || _pendingFieldCommand.EntityId != ownerId || _pendingFieldCommand.FieldKey != field.Key)
 			{
 				FlushPendingFieldCommand();
@@ -129,7 +130,6 @@ namespace Rennedex.PowerTools.Components.Tools
 			{
 				// Only sub-component fields are searched, so a src field on a section itself gets
 				// no dimension detection.
-				var parentSub = FindSubComponentOwningField(field);
 				if (parentSub != null && parentSub.SubComponentType == "Image")
 				{
 					// This call is not awaited, so OnFieldChanged returns before any dimensions
