@@ -54,8 +54,8 @@ public sealed class LogFileTailer : IDisposable
 			// First read: backfill the last _maxLines
 			if (!_initialReadDone)
 			{
-				_initialReadDone = true;
 				var lines = ReadLastLines(fileInfo);
+				_initialReadDone = true;
 				foreach (var line in lines)
 					AddToBuffer(line);
 				// Later polls start at the length seen now, so bytes appended during the backfill
@@ -179,7 +179,7 @@ public sealed class LogFileTailer : IDisposable
 
 			return collected.ToArray();
 		}
-		catch
+		catch (Exception ex) when (ex is not UnauthorizedAccessException and not System.IO.IOException)
 		{
 			return Array.Empty<string>();
 		}
