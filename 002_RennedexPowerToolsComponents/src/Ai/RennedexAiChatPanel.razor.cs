@@ -164,8 +164,8 @@ public class RennedexAiChatPanel : ComponentBase, IAsyncDisposable
     /// <summary>Session-only resolved API keys, keyed by canonical vendor name.</summary>
     private readonly Dictionary<string, string> _aiResolvedKeys = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
-    /// The reply mode lives for the component's lifetime. Only RouteCapabilities forces it back to
-    /// Text.
+    /// The reply mode lives for the component's lifetime. Only RouteCapabilities forces it, back to
+    /// Text or to Image when image generation is the only resolved client.
     /// </summary>
     private AiReplyMode _aiReplyMode = AiReplyMode.Text;
     private enum AiReplyMode { Text, Image }
@@ -582,6 +582,8 @@ public class RennedexAiChatPanel : ComponentBase, IAsyncDisposable
         // If the image client is gone after re-routing, the panel falls back to text replies so
         // Send does not hit the missing-capability error.
         if (_aiReplyMode == AiReplyMode.Image && _aiImageClient is null) _aiReplyMode = AiReplyMode.Text;
+        // With image generation as the only resolved client there is no toggle, so replies switch to images.
+        if (_aiTextClient is null && _aiVisionClient is null && _aiImageClient is not null) _aiReplyMode = AiReplyMode.Image;
     }
 
     /// <summary>
