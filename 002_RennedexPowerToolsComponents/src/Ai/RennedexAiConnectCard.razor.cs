@@ -131,12 +131,13 @@ public partial class RennedexAiConnectCard : ComponentBase, IAsyncDisposable
             {
                 var module = await GetModuleAsync();
                 // With a proxy registered, the key goes to the JS module instead of
-                // sessionStorage. Errors are swallowed and OnKeyActivated still fires.
+                // sessionStorage. Errors are swallowed and OnKeyActivated is not raised.
                 await module.InvokeVoidAsync("activateKey", new { vendor, key });
             }
             catch
             {
                 // Best effort.
+                return;
             }
         }
         else
