@@ -37,7 +37,7 @@ public class RennedexChartBar : RennedexChartBase
         // Clamped to zero so the baseline stays in view, even when every range bar's low is
         // positive.
         var yScale = new RennedexChartLinearScale(
-            Math.Min(0.0, yMin), yMax + pad, 0.0, 1.0, 6, "G");
+            Math.Min(0.0, yMin), Math.Max(0.0, yMax) + pad, 0.0, 1.0, 6, "G");
         spec.YScale = RennedexChartLinearScaleSpec.From(yScale);
 
         // At least one unit wide so an empty chart keeps a nonzero domain; ticks cap at 12 and
