@@ -419,12 +419,12 @@ public class IsaThemeLoader : ComponentBase, IAsyncDisposable
         }
 
         // Auto-detect: if FontFamily looks like a webfont (not a system font), inject Google Fonts
-        if (!string.IsNullOrEmpty(fontFamily) &&
-            !fontFamily.Equals("inherit", StringComparison.OrdinalIgnoreCase) &&
-            !IsSystemFont(fontFamily))
+        // Take the first font family from the list (before the first comma)
+        var primaryFont = string.IsNullOrEmpty(fontFamily) ? "" : fontFamily.Split(',')[0].Trim().Trim('"').Trim('\'');
+        if (!string.IsNullOrEmpty(primaryFont) &&
+            !primaryFont.Equals("inherit", StringComparison.OrdinalIgnoreCase) &&
+            !IsSystemFont(primaryFont))
         {
-            // Take the first font family from the list (before the first comma)
-            var primaryFont = fontFamily.Split(',')[0].Trim().Trim('"').Trim('\'');
             var autoUrl = $"{RennedexWebFonts.BaseUrl}css2?family={Uri.EscapeDataString(primaryFont)}:wght@300;400;500;600;700&display=swap";
             await js.InvokeVoidAsync("injectFontLink", _instanceId, autoUrl);
             return;
@@ -437,11 +437,12 @@ public class IsaThemeLoader : ComponentBase, IAsyncDisposable
 
     private static bool IsSystemFont(string fontFamily)
     {
-        // Substring test, so names containing "serif", such as "Noto Serif", also count as system
+        // Generic "serif" must match exactly, so names such as "Noto Serif" still count as web
         // fonts.
         var lower = fontFamily.ToLowerInvariant();
         return lower.Contains("system-ui") || lower.Contains("sans-serif") ||
-               lower.Contains("serif") || lower.Contains("monospace") ||
+               lower.Contains("apple-system") || lower.Contains("blinkmacsystemfont") ||
+               lower == "serif" || lower == "ui-serif" || lower.Contains("monospace") ||
                lower.Contains("cursive") || lower.Contains("fantasy") ||
                lower.Contains("segoe ui") || lower.Contains("arial") ||
                lower.Contains("helvetica") || lower.Contains("times new roman") ||
