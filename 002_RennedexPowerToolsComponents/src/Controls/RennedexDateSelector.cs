@@ -18,6 +18,7 @@ public class RennedexDateSelector : ComponentBase, IAsyncDisposable
     private IJSObjectReference? _changeHandle;
     private DotNetObjectReference<RennedexDateSelector>? _dotNetRef;
     private bool _listening;
+    private bool _attaching;
     /// <summary>
     /// Last string sent through setProps. It is compared on each render so an unchanged value is
     /// not sent again.
@@ -105,8 +106,9 @@ public class RennedexDateSelector : ComponentBase, IAsyncDisposable
     {
         // Runs after render because listen needs the captured element. A failure leaves _listening
         // false, so the next render tries again.
-        if (Enabled && !_listening)
+        if (Enabled && !_listening && !_attaching)
         {
+            _attaching = true;
             try
             {
                 _bridge ??= await JSRuntime.InvokeAsync<IJSObjectReference>(
@@ -121,6 +123,10 @@ public class RennedexDateSelector : ComponentBase, IAsyncDisposable
             }
             catch
             {
+            }
+            finally
+            {
+                _attaching = false;
             }
         }
         else if (!Enabled && _listening)
