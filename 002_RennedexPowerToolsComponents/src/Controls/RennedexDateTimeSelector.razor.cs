@@ -118,6 +118,7 @@ public class RennedexDateTimeSelector : ComponentBase, IAsyncDisposable
     private IJSObjectReference _changeHandle;      // listener token for rennedex:change
     private DotNetObjectReference<RennedexDateTimeSelector> _dotNetRef;
     private bool _listening;
+    private bool _attaching;
     private bool _pushedInitial;
 
     // ---- JSON-safe property values (framework-independent, not .NET-format)
@@ -182,8 +183,9 @@ public class RennedexDateTimeSelector : ComponentBase, IAsyncDisposable
         // Checked on every render, not only the first, because the element exists only while
         // Enabled is true and can appear later. If any call in the try fails, _listening stays
         // false and attaching is retried on the next render.
-        if (Enabled && !_listening)
+        if (Enabled && !_listening && !_attaching)
         {
+            _attaching = true;
             try
             {
                 // The module is imported once and kept across enable toggles. It is released only
@@ -203,6 +205,10 @@ public class RennedexDateTimeSelector : ComponentBase, IAsyncDisposable
             catch
             {
                 /* swallow circuit/JS-disconnect errors */
+            }
+            finally
+            {
+                _attaching = false;
             }
         }
         else if (!Enabled && _listening)
