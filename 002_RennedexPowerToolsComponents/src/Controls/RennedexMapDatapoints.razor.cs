@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
+using System.Globalization;
 using Rennedex.PowerTools.Components.Common;
 
 namespace Rennedex.PowerTools.Components.Controls;
@@ -208,7 +209,7 @@ public class RennedexMapDatapoints<T> : ComponentBase, IAsyncDisposable
                 __builder.AddAttribute(1, "class", "rennedex-map-datapoint-popup");
                 // The popup is placed 10px above the point; the transform centres it horizontally
                 // and lifts it by its own height.
-                __builder.AddAttribute(2, "style", "position:absolute; left:" + _popupX + "px; top:" + (_popupY - 10) + "px; transform:translate(-50%, -100%); z-index:25; pointer-events:none;");
+                __builder.AddAttribute(2, "style", "position:absolute; left:" + _popupX.ToString(CultureInfo.InvariantCulture) + "px; top:" + (_popupY - 10).ToString(CultureInfo.InvariantCulture) + "px; transform:translate(-50%, -100%); z-index:25; pointer-events:none;");
                 __builder.OpenElement(3, "div");
                 __builder.AddAttribute(4, "class", "rennedex-map-popup-content");
                 __builder.AddContent(5, PopupTemplate(Data![_popupPointIndex]));
@@ -247,7 +248,7 @@ public class RennedexMapDatapoints<T> : ComponentBase, IAsyncDisposable
         {
             __builder.OpenElement(23, "div");
             __builder.AddAttribute(24, "class", "rennedex-map-bargraph-overlay " + _barPositionClass);
-            __builder.AddAttribute(25, "style", "width:" + BarGraphWidth + "; height:" + BarGraphHeight + "; opacity:" + BarGraphOpacity + ";");
+            __builder.AddAttribute(25, "style", "width:" + BarGraphWidth + "; height:" + BarGraphHeight + "; opacity:" + BarGraphOpacity.ToString(CultureInfo.InvariantCulture) + ";");
             __builder.AddEventStopPropagationAttribute(26, "onclick", true);
             __builder.OpenElement(27, "div");
             __builder.AddAttribute(28, "class", "rennedex-map-bargraph-header");
