@@ -498,7 +498,7 @@ public class RennedexProgressBar : ComponentBase, IAsyncDisposable
         }
 
         // An indeterminate bar needs no JS animation instance.
-        if (Indeterminate) return;
+        if (Indeterminate && !_jsInitialized) return;
 
         // Compared before any early return below so the last seen animation stays current even on
         // renders that make no JS call.
@@ -507,7 +507,7 @@ public class RennedexProgressBar : ComponentBase, IAsyncDisposable
 
         // Once initialisation has reported no WebGL, no further initialize or update calls are
         // made; any live instance is disposed and the CSS fallback class carries the animation.
-        if (!NeedsWebGLAnimation || (_jsInitialized && !_webglSupported))
+        if (!Enabled || !NeedsWebGLAnimation || (_jsInitialized && !_webglSupported))
         {
             // Animation removed or WebGL not supported — dispose if we had an instance
             if (_jsInitialized && !string.IsNullOrEmpty(_instanceId) && _jsModule != null)
