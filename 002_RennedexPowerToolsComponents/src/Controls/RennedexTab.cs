@@ -124,6 +124,10 @@ namespace Rennedex.PowerTools.Components.Controls
             if (idx >= 0)
             {
                 _tabs.RemoveAt(idx);
+                if (idx < _activeIndex)
+                {
+                    _activeIndex--;
+                }
                 // This keeps the index in range. For example, with 3 tabs and index 2, removing
                 // one leaves 2 tabs and index 1. An empty list gives 0.
                 if (_activeIndex >= _tabs.Count)
