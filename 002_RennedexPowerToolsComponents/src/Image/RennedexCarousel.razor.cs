@@ -1149,7 +1149,7 @@ namespace Rennedex.PowerTools.Components.Image
 
                 // Prepare frame data: element ids and frame delays
                 var frames = IsGifMode
-                    ? _gifFrames.Select((frame, i) => new { id = "", delayMs = frame.DelayMs }).ToArray()
+                    ? _gifFrames.Select((frame, i) => new { id = _useOverlayMode ? GetSlideId(i) : "", delayMs = frame.DelayMs }).ToArray()
                     : _items.Select((item, i) => new
                     {
                         id = _useOverlayMode ? GetSlideId(i) : "",
