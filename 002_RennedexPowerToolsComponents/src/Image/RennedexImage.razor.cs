@@ -40,9 +40,9 @@ public class RennedexImage : ComponentBase, IAsyncDisposable
             __builder.AddAttribute(4, "class", CssClass);
             __builder.AddAttribute(5, "style", GetImageStyle());
             __builder.AddAttribute(6, "loading", GetLoadingCss());
-            // Puts the request in CORS mode. A server that sends no CORS headers makes the image
-            // fail to load.
-            __builder.AddAttribute(7, "crossorigin", "anonymous");
+            // Set only when effects are used. It puts the request in CORS mode, and a server that
+            // sends no CORS headers then makes the image fail to load.
+            __builder.AddAttribute(7, "crossorigin", HasImageEffects ? "anonymous" : null);
             // Added after the fixed attributes, so a captured attribute with the same name, such
             // as id or src, overrides them. Overriding id detaches the effects script from this
             // element.
