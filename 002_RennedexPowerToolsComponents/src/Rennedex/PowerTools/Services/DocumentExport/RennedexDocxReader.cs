@@ -133,7 +133,7 @@ public class RennedexDocxReader
             else if (child.Name == W + "hyperlink")
             {
                 var rId = child.Attribute(R + "id")?.Value;
-                var url = rId != null && _relationships.TryGetValue(rId, out var u) ? u : "#";
+                var url = rId != null && _relationships.TryGetValue(rId, out var u) && IsSafeUrl(u) ? u : "#";
                 html.Append($"<a href=\"{EscapeHtml(url)}\">");
                 foreach (var run in child.Elements(W + "r"))
                     AppendRunHtml(run, html, skipLinkStyle: true);
@@ -158,7 +158,7 @@ public class RennedexDocxReader
         if (r.Element(W + "br") != null)
         {
             html.Append("<br>");
-            return;
+            if (r.Element(W + "t") == null) return;
         }
 
         var text = r.Element(W + "t")?.Value ?? "";
@@ -229,7 +229,7 @@ public class RennedexDocxReader
             if (run.Element(W + "br") != null)
             {
                 html.Append('\n');
-                continue;
+                if (run.Element(W + "t") == null) continue;
             }
             var text = run.Element(W + "t")?.Value ?? "";
             html.Append(EscapeHtml(text));
@@ -381,6 +381,13 @@ public class RennedexDocxReader
 
     private static bool IsHexColor(string value)
         => value.Length > 0 && value.All(Uri.IsHexDigit);
+
+    private static bool IsSafeUrl(string url)
+    {
+        var cleaned = new string(url.Where(c => !char.IsControl(c) && !char.IsWhiteSpace(c)).ToArray());
+        return !cleaned.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase)
+            && !cleaned.StartsWith("vbscript:", StringComparison.OrdinalIgnoreCase);
+    }
 
     private static void CloseOpenList(StringBuilder html, ListState state)
     {
