@@ -286,7 +286,7 @@ public static class IsaDemoThemes
 
         foreach (var prop in info.OverridableProperties)
         {
-            // Special case: "dark" color-scheme
+            // Special case: color-scheme
             if (prop.Type == IsaOverridePropertyType.Text &&
                 prop.CssProperty.EndsWith("-color-scheme"))
             {
@@ -303,10 +303,10 @@ public static class IsaDemoThemes
                 {
                     if (!byTarget.TryGetValue(sel, out var decls))
                         byTarget[sel] = decls = new Dictionary<string, string>();
-                    // The value is "dark" whatever the theme; both palettes in Themes are dark.
+                    // The value follows the palette: "dark" when Bg is darker than Text, else "light".
                     // The continue below keeps these Text-typed properties away from the
                     // colour-only filter.
-                    decls[actualProp] = "dark";
+                    decls[actualProp] = ColorSchemeFor(t);
                 }
                 continue;
             }
@@ -397,6 +397,29 @@ public static class IsaDemoThemes
         sb.AppendLine($"  --isa-color-surface-alt: {t.BgLight};");
         sb.AppendLine($"  --isa-color-surface-hover: {t.HoverBg};");
         sb.AppendLine($"  --isa-color-primary-light: {t.SelectedBg};");
+    }
+
+    /// <summary>
+    /// Returns "dark" when the palette background is darker than its text, else "light".
+    /// Colours that are not hex keep "dark".
+    /// </summary>
+    private static string ColorSchemeFor(ThemeColorSet t)
+    {
+        var bg = HexBrightness(t.Bg);
+        var fg = HexBrightness(t.Text);
+        return bg is null || fg is null || bg < fg ? "dark" : "light";
+    }
+
+    private static int? HexBrightness(string? color)
+    {
+        var s = color?.Trim();
+        if (s is null || !s.StartsWith('#')) return null;
+        var hex = s.Substring(1);
+        if (hex.Length == 3) hex = string.Concat(hex.Select(ch => new string(ch, 2)));
+        if (hex.Length != 6 ||
+            !int.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out var v))
+            return null;
+        return ((v >> 16) & 0xFF) + ((v >> 8) & 0xFF) + (v & 0xFF);
     }
 
     // ==================== Private Types ====================
