@@ -1231,10 +1231,10 @@ namespace Rennedex.PowerTools.Components.Theming
                     new("background-color", "Background", IsaOverridePropertyType.Color, "#ffffff"),
                     new("color", "Text Color", IsaOverridePropertyType.Color, "#333333"),
                     new("border-color", "Border Color", IsaOverridePropertyType.Color, "#ced4da"),
-                    new("background-color", "Toolbar Background", IsaOverridePropertyType.Color, "#f8f9fa", ".rennedex-rte-toolbar", "background"),
-                    new("color", "Button Color", IsaOverridePropertyType.Color, "#333333", ".rennedex-rte-btn", "color"),
-                    new("background-color", "Active Button Background", IsaOverridePropertyType.Color, "#0d6efd", ".rennedex-rte-btn.active", "background"),
-                    new("color", "Active Button Text", IsaOverridePropertyType.Color, "#ffffff", ".rennedex-rte-btn.active", "color")
+                    new("toolbar-bg", "Toolbar Background", IsaOverridePropertyType.Color, "#f8f9fa", ".rennedex-rte-toolbar", "background"),
+                    new("btn-color", "Button Color", IsaOverridePropertyType.Color, "#333333", ".rennedex-rte-btn", "color"),
+                    new("btn-active-bg", "Active Button Background", IsaOverridePropertyType.Color, "#0d6efd", ".rennedex-rte-btn.active", "background"),
+                    new("btn-active-color", "Active Button Text", IsaOverridePropertyType.Color, "#ffffff", ".rennedex-rte-btn.active", "color")
                 ]),
 
             new(
