@@ -25,6 +25,8 @@ public class BannerAddSharedAssetCommand : IEditorCommand
 
     private readonly Action<BannerFormat>? _rebuildAction;
 
+    private bool _assetAdded;
+
     public string Description { get; }
 
     public BannerAddSharedAssetCommand(BannerTemplate template, SharedAsset asset, string description, Action<BannerFormat>? rebuildAction = null)
@@ -38,7 +40,8 @@ public class BannerAddSharedAssetCommand : IEditorCommand
     public void Execute(EditorDocument doc)
     {
         // Add asset to template (idempotent if already there)
-        if (!_template.SharedAssets.Contains(_asset))
+        _assetAdded = !_template.SharedAssets.Contains(_asset);
+        if (_assetAdded)
             _template.SharedAssets.Add(_asset);
 
         // Add a BannerLayerRef to every format that doesn't already have one
@@ -72,8 +75,9 @@ public class BannerAddSharedAssetCommand : IEditorCommand
             banner?.LayerRefs.Remove(refObj);
         }
 
-        // The asset is removed whether or not it was present before Execute.
-        _template.SharedAssets.Remove(_asset);
+        // The asset is removed only if Execute added it.
+        if (_assetAdded)
+            _template.SharedAssets.Remove(_asset);
 
         if (_template.ActiveBanner != null)
             _rebuildAction?.Invoke(_template.ActiveBanner);
