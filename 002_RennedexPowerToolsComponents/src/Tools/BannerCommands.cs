@@ -294,6 +294,8 @@ namespace Rennedex.PowerTools.Components.Tools
             if (_removedLayer == null) return;
             _removedIndex = doc.Layers.IndexOf(_removedLayer);
             doc.Layers.Remove(_removedLayer);
+            if (_removedIndex < doc.ActiveLayerIndex)
+                doc.ActiveLayerIndex--;
             // Removing the last layer in the list may leave the active index one past the end, so
             // it is pulled back to the new last layer.
             if (doc.ActiveLayerIndex >= doc.Layers.Count)
