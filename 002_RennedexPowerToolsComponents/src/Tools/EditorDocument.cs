@@ -65,6 +65,8 @@ public class EditorDocument
         // throw on an empty list.
         if (Layers.Count <= 1) return;
         Layers.RemoveAt(index);
+        if (index < ActiveLayerIndex)
+            ActiveLayerIndex--;
         // Removing the last layer leaves the active index one past the end, so it is pulled back
         // to the new last layer.
         if (ActiveLayerIndex >= Layers.Count)
@@ -86,6 +88,10 @@ public class EditorDocument
         Layers.Insert(toIndex, layer);
         if (ActiveLayerIndex == fromIndex)
             ActiveLayerIndex = toIndex;
+        else if (fromIndex < ActiveLayerIndex && toIndex >= ActiveLayerIndex)
+            ActiveLayerIndex--;
+        else if (fromIndex > ActiveLayerIndex && toIndex <= ActiveLayerIndex)
+            ActiveLayerIndex++;
     }
 
     /// <summary>
