@@ -251,6 +251,12 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         }
         else
         {
+            // Destroy existing preset layers before the tabs and _doc are replaced
+            foreach (var presetLayer in _doc.Layers.Where(l => l.IsPreset))
+            {
+                await js.InvokeVoidAsync("destroyPresetLayer", presetLayer.Id.ToString("N"));
+            }
+
             _tabs.Clear();
 
             foreach (var isxBanner in isat.Banners)
@@ -303,6 +309,14 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         _selectedObject = null;
         await js.InvokeVoidAsync("resize", _canvasRef, _overlayCanvasRef,
             (int)_doc.CanvasWidth, (int)_doc.CanvasHeight);
+
+        // Re-initialize preset layers of the loaded document
+        if (!IsBannerMode)
+        {
+            foreach (var presetLayer in _doc.Layers.Where(l => l.IsPreset))
+                await ReInitPresetIfNeeded(presetLayer);
+        }
+
         await RenderCanvas();
         StateHasChanged();
     }
