@@ -1351,7 +1351,8 @@ public static class LandingPageTemplates
                 {
                     // Numbers are tried from 1 upward, the comparison ignores case, and the lowest
                     // number whose prefix matches wins.
-                    if (field.Key.StartsWith(prefix + num, StringComparison.OrdinalIgnoreCase))
+                    if (field.Key.StartsWith(prefix + num, StringComparison.OrdinalIgnoreCase) &&
+                        (field.Key.Length == prefix.Length + num.Length || !char.IsDigit(field.Key[prefix.Length + num.Length])))
                     {
                         // With a prefix, the group key is whatever follows prefix and number, not
                         // key1 or key2. For example, "feature2Desc" with prefix "feature" gives
