@@ -482,7 +482,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         if (result == null) return;
 
         var removeCmd1 = new RemoveObjectCommand(shapes[0], layer.Id);
-        var removeCmd2 = new RemoveObjectCommand(shapes[1], layer.Id);
+        var removeCmd2 = new RemoveObjectCommand(shapes[1], (_doc.Layers.FirstOrDefault(l => l.Objects.Contains(shapes[1])) ?? layer).Id);
 
         var resultImg = new ImageObject
         {
