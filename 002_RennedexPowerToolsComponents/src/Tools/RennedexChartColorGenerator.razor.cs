@@ -158,7 +158,7 @@ public class RennedexChartColorGenerator : ComponentBase
         builder.AddComponentParameter(30, "Value", _name);
         // Name edits are not reported on their own. The host sees the new name with the next
         // change that calls Emit, and export reads it directly.
-        builder.AddComponentParameter(31, "ValueChanged", EventCallback.Factory.Create<string>(this, v => _name = v));
+        builder.AddComponentParameter(31, "ValueChanged", EventCallback.Factory.Create<string>(this, v => { _name = v; _exportedJson = ""; _copied = false; }));
         builder.CloseComponent();
         builder.CloseElement();
 
@@ -173,7 +173,7 @@ public class RennedexChartColorGenerator : ComponentBase
         builder.AddComponentParameter(39, "Value", _category.ToString());
         // Enum.Parse relies on the dropdown offering exactly the enum names from _categoryOptions.
         builder.AddComponentParameter(40, "ValueChanged",
-            EventCallback.Factory.Create<string>(this, v => _category = Enum.Parse<RennedexChartPaletteCategory>(v)));
+            EventCallback.Factory.Create<string>(this, v => { _category = Enum.Parse<RennedexChartPaletteCategory>(v); Emit(); }));
         builder.CloseComponent();
         builder.CloseElement();
 
