@@ -528,7 +528,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 _isDragging = true;
                 _dragHandle = -1;
                 _dragStartX = x; _dragStartY = y;
-                _dragObjStartX = hit.X; _dragObjStartY = hit.Y;
+                _dragObjStartX = _selectedObject?.X ?? hit.X; _dragObjStartY = _selectedObject?.Y ?? hit.Y;
 
                 // If multiple objects are selected, record their starting positions so they
                 // all move together when the user drags any one of them.
@@ -545,7 +545,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 }
                 // The layer is found by reference. It is null if no layer holds the object, and
                 // then the mask offsets start at 0 and no mask moves.
-                _dragObjectLayer = _doc.Layers.FirstOrDefault(l => l.Objects.Contains(hit));
+                _dragObjectLayer = _doc.Layers.FirstOrDefault(l => l.Objects.Contains(_selectedObject ?? hit));
                 _dragMaskStartOffsetX = _dragObjectLayer?.MaskOffsetX ?? 0.0;
                 _dragMaskStartOffsetY = _dragObjectLayer?.MaskOffsetY ?? 0.0;
 
