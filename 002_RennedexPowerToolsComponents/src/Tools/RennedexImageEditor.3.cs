@@ -94,7 +94,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetShapeStrokeWidth(ChangeEventArgs e)
     {
-        if (_selectedObject is ShapeObject shape && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is ShapeObject shape && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             // Negative widths are clamped to 0.
             shape.StrokeWidth = Math.Max(0, v);
@@ -104,7 +104,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetShapeCornerRadius(ChangeEventArgs e)
     {
-        if (_selectedObject is ShapeObject shape && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is ShapeObject shape && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             shape.CornerRadius = v;
             await RenderCanvas();
@@ -436,7 +436,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetTextSize(ChangeEventArgs e)
     {
-        if (_selectedObject is TextObject text && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is TextObject text && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             // Sizes below 8 are raised to 8.
             text.FontSize = Math.Max(8, v);
@@ -473,7 +473,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetPathStrokeWidth(ChangeEventArgs e)
     {
-        if (_selectedObject is PathObject path && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is PathObject path && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             path.StrokeWidth = v;
             await RenderCanvas();
@@ -482,7 +482,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetImageBrightness(ChangeEventArgs e)
     {
-        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             img.Brightness = v;
             await RenderCanvas();
@@ -491,7 +491,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetImageContrast(ChangeEventArgs e)
     {
-        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             img.Contrast = v;
             await RenderCanvas();
@@ -500,7 +500,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetImageSaturation(ChangeEventArgs e)
     {
-        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             img.Saturation = v;
             await RenderCanvas();
@@ -669,8 +669,8 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                         break;
                     case TextObject text:
                         // SVG text y is the baseline, so FontSize is added to place the top of the
-                        // text at Y. Only the text content is XML-escaped.
-                        sb.AppendLine($"    <text x='{S(text.X)}' y='{S(text.Y + text.FontSize)}' font-family='{text.FontFamily}' font-size='{S(text.FontSize)}' font-weight='{text.FontWeight}' fill='{text.Color}'{transform}{opacity}>{System.Security.SecurityElement.Escape(text.Text)}</text>");
+                        // text at Y. The text content and the font and colour attributes are XML-escaped.
+                        sb.AppendLine($"    <text x='{S(text.X)}' y='{S(text.Y + text.FontSize)}' font-family='{System.Security.SecurityElement.Escape(text.FontFamily)}' font-size='{S(text.FontSize)}' font-weight='{System.Security.SecurityElement.Escape(text.FontWeight)}' fill='{System.Security.SecurityElement.Escape(text.Color)}'{transform}{opacity}>{System.Security.SecurityElement.Escape(text.Text)}</text>");
                         break;
                     // Paths with fewer than two points, and shape types without a case, produce no
                     // element.
@@ -723,7 +723,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             ? await BuildIsatBytes()
             : await BuildIsaiBytes();
 
-        var ext = IsBannerMode ? ".isat" : ".isai";
+        var ext = IsBannerMode && _bannerTemplate != null ? ".isat" : ".isai";
         var mime = "application/octet-stream";
 
         // Embedded hosting with a handler takes precedence over SaveBehaviour. The host also gets
@@ -747,7 +747,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             await OnSave.InvokeAsync(new ImageEditorSaveResult
             {
                 Data             = isatBytes,
-                FileName         = _loadedFileName ?? (IsBannerMode ? "template.isat" : "project.isai"),
+                FileName         = _loadedFileName ?? (IsBannerMode && _bannerTemplate != null ? "template.isat" : "project.isai"),
                 FileId           = _loadedFileId ?? Guid.NewGuid().ToString("N"),
                 IsNew            = false,
                 FileExtension    = ext
@@ -764,7 +764,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 if (saved) return;
                 _hasFileHandle = false;
             }
-            var firstName = _loadedFileName ?? (IsBannerMode ? "template.isat" : "project.isai");
+            var firstName = _loadedFileName ?? (IsBannerMode && _bannerTemplate != null ? "template.isat" : "project.isai");
             await js.InvokeVoidAsync("downloadBlob", isatBytes, firstName, mime);
         }
     }
