@@ -255,9 +255,9 @@ namespace Rennedex.PowerTools.Components.Tools
             if (!double.TryParse(e.Value?.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)) return;
             layer.PresetOptions[key] = value;
             // Every preview stores a saved speed for the layer. Keys other than "speed" keep the
-            // existing saved speed, or 1.0 if none was saved, and that value takes priority over
-            // the "speed" option when play is resumed.
-            _presetSavedSpeeds[layer.Id] = key == "speed" ? value : _presetSavedSpeeds.GetValueOrDefault(layer.Id, 1.0);
+            // existing saved speed, or the stored "speed" option (default 1.0) if none was saved,
+            // and that value takes priority over the "speed" option when play is resumed.
+            _presetSavedSpeeds[layer.Id] = key == "speed" ? value : _presetSavedSpeeds.GetValueOrDefault(layer.Id, GetPresetOptionNum(layer, "speed", 1.0));
             // Push the updated options to the running animation — no pause/resume,
             // no freeze/restart.  updatePresetLayer merges options into the live
             // effect instance without resetting its rAF loop.
