@@ -197,7 +197,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
             {
                 var jsonOpts = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
                 newSections = JsonSerializer.Deserialize<List<LandingPageSection>>(
-                    JsonSerializer.Serialize(template.Sections, jsonOpts), jsonOpts) ?? new List<LandingPageSection>();
+                    JsonSerializer.Serialize(template.Document?.Sections ?? template.Sections, jsonOpts), jsonOpts) ?? new List<LandingPageSection>();
             }
 
             // Replacing sections through the undo stack lets the user undo the template.
