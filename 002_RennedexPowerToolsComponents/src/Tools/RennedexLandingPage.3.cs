@@ -656,7 +656,10 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         var lastMarkerIdx = textBefore.LastIndexOf(marker, StringComparison.Ordinal);
         if (lastMarkerIdx < 0) return;
 
-        var insideMarkerText = textBefore[(lastMarkerIdx + marker.Length)..];
+        var insideMarkerText = _htmlEditorContent[(lastMarkerIdx + marker.Length)..];
+        var markerCloseIdx = insideMarkerText.IndexOf(" ══ -->", StringComparison.Ordinal);
+        if (markerCloseIdx < 0) return;
+        insideMarkerText = insideMarkerText[..markerCloseIdx];
         var parenOpen = insideMarkerText.LastIndexOf('(');
         var parenClose = insideMarkerText.LastIndexOf(')');
         if (parenOpen < 0 || parenClose <= parenOpen) return;
