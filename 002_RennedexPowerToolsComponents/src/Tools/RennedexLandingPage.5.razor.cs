@@ -174,6 +174,9 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
             if (depth == 0) { end = i; break; }
         }
 
+        if (end == openBrace)
+            return "";
+
         // Returns only the declarations between the braces, trimmed.
         return css[(openBrace + 1)..end].Trim();
     }
