@@ -430,6 +430,30 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
     };
 
     /// <summary>
+    /// True when following carousel page links from the given slug reaches a page already on the path.
+    /// </summary>
+    private bool LinkedPageLeadsToCycle(string slug, HashSet<string> path)
+    {
+        if (!path.Add(slug)) return true;
+        var tab = _tabs.FirstOrDefault(t => string.Equals(t.Document.Metadata.Slug, slug, StringComparison.OrdinalIgnoreCase));
+        if (tab != null)
+        {
+            // Only what RenderCarouselSlide and RenderCarousel render is followed: hidden sections
+            // and slides never render their linked pages.
+            foreach (var sec in tab.Document.Sections.Where(x => x.SectionType == LandingPageSectionType.Carousel && !x.IsEditorHidden && (x.IsVisible || Mode != LandingPageMode.View)))
+            {
+                foreach (var sc in sec.SubComponents.Where(c => !c.IsEditorHidden && (c.IsVisible || Mode != LandingPageMode.View)))
+                {
+                    var next = GetSubFieldValue(sc, "linked_page_slug");
+                    if (!string.IsNullOrWhiteSpace(next) && LinkedPageLeadsToCycle(next, path)) return true;
+                }
+            }
+        }
+        path.Remove(slug);
+        return false;
+    }
+
+    /// <summary>
     /// A linked page slug takes precedence over the slide image. When no open tab has that slug,
     /// the slide falls back to the image fields.
     /// </summary>
@@ -441,7 +465,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
         {
             // Slugs are matched ignoring case, and the first matching tab is used.
             var linkedTab = _tabs.FirstOrDefault(t => string.Equals(t.Document.Metadata.Slug, linkedSlug, StringComparison.OrdinalIgnoreCase));
-            if (linkedTab != null)
+            if (linkedTab != null && !LinkedPageLeadsToCycle(linkedSlug, new HashSet<string>(StringComparer.OrdinalIgnoreCase)))
             {
                 slide.OpenElement(0, "div");
                 slide.AddAttribute(1, "class", "rennedex-lp-carousel-linked-page");
