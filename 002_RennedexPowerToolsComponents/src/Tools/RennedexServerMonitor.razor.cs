@@ -658,7 +658,10 @@ public class RennedexServerMonitor : RennedexResponsiveComponentBase, IAsyncDisp
             }
         });
 
-        await _hubConnection.StartAsync();
+        // An unreachable hub leaves no connection behind, so the next change of servers or sandbox
+        // mode builds a new one and tries again. Until then the cards stay without data.
+        try { await _hubConnection.StartAsync(); }
+        catch { await _hubConnection.DisposeAsync(); _hubConnection = null; return; }
 
         try
         {
