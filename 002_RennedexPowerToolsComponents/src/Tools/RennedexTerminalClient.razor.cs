@@ -2094,6 +2094,7 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             sb.Append(completed);
 
             session.InputBuffer = input[..wordStart] + completed;
+            session.TabPrefix = $"{completed.Length}:{input[..wordStart]}";
             return sb.ToString();
         }
 
@@ -2127,7 +2128,7 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             // Store matches for cycling and display
             session.TabMatches = matches;
             session.TabIndex = 0;
-            session.TabPrefix = $"{partial.Length}:{input[..wordStart]}";
+            session.TabPrefix = $"{matches[0].Length}:{input[..wordStart]}";
 
             // Display the first match
             var firstMatch = matches[0];
