@@ -498,7 +498,7 @@ public partial class RennedexLandingPage : RennedexResponsiveComponentBase, IAsy
   /// rejects, such as "1fr" or "1,5", gives 0. A null argument throws at Trim.
   /// </summary>
   static double ParseTrackFraction(string p) =>
-    double.TryParse(p.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0d;
+    double.TryParse(p.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0d;
 
   /// <summary>
   /// Keeps at most two decimals and always uses a dot separator. For example 1.5 gives "1.5fr", 2
