@@ -29,6 +29,7 @@ public class RennedexSummonablePanel : ComponentBase, IAsyncDisposable
     // Whether the change listener has been installed. If the custom element is
     // unavailable the bridge throws, and render must stay correct without it.
     private bool _listening;
+    private bool _attaching;
 
     /// <summary>Whether the panel is summoned. Two-way via <see cref="IsOpenChanged"/>.</summary>
     [Parameter] public bool IsOpen { get; set; } = true;
@@ -129,8 +130,9 @@ public class RennedexSummonablePanel : ComponentBase, IAsyncDisposable
 
         // _pushedInitial is reset with each new listener so the fresh element always receives the
         // open state once.
-        if (overlayActive && !_listening)
+        if (overlayActive && !_listening && !_attaching)
         {
+            _attaching = true;
             try
             {
                 _bridge ??= await JSRuntime.InvokeAsync<IJSObjectReference>(
@@ -146,6 +148,10 @@ public class RennedexSummonablePanel : ComponentBase, IAsyncDisposable
             catch
             {
                 // Overlay core unavailable: the panel renders without it.
+            }
+            finally
+            {
+                _attaching = false;
             }
         }
         else if (!overlayActive && _listening)

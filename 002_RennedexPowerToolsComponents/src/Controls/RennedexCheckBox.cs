@@ -25,6 +25,7 @@ namespace Rennedex.PowerTools.Components.Controls
         private IJSObjectReference? _changeHandle;
         private DotNetObjectReference<RennedexCheckBox>? _dotNetRef;
         private bool _listening;
+        private bool _attaching;
 
         // Prop diffing: only push after initial and when Checked changes
         private bool _pushedInitial;
@@ -146,8 +147,9 @@ namespace Rennedex.PowerTools.Components.Controls
         // dispatches `rennedex:change` (detail { checked }); we update and push the value back.
         protected override async System.Threading.Tasks.Task OnAfterRenderAsync(bool firstRender)
         {
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
+                _attaching = true;
                 try
                 {
                     // ??= keeps the imported module across failed attempts and re-enables, so the
@@ -167,6 +169,10 @@ namespace Rennedex.PowerTools.Components.Controls
                 {
                     // The bridge is unavailable (e.g. pre-render); Value still paints from the
                     // render attributes and we retry next render.
+                }
+                finally
+                {
+                    _attaching = false;
                 }
             }
             else if (!Enabled && _listening)

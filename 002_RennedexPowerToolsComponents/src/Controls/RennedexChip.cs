@@ -27,6 +27,7 @@ namespace Rennedex.PowerTools.Components.Controls
         private IJSObjectReference? _closeHandle;
         private DotNetObjectReference<RennedexChip>? _dotNetRef;
         private bool _listening;
+        private bool _attaching;
 
         // Prop diffing: only push after initial and when Selected changes
         private bool _pushedInitial;
@@ -208,8 +209,9 @@ namespace Rennedex.PowerTools.Components.Controls
         // `rennedex:close`; we update and push the selection back.
         protected override async System.Threading.Tasks.Task OnAfterRenderAsync(bool firstRender)
         {
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
+                _attaching = true;
                 try
                 {
                     // ??= keeps the imported module and the .NET reference across retries and
@@ -230,6 +232,10 @@ namespace Rennedex.PowerTools.Components.Controls
                 {
                     // The bridge is unavailable (e.g. pre-render); Selected still paints from the
                     // render attributes and we retry next render.
+                }
+                finally
+                {
+                    _attaching = false;
                 }
             }
             else if (!Enabled && _listening)

@@ -23,6 +23,7 @@ namespace Rennedex.PowerTools.Components.Controls
         private IJSObjectReference? _changeHandle;
         private DotNetObjectReference<RennedexColorSelector>? _dotNetRef;
         private bool _listening;
+        private bool _attaching;
 
         // Prop diffing: only push after initial and when Value changes
         private bool _pushedInitial;
@@ -146,8 +147,9 @@ namespace Rennedex.PowerTools.Components.Controls
         // PaletteColors is pushed on first paint and whenever its serialized form changes.
         protected override async System.Threading.Tasks.Task OnAfterRenderAsync(bool firstRender)
         {
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
+                _attaching = true;
                 try
                 {
                     _bridge ??= await JSRuntime.InvokeAsync<IJSObjectReference>("import", "./_content/Rennedex.PowerTools.Blazor/js/rennedexCoreBridge.js");
@@ -163,6 +165,10 @@ namespace Rennedex.PowerTools.Components.Controls
                 catch
                 {
                     // The bridge is unavailable (e.g. pre-render); we retry next render.
+                }
+                finally
+                {
+                    _attaching = false;
                 }
             }
             else if (!Enabled && _listening)

@@ -19,6 +19,7 @@ public class RennedexDateRangeSelector : ComponentBase, IAsyncDisposable
     private IJSObjectReference? _changeHandle;
     private DotNetObjectReference<RennedexDateRangeSelector>? _dotNetRef;
     private bool _listening;
+    private bool _attaching;
     /// <summary>
     /// These hold the last strings sent to the element. setProps runs only when they differ from
     /// the current dates, or when _pushedInitial is false after a new listener is attached.
@@ -120,8 +121,9 @@ public class RennedexDateRangeSelector : ComponentBase, IAsyncDisposable
     {
         // Setup runs after render because listen needs the captured element. Any failure leaves
         // _listening false, so the next render tries again.
-        if (Enabled && !_listening)
+        if (Enabled && !_listening && !_attaching)
         {
+            _attaching = true;
             try
             {
                 _bridge ??= await JSRuntime.InvokeAsync<IJSObjectReference>(
@@ -137,6 +139,10 @@ public class RennedexDateRangeSelector : ComponentBase, IAsyncDisposable
             }
             catch
             {
+            }
+            finally
+            {
+                _attaching = false;
             }
         }
         else if (!Enabled && _listening)

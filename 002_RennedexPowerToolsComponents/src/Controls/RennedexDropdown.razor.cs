@@ -84,8 +84,9 @@ namespace Rennedex.PowerTools.Components.Controls
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
+                _attaching = true;
                 try
                 {
                     // The module is imported once and reused when the control is re-enabled. If
@@ -105,6 +106,10 @@ namespace Rennedex.PowerTools.Components.Controls
                 catch
                 {
                     // Bridge failed to load; component stays non-interactive.
+                }
+                finally
+                {
+                    _attaching = false;
                 }
             }
             else if (!Enabled && _listening)
@@ -215,6 +220,7 @@ namespace Rennedex.PowerTools.Components.Controls
         private IJSObjectReference? _changeHandle;
         private DotNetObjectReference<RennedexDropdown>? _dotNetRef;
         private bool _listening;
+        private bool _attaching;
         private bool _pushedInitial;
         private string _lastPushedValue = "";
 

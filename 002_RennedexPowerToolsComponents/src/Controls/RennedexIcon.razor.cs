@@ -119,10 +119,11 @@ public class RennedexIcon : ComponentBase, IAsyncDisposable
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
-        if (Enabled && !_listening)
+        if (Enabled && !_listening && !_attaching)
         {
             // On failure _listening stays false and the next render retries. _bridge and
             // _dotNetRef are reused across those retries.
+            _attaching = true;
             try
             {
                 // Ensure core is loaded
@@ -140,6 +141,10 @@ public class RennedexIcon : ComponentBase, IAsyncDisposable
             catch
             {
                 // Retried on the next render
+            }
+            finally
+            {
+                _attaching = false;
             }
         }
         else if (!Enabled && _listening)
@@ -318,6 +323,7 @@ public class RennedexIcon : ComponentBase, IAsyncDisposable
     IJSObjectReference? _clickHandle;
     DotNetObjectReference<RennedexIcon>? _dotNetRef;
     bool _listening;
+    bool _attaching;
 
     private IJSObjectReference? _iconModule;
     private string? _lastCheckedPrefix;

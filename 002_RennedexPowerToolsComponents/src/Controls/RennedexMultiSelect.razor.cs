@@ -34,6 +34,7 @@ public class RennedexMultiSelect : ComponentBase, IAsyncDisposable
     private IJSObjectReference _changeHandle;
     private DotNetObjectReference<RennedexMultiSelect> _dotNetRef;
     private bool _listening;
+    private bool _attaching;
     private bool _pushedInitial;
     private string _lastPushedValueJson;
     private string _lastPushedItemsJson;
@@ -88,10 +89,11 @@ _element = __value;
     {
         // _element is only captured after a render, so listening starts here; when Enabled is
         // false the element is not rendered and the listener is removed.
-        if (Enabled && !_listening)
+        if (Enabled && !_listening && !_attaching)
         {
             // If any step fails, _listening stays false and the next render tries again, reusing
             // _bridge and _dotNetRef.
+            _attaching = true;
             try
             {
                 _bridge ??= await JSRuntime.InvokeAsync<IJSObjectReference>("import", "./_content/Rennedex.PowerTools.Blazor/js/rennedexCoreBridge.js");
@@ -105,6 +107,10 @@ _element = __value;
                 _lastPushedItemsJson = null;
             }
             catch { }
+            finally
+            {
+                _attaching = false;
+            }
         }
         else if (!Enabled && _listening)
         {

@@ -364,8 +364,9 @@ public class RennedexNumericInput : ComponentBase, IAsyncDisposable
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         // Wire core listeners when enabled and not yet listening
-        if (Enabled && !_listening)
+        if (Enabled && !_listening && !_attaching)
         {
+            _attaching = true;
             try
             {
                 // The module reference is cached and reused across disable and enable cycles, and
@@ -395,6 +396,10 @@ public class RennedexNumericInput : ComponentBase, IAsyncDisposable
             catch
             {
                 // Circuit closed during wiring — stop cleanly.
+            }
+            finally
+            {
+                _attaching = false;
             }
         }
         // Tear down when the input is disabled
@@ -673,6 +678,7 @@ public class RennedexNumericInput : ComponentBase, IAsyncDisposable
     private IJSObjectReference? _blurHandle;
     private DotNetObjectReference<RennedexNumericInput>? _dotNetRef;
     private bool _listening;
+    private bool _attaching;
     private bool _pushedInitial;
     private decimal _lastPushedValue;
 

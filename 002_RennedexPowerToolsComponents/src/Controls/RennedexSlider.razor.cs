@@ -21,6 +21,7 @@ public class RennedexSlider : ComponentBase, IAsyncDisposable
     private IJSObjectReference? _inputHandle;
     private DotNetObjectReference<RennedexSlider>? _dotNetRef;
     private bool _listening;
+    private bool _attaching;
     // Set once the current props have been pushed after the listener was registered.
     private bool _pushedInitial;
 
@@ -194,8 +195,9 @@ public class RennedexSlider : ComponentBase, IAsyncDisposable
     {
         // The attach is retried on every render until it succeeds, not only the first one. A
         // failure leaves _listening false.
-        if (Enabled && !_listening)
+        if (Enabled && !_listening && !_attaching)
         {
+            _attaching = true;
             try
             {
                 // Load the shared bridge module and make sure the core script is present.
@@ -217,6 +219,10 @@ public class RennedexSlider : ComponentBase, IAsyncDisposable
             {
                 // Not running in a browser yet (e.g. prerender) — nothing to wire; the
                 // listener is attached on a later render.
+            }
+            finally
+            {
+                _attaching = false;
             }
         }
         else if (!Enabled && _listening)

@@ -20,6 +20,7 @@ public class RennedexSwitch : ComponentBase, IAsyncDisposable
     private IJSObjectReference? _changeHandle;
     private DotNetObjectReference<RennedexSwitch>? _dotNetRef;
     private bool _listening;
+    private bool _attaching;
     // The checked state is pushed once after the listener is registered and again whenever
     // Value differs from the last pushed state.
     private bool _pushedInitial;
@@ -122,8 +123,9 @@ public class RennedexSwitch : ComponentBase, IAsyncDisposable
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
         // Retried on each render until it succeeds, because a failure leaves _listening false.
-        if (Enabled && !_listening)
+        if (Enabled && !_listening && !_attaching)
         {
+            _attaching = true;
             try
             {
                 // Load the shared bridge module and make sure the core script is present.
@@ -144,6 +146,10 @@ public class RennedexSwitch : ComponentBase, IAsyncDisposable
             {
                 // Not running in a browser yet (e.g. prerender) — nothing to wire; the
                 // listener is attached on a later render.
+            }
+            finally
+            {
+                _attaching = false;
             }
         }
         else if (!Enabled && _listening)

@@ -35,6 +35,7 @@ namespace Rennedex.PowerTools.Components.Controls
         private IJSObjectReference? _changeHandle;
         private DotNetObjectReference<RennedexTab>? _dotNetRef;
         private bool _listening;
+        private bool _attaching;
         private int _activeIndex;
         private bool _initialized;
         private List<RennedexTabItem> _tabs = new();
@@ -152,8 +153,9 @@ namespace Rennedex.PowerTools.Components.Controls
         {
             // Attaching is retried on every render until it succeeds. The module import is cached
             // across attempts.
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
+                _attaching = true;
                 try
                 {
                     _bridge ??= await JSRuntime.InvokeAsync<IJSObjectReference>(
@@ -174,6 +176,10 @@ namespace Rennedex.PowerTools.Components.Controls
                 catch
                 {
                     // non-blocking — listener attach failed, tab will still render
+                }
+                finally
+                {
+                    _attaching = false;
                 }
             }
             else if (!Enabled && _listening)

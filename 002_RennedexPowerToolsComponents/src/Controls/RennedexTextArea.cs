@@ -242,10 +242,11 @@ namespace Rennedex.PowerTools.Components.Controls
             // the rich-text div's DOM-mutation observer — textareas already have
             // native input/focus/blur so rennedex-core's bridge just translates
             // them into our component's parameters.
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
                 // If any step throws, _listening stays false, so wiring is attempted again after
                 // the next render.
+                _attaching = true;
                 try
                 {
                     // The module is imported once and kept across renders and re-wirings.
@@ -269,6 +270,10 @@ namespace Rennedex.PowerTools.Components.Controls
                     _pushedInitial = false;
                 }
                 catch { /* server renderer / no DOM — event forwarding disabled */ }
+                finally
+                {
+                    _attaching = false;
+                }
             }
             else if (!Enabled && _listening)
             {
@@ -561,6 +566,7 @@ namespace Rennedex.PowerTools.Components.Controls
         private IJSObjectReference? _blurHandle;
         private DotNetObjectReference<RennedexTextArea>? _dotNetRef;
         private bool _listening;
+        private bool _attaching;
         private bool _pushedInitial;
         private string _lastPushedValue = string.Empty;
 

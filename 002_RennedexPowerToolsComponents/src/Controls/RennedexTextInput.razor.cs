@@ -22,6 +22,7 @@ namespace Rennedex.PowerTools.Components.Controls
         private IJSObjectReference? _blurHandle;
         private DotNetObjectReference<RennedexTextInput>? _dotNetRef;
         private bool _listening;
+        private bool _attaching;
         private bool _pushedInitial;
 
         [Inject] private IJSRuntime JSRuntime { get; set; } = default!;
@@ -196,8 +197,9 @@ namespace Rennedex.PowerTools.Components.Controls
         {
             // Any failure in setup leaves _listening false, so the whole attach is retried after
             // the next render.
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
+                _attaching = true;
                 try
                 {
                     _bridge ??= await JSRuntime.InvokeAsync<IJSObjectReference>(
@@ -217,6 +219,10 @@ namespace Rennedex.PowerTools.Components.Controls
                 }
                 catch
                 {
+                }
+                finally
+                {
+                    _attaching = false;
                 }
             }
             else if (!Enabled && _listening)

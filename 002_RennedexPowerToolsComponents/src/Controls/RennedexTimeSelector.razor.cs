@@ -29,6 +29,7 @@ namespace Rennedex.PowerTools.Components.Controls
         private IJSObjectReference? _changeHandle;
         private DotNetObjectReference<RennedexTimeSelector>? _dotNetRef;
         private bool _listening;
+        private bool _attaching;
         private bool _pushedInitial;
         private string _lastPushedValue = "";
 
@@ -212,8 +213,9 @@ namespace Rennedex.PowerTools.Components.Controls
         {
             // A failed registration leaves _listening false, so registration is retried on every
             // later render while enabled.
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
+                _attaching = true;
                 try
                 {
                     // The module is imported once and kept across enable/disable cycles; it is
@@ -233,6 +235,10 @@ namespace Rennedex.PowerTools.Components.Controls
                 catch
                 {
                     // best-effort
+                }
+                finally
+                {
+                    _attaching = false;
                 }
             }
             else if (!Enabled && _listening)

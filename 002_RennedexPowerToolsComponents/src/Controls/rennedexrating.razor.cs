@@ -48,6 +48,7 @@ namespace Rennedex.PowerTools.Components.Controls
         /// re-listening and the value push.
         /// </summary>
         private bool _listening;
+        private bool _attaching;
         private bool _pushedInitial;
         /// <summary>
         /// The value last sent through setProps or received from the element. It keeps the
@@ -136,8 +137,9 @@ namespace Rennedex.PowerTools.Components.Controls
         {
             // A re-enabled component renders a new element. _listening was cleared on disable, so
             // the listener is attached to that element and the value is pushed again.
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
+                _attaching = true;
                 try
                 {
                     _bridge ??= await JSRuntime.InvokeAsync<IJSObjectReference>(
@@ -155,6 +157,10 @@ namespace Rennedex.PowerTools.Components.Controls
                 catch
                 {
                     // A failed package load keeps the element inert.
+                }
+                finally
+                {
+                    _attaching = false;
                 }
             }
             else if (!Enabled && _listening)
