@@ -65,6 +65,16 @@ public class ChartAndAnimationTests : BunitContext
     }
 
     [Fact]
+    public void BarChart_WithOnlyNegativeValues_KeepsTheZeroBaselineInView()
+    {
+        var cut = Render<RennedexChartBar>(p => p.Add(c => c.Data, [new RennedexChartBarPoint("Jan", -20), new RennedexChartBarPoint("Feb", -50)]));
+
+        cut.WaitForAssertion(() => Assert.NotEmpty(_bridge.Invocations["setProps"]));
+        var yScale = LastSpec().GetProperty("yScale");
+        Assert.Equal((-50.0, 3.0), (yScale.GetProperty("domainMin").GetDouble(), yScale.GetProperty("domainMax").GetDouble()));
+    }
+
+    [Fact]
     public async Task AnimationEffect_FollowsNewSettings_AndReportsItsEnd()
     {
         var ended = 0;
