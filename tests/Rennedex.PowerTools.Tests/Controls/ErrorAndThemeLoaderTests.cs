@@ -81,4 +81,15 @@ public class ErrorAndThemeLoaderTests : BunitContext
         Assert.Single(module.Invocations["removeThemeCss"]);
         Assert.Null(cut.Instance.CurrentConfig);
     }
+
+    [Fact]
+    public void ThemeLoader_LoadsAWebFontThatHasAGenericFallback()
+    {
+        var module = JSInterop.SetupModule("./_content/Rennedex.PowerTools.Blazor/js/rennedexThemeLoader.js");
+        var json = """{"themeName":"Test","typography":{"fontFamily":"'Noto Serif', serif"}}""";
+
+        var cut = Render<IsaThemeLoader>(p => p.Add(l => l.Data, Encoding.UTF8.GetBytes(json)));
+
+        cut.WaitForAssertion(() => Assert.StartsWith(RennedexWebFonts.BaseUrl + "css2?family=Noto%20Serif:", (string)module.Invocations["injectFontLink"].Single().Arguments[1]!));
+    }
 }
