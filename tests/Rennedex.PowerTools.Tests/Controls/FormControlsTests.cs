@@ -186,4 +186,25 @@ public class FormControlsTests : BunitContext
         await tabs.InvokeAsync(() => tabs.Instance.HandleCoreChange(Json("""{"value":2}""")));
         Assert.Equal((1, "Details"), (changes.Single().TabIndex, changes.Single().Text));
     }
+
+    [Fact]
+    public void Tab_RemovingATabBeforeTheSelectedOne_KeepsThatTabSelected()
+    {
+        var bridge = JSInterop.SetupModule("./_content/Rennedex.PowerTools.Blazor/js/rennedexCoreBridge.js");
+        RenderFragment Items(bool withFirst) => b =>
+        {
+            foreach (var (seq, text) in new[] { (0, "A"), (2, "B"), (4, "C"), (6, "D") }.Skip(withFirst ? 0 : 1))
+            {
+                b.OpenComponent<RennedexTabItem>(seq);
+                b.AddAttribute(seq + 1, nameof(RennedexTabItem.Text), text);
+                b.CloseComponent();
+            }
+        };
+        var tabs = Render<RennedexTab>(p => p.Add(t => t.ActiveIndex, 2).Add(t => t.ChildContent, Items(true)));
+        tabs.WaitForAssertion(() => Assert.Equal("""{"value":2}""", bridge.Invocations["setProps"].Last().Arguments[1]));
+
+        tabs.Render(p => p.Add(t => t.ChildContent, Items(false)));
+        // "C" moved from index 2 to 1, and stays the selected tab.
+        tabs.WaitForAssertion(() => Assert.Equal("""{"value":1}""", bridge.Invocations["setProps"].Last().Arguments[1]));
+    }
 }
