@@ -638,7 +638,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     {
         var sb = new StringBuilder();
         sb.AppendLine($"<svg xmlns='http://www.w3.org/2000/svg' width='{(int)_doc.CanvasWidth}' height='{(int)_doc.CanvasHeight}'>");
-        sb.AppendLine($"  <rect width='100%' height='100%' fill='{_doc.BackgroundColor}'/>");
+        sb.AppendLine($"  <rect width='100%' height='100%' fill='{System.Security.SecurityElement.Escape(_doc.BackgroundColor)}'/>");
 
         foreach (var layer in _doc.Layers.Where(l => l.IsVisible))
         {
@@ -657,15 +657,15 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 switch (obj)
                 {
                     case ShapeObject { ShapeType: ShapeType.Rectangle } shape:
-                        sb.AppendLine($"    <rect x='{S(shape.X)}' y='{S(shape.Y)}' width='{S(shape.Width)}' height='{S(shape.Height)}' rx='{S(shape.CornerRadius)}' fill='{shape.FillColor ?? _asNone}' stroke='{shape.StrokeColor}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
+                        sb.AppendLine($"    <rect x='{S(shape.X)}' y='{S(shape.Y)}' width='{S(shape.Width)}' height='{S(shape.Height)}' rx='{S(shape.CornerRadius)}' fill='{System.Security.SecurityElement.Escape(shape.FillColor ?? _asNone)}' stroke='{System.Security.SecurityElement.Escape(shape.StrokeColor)}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
                         break;
                     case ShapeObject { ShapeType: ShapeType.Ellipse } shape:
-                        sb.AppendLine($"    <ellipse cx='{S(shape.X + shape.Width / 2)}' cy='{S(shape.Y + shape.Height / 2)}' rx='{S(shape.Width / 2)}' ry='{S(shape.Height / 2)}' fill='{shape.FillColor ?? _asNone}' stroke='{shape.StrokeColor}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
+                        sb.AppendLine($"    <ellipse cx='{S(shape.X + shape.Width / 2)}' cy='{S(shape.Y + shape.Height / 2)}' rx='{S(shape.Width / 2)}' ry='{S(shape.Height / 2)}' fill='{System.Security.SecurityElement.Escape(shape.FillColor ?? _asNone)}' stroke='{System.Security.SecurityElement.Escape(shape.StrokeColor)}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
                         break;
                     // Lines and arrows are both written as a single line element from (X, Y) to
                     // (X+Width, Y+Height).
                     case ShapeObject { ShapeType: ShapeType.Line or ShapeType.Arrow } shape:
-                        sb.AppendLine($"    <line x1='{S(shape.X)}' y1='{S(shape.Y)}' x2='{S(shape.X + shape.Width)}' y2='{S(shape.Y + shape.Height)}' stroke='{shape.StrokeColor}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
+                        sb.AppendLine($"    <line x1='{S(shape.X)}' y1='{S(shape.Y)}' x2='{S(shape.X + shape.Width)}' y2='{S(shape.Y + shape.Height)}' stroke='{System.Security.SecurityElement.Escape(shape.StrokeColor)}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
                         break;
                     case TextObject text:
                         // SVG text y is the baseline, so FontSize is added to place the top of the
@@ -681,7 +681,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                             pathData += $" L{S(path.Points[i].X)},{S(path.Points[i].Y)}";
                         }
                         if (path.IsClosed) pathData += " Z";
-                        sb.AppendLine($"    <path d='{pathData}' fill='none' stroke='{path.StrokeColor}' stroke-width='{S(path.StrokeWidth)}' stroke-linecap='{path.LineCap}' stroke-linejoin='{path.LineJoin}'{transform}{opacity}/>");
+                        sb.AppendLine($"    <path d='{pathData}' fill='none' stroke='{System.Security.SecurityElement.Escape(path.StrokeColor)}' stroke-width='{S(path.StrokeWidth)}' stroke-linecap='{System.Security.SecurityElement.Escape(path.LineCap)}' stroke-linejoin='{System.Security.SecurityElement.Escape(path.LineJoin)}'{transform}{opacity}/>");
                         break;
                 }
             }
