@@ -27,14 +27,14 @@ namespace Rennedex.PowerTools.Components.Tools
                 return;
             }
 
-            var ext = IsBannerMode ? ".isat" : ".isai";
+            var ext = IsBannerMode && _bannerTemplate is not null ? ".isat" : ".isai";
             var mime = "application/octet-stream";
             // The suggested name keeps the loaded file's stem, so "poster.isai" is offered as
-            // "poster". With nothing loaded it is "template" or "project", depending on banner
-            // mode.
+            // "poster". With nothing loaded it is "template" or "project", depending on whether a
+            // banner template is saved.
             var defaultStem = _loadedFileName is not null
                 ? Path.GetFileNameWithoutExtension(_loadedFileName)
-                : (IsBannerMode ? "template" : "project");
+                : (IsBannerMode && _bannerTemplate is not null ? "template" : "project");
 
             if (SaveBehaviour == SaveBehaviour.ReturnAsCallbackEvent)
             {
@@ -56,7 +56,7 @@ namespace Rennedex.PowerTools.Components.Tools
                     ? await BuildIsatBytes()
                     : await BuildIsaiBytes();
                 var fileName = $"{defaultStem}{ext}";
-                var typeDescription = IsBannerMode ? "Banner Template" : "Image Project";
+                var typeDescription = IsBannerMode && _bannerTemplate is not null ? "Banner Template" : "Image Project";
 
                 // A null result means no file was written, and the name, id and handle flag are
                 // then left as they were.
@@ -91,7 +91,7 @@ namespace Rennedex.PowerTools.Components.Tools
         private async Task CompleteSaveAsDownload()
         {
             _showSaveAsDialog = false;
-            var ext = IsBannerMode ? ".isat" : ".isai";
+            var ext = IsBannerMode && _bannerTemplate is not null ? ".isat" : ".isai";
             var fileName = _saveAsFileName.Trim();
             // Each invalid file-name character becomes one underscore, so "a/b" turns into "a_b"
             // and "a//b" into "a__b".
