@@ -28,7 +28,7 @@ public partial class RennedexImageEditor
     {
         // Empty or unparseable input leaves the width unchanged and skips the redraw. The radius,
         // font size, progress and seed handlers follow the same rule.
-        if (double.TryParse(e.Value?.ToString(), out var w))
+        if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var w))
         {
             wc.BorderWidth = w;
             await RenderCanvas();
@@ -37,7 +37,7 @@ public partial class RennedexImageEditor
 
     private async Task OnShapeBorderRadiusChanged(RennedexEditableShapeWrapper wc, ChangeEventArgs e)
     {
-        if (double.TryParse(e.Value?.ToString(), out var r))
+        if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var r))
         {
             wc.BorderRadius = r;
             await RenderCanvas();
@@ -54,7 +54,7 @@ public partial class RennedexImageEditor
 
     private async Task OnShapeFontSizeChanged(RennedexEditableShapeWrapper wc, ChangeEventArgs e)
     {
-        if (double.TryParse(e.Value?.ToString(), out var f))
+        if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var f))
         {
             // Font size never goes below 8. An entry of 3 becomes 8, and 12.5 stays 12.5.
             wc.FontSize = Math.Max(8, f);

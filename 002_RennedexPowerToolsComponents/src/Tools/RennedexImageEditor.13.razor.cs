@@ -82,7 +82,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     {
         // Text that doesn't parse leaves the offset as it was and skips the redraw, unlike the
         // levels handlers, which reset to a default.
-        if (double.TryParse(e.Value?.ToString(), out var val))
+        if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var val))
         {
             fx.DropShadow.OffsetX = val;
             await RenderCanvas(false);
@@ -91,7 +91,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task OnDropShadowOffsetYChanged(LayerEffects fx, ChangeEventArgs e)
     {
-        if (double.TryParse(e.Value?.ToString(), out var val))
+        if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var val))
         {
             fx.DropShadow.OffsetY = val;
             await RenderCanvas(false);
@@ -100,7 +100,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task OnDropShadowBlurChanged(LayerEffects fx, ChangeEventArgs e)
     {
-        if (double.TryParse(e.Value?.ToString(), out var val))
+        if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var val))
         {
             fx.DropShadow.Blur = val;
             await RenderCanvas(false);
@@ -125,7 +125,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task OnOuterGlowSizeChanged(LayerEffects fx, ChangeEventArgs e)
     {
-        if (double.TryParse(e.Value?.ToString(), out var val))
+        if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var val))
         {
             fx.OuterGlow.Size = val;
             await RenderCanvas(false);

@@ -739,10 +739,10 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     private async Task SetObjectX(ChangeEventArgs e)
     {
         if (_selectedObject is null) return;
-        if (double.TryParse(e.Value?.ToString(), out var v))
+        if (double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out var v))
         {
             // The change is passed as a delta so a linked mask moves with the object. Values are
-            // parsed with the current culture, unlike opacity.
+            // parsed with the invariant culture, like opacity.
             var delta = v - _selectedObject.X;
             _selectedObject.X = v;
             UpdateLinkedMaskOffset(_selectedObject, delta, 0);
@@ -753,7 +753,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     private async Task SetObjectY(ChangeEventArgs e)
     {
         if (_selectedObject is null) return;
-        if (double.TryParse(e.Value?.ToString(), out var v))
+        if (double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out var v))
         {
             var delta = v - _selectedObject.Y;
             _selectedObject.Y = v;
@@ -765,7 +765,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     private async Task SetObjectWidth(ChangeEventArgs e)
     {
         if (_selectedObject is not null &&
-            double.TryParse(e.Value?.ToString(), out var v))
+            double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out var v))
         {
             // Width and height never go below 1. Rotation is stored as entered, with no wrapping.
             _selectedObject.Width = Math.Max(1, v);
@@ -776,7 +776,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     private async Task SetObjectHeight(ChangeEventArgs e)
     {
         if (_selectedObject is not null &&
-            double.TryParse(e.Value?.ToString(), out var v))
+            double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out var v))
         {
             _selectedObject.Height = Math.Max(1, v);
             await RenderCanvas();
@@ -786,7 +786,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     private async Task SetObjectRotation(ChangeEventArgs e)
     {
         if (_selectedObject is not null &&
-            double.TryParse(e.Value?.ToString(), out var v))
+            double.TryParse(e.Value?.ToString(), System.Globalization.CultureInfo.InvariantCulture, out var v))
         {
             _selectedObject.Rotation = v;
             await RenderCanvas();
