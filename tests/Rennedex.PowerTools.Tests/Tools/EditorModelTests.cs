@@ -192,6 +192,22 @@ public class EditorModelTests : BunitContext
 
     // ── Mended slips, through the editor and the producer ──
     [Fact]
+    public void RemovingOrMovingALayerBelowTheActiveOne_KeepsThatLayerActive()
+    {
+        var doc = new EditorDocument();
+        foreach (var name in new[] { "Sky", "Hills", "House", "Caption" }) doc.AddLayer(name);
+        doc.ActiveLayerIndex = 2;
+        var stack = new UndoRedoStack();
+
+        stack.Execute(new RemoveLayerCommand(doc.Layers[0].Id), doc);
+        Assert.Equal("House", doc.ActiveLayer.Name);
+        stack.Execute(new ReorderLayerCommand(0, 2), doc); // Hills dragged to the top
+        Assert.Equal("House", doc.ActiveLayer.Name);
+        stack.Undo(doc);
+        Assert.Equal("House", doc.ActiveLayer.Name);
+    }
+
+    [Fact]
     public async Task MergeDownAndMergeVisible_LeaveOnlyTheResult_AndHandTheRendererTheAdjustments()
     {
         var (cut, js) = RenderEditor();
