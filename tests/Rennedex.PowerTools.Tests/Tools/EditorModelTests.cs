@@ -208,6 +208,17 @@ public class EditorModelTests : BunitContext
     }
 
     [Fact]
+    public void UndoingTheAddOfAnAssetTheTemplateAlreadyHeld_KeepsTheAsset()
+    {
+        var template = IsatSerializer.BuildBannerTemplate(IsatSerializer.DeserializeIsat(Isat())!);
+        var stack = new UndoRedoStack();
+        stack.Execute(new BannerAddSharedAssetCommand(template, template.SharedAssets[0], "Add headline"), new EditorDocument());
+        stack.Undo(new EditorDocument());
+        Assert.Single(template.SharedAssets);
+        Assert.All(template.Banners, b => Assert.Single(template.BuildDocumentForBanner(b).Layers));
+    }
+
+    [Fact]
     public async Task MergeDownAndMergeVisible_LeaveOnlyTheResult_AndHandTheRendererTheAdjustments()
     {
         var (cut, js) = RenderEditor();
