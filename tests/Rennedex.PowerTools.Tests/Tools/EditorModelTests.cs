@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
@@ -311,5 +312,23 @@ public class EditorModelTests : BunitContext
         Assert.Equal((300, 200), (Image().SourceWidth, Image().SourceHeight));
         await Call(cut, "RunAiBannerGeneration");
         Assert.Equal(("photo", 64, 48), (Image().ImageId, Image().SourceWidth, Image().SourceHeight));
+    }
+
+    [Fact]
+    public async Task NumberInputs_ReadADecimalPoint_UnderADecimalCommaCulture()
+    {
+        var (cut, _) = RenderEditor();
+        var shape = new ShapeObject { Width = 40, Height = 20 };
+        Get<EditorDocument>(cut.Instance, "_doc").ActiveLayer.Objects.Add(shape);
+        typeof(RennedexImageEditor).GetField("_selectedObject", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(cut.Instance, shape);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            await Call(cut, "SetShapeStrokeWidth", new ChangeEventArgs { Value = "1.5" });
+            await Call(cut, "SetObjectWidth", new ChangeEventArgs { Value = "10.5" });
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+        Assert.Equal((1.5, 10.5), (shape.StrokeWidth, shape.Width));
     }
 }
