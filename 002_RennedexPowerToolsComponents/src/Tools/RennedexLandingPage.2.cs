@@ -36,7 +36,7 @@ namespace Rennedex.PowerTools.Components.Tools
 			// The template is cloned by a JSON round trip so that edits never reach the shared
 			// template. The same camelCase options are used both ways so property names match on
 			// the way back in.
-			var json = JsonSerializer.Serialize(template.Sections, opts);
+			var json = JsonSerializer.Serialize(template.Document?.Sections ?? template.Sections, opts);
 			// A null deserialize result becomes an empty list, so the page is still built, just
 			// with no sections.
 			var clonedSections = JsonSerializer.Deserialize<List<LandingPageSection>>(json, opts) ?? new List<LandingPageSection>();
