@@ -56,6 +56,20 @@ public class DocumentExportTests
         Assert.Matches("<w:pBdr>\\s*<w:bottom w:val=\"single\"", parts["word/document.xml"]);
     }
 
+    [Fact]
+    public void Docx_ABreakFollowedByTextInOneRun_KeepsTheText_InParagraphsAndCodeBlocks()
+    {
+        using var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, leaveOpen: true))
+        using (var w = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+            w.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body>" +
+                "<w:p><w:r><w:t>one</w:t></w:r><w:r><w:br/><w:t>two</w:t></w:r></w:p>" +
+                "<w:p><w:pPr><w:pStyle w:val=\"CodeBlock\"/></w:pPr><w:r><w:t>a</w:t></w:r><w:r><w:br/><w:t>b</w:t></w:r></w:p>" +
+                "</w:body></w:document>");
+
+        Assert.Equal("<p>one<br>two</p><pre><code>a\nb</code></pre>", new RennedexDocxReader().ReadToHtml(ms.ToArray()));
+    }
+
     /// <summary>A heading, 40 paragraphs, one paragraph of 600 words and a 30-item list: words w0, w1, … each once.</summary>
     private static (string Html, List<string> Words) LongDocument()
     {
