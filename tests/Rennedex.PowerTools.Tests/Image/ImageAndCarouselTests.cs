@@ -36,6 +36,15 @@ public class ImageAndCarouselTests : BunitContext
     }
 
     [Fact]
+    public void Image_FromAnotherOrigin_IsRequestedInCorsModeOnlyForItsEffects()
+    {
+        var cut = Render<RennedexImage>(p => p.Add(i => i.Src, "https://images.example.org/a.jpg"));
+        Assert.False(cut.Find("img").HasAttribute("crossorigin"));
+        cut.Render(p => p.Add(i => i.ImageEffects, [RennedexImageEffect.Grayscale]));
+        Assert.Equal("anonymous", cut.Find("img").GetAttribute("crossorigin"));
+    }
+
+    [Fact]
     public async Task BodyBackground_GoesOnTheBodyWithItsOverlays_AndComesOffWithTheImage()
     {
         var backgrounds = JSInterop.SetupModule(Js + "rennedexImage.js");
