@@ -301,6 +301,18 @@ public class LandingPageModelTests : BunitContext
     }
 
     [Fact]
+    public async Task ATemplateAuthoredAsADocument_BringsItsSections_FromTheStartPickerAndWhenOverridingThePage()
+    {
+        var page = new LandingPageDocument { Sections = [new LandingPageSection { SectionType = LandingPageSectionType.Content, Label = "Our story" }] };
+        var cut = Render<RennedexLandingPage>(p => p.Add(x => x.Templates, [new LandingPageTemplate { Id = "story", Name = "Story", Document = page }]));
+        await Call(cut, "ApplyTemplateById", "story");
+        Assert.Equal("Our story", Labels(Doc(cut)));
+        Set(cut.Instance, "_newPageTemplateId", "story");
+        await Call(cut, "OverrideCurrentPage"); // the New-page popup's "Override"
+        Assert.Equal("Our story", Labels(Doc(cut)));
+    }
+
+    [Fact]
     public async Task GridCells_TakeDroppedTextAndButtons_AndRenderTheirChildren()
     {
         var cut = Render<RennedexLandingPage>();
