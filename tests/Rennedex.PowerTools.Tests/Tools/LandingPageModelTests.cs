@@ -313,6 +313,19 @@ public class LandingPageModelTests : BunitContext
     }
 
     [Fact]
+    public void LegacyFeatures_NumberedTenAndUp_KeepTheirOwnCards()
+    {
+        var section = new LandingPageSection
+        {
+            SectionType = LandingPageSectionType.Features,
+            Fields = Enumerable.Range(1, 12).Select(n => new LandingPageField { Key = $"feature{n}Title", Value = $"Feature {n}" }).ToList()
+        };
+        LandingPageTemplates.MigrateFlatFieldsToSubComponents(section);
+        Assert.Equal(12, section.SubComponents.Count);
+        Assert.Empty(section.Fields);
+    }
+
+    [Fact]
     public async Task GridCells_TakeDroppedTextAndButtons_AndRenderTheirChildren()
     {
         var cut = Render<RennedexLandingPage>();
