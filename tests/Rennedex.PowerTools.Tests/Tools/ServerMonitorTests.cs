@@ -105,6 +105,20 @@ public sealed class ServerMonitorTests : BunitContext
     }
 
     [Fact]
+    public void UnreachableHub_KeepsTheComponentRunning_AndTheLocalServerCollecting()
+    {
+        var cut = Render<RennedexServerMonitor>(p => p
+            .Add(m => m.HubUrl, "http://127.0.0.1:9/rennedex-servermonitorhub")
+            .Add(m => m.ShowProcessList, false)
+            .Add(m => m.RefreshInterval, 1000)
+            .Add(m => m.Servers, [
+                new() { FriendlyName = "Here", Domain = "localhost", IsEnabled = true },
+                new() { FriendlyName = "Far", Domain = "far.example", IsEnabled = true }]));
+
+        cut.WaitForAssertion(() => Assert.Equal(Environment.ProcessorCount, cut.FindAll(".rennedex-monitor-core").Count), Wait);
+    }
+
+    [Fact]
     public void Sandbox_RaisesOneCallbackPerSection_LogsCanBeTurnedOnLater_AndThemesSwitch()
     {
         var received = new List<ServerMetricsCallbackData>();
