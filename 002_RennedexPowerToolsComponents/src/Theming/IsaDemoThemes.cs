@@ -563,6 +563,12 @@ public static class IsaDemoThemes
             "chart-bg" => "rgba(0,0,0,0.2)",
             "mon-header-bg" => "rgba(0,0,0,0.1)",
 
+            // RichTextEditor
+            "toolbar-bg" => t.Bg,
+            "btn-color" => t.Text,
+            "btn-active-bg" => t.Primary,
+            "btn-active-color" => "#ffffff",
+
             // IsaInternetExplorer
             "ie-bg" => t.Bg,
             "ie-text" => t.Text,
