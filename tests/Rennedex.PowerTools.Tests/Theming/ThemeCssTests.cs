@@ -56,4 +56,14 @@ public sealed class ThemeCssTests
         // A targeted property does not touch the component's own selectors.
         Assert.DoesNotContain($".host {checkbox.CssSelectors[1]}", css);
     }
+
+    [Fact]
+    public void CssWithDefaults_KeepsTheRichTextEditorBackgroundApartFromItsToolbarAndButtons()
+    {
+        var css = IsaThemeCssGenerator.GenerateCss(new IsaThemeConfig(), includeDefaults: true).ReplaceLineEndings("\n");
+
+        Assert.Contains(".rennedex-rte {\n    background-color: #ffffff;\n    color: #333333;\n", css);
+        Assert.Contains(".rennedex-rte-toolbar {\n    background: #f8f9fa;\n}", css);
+        Assert.Contains(".rennedex-rte-btn.active {\n    background: #0d6efd;\n    color: #ffffff;\n}", css);
+    }
 }
