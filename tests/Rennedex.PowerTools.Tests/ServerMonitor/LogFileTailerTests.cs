@@ -116,6 +116,26 @@ public sealed class LogFileTailerTests : IDisposable
         Assert.Equal(new[] { "hello" }, lines);
     }
 
+    [Fact]
+    public void FirstReadOfALockedFile_ReportsTheError_AndBackfillsOnceTheLockIsGone()
+    {
+        var path = PathFor("locked.log");
+        File.WriteAllText(path, "a\nb\n");
+        using var tailer = new LogFileTailer(path);
+
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            var (locked, _) = tailer.ReadNewLines();
+            Assert.Empty(locked);
+            Assert.True(tailer.HasError);
+        }
+        var (lines, isBackfill) = tailer.ReadNewLines();
+
+        Assert.False(tailer.HasError);
+        Assert.True(isBackfill);
+        Assert.Equal(new[] { "a", "b" }, lines);
+    }
+
     [Theory]
     [InlineData(false)] // backward (backfill) read
     [InlineData(true)]  // forward (append) read
