@@ -118,6 +118,19 @@ public class AiTests : BunitContext
     }
 
     [Fact]
+    public void ChatPanel_WithOnlyImageGeneration_RepliesWithAnImage()
+    {
+        SessionKey("openai", "sk-openai");
+        var images = new List<AiImage>();
+        var cut = Panel(AiCapabilities.ImageGen, [], images);
+
+        Send(cut, "a red house");
+
+        Assert.Empty(cut.FindAll(".rennedex-ai-chat-modetoggle"));
+        Assert.Equal("image/png", images.Single().MimeType);
+    }
+
+    [Fact]
     public async Task ChatPanel_SaysWhenAPastedKeyGivesNoClient_AndFollowsTheResizeHandle()
     {
         var cut = Panel(AiCapabilities.ImageGen, []);
