@@ -1673,7 +1673,9 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             }
         });
 
-        await _hubConnection.StartAsync();
+        // An unreachable hub leaves no connection behind, so the next new tab tries again.
+        try { await _hubConnection.StartAsync(); }
+        catch { await _hubConnection.DisposeAsync(); _hubConnection = null; return; }
 
         try { _serverIsWindows = await _hubConnection.InvokeAsync<bool>("GetServerIsWindows"); }
         catch { /* server may not support this method — shell options remain client default */ }
