@@ -38,7 +38,7 @@ namespace Rennedex.PowerTools.Components.Tools
         /// Restores the most recent snapshot set from _aiUndoStack and does nothing when the stack
         /// is empty. Each set pairs a banner index with JSON holding "texts" and "images" arrays.
         /// </summary>
-        private async Task RunAiBannerGeneration()
+        private async Task UndoAiChanges()
         {
             if (_aiUndoStack.Count == 0) return;
 

@@ -310,7 +310,7 @@ public class EditorModelTests : BunitContext
 
         await Call(cut, "HandleAiImageResponse", new AiImage([1, 2, 3], "image/png", null, null));
         Assert.Equal((300, 200), (Image().SourceWidth, Image().SourceHeight));
-        await Call(cut, "RunAiBannerGeneration");
+        await Call(cut, "UndoAiChanges");
         Assert.Equal(("photo", 64, 48), (Image().ImageId, Image().SourceWidth, Image().SourceHeight));
     }
 
