@@ -118,12 +118,12 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             // No image on this layer — flatten all objects and create one
             var js2 = await GetJsModule();
             var allObjsJson = layer.Objects.OrderBy(o => o.ZOrder).Select(SerializeObject).ToArray();
-            var extrudedBase64 = await js2.InvokeAsync<string?>("flattenLayerToImage",
+            var flattenedBase64 = await js2.InvokeAsync<string?>("flattenLayerToImage",
                 _canvasRef, allObjsJson, (int)_doc.CanvasWidth, (int)_doc.CanvasHeight);
-            if (string.IsNullOrEmpty(extrudedBase64)) return;
+            if (string.IsNullOrEmpty(flattenedBase64)) return;
 
             var imageId = Guid.NewGuid().ToString();
-            await js2.InvokeVoidAsync("uploadImageFromBase64", imageId, extrudedBase64);
+            await js2.InvokeVoidAsync("uploadImageFromBase64", imageId, flattenedBase64);
 
             imgObj = new ImageObject
             {
