@@ -4,27 +4,25 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Rennedex.PowerTools.Components.Common;
-using RennedexEditableShapeWrapper = Rennedex.PowerTools.Components.Tools.WebComponentObject;
-using RennedexEditableTextWrapper = Rennedex.PowerTools.Components.Tools.TextObject;
 
 namespace Rennedex.PowerTools.Components.Tools;
 
 public partial class RennedexImageEditor
 {
-    private async Task OnShapeTextChanged(RennedexEditableShapeWrapper wc, ChangeEventArgs e)
+    private async Task OnShapeTextChanged(WebComponentObject wc, ChangeEventArgs e)
     {
         // A null value keeps the current colour.
         wc.TextColor = e.Value?.ToString() ?? wc.TextColor;
         await RenderCanvas();
     }
 
-    private async Task OnShapeAccentColorChanged(RennedexEditableShapeWrapper wc, ChangeEventArgs e)
+    private async Task OnShapeAccentColorChanged(WebComponentObject wc, ChangeEventArgs e)
     {
         wc.AccentColor = e.Value?.ToString() ?? wc.AccentColor;
         await RenderCanvas();
     }
 
-    private async Task OnShapeBorderWidthChanged(RennedexEditableShapeWrapper wc, ChangeEventArgs e)
+    private async Task OnShapeBorderWidthChanged(WebComponentObject wc, ChangeEventArgs e)
     {
         // Empty or unparseable input leaves the width unchanged and skips the redraw. The radius,
         // font size, progress and seed handlers follow the same rule.
@@ -35,7 +33,7 @@ public partial class RennedexImageEditor
         }
     }
 
-    private async Task OnShapeBorderRadiusChanged(RennedexEditableShapeWrapper wc, ChangeEventArgs e)
+    private async Task OnShapeBorderRadiusChanged(WebComponentObject wc, ChangeEventArgs e)
     {
         if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var r))
         {
@@ -44,7 +42,7 @@ public partial class RennedexImageEditor
         }
     }
 
-    private async Task OnShapeBorderStyleChanged(RennedexEditableShapeWrapper wc, ChangeEventArgs e)
+    private async Task OnShapeBorderStyleChanged(WebComponentObject wc, ChangeEventArgs e)
     {
         // A null value resets the style to solid rather than keeping the current one, unlike the
         // colour handlers.
@@ -52,7 +50,7 @@ public partial class RennedexImageEditor
         await RenderCanvas();
     }
 
-    private async Task OnShapeFontSizeChanged(RennedexEditableShapeWrapper wc, ChangeEventArgs e)
+    private async Task OnShapeFontSizeChanged(WebComponentObject wc, ChangeEventArgs e)
     {
         if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var f))
         {
@@ -62,7 +60,7 @@ public partial class RennedexImageEditor
         }
     }
 
-    private async Task OnShapeProgressChanged(RennedexEditableShapeWrapper wc, ChangeEventArgs e)
+    private async Task OnShapeProgressChanged(WebComponentObject wc, ChangeEventArgs e)
     {
         if (double.TryParse(e.Value?.ToString(), out var p))
         {
@@ -71,7 +69,7 @@ public partial class RennedexImageEditor
         }
     }
 
-    private async Task OnShapeIsCheckedChanged(RennedexEditableShapeWrapper wc, ChangeEventArgs e)
+    private async Task OnShapeIsCheckedChanged(WebComponentObject wc, ChangeEventArgs e)
     {
         // A null value counts as unchecked. Any value that is not a bool makes the cast throw
         // InvalidCastException.
@@ -79,7 +77,7 @@ public partial class RennedexImageEditor
         await RenderCanvas();
     }
 
-    private async Task RevertTextColor(RennedexEditableTextWrapper text)
+    private async Task RevertTextColor(TextObject text)
     {
         // Restores whatever was captured before the edit, which is null if nothing was captured.
         // The field is then cleared.
@@ -88,7 +86,7 @@ public partial class RennedexImageEditor
         await RenderCanvas();
     }
 
-    private async Task OnTextAutoFitTextChanged(RennedexEditableTextWrapper text, ChangeEventArgs e)
+    private async Task OnTextAutoFitTextChanged(TextObject text, ChangeEventArgs e)
     {
         text.AutoFitText = (bool)(e.Value ?? false);
         // Auto-fit text switches selection to move mode, and fixed text switches it to transform
@@ -99,7 +97,7 @@ public partial class RennedexImageEditor
         StateHasChanged();
     }
 
-    private async Task OnTextAttachedPathIdChanged(RennedexEditableTextWrapper text, ChangeEventArgs e)
+    private async Task OnTextAttachedPathIdChanged(TextObject text, ChangeEventArgs e)
     {
         var v = e.Value?.ToString();
         // An empty selection stores null, which detaches the text from any path.
@@ -107,7 +105,7 @@ public partial class RennedexImageEditor
         await RenderCanvas();
     }
 
-    private async Task OnTextPathOffsetChanged(RennedexEditableTextWrapper text, ChangeEventArgs e)
+    private async Task OnTextPathOffsetChanged(TextObject text, ChangeEventArgs e)
     {
         // Parsed with the invariant culture, so "." is the decimal separator whatever the user's
         // locale. The other numeric handlers here parse with the current culture.
@@ -118,7 +116,7 @@ public partial class RennedexImageEditor
         }
     }
 
-    private async Task OnTextPathReverseChanged(RennedexEditableTextWrapper text, ChangeEventArgs e)
+    private async Task OnTextPathReverseChanged(TextObject text, ChangeEventArgs e)
     {
         text.PathTextReverse = (bool)(e.Value ?? false);
         await RenderCanvas();
