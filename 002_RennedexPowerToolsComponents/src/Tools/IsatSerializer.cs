@@ -529,46 +529,46 @@ public static class IsatSerializer
     {
         var template = new BannerTemplate { SyncEditing = isat.SyncEditing };
 
-        foreach (var isxAsset in isat.SharedAssets)
+        foreach (var isatAsset in isat.SharedAssets)
         {
-            var layer = DeserializeIsaiLayer(isxAsset.Layer);
+            var layer = DeserializeIsaiLayer(isatAsset.Layer);
             var asset = new SharedAsset
             {
-                Id = Guid.TryParse(isxAsset.Id, out var aid) ? aid : Guid.NewGuid(),
-                Name = isxAsset.Name,
+                Id = Guid.TryParse(isatAsset.Id, out var aid) ? aid : Guid.NewGuid(),
+                Name = isatAsset.Name,
                 Layer = layer,
             };
             template.SharedAssets.Add(asset);
         }
 
-        foreach (var isxBanner in isat.Banners)
+        foreach (var isatBanner in isat.Banners)
         {
             var banner = new BannerFormat
             {
-                Id = Guid.TryParse(isxBanner.Id, out var bid) ? bid : Guid.NewGuid(),
-                Name = isxBanner.Name,
-                Width = isxBanner.Width,
-                Height = isxBanner.Height,
-                Category = Enum.TryParse<BannerCategory>(isxBanner.Category, out var cat) ? cat : BannerCategory.Custom,
-                BackgroundColor = isxBanner.BackgroundColor,
-                IsLocked = isxBanner.IsLocked,
+                Id = Guid.TryParse(isatBanner.Id, out var bid) ? bid : Guid.NewGuid(),
+                Name = isatBanner.Name,
+                Width = isatBanner.Width,
+                Height = isatBanner.Height,
+                Category = Enum.TryParse<BannerCategory>(isatBanner.Category, out var cat) ? cat : BannerCategory.Custom,
+                BackgroundColor = isatBanner.BackgroundColor,
+                IsLocked = isatBanner.IsLocked,
             };
 
-            foreach (var isxRef in isxBanner.LayerRefs)
+            foreach (var isatRef in isatBanner.LayerRefs)
             {
                 var layerRef = new BannerLayerRef
                 {
-                    SharedAssetId = Guid.TryParse(isxRef.SharedAssetId, out var aid) ? aid : Guid.Empty,
-                    ZOrder = isxRef.ZOrder,
-                    IsDetached = isxRef.IsDetached,
-                    OverrideX = isxRef.OverrideX,
-                    OverrideY = isxRef.OverrideY,
-                    OverrideWidth = isxRef.OverrideWidth,
-                    OverrideHeight = isxRef.OverrideHeight,
-                    OverrideOpacity = isxRef.OverrideOpacity,
-                    OverrideVisible = isxRef.OverrideVisible,
-                    DetachedLayer = isxRef.DetachedLayer != null
-                        ? DeserializeIsaiLayer(isxRef.DetachedLayer)
+                    SharedAssetId = Guid.TryParse(isatRef.SharedAssetId, out var aid) ? aid : Guid.Empty,
+                    ZOrder = isatRef.ZOrder,
+                    IsDetached = isatRef.IsDetached,
+                    OverrideX = isatRef.OverrideX,
+                    OverrideY = isatRef.OverrideY,
+                    OverrideWidth = isatRef.OverrideWidth,
+                    OverrideHeight = isatRef.OverrideHeight,
+                    OverrideOpacity = isatRef.OverrideOpacity,
+                    OverrideVisible = isatRef.OverrideVisible,
+                    DetachedLayer = isatRef.DetachedLayer != null
+                        ? DeserializeIsaiLayer(isatRef.DetachedLayer)
                         : null,
                 };
                 banner.LayerRefs.Add(layerRef);

@@ -102,7 +102,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         if (_bannerTemplate == null) return Array.Empty<byte>();
 
         var js = await GetJsModule();
-        var isxDoc = new IsatDocument
+        var isatDoc = new IsatDocument
         {
             Version = IsaiFormatVersion,
             CreatedWithVersion = _rennedexVersion,
@@ -118,7 +118,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         foreach (var asset in _bannerTemplate.SharedAssets)
         {
             var isaiLyr = IsatSerializer.SerializeLayerToIsai(asset.Layer);
-            isxDoc.SharedAssets.Add(new IsatSharedAsset
+            isatDoc.SharedAssets.Add(new IsatSharedAsset
             {
                 Id = asset.Id.ToString("N"),
                 Name = asset.Name,
@@ -130,7 +130,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         // Serialize banners
         foreach (var banner in _bannerTemplate.Banners)
         {
-            var isxBanner = new IsatBanner
+            var isatBanner = new IsatBanner
             {
                 Id = banner.Id.ToString("N"),
                 Name = banner.Name,
@@ -143,7 +143,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
             foreach (var layerRef in banner.LayerRefs)
             {
-                var isxRef = new IsatLayerRef
+                var isatRef = new IsatLayerRef
                 {
                     SharedAssetId = layerRef.SharedAssetId.ToString("N"),
                     ZOrder = layerRef.ZOrder,
@@ -160,14 +160,14 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 // asset id. A detached ref without a layer is written with no DetachedLayer.
                 if (layerRef.IsDetached && layerRef.DetachedLayer != null)
                 {
-                    isxRef.DetachedLayer = IsatSerializer.SerializeLayerToIsai(layerRef.DetachedLayer);
+                    isatRef.DetachedLayer = IsatSerializer.SerializeLayerToIsai(layerRef.DetachedLayer);
                     IsatSerializer.CollectImageIds(layerRef.DetachedLayer, imageIds, allMaskIds);
                 }
 
-                isxBanner.LayerRefs.Add(isxRef);
+                isatBanner.LayerRefs.Add(isatRef);
             }
 
-            isxDoc.Banners.Add(isxBanner);
+            isatDoc.Banners.Add(isatBanner);
         }
 
         // Export images via JS
@@ -179,7 +179,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             {
                 var base64 = await js.InvokeAsync<string?>("exportImageAsBase64", imageId);
                 if (base64 != null)
-                    isxDoc.Images[imageId] = base64;
+                    isatDoc.Images[imageId] = base64;
             }
             catch { /* Individual image export failure should not block serialization */ }
         }
@@ -191,14 +191,14 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             {
                 var base64 = await js.InvokeAsync<string?>("exportImageAsBase64", maskId);
                 if (base64 != null)
-                    isxDoc.Masks[maskId] = base64;
+                    isatDoc.Masks[maskId] = base64;
             }
             catch { /* Individual mask export failure should not block serialization */ }
         }
 
         // camelCase must match the policy LoadIsatFromBytes reads with. Nulls are omitted, so
         // readers must treat absent properties as null.
-        var jsonString = JsonSerializer.Serialize(isxDoc, new JsonSerializerOptions
+        var jsonString = JsonSerializer.Serialize(isatDoc, new JsonSerializerOptions
         {
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
@@ -259,28 +259,28 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
             _tabs.Clear();
 
-            foreach (var isxBanner in isat.Banners)
+            foreach (var isatBanner in isat.Banners)
             {
                 var doc = new EditorDocument
                 {
-                    CanvasWidth = isxBanner.Width,
-                    CanvasHeight = isxBanner.Height,
-                    BackgroundColor = isxBanner.BackgroundColor,
+                    CanvasWidth = isatBanner.Width,
+                    CanvasHeight = isatBanner.Height,
+                    BackgroundColor = isatBanner.BackgroundColor,
                 };
 
-                foreach (var isxRef in isxBanner.LayerRefs.OrderBy(r => r.ZOrder))
+                foreach (var isatRef in isatBanner.LayerRefs.OrderBy(r => r.ZOrder))
                 {
                     EditorLayer layer;
 
-                    if (isxRef.IsDetached && isxRef.DetachedLayer != null)
+                    if (isatRef.IsDetached && isatRef.DetachedLayer != null)
                     {
-                        layer = IsatSerializer.DeserializeIsaiLayer(isxRef.DetachedLayer);
+                        layer = IsatSerializer.DeserializeIsaiLayer(isatRef.DetachedLayer);
                     }
                     else
                     {
                         // Asset ids are matched as raw strings, ordinal and case-sensitive. A ref
                         // whose asset is absent is skipped.
-                        var asset = isat.SharedAssets.FirstOrDefault(a => a.Id == isxRef.SharedAssetId);
+                        var asset = isat.SharedAssets.FirstOrDefault(a => a.Id == isatRef.SharedAssetId);
                         if (asset == null) continue;
                         layer = IsatSerializer.DeserializeIsaiLayer(asset.Layer);
                     }
@@ -292,7 +292,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 if (doc.Layers.Count == 0)
                     doc.Layers.Add(new EditorLayer { Name = "Layer 1" });
 
-                var tab = new EditorTab { Name = isxBanner.Name, Document = doc, UndoRedo = new UndoRedoStack() };
+                var tab = new EditorTab { Name = isatBanner.Name, Document = doc, UndoRedo = new UndoRedoStack() };
                 _tabs.Add(tab);
             }
 
