@@ -23,11 +23,11 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         }
 
         // Replace the active layer's contents with the uploaded image
-        var singleJs = await GetJsModule();
+        var js = await GetJsModule();
         // "N" yields 32 hex digits with no hyphens.
         var imageId = Guid.NewGuid().ToString("N");
         // The JS call returns [width, height] of the decoded image.
-        var dims = await singleJs.InvokeAsync<int[]>("uploadImage", imageId, image.Bytes);
+        var dims = await js.InvokeAsync<int[]>("uploadImage", imageId, image.Bytes);
         var imgObj = new ImageObject
         {
             ImageId = imageId,
@@ -63,8 +63,8 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     private async Task ApplyImageAnalysis()
     {
         _showImageAnalysisDialog = false;
-        var singleJs = await GetJsModule();
-        var resultId = await singleJs.InvokeAsync<string?>("applyImageAnalysis", _canvasRef,
+        var js = await GetJsModule();
+        var resultId = await js.InvokeAsync<string?>("applyImageAnalysis", _canvasRef,
             _analysisAlgorithm, new
             {
                 sensitivity = _analysisSensitivity, sigma = _analysisSigma,
@@ -525,8 +525,8 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     private async Task FlattenImage()
     {
         _showImageMenu = false;
-        var singleJs = await GetJsModule();
-        var result = await singleJs.InvokeAsync<string?>("flattenImage", _canvasRef, (int)_doc.CanvasWidth, (int)_doc.CanvasHeight);
+        var js = await GetJsModule();
+        var result = await js.InvokeAsync<string?>("flattenImage", _canvasRef, (int)_doc.CanvasWidth, (int)_doc.CanvasHeight);
         if (result == null) return;
 
         // Keep preset layers, destroy stack layers, add a single flattened layer
@@ -571,10 +571,10 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         var belowLayer = _doc.Layers[belowIdx];
 
         // Composite ONLY these two layers into a single image
-        var singleJs = await GetJsModule();
+        var js = await GetJsModule();
         // Below comes first, then active, so the active layer is composited on top.
         var renderLayers = BuildRenderLayersForSubset(new[] { belowLayer, activeLayer });
-        var mergedId = await singleJs.InvokeAsync<string?>("mergeLayers", _canvasRef, renderLayers,
+        var mergedId = await js.InvokeAsync<string?>("mergeLayers", _canvasRef, renderLayers,
             (int)_doc.CanvasWidth, (int)_doc.CanvasHeight, "transparent");
         if (mergedId == null) return;
 
@@ -628,9 +628,9 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         // With fewer than two visible non-preset layers there is nothing to merge.
         if (visibleLayers.Count < 2) return;
 
-        var singleJs = await GetJsModule();
+        var js = await GetJsModule();
         var renderLayers = BuildRenderLayersForSubset(visibleLayers);
-        var mergedId = await singleJs.InvokeAsync<string?>("mergeLayers", _canvasRef, renderLayers,
+        var mergedId = await js.InvokeAsync<string?>("mergeLayers", _canvasRef, renderLayers,
             (int)_doc.CanvasWidth, (int)_doc.CanvasHeight, "transparent");
         if (mergedId == null) return;
 

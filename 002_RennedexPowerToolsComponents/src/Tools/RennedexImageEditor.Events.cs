@@ -214,8 +214,8 @@ public partial class RennedexImageEditor
         }
 
         // The overlay is cleared, then the canvas redraws in full (not fast) mode.
-        var jsModule1 = await GetJsModule();
-        await jsModule1.InvokeVoidAsync("clearOverlay", _canvasRef);
+        var js = await GetJsModule();
+        await js.InvokeVoidAsync("clearOverlay", _canvasRef);
         await RenderCanvas(false);
     }
 

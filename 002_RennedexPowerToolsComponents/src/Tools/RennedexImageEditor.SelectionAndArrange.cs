@@ -116,14 +116,14 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         if (imgObj == null)
         {
             // No image on this layer — flatten all objects and create one
-            var js2 = await GetJsModule();
+            var js = await GetJsModule();
             var allObjsJson = layer.Objects.OrderBy(o => o.ZOrder).Select(SerializeObject).ToArray();
-            var flattenedBase64 = await js2.InvokeAsync<string?>("flattenLayerToImage",
+            var flattenedBase64 = await js.InvokeAsync<string?>("flattenLayerToImage",
                 _canvasRef, allObjsJson, (int)_doc.CanvasWidth, (int)_doc.CanvasHeight);
             if (string.IsNullOrEmpty(flattenedBase64)) return;
 
             var imageId = Guid.NewGuid().ToString();
-            await js2.InvokeVoidAsync("uploadImageFromBase64", imageId, flattenedBase64);
+            await js.InvokeVoidAsync("uploadImageFromBase64", imageId, flattenedBase64);
 
             imgObj = new ImageObject
             {

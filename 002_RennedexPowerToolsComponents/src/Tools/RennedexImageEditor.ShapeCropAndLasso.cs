@@ -556,8 +556,8 @@ namespace Rennedex.PowerTools.Components.Tools
             double ch = Math.Min(Math.Abs(ey2 - _dragStartY), _doc.CanvasHeight - cy);
             if (cw < 10 || ch < 10)
             {
-                var js0 = await GetJsModule();
-                await js0.InvokeVoidAsync("clearOverlay", _canvasRef);
+                var js = await GetJsModule();
+                await js.InvokeVoidAsync("clearOverlay", _canvasRef);
                 return;
             }
             // Show the confirm modal so the user can verify selection before cropping
