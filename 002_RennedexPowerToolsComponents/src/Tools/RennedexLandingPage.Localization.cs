@@ -204,7 +204,7 @@ namespace Rennedex.PowerTools.Components.Tools
         }
 
         // ------------------------------------------------------------------
-        // Phase 5: Re-apply translated labels to sections / sub-components that the
+        // Re-apply translated labels to sections / sub-components that the
         // AI executor just created (their Label is still the English enum name).
         // ------------------------------------------------------------------
         private void TranslateNewSectionLabel(LandingPageSection sec) {

@@ -6,7 +6,7 @@ using Rennedex.PowerTools.Components.Tools;
 
 namespace Rennedex.PowerTools.Tests.Tools;
 
-/// <summary>The banner producer through its view (issue 17); the browser module is a bUnit stand-in.</summary>
+/// <summary>The banner producer through its view; the browser module is a bUnit stand-in.</summary>
 public class BannerProducerViewTests : BunitContext
 {
     private static readonly Guid HeadlineId = Guid.NewGuid(), BackgroundId = Guid.NewGuid();

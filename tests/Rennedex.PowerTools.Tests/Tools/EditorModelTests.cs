@@ -191,7 +191,7 @@ public class EditorModelTests : BunitContext
         Assert.Equal(40, template.SharedAssets[0].Layer.Objects[0].X);
     }
 
-    // ── Mended slips, through the editor and the producer ──
+    // ── Through the editor and the producer ──
     [Fact]
     public void RemovingOrMovingALayerBelowTheActiveOne_KeepsThatLayerActive()
     {

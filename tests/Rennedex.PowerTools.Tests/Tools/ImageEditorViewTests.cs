@@ -7,7 +7,7 @@ using static Rennedex.PowerTools.Tests.Tools.EditorModelTests;
 
 namespace Rennedex.PowerTools.Tests.Tools;
 
-/// <summary>The editor's view, and the C# decisions mended with it (issue 16).</summary>
+/// <summary>The editor's view, and the C# decisions behind it.</summary>
 public class ImageEditorViewTests : BunitContext
 {
     private BunitJSModuleInterop _js = null!;

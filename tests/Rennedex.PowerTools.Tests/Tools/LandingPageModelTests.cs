@@ -271,7 +271,7 @@ public class LandingPageModelTests : BunitContext
         public Task<LandingPageCloneFetchResult> FetchAsync(string url) { Calls++; return Task.FromResult(new LandingPageCloneFetchResult()); }
     }
 
-    // ── mended slips ──
+    // ── Other behaviour of the page ──
     [Fact]
     public async Task AJavaScriptButtonLink_AddsItsFunctionStubToTopJs()
     {
