@@ -49,7 +49,7 @@ internal sealed class StandInClient(string vendor) : ITextAiClient, IVisionAiCli
     }
 
     private static string[] Words(string text) =>
-        text.Split((char[])[' ', '\n', '\r', '\t', ',', '.', '!', '?', ';', ':', '"', '(', ')'], StringSplitOptions.RemoveEmptyEntries);
+        text.Split([' ', '\n', '\r', '\t', ',', '.', '!', '?', ';', ':', '"', '(', ')'], StringSplitOptions.RemoveEmptyEntries);
 
     private string Speaker(AiCallOptions options) => $"{vendor} stand-in ({options.ModelOverride ?? "default model"})";
 

@@ -542,12 +542,12 @@ public class RennedexProgressBar : ComponentBase, IAsyncDisposable
                     Value,
                     Min,
                     Max,
-                    R = rgb?.R ?? (byte)13,
-                    G = rgb?.G ?? (byte)110,
-                    B = rgb?.B ?? (byte)253,
-                    GradientR = gradRgb?.R ?? rgb?.R ?? (byte)13,
-                    GradientG = gradRgb?.G ?? rgb?.G ?? (byte)110,
-                    GradientB = gradRgb?.B ?? rgb?.B ?? (byte)253,
+                    R = rgb?.R ?? 13,
+                    G = rgb?.G ?? 110,
+                    B = rgb?.B ?? 253,
+                    GradientR = gradRgb?.R ?? rgb?.R ?? 13,
+                    GradientG = gradRgb?.G ?? rgb?.G ?? 110,
+                    GradientB = gradRgb?.B ?? rgb?.B ?? 253,
                     SegmentCount
                 }
             );
@@ -572,12 +572,12 @@ public class RennedexProgressBar : ComponentBase, IAsyncDisposable
                     Value,
                     Min,
                     Max,
-                    R = rgb?.R ?? (byte)13,
-                    G = rgb?.G ?? (byte)110,
-                    B = rgb?.B ?? (byte)253,
-                    GradientR = gradRgb?.R ?? rgb?.R ?? (byte)13,
-                    GradientG = gradRgb?.G ?? rgb?.G ?? (byte)110,
-                    GradientB = gradRgb?.B ?? rgb?.B ?? (byte)253,
+                    R = rgb?.R ?? 13,
+                    G = rgb?.G ?? 110,
+                    B = rgb?.B ?? 253,
+                    GradientR = gradRgb?.R ?? rgb?.R ?? 13,
+                    GradientG = gradRgb?.G ?? rgb?.G ?? 110,
+                    GradientB = gradRgb?.B ?? rgb?.B ?? 253,
                     SegmentCount
                 }
             );

@@ -304,20 +304,20 @@ namespace Rennedex.PowerTools.Components.Controls
             // A null value omits the attribute. The label is shown by default and hidden only by
             // an explicit "false".
             __builder.AddAttribute(8, "show-label",
-                ShowLabel ? (string?)null : "false");
+                ShowLabel ? null : "false");
             __builder.AddAttribute(9, "label", LabelText);
             // help-text is OMITTED when HelpText is empty; the position
             // attribute is emitted unconditionally for a stable
             // attribute set.
             __builder.AddAttribute(10, "help-text",
-                string.IsNullOrEmpty(HelpText) ? (string?)null : HelpText);
+                string.IsNullOrEmpty(HelpText) ? null : HelpText);
             __builder.AddAttribute(11, "help-text-position",
                 HelpTextPositionAttribute);
             // An empty string emits a bare boolean attribute, and null removes it.
             __builder.AddAttribute(12, "disabled",
                 Disabled ? (string?)"" : null);
             __builder.AddAttribute(13, "css-class",
-                string.IsNullOrEmpty(CssClass) ? (string?)null : CssClass);
+                string.IsNullOrEmpty(CssClass) ? null : CssClass);
             // The capture is added after all attributes, because Blazor accepts attributes only
             // directly after OpenElement or other attributes.
             __builder.AddElementReferenceCapture(14, __value => _element = __value);

@@ -297,13 +297,13 @@ namespace Rennedex.PowerTools.Components.Controls
             // A null value omits the attribute. The label is shown by default and hidden only by
             // an explicit "false".
             __builder.AddAttribute(6, "show-label",
-                ShowLabel ? (string?)null : "false");
+                ShowLabel ? null : "false");
             __builder.AddAttribute(7, "label",
-                string.IsNullOrEmpty(Label) ? (string?)null : Label);
+                string.IsNullOrEmpty(Label) ? null : Label);
             __builder.AddAttribute(8, "size", SizeAttribute);
             __builder.AddAttribute(9, "color-style", FilledColorStyle);
             __builder.AddAttribute(10, "css-class",
-                string.IsNullOrEmpty(CssClass) ? (string?)null : CssClass);
+                string.IsNullOrEmpty(CssClass) ? null : CssClass);
             // The capture is added after all attributes, because Blazor accepts attributes only
             // directly after OpenElement or other attributes.
             __builder.AddElementReferenceCapture(11, __value => _element = __value);

@@ -135,7 +135,7 @@ namespace Rennedex.PowerTools.Components.Controls
                 builder.AddAttribute(28, "value", ConfirmPassword);
                 builder.AddAttribute(29, "placeholder", ConfirmPlaceholder);
                 builder.AddAttribute(30, "disabled", Disabled);
-                builder.AddAttribute(31, "maxlength", (object?)MaxLength);
+                builder.AddAttribute(31, "maxlength", MaxLength);
                 builder.AddAttribute(32, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, HandleConfirmInput));
                 builder.AddAttribute(33, "onblur", EventCallback.Factory.Create<FocusEventArgs>(this, HandleConfirmBlur));
                 builder.CloseElement();

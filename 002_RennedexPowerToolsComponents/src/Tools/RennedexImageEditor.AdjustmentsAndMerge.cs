@@ -700,5 +700,5 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     // ── Helpers ─────────────────────────────────────────────────────────────
 
     /// <summary>Snap a coordinate to the grid if snap is enabled.</summary>
-    private double Snap(double v) => _snapToGrid && _gridSize >= 5 ? Math.Round(v / (double)_gridSize) * _gridSize : v;
+    private double Snap(double v) => _snapToGrid && _gridSize >= 5 ? Math.Round(v / _gridSize) * _gridSize : v;
 }

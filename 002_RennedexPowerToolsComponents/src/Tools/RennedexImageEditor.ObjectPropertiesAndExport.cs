@@ -231,8 +231,8 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         shape.FillImageSourceHeight = dims[1];
 
         // Default scale to "fill" (cover)
-        var scaleX = shape.Width / (double)dims[0];
-        var scaleY = shape.Height / (double)dims[1];
+        var scaleX = shape.Width / dims[0];
+        var scaleY = shape.Height / dims[1];
         // This is cover scaling: the larger ratio makes the image fill both sides. For a 200x100
         // shape and a 400x400 image, scaleX is 0.5 and scaleY is 0.25, so the scale is 0.5 and the
         // image is drawn at 200x200.

@@ -391,8 +391,8 @@ public partial class RennedexImageEditor
         }
 
         // The stamp paints in the image's own pixels, so canvas points and offsets are converted.
-        var scaleX = imgObj.Width > 0 ? (double)imgObj.SourceWidth / imgObj.Width : 1;
-        var scaleY = imgObj.Height > 0 ? (double)imgObj.SourceHeight / imgObj.Height : 1;
+        var scaleX = imgObj.Width > 0 ? imgObj.SourceWidth / imgObj.Width : 1;
+        var scaleY = imgObj.Height > 0 ? imgObj.SourceHeight / imgObj.Height : 1;
         var jsPts = _currentDrawPoints.Select(p => new { X = (p.X - imgObj.X) * scaleX, Y = (p.Y - imgObj.Y) * scaleY }).ToArray();
 
         // Perform the clone stamp on the offscreen image

@@ -146,8 +146,8 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         }
 
         // Phase 2: Convert selection polygon to image's local coordinates
-        var scaleX = imgObj.Width > 0 ? (double)imgObj.SourceWidth / imgObj.Width : 1;
-        var scaleY = imgObj.Height > 0 ? (double)imgObj.SourceHeight / imgObj.Height : 1;
+        var scaleX = imgObj.Width > 0 ? imgObj.SourceWidth / imgObj.Width : 1;
+        var scaleY = imgObj.Height > 0 ? imgObj.SourceHeight / imgObj.Height : 1;
 
         var selPoly = _activeSelectionPolygon?.Select(p =>
             new { x = (p.X - imgObj.X) * scaleX, y = (p.Y - imgObj.Y) * scaleY }).ToArray();

@@ -521,7 +521,7 @@ namespace Rennedex.PowerTools.Components.Tools
 						if (field.Max.HasValue)
 						{
 							// Use slider with editable value label
-							double currentVal = int.TryParse(field.Value, out var iv) ? iv : (double)(field.Min ?? 0);
+							double currentVal = int.TryParse(field.Value, out var iv) ? iv : (field.Min ?? 0);
 							builder.OpenComponent<RennedexSlider>(0);
 							builder.AddAttribute(1, "Min", (double)(field.Min ?? 0));
 							builder.AddAttribute(2, "Max", (double)field.Max.Value);
