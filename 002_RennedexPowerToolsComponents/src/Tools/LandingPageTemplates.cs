@@ -80,7 +80,7 @@ public static class LandingPageTemplates
     /// </summary>
     public static LandingPageDocument CreateBusinessFrontpage()
     {
-        var page = new LandingPageDocument
+        return new LandingPageDocument
         {
             Metadata = new LandingPageMetadata { Title = "Home", Slug = "home" },
             Menu = CreateBusinessSharedMenu(),
@@ -92,7 +92,6 @@ public static class LandingPageTemplates
                 CreateFooterSection(3)
             ]
         };
-        return page;
     }
 
     public static LandingPageDocument CreateBusinessServicesPage(string menuSourcePageId)
@@ -103,7 +102,7 @@ public static class LandingPageTemplates
         // this copy leaves the Frontpage's own menu without one.
         inheritedMenu.MenuSourcePageId = menuSourcePageId;
 
-        var page = new LandingPageDocument
+        return new LandingPageDocument
         {
             Metadata = new LandingPageMetadata { Title = "Services", Slug = "services" },
             Menu = inheritedMenu,
@@ -115,7 +114,6 @@ public static class LandingPageTemplates
                 CreateFooterSection(3)
             ]
         };
-        return page;
     }
 
     public static LandingPageDocument CreateBusinessAboutPage(string menuSourcePageId)
@@ -123,7 +121,7 @@ public static class LandingPageTemplates
         var inheritedMenu = CreateBusinessSharedMenu();
         inheritedMenu.MenuSourcePageId = menuSourcePageId;
 
-        var page = new LandingPageDocument
+        return new LandingPageDocument
         {
             Metadata = new LandingPageMetadata { Title = "About Us", Slug = "about" },
             Menu = inheritedMenu,
@@ -135,7 +133,6 @@ public static class LandingPageTemplates
                 CreateFooterSection(3)
             ]
         };
-        return page;
     }
 
     public static LandingPageDocument CreateBusinessContactPage(string menuSourcePageId)
@@ -143,7 +140,7 @@ public static class LandingPageTemplates
         var inheritedMenu = CreateBusinessSharedMenu();
         inheritedMenu.MenuSourcePageId = menuSourcePageId;
 
-        var page = new LandingPageDocument
+        return new LandingPageDocument
         {
             Metadata = new LandingPageMetadata { Title = "Contact", Slug = "contact" },
             Menu = inheritedMenu,
@@ -154,7 +151,6 @@ public static class LandingPageTemplates
                 CreateFooterSection(2)
             ]
         };
-        return page;
     }
 
     // ── Template Pack: Product Showcase (single page + popup) ──
@@ -362,7 +358,7 @@ public static class LandingPageTemplates
     {
         // The button's "#contact" link is stored under the button's default link type "External".
         // The subheading class matches the one the header migration assigns.
-        var section = new LandingPageSection
+        return new LandingPageSection
         {
             SectionType = LandingPageSectionType.Header,
             Label = "Header",
@@ -379,12 +375,11 @@ public static class LandingPageTemplates
                 CreateButton(2, "Get Started", "#contact", "#0d6efd", "#ffffff")
             ]
         };
-        return section;
     }
 
     public static LandingPageSection CreateFeaturesSection(int order)
     {
-        var section = new LandingPageSection
+        return new LandingPageSection
         {
             SectionType = LandingPageSectionType.Features,
             Label = "Features",
@@ -400,7 +395,6 @@ public static class LandingPageTemplates
                 CreateFeatureCard(2, "Scalable", "Grows with your business, from startup to enterprise.")
             ]
         };
-        return section;
     }
 
     public static LandingPageSection CreateContentSection(int order, string label = "Content") =>
@@ -446,7 +440,7 @@ public static class LandingPageTemplates
 
     public static LandingPageSection CreateTestimonialsSection(int order)
     {
-        var section = new LandingPageSection
+        return new LandingPageSection
         {
             SectionType = LandingPageSectionType.Testimonials,
             Label = "Testimonials",
@@ -462,12 +456,11 @@ public static class LandingPageTemplates
                 CreateTestimonialCard(2, "Best investment we made this year.", "Alice Johnson, VP Engineering")
             ]
         };
-        return section;
     }
 
     public static LandingPageSection CreatePricingSection(int order)
     {
-        var section = new LandingPageSection
+        return new LandingPageSection
         {
             SectionType = LandingPageSectionType.Pricing,
             Label = "Pricing",
@@ -483,7 +476,6 @@ public static class LandingPageTemplates
                 CreatePricingTier(2, "Enterprise", "Custom", "Everything in Pro\nDedicated support\nCustom integrations\nSLA")
             ]
         };
-        return section;
     }
 
     /// <summary>
@@ -720,7 +712,7 @@ public static class LandingPageTemplates
 
     public static LandingPageSection CreateRecruitmentContactSection(int order)
     {
-        var section = new LandingPageSection
+        return new LandingPageSection
         {
             SectionType = LandingPageSectionType.Contact,
             Label = "Questions about the position",
@@ -734,7 +726,6 @@ public static class LandingPageTemplates
                 CreateTextBlock(3, "Email", "<p>Email: <a href=\"mailto:hiring@example.com\">hiring@example.com</a></p>", "Left", "rennedex-lp-recruit-contact-detail")
             ]
         };
-        return section;
     }
 
     /// <summary>
