@@ -34,13 +34,13 @@ namespace Rennedex.PowerTools.Components.Tools
                 // The whole object is moved so the matched edge sits on the target. For example,
                 // with objX 97, objW 100 and canvas width 200, the right edge at 197 is 3 away
                 // from 200, so snapX becomes 100.
-                if (d < 5 && d < bestDx) { bestDx = d; snapX = objX + (cx - ox); }
+                if (d < _snapThreshold && d < bestDx) { bestDx = d; snapX = objX + (cx - ox); }
             }
             foreach (double oy in objEdgesY)
             foreach (double cy in canvasEdgesY)
             {
                 double d = Math.Abs(oy - cy);
-                if (d < 5 && d < bestDy) { bestDy = d; snapY = objY + (cy - oy); }
+                if (d < _snapThreshold && d < bestDy) { bestDy = d; snapY = objY + (cy - oy); }
             }
 
             // Snap to other objects (non-rotated only for axis-aligned snap)
@@ -62,13 +62,13 @@ namespace Rennedex.PowerTools.Components.Tools
                     foreach (double td in tx)
                     {
                         double d = Math.Abs(ox - td);
-                        if (d < 5 && d < bestDx) { bestDx = d; snapX = objX + (td - ox); }
+                        if (d < _snapThreshold && d < bestDx) { bestDx = d; snapX = objX + (td - ox); }
                     }
                     foreach (double oy in objEdgesY)
                     foreach (double td in ty)
                     {
                         double d = Math.Abs(oy - td);
-                        if (d < 5 && d < bestDy) { bestDy = d; snapY = objY + (td - oy); }
+                        if (d < _snapThreshold && d < bestDy) { bestDy = d; snapY = objY + (td - oy); }
                     }
                 }
             }
@@ -113,7 +113,7 @@ namespace Rennedex.PowerTools.Components.Tools
                     // Snapping the left edge changes the width by the same amount, so the right
                     // edge does not move. For example, newX 103 and newW 50 snapping to 100 gives
                     // newX 100 and newW 53, and the right edge stays at 153.
-                    if (d < 5 && d < best) { best = d; newW = newW + (newX - target); newX = target; }
+                    if (d < _snapThreshold && d < best) { best = d; newW = newW + (newX - target); newX = target; }
                 }
             }
 
@@ -125,7 +125,7 @@ namespace Rennedex.PowerTools.Components.Tools
                     double d = Math.Abs(edgeRight - target);
                     // The right edge is placed by changing only the width, measured from the
                     // current newX.
-                    if (d < 5 && d < best) { best = d; newW = target - newX; edgeRight = target; }
+                    if (d < _snapThreshold && d < best) { best = d; newW = target - newX; edgeRight = target; }
                 }
             }
 
@@ -136,7 +136,7 @@ namespace Rennedex.PowerTools.Components.Tools
                 {
                     double d = Math.Abs(newY - target);
                     // This mirrors the left edge: the bottom edge stays fixed while the top moves.
-                    if (d < 5 && d < best) { best = d; newH = newH + (newY - target); newY = target; }
+                    if (d < _snapThreshold && d < best) { best = d; newH = newH + (newY - target); newY = target; }
                 }
             }
 
@@ -146,7 +146,7 @@ namespace Rennedex.PowerTools.Components.Tools
                 foreach (double target in targetsY)
                 {
                     double d = Math.Abs(edgeBottom - target);
-                    if (d < 5 && d < best) { best = d; newH = target - newY; edgeBottom = target; }
+                    if (d < _snapThreshold && d < best) { best = d; newH = target - newY; edgeBottom = target; }
                 }
             }
 
@@ -160,7 +160,7 @@ namespace Rennedex.PowerTools.Components.Tools
                 double cx = newX + newW / 2;
                 foreach (double target in targetsX)
                 {
-                    if (Math.Abs(cx - target) < 5)
+                    if (Math.Abs(cx - target) < _snapThreshold)
                     {
                         double shift = target - cx;
                         newX = newX + shift;
@@ -176,7 +176,7 @@ namespace Rennedex.PowerTools.Components.Tools
                 double cy = newY + newH / 2;
                 foreach (double target in targetsY)
                 {
-                    if (Math.Abs(cy - target) < 5)
+                    if (Math.Abs(cy - target) < _snapThreshold)
                     {
                         double shift = target - cy;
                         newY = newY + shift;

@@ -256,7 +256,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         foreach (var guide in _guides)
         {
             if (guide.IsHorizontal != horizontal) continue;
-            if (Math.Abs(guide.Position - value) <= 5) return guide.Position;
+            if (Math.Abs(guide.Position - value) <= _snapThreshold) return guide.Position;
         }
         return value;
     }
@@ -270,15 +270,15 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         // 100 gives a centre of 98, so snapX = 50.
         foreach (var guide in _guides.Where(g => !g.IsHorizontal))
         {
-            if (Math.Abs(x - guide.Position) <= 5) { snapX = guide.Position; break; }
-            if (Math.Abs(x + w / 2 - guide.Position) <= 5) { snapX = guide.Position - w / 2; break; }
-            if (Math.Abs(x + w - guide.Position) <= 5) { snapX = guide.Position - w; break; }
+            if (Math.Abs(x - guide.Position) <= _snapThreshold) { snapX = guide.Position; break; }
+            if (Math.Abs(x + w / 2 - guide.Position) <= _snapThreshold) { snapX = guide.Position - w / 2; break; }
+            if (Math.Abs(x + w - guide.Position) <= _snapThreshold) { snapX = guide.Position - w; break; }
         }
         foreach (var guide in _guides.Where(g => g.IsHorizontal))
         {
-            if (Math.Abs(y - guide.Position) <= 5) { snapY = guide.Position; break; }
-            if (Math.Abs(y + h / 2 - guide.Position) <= 5) { snapY = guide.Position - h / 2; break; }
-            if (Math.Abs(y + h - guide.Position) <= 5) { snapY = guide.Position - h; break; }
+            if (Math.Abs(y - guide.Position) <= _snapThreshold) { snapY = guide.Position; break; }
+            if (Math.Abs(y + h / 2 - guide.Position) <= _snapThreshold) { snapY = guide.Position - h / 2; break; }
+            if (Math.Abs(y + h - guide.Position) <= _snapThreshold) { snapY = guide.Position - h; break; }
         }
         return (snapX, snapY);
     }
