@@ -232,7 +232,7 @@ public class LandingPageViewTests : BunitContext
         Row(cut, "Accept all").QuerySelector("input")!.Change("Accept every cookie");
         Button(cut, "Export consent module (.js)").Click();
 
-        cut.WaitForAssertion(() => Assert.Equal("gdpr-consent.js", exports.Single().FileName));
+        cut.WaitForAssertion(() => Assert.Equal("gdpr-consent.js", exports.Single().FileName), TimeSpan.FromSeconds(5));
         var snapshot = JsonSerializer.Serialize(_js.Invocations["buildGdprModule"].Single().Arguments[0], new JsonSerializerOptions(JsonSerializerDefaults.Web));
         Assert.Contains("\"renderLocation\":\"CenterModal\"", snapshot);
         Assert.Contains("\"externalProvider\":\"CookieBot\",\"providerConfigId\":\"cb-123\"", snapshot);

@@ -102,12 +102,13 @@ public sealed class TerminalTests : BunitContext
         Assert.Equal("Terminal 2", cut.Find(".rennedex-terminal-tab-active").TextContent.TrimEnd('×'));
 
         await WaitUntil(() => created == 2);
-        // Clicks reach the renderer on its own thread, so the switched tab is waited for.
-        cut.FindAll(".rennedex-terminal-tab")[0].Click();
+        // Clicks reach the renderer on its own thread, so the switched tab is waited for. A render
+        // between finding a tab and clicking it makes the click miss, so the click is retried.
+        cut.WaitForAssertion(() => cut.FindAll(".rennedex-terminal-tab")[0].Click());
         cut.WaitForAssertion(() => Assert.Equal("Terminal 1", cut.Find(".rennedex-terminal-tab-active .rennedex-terminal-tab-title").TextContent));
         Assert.Single(cut.FindAll(".rennedex-terminal-container:not([style*='none'])"));
 
-        cut.FindAll(".rennedex-terminal-tab-close")[1].Click();
+        cut.WaitForAssertion(() => cut.FindAll(".rennedex-terminal-tab-close")[1].Click());
         await WaitUntil(() => closed == 1);
         Assert.Single(cut.FindAll(".rennedex-terminal-tab-title"));
         Assert.Empty(cut.FindAll(".rennedex-terminal-tab-close"));
