@@ -35,6 +35,7 @@ namespace Rennedex.PowerTools.Components.Controls
         private IJSObjectReference? _changeHandle;
         private DotNetObjectReference<RennedexTab>? _dotNetRef;
         private bool _listening;
+        private bool _attaching;
         private int _activeIndex;
         private bool _initialized;
         private List<RennedexTabItem> _tabs = new();
@@ -124,6 +125,10 @@ namespace Rennedex.PowerTools.Components.Controls
             if (idx >= 0)
             {
                 _tabs.RemoveAt(idx);
+                if (idx < _activeIndex)
+                {
+                    _activeIndex--;
+                }
                 // This keeps the index in range. For example, with 3 tabs and index 2, removing
                 // one leaves 2 tabs and index 1. An empty list gives 0.
                 if (_activeIndex >= _tabs.Count)
@@ -148,8 +153,9 @@ namespace Rennedex.PowerTools.Components.Controls
         {
             // Attaching is retried on every render until it succeeds. The module import is cached
             // across attempts.
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
+                _attaching = true;
                 try
                 {
                     _bridge ??= await JSRuntime.InvokeAsync<IJSObjectReference>(
@@ -170,6 +176,10 @@ namespace Rennedex.PowerTools.Components.Controls
                 catch
                 {
                     // non-blocking — listener attach failed, tab will still render
+                }
+                finally
+                {
+                    _attaching = false;
                 }
             }
             else if (!Enabled && _listening)

@@ -1673,7 +1673,9 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             }
         });
 
-        await _hubConnection.StartAsync();
+        // An unreachable hub leaves no connection behind, so the next new tab tries again.
+        try { await _hubConnection.StartAsync(); }
+        catch { await _hubConnection.DisposeAsync(); _hubConnection = null; return; }
 
         try { _serverIsWindows = await _hubConnection.InvokeAsync<bool>("GetServerIsWindows"); }
         catch { /* server may not support this method — shell options remain client default */ }
@@ -2094,6 +2096,7 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             sb.Append(completed);
 
             session.InputBuffer = input[..wordStart] + completed;
+            session.TabPrefix = $"{completed.Length}:{input[..wordStart]}";
             return sb.ToString();
         }
 
@@ -2127,7 +2130,7 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             // Store matches for cycling and display
             session.TabMatches = matches;
             session.TabIndex = 0;
-            session.TabPrefix = $"{partial.Length}:{input[..wordStart]}";
+            session.TabPrefix = $"{matches[0].Length}:{input[..wordStart]}";
 
             // Display the first match
             var firstMatch = matches[0];

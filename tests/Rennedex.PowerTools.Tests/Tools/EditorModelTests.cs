@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
@@ -190,7 +191,34 @@ public class EditorModelTests : BunitContext
         Assert.Equal(40, template.SharedAssets[0].Layer.Objects[0].X);
     }
 
-    // ── Mended slips, through the editor and the producer ──
+    // ── Through the editor and the producer ──
+    [Fact]
+    public void RemovingOrMovingALayerBelowTheActiveOne_KeepsThatLayerActive()
+    {
+        var doc = new EditorDocument();
+        foreach (var name in new[] { "Sky", "Hills", "House", "Caption" }) doc.AddLayer(name);
+        doc.ActiveLayerIndex = 2;
+        var stack = new UndoRedoStack();
+
+        stack.Execute(new RemoveLayerCommand(doc.Layers[0].Id), doc);
+        Assert.Equal("House", doc.ActiveLayer.Name);
+        stack.Execute(new ReorderLayerCommand(0, 2), doc); // Hills dragged to the top
+        Assert.Equal("House", doc.ActiveLayer.Name);
+        stack.Undo(doc);
+        Assert.Equal("House", doc.ActiveLayer.Name);
+    }
+
+    [Fact]
+    public void UndoingTheAddOfAnAssetTheTemplateAlreadyHeld_KeepsTheAsset()
+    {
+        var template = IsatSerializer.BuildBannerTemplate(IsatSerializer.DeserializeIsat(Isat())!);
+        var stack = new UndoRedoStack();
+        stack.Execute(new BannerAddSharedAssetCommand(template, template.SharedAssets[0], "Add headline"), new EditorDocument());
+        stack.Undo(new EditorDocument());
+        Assert.Single(template.SharedAssets);
+        Assert.All(template.Banners, b => Assert.Single(template.BuildDocumentForBanner(b).Layers));
+    }
+
     [Fact]
     public async Task MergeDownAndMergeVisible_LeaveOnlyTheResult_AndHandTheRendererTheAdjustments()
     {
@@ -282,7 +310,25 @@ public class EditorModelTests : BunitContext
 
         await Call(cut, "HandleAiImageResponse", new AiImage([1, 2, 3], "image/png", null, null));
         Assert.Equal((300, 200), (Image().SourceWidth, Image().SourceHeight));
-        await Call(cut, "RunAiBannerGeneration");
+        await Call(cut, "UndoAiChanges");
         Assert.Equal(("photo", 64, 48), (Image().ImageId, Image().SourceWidth, Image().SourceHeight));
+    }
+
+    [Fact]
+    public async Task NumberInputs_ReadADecimalPoint_UnderADecimalCommaCulture()
+    {
+        var (cut, _) = RenderEditor();
+        var shape = new ShapeObject { Width = 40, Height = 20 };
+        Get<EditorDocument>(cut.Instance, "_doc").ActiveLayer.Objects.Add(shape);
+        typeof(RennedexImageEditor).GetField("_selectedObject", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(cut.Instance, shape);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            await Call(cut, "SetShapeStrokeWidth", new ChangeEventArgs { Value = "1.5" });
+            await Call(cut, "SetObjectWidth", new ChangeEventArgs { Value = "10.5" });
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+        Assert.Equal((1.5, 10.5), (shape.StrokeWidth, shape.Width));
     }
 }

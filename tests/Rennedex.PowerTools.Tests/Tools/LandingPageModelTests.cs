@@ -271,7 +271,7 @@ public class LandingPageModelTests : BunitContext
         public Task<LandingPageCloneFetchResult> FetchAsync(string url) { Calls++; return Task.FromResult(new LandingPageCloneFetchResult()); }
     }
 
-    // ── mended slips ──
+    // ── Other behaviour of the page ──
     [Fact]
     public async Task AJavaScriptButtonLink_AddsItsFunctionStubToTopJs()
     {
@@ -298,6 +298,31 @@ public class LandingPageModelTests : BunitContext
         await Call(cut, "PerformUndo");
         var bg = Doc(cut).Background!;
         Assert.Equal((true, 1.0, 1.0), (bg.Enabled, bg.Speed, bg.Scale));
+    }
+
+    [Fact]
+    public async Task ATemplateAuthoredAsADocument_BringsItsSections_FromTheStartPickerAndWhenOverridingThePage()
+    {
+        var page = new LandingPageDocument { Sections = [new LandingPageSection { SectionType = LandingPageSectionType.Content, Label = "Our story" }] };
+        var cut = Render<RennedexLandingPage>(p => p.Add(x => x.Templates, [new LandingPageTemplate { Id = "story", Name = "Story", Document = page }]));
+        await Call(cut, "ApplyTemplateById", "story");
+        Assert.Equal("Our story", Labels(Doc(cut)));
+        Set(cut.Instance, "_newPageTemplateId", "story");
+        await Call(cut, "OverrideCurrentPage"); // the New-page popup's "Override"
+        Assert.Equal("Our story", Labels(Doc(cut)));
+    }
+
+    [Fact]
+    public void LegacyFeatures_NumberedTenAndUp_KeepTheirOwnCards()
+    {
+        var section = new LandingPageSection
+        {
+            SectionType = LandingPageSectionType.Features,
+            Fields = Enumerable.Range(1, 12).Select(n => new LandingPageField { Key = $"feature{n}Title", Value = $"Feature {n}" }).ToList()
+        };
+        LandingPageTemplates.MigrateFlatFieldsToSubComponents(section);
+        Assert.Equal(12, section.SubComponents.Count);
+        Assert.Empty(section.Fields);
     }
 
     [Fact]

@@ -116,14 +116,14 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         if (imgObj == null)
         {
             // No image on this layer — flatten all objects and create one
-            var js2 = await GetJsModule();
+            var js = await GetJsModule();
             var allObjsJson = layer.Objects.OrderBy(o => o.ZOrder).Select(SerializeObject).ToArray();
-            var extrudedBase64 = await js2.InvokeAsync<string?>("flattenLayerToImage",
+            var flattenedBase64 = await js.InvokeAsync<string?>("flattenLayerToImage",
                 _canvasRef, allObjsJson, (int)_doc.CanvasWidth, (int)_doc.CanvasHeight);
-            if (string.IsNullOrEmpty(extrudedBase64)) return;
+            if (string.IsNullOrEmpty(flattenedBase64)) return;
 
             var imageId = Guid.NewGuid().ToString();
-            await js2.InvokeVoidAsync("uploadImageFromBase64", imageId, extrudedBase64);
+            await js.InvokeVoidAsync("uploadImageFromBase64", imageId, flattenedBase64);
 
             imgObj = new ImageObject
             {
@@ -146,8 +146,8 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         }
 
         // Phase 2: Convert selection polygon to image's local coordinates
-        var scaleX = imgObj.Width > 0 ? (double)imgObj.SourceWidth / imgObj.Width : 1;
-        var scaleY = imgObj.Height > 0 ? (double)imgObj.SourceHeight / imgObj.Height : 1;
+        var scaleX = imgObj.Width > 0 ? imgObj.SourceWidth / imgObj.Width : 1;
+        var scaleY = imgObj.Height > 0 ? imgObj.SourceHeight / imgObj.Height : 1;
 
         var selPoly = _activeSelectionPolygon?.Select(p =>
             new { x = (p.X - imgObj.X) * scaleX, y = (p.Y - imgObj.Y) * scaleY }).ToArray();
@@ -482,7 +482,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         if (result == null) return;
 
         var removeCmd1 = new RemoveObjectCommand(shapes[0], layer.Id);
-        var removeCmd2 = new RemoveObjectCommand(shapes[1], layer.Id);
+        var removeCmd2 = new RemoveObjectCommand(shapes[1], (_doc.Layers.FirstOrDefault(l => l.Objects.Contains(shapes[1])) ?? layer).Id);
 
         var resultImg = new ImageObject
         {

@@ -36,7 +36,7 @@ namespace Rennedex.PowerTools.Components.Tools
 			// The template is cloned by a JSON round trip so that edits never reach the shared
 			// template. The same camelCase options are used both ways so property names match on
 			// the way back in.
-			var json = JsonSerializer.Serialize(template.Sections, opts);
+			var json = JsonSerializer.Serialize(template.Document?.Sections ?? template.Sections, opts);
 			// A null deserialize result becomes an empty list, so the page is still built, just
 			// with no sections.
 			var clonedSections = JsonSerializer.Deserialize<List<LandingPageSection>>(json, opts) ?? new List<LandingPageSection>();
@@ -521,7 +521,7 @@ namespace Rennedex.PowerTools.Components.Tools
 						if (field.Max.HasValue)
 						{
 							// Use slider with editable value label
-							double currentVal = int.TryParse(field.Value, out var iv) ? iv : (double)(field.Min ?? 0);
+							double currentVal = int.TryParse(field.Value, out var iv) ? iv : (field.Min ?? 0);
 							builder.OpenComponent<RennedexSlider>(0);
 							builder.AddAttribute(1, "Min", (double)(field.Min ?? 0));
 							builder.AddAttribute(2, "Max", (double)field.Max.Value);

@@ -48,6 +48,7 @@ namespace Rennedex.PowerTools.Components.Controls
         /// re-listening and the value push.
         /// </summary>
         private bool _listening;
+        private bool _attaching;
         private bool _pushedInitial;
         /// <summary>
         /// The value last sent through setProps or received from the element. It keeps the
@@ -136,8 +137,9 @@ namespace Rennedex.PowerTools.Components.Controls
         {
             // A re-enabled component renders a new element. _listening was cleared on disable, so
             // the listener is attached to that element and the value is pushed again.
-            if (Enabled && !_listening)
+            if (Enabled && !_listening && !_attaching)
             {
+                _attaching = true;
                 try
                 {
                     _bridge ??= await JSRuntime.InvokeAsync<IJSObjectReference>(
@@ -155,6 +157,10 @@ namespace Rennedex.PowerTools.Components.Controls
                 catch
                 {
                     // A failed package load keeps the element inert.
+                }
+                finally
+                {
+                    _attaching = false;
                 }
             }
             else if (!Enabled && _listening)
@@ -291,13 +297,13 @@ namespace Rennedex.PowerTools.Components.Controls
             // A null value omits the attribute. The label is shown by default and hidden only by
             // an explicit "false".
             __builder.AddAttribute(6, "show-label",
-                ShowLabel ? (string?)null : "false");
+                ShowLabel ? null : "false");
             __builder.AddAttribute(7, "label",
-                string.IsNullOrEmpty(Label) ? (string?)null : Label);
+                string.IsNullOrEmpty(Label) ? null : Label);
             __builder.AddAttribute(8, "size", SizeAttribute);
             __builder.AddAttribute(9, "color-style", FilledColorStyle);
             __builder.AddAttribute(10, "css-class",
-                string.IsNullOrEmpty(CssClass) ? (string?)null : CssClass);
+                string.IsNullOrEmpty(CssClass) ? null : CssClass);
             // The capture is added after all attributes, because Blazor accepts attributes only
             // directly after OpenElement or other attributes.
             __builder.AddElementReferenceCapture(11, __value => _element = __value);

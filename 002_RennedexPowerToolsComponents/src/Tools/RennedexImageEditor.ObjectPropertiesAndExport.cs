@@ -94,7 +94,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetShapeStrokeWidth(ChangeEventArgs e)
     {
-        if (_selectedObject is ShapeObject shape && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is ShapeObject shape && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             // Negative widths are clamped to 0.
             shape.StrokeWidth = Math.Max(0, v);
@@ -104,7 +104,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetShapeCornerRadius(ChangeEventArgs e)
     {
-        if (_selectedObject is ShapeObject shape && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is ShapeObject shape && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             shape.CornerRadius = v;
             await RenderCanvas();
@@ -231,8 +231,8 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
         shape.FillImageSourceHeight = dims[1];
 
         // Default scale to "fill" (cover)
-        var scaleX = shape.Width / (double)dims[0];
-        var scaleY = shape.Height / (double)dims[1];
+        var scaleX = shape.Width / dims[0];
+        var scaleY = shape.Height / dims[1];
         // This is cover scaling: the larger ratio makes the image fill both sides. For a 200x100
         // shape and a 400x400 image, scaleX is 0.5 and scaleY is 0.25, so the scale is 0.5 and the
         // image is drawn at 200x200.
@@ -436,7 +436,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetTextSize(ChangeEventArgs e)
     {
-        if (_selectedObject is TextObject text && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is TextObject text && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             // Sizes below 8 are raised to 8.
             text.FontSize = Math.Max(8, v);
@@ -473,7 +473,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetPathStrokeWidth(ChangeEventArgs e)
     {
-        if (_selectedObject is PathObject path && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is PathObject path && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             path.StrokeWidth = v;
             await RenderCanvas();
@@ -482,7 +482,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetImageBrightness(ChangeEventArgs e)
     {
-        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             img.Brightness = v;
             await RenderCanvas();
@@ -491,7 +491,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetImageContrast(ChangeEventArgs e)
     {
-        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             img.Contrast = v;
             await RenderCanvas();
@@ -500,7 +500,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
 
     private async Task SetImageSaturation(ChangeEventArgs e)
     {
-        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), out double v))
+        if (_selectedObject is ImageObject img && double.TryParse(e.Value?.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v))
         {
             img.Saturation = v;
             await RenderCanvas();
@@ -638,7 +638,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     {
         var sb = new StringBuilder();
         sb.AppendLine($"<svg xmlns='http://www.w3.org/2000/svg' width='{(int)_doc.CanvasWidth}' height='{(int)_doc.CanvasHeight}'>");
-        sb.AppendLine($"  <rect width='100%' height='100%' fill='{_doc.BackgroundColor}'/>");
+        sb.AppendLine($"  <rect width='100%' height='100%' fill='{System.Security.SecurityElement.Escape(_doc.BackgroundColor)}'/>");
 
         foreach (var layer in _doc.Layers.Where(l => l.IsVisible))
         {
@@ -657,20 +657,20 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 switch (obj)
                 {
                     case ShapeObject { ShapeType: ShapeType.Rectangle } shape:
-                        sb.AppendLine($"    <rect x='{S(shape.X)}' y='{S(shape.Y)}' width='{S(shape.Width)}' height='{S(shape.Height)}' rx='{S(shape.CornerRadius)}' fill='{shape.FillColor ?? _asNone}' stroke='{shape.StrokeColor}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
+                        sb.AppendLine($"    <rect x='{S(shape.X)}' y='{S(shape.Y)}' width='{S(shape.Width)}' height='{S(shape.Height)}' rx='{S(shape.CornerRadius)}' fill='{System.Security.SecurityElement.Escape(shape.FillColor ?? _asNone)}' stroke='{System.Security.SecurityElement.Escape(shape.StrokeColor)}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
                         break;
                     case ShapeObject { ShapeType: ShapeType.Ellipse } shape:
-                        sb.AppendLine($"    <ellipse cx='{S(shape.X + shape.Width / 2)}' cy='{S(shape.Y + shape.Height / 2)}' rx='{S(shape.Width / 2)}' ry='{S(shape.Height / 2)}' fill='{shape.FillColor ?? _asNone}' stroke='{shape.StrokeColor}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
+                        sb.AppendLine($"    <ellipse cx='{S(shape.X + shape.Width / 2)}' cy='{S(shape.Y + shape.Height / 2)}' rx='{S(shape.Width / 2)}' ry='{S(shape.Height / 2)}' fill='{System.Security.SecurityElement.Escape(shape.FillColor ?? _asNone)}' stroke='{System.Security.SecurityElement.Escape(shape.StrokeColor)}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
                         break;
                     // Lines and arrows are both written as a single line element from (X, Y) to
                     // (X+Width, Y+Height).
                     case ShapeObject { ShapeType: ShapeType.Line or ShapeType.Arrow } shape:
-                        sb.AppendLine($"    <line x1='{S(shape.X)}' y1='{S(shape.Y)}' x2='{S(shape.X + shape.Width)}' y2='{S(shape.Y + shape.Height)}' stroke='{shape.StrokeColor}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
+                        sb.AppendLine($"    <line x1='{S(shape.X)}' y1='{S(shape.Y)}' x2='{S(shape.X + shape.Width)}' y2='{S(shape.Y + shape.Height)}' stroke='{System.Security.SecurityElement.Escape(shape.StrokeColor)}' stroke-width='{S(shape.StrokeWidth)}'{transform}{opacity}/>");
                         break;
                     case TextObject text:
                         // SVG text y is the baseline, so FontSize is added to place the top of the
-                        // text at Y. Only the text content is XML-escaped.
-                        sb.AppendLine($"    <text x='{S(text.X)}' y='{S(text.Y + text.FontSize)}' font-family='{text.FontFamily}' font-size='{S(text.FontSize)}' font-weight='{text.FontWeight}' fill='{text.Color}'{transform}{opacity}>{System.Security.SecurityElement.Escape(text.Text)}</text>");
+                        // text at Y. The text content and the font and colour attributes are XML-escaped.
+                        sb.AppendLine($"    <text x='{S(text.X)}' y='{S(text.Y + text.FontSize)}' font-family='{System.Security.SecurityElement.Escape(text.FontFamily)}' font-size='{S(text.FontSize)}' font-weight='{System.Security.SecurityElement.Escape(text.FontWeight)}' fill='{System.Security.SecurityElement.Escape(text.Color)}'{transform}{opacity}>{System.Security.SecurityElement.Escape(text.Text)}</text>");
                         break;
                     // Paths with fewer than two points, and shape types without a case, produce no
                     // element.
@@ -681,7 +681,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                             pathData += $" L{S(path.Points[i].X)},{S(path.Points[i].Y)}";
                         }
                         if (path.IsClosed) pathData += " Z";
-                        sb.AppendLine($"    <path d='{pathData}' fill='none' stroke='{path.StrokeColor}' stroke-width='{S(path.StrokeWidth)}' stroke-linecap='{path.LineCap}' stroke-linejoin='{path.LineJoin}'{transform}{opacity}/>");
+                        sb.AppendLine($"    <path d='{pathData}' fill='none' stroke='{System.Security.SecurityElement.Escape(path.StrokeColor)}' stroke-width='{S(path.StrokeWidth)}' stroke-linecap='{System.Security.SecurityElement.Escape(path.LineCap)}' stroke-linejoin='{System.Security.SecurityElement.Escape(path.LineJoin)}'{transform}{opacity}/>");
                         break;
                 }
             }
@@ -723,7 +723,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             ? await BuildIsatBytes()
             : await BuildIsaiBytes();
 
-        var ext = IsBannerMode ? ".isat" : ".isai";
+        var ext = IsBannerMode && _bannerTemplate != null ? ".isat" : ".isai";
         var mime = "application/octet-stream";
 
         // Embedded hosting with a handler takes precedence over SaveBehaviour. The host also gets
@@ -747,7 +747,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             await OnSave.InvokeAsync(new ImageEditorSaveResult
             {
                 Data             = isatBytes,
-                FileName         = _loadedFileName ?? (IsBannerMode ? "template.isat" : "project.isai"),
+                FileName         = _loadedFileName ?? (IsBannerMode && _bannerTemplate != null ? "template.isat" : "project.isai"),
                 FileId           = _loadedFileId ?? Guid.NewGuid().ToString("N"),
                 IsNew            = false,
                 FileExtension    = ext
@@ -764,7 +764,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 if (saved) return;
                 _hasFileHandle = false;
             }
-            var firstName = _loadedFileName ?? (IsBannerMode ? "template.isat" : "project.isai");
+            var firstName = _loadedFileName ?? (IsBannerMode && _bannerTemplate != null ? "template.isat" : "project.isai");
             await js.InvokeVoidAsync("downloadBlob", isatBytes, firstName, mime);
         }
     }
