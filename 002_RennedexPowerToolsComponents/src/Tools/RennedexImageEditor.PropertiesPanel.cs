@@ -108,7 +108,8 @@ public partial class RennedexImageEditor
     private async Task OnTextPathOffsetChanged(TextObject text, ChangeEventArgs e)
     {
         // Parsed with the invariant culture, so "." is the decimal separator whatever the user's
-        // locale. The other numeric handlers here parse with the current culture.
+        // locale, as the border, radius and font-size handlers do. The progress slider sends whole
+        // numbers and the seed box reads the current culture.
         if (double.TryParse(e.Value?.ToString(), CultureInfo.InvariantCulture, out var v))
         {
             text.PathTextOffset = v;
