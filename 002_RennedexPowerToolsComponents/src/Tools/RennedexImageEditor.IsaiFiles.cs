@@ -15,6 +15,12 @@ namespace Rennedex.PowerTools.Components.Tools
     public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsyncDisposable
     {
         /// <summary>
+        /// A save writes an .isat template only in banner mode with a template loaded, and an .isai
+        /// project otherwise: the bytes, the extension and the suggested name all follow this.
+        /// </summary>
+        private bool SavesBannerTemplate => IsBannerMode && _bannerTemplate is not null;
+
+        /// <summary>
         /// Save As offers a name choice; when that is disabled it falls back to a plain save. The
         /// callback mode always shows the in-app dialog, even where the native picker exists, and
         /// only CompleteSaveAsDownload builds and hands over the bytes.
@@ -27,14 +33,14 @@ namespace Rennedex.PowerTools.Components.Tools
                 return;
             }
 
-            var ext = IsBannerMode && _bannerTemplate is not null ? ".isat" : ".isai";
+            var ext = SavesBannerTemplate ? ".isat" : ".isai";
             var mime = "application/octet-stream";
             // The suggested name keeps the loaded file's stem, so "poster.isai" is offered as
             // "poster". With nothing loaded it is "template" or "project", depending on whether a
             // banner template is saved.
             var defaultStem = _loadedFileName is not null
                 ? Path.GetFileNameWithoutExtension(_loadedFileName)
-                : (IsBannerMode && _bannerTemplate is not null ? "template" : "project");
+                : (SavesBannerTemplate ? "template" : "project");
 
             if (SaveBehaviour == SaveBehaviour.ReturnAsCallbackEvent)
             {
@@ -52,11 +58,11 @@ namespace Rennedex.PowerTools.Components.Tools
             if (_hasFileSystemAccess)
             {
                 // Use native OS save dialog
-                var bytes = IsBannerMode && _bannerTemplate is not null
+                var bytes = SavesBannerTemplate
                     ? await BuildIsatBytes()
                     : await BuildIsaiBytes();
                 var fileName = $"{defaultStem}{ext}";
-                var typeDescription = IsBannerMode && _bannerTemplate is not null ? "Banner Template" : "Image Project";
+                var typeDescription = SavesBannerTemplate ? "Banner Template" : "Image Project";
 
                 // A null result means no file was written, and the name, id and handle flag are
                 // then left as they were.
@@ -91,7 +97,7 @@ namespace Rennedex.PowerTools.Components.Tools
         private async Task CompleteSaveAsDownload()
         {
             _showSaveAsDialog = false;
-            var ext = IsBannerMode && _bannerTemplate is not null ? ".isat" : ".isai";
+            var ext = SavesBannerTemplate ? ".isat" : ".isai";
             var fileName = _saveAsFileName.Trim();
             // Each invalid file-name character becomes one underscore, so "a/b" turns into "a_b"
             // and "a//b" into "a__b".
@@ -101,7 +107,7 @@ namespace Rennedex.PowerTools.Components.Tools
             // extension.
             fileName = (fileName.Length > 0 ? fileName : "untitled") + ext;
 
-            var bytes = IsBannerMode && _bannerTemplate is not null
+            var bytes = SavesBannerTemplate
                 ? await BuildIsatBytes()
                 : await BuildIsaiBytes();
 

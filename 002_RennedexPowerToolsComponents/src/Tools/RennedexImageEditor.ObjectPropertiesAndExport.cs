@@ -719,11 +719,11 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
     {
         // isatBytes holds an .isat template only in banner mode with a template loaded. Otherwise
         // it holds an .isai project.
-        var isatBytes = IsBannerMode && _bannerTemplate != null
+        var isatBytes = SavesBannerTemplate
             ? await BuildIsatBytes()
             : await BuildIsaiBytes();
 
-        var ext = IsBannerMode && _bannerTemplate != null ? ".isat" : ".isai";
+        var ext = SavesBannerTemplate ? ".isat" : ".isai";
         var mime = "application/octet-stream";
 
         // Embedded hosting with a handler takes precedence over SaveBehaviour. The host also gets
@@ -747,7 +747,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
             await OnSave.InvokeAsync(new ImageEditorSaveResult
             {
                 Data             = isatBytes,
-                FileName         = _loadedFileName ?? (IsBannerMode && _bannerTemplate != null ? "template.isat" : "project.isai"),
+                FileName         = _loadedFileName ?? (SavesBannerTemplate ? "template.isat" : "project.isai"),
                 FileId           = _loadedFileId ?? Guid.NewGuid().ToString("N"),
                 IsNew            = false,
                 FileExtension    = ext
@@ -764,7 +764,7 @@ public partial class RennedexImageEditor : RennedexResponsiveComponentBase, IAsy
                 if (saved) return;
                 _hasFileHandle = false;
             }
-            var firstName = _loadedFileName ?? (IsBannerMode && _bannerTemplate != null ? "template.isat" : "project.isai");
+            var firstName = _loadedFileName ?? (SavesBannerTemplate ? "template.isat" : "project.isai");
             await js.InvokeVoidAsync("downloadBlob", isatBytes, firstName, mime);
         }
     }
