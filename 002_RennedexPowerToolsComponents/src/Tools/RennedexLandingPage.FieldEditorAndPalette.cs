@@ -36,10 +36,18 @@ namespace Rennedex.PowerTools.Components.Tools
 			// The template is cloned by a JSON round trip so that edits never reach the shared
 			// template. The same camelCase options are used both ways so property names match on
 			// the way back in.
-			var json = JsonSerializer.Serialize(template.Document?.Sections ?? template.Sections, opts);
+			// A template authored as a whole page (the GDPR popup) is cloned with its page settings and
+			// sections, as in CreateNewPageTab; the others bring their behaviour (a popup page).
 			// A null deserialize result becomes an empty list, so the page is still built, just
 			// with no sections.
-			var clonedSections = JsonSerializer.Deserialize<List<LandingPageSection>>(json, opts) ?? new List<LandingPageSection>();
+			var doc = template.Document != null
+				? JsonSerializer.Deserialize<LandingPageDocument>(JsonSerializer.Serialize(template.Document, opts), opts)!
+				: new LandingPageDocument
+				{
+					Behavior = template.Behavior,
+					Sections = JsonSerializer.Deserialize<List<LandingPageSection>>(JsonSerializer.Serialize(template.Sections, opts), opts) ?? new List<LandingPageSection>()
+				};
+			var clonedSections = doc.Sections;
 			foreach (var sec in clonedSections)
 			{
 				// Every application gets fresh IDs, so applying the same template twice never
@@ -71,13 +79,7 @@ namespace Rennedex.PowerTools.Components.Tools
 					TranslateNewSubComponentLabel(sub);
 			}
 
-			// As in CreateNewPageTab: a template authored as a whole page (the GDPR popup) brings its
-			// page settings, the others their behaviour (a popup page). The sections are those cloned above.
-			var doc = template.Document != null
-				? JsonSerializer.Deserialize<LandingPageDocument>(JsonSerializer.Serialize(template.Document, opts), opts)!
-				: new LandingPageDocument { Behavior = template.Behavior };
 			doc.Id = Guid.NewGuid().ToString("N");
-			doc.Sections = clonedSections;
 			doc.Metadata.Title = template.Name;
 
 			var project = new LandingPageProject
