@@ -365,8 +365,8 @@ public partial class RennedexImageEditor
         if (imgObj == null)
         {
             // All objects are rendered in Z order into one canvas-sized image that replaces the
-            // layer's contents. This happens directly on the layer; the command below holds only
-            // the stamp's before and after images.
+            // layer's contents. The replacement is its own history entry, so undo puts the objects
+            // back; the command below holds only the stamp's before and after images.
             var allObjs = activeLayer.Objects.OrderBy(o => o.ZOrder).Select(SerializeObject).ToArray();
             var flatDataUrl = await jsModule.InvokeAsync<string>("flattenLayerToImage",
                 _canvasRef, allObjs, (int)_doc.CanvasWidth, (int)_doc.CanvasHeight);
@@ -386,8 +386,7 @@ public partial class RennedexImageEditor
                 SourceWidth = (int)_doc.CanvasWidth,
                 SourceHeight = (int)_doc.CanvasHeight
             };
-            activeLayer.Objects.Clear();
-            activeLayer.Objects.Add(imgObj);
+            _undoRedo.Execute(new ReplaceLayerObjectsCommand(_doc.Layers.IndexOf(activeLayer), new List<EditorObject> { imgObj }, "Flatten layer"), _doc);
         }
 
         // The stamp paints in the image's own pixels, so canvas points and offsets are converted.

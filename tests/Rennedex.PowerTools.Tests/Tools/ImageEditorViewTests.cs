@@ -176,4 +176,22 @@ public class ImageEditorViewTests : BunitContext
         var clip = System.Text.Json.JsonSerializer.SerializeToElement(_js.Invocations["renderGradientToImage"].Single().Arguments[^1]);
         Assert.Equal("[{\"x\":10,\"y\":20},{\"x\":90,\"y\":20},{\"x\":90,\"y\":60}]", clip.GetRawText());
     }
+
+    [Fact]
+    public async Task CloneStampOnAShapesLayer_FlattensIt_AndUndoPutsTheShapesBack()
+    {
+        var cut = RenderEditor();
+        _js.Setup<string>("flattenLayerToImage", _ => true).SetResult("flat");
+        _js.Setup<string>("cloneStampPaint", _ => true).SetResult("before");
+        var box = new ShapeObject { X = 100, Y = 80, Width = 50, Height = 40 };
+        var doc = Doc(cut, box);
+        await Call(cut, "HandleCloneStampDown", 110.0, 90.0, true);
+        await Call(cut, "HandleCloneStampDown", 300.0, 200.0, false);
+        await Call(cut, "EndCloneStamp");
+        Assert.IsType<ImageObject>(Assert.Single(doc.Layers[0].Objects));
+
+        await Call(cut, "Undo");
+        await Call(cut, "Undo");
+        Assert.Same(box, Assert.Single(doc.Layers[0].Objects));
+    }
 }
