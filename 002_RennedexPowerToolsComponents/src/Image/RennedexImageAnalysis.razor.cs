@@ -1646,6 +1646,9 @@ public partial class RennedexImageAnalysis : ComponentBase, IAsyncDisposable
 
             _imageWidth = widthEl.GetInt32();
             _imageHeight = heightEl.GetInt32();
+            // The kept selection is rebuilt for the new size, because every detector indexes the
+            // mask per pixel.
+            GenerateSelectionMask();
             // Marks the current Src as loaded, so OnParametersSetAsync stops reloading it.
             _loadedSrc = Src;
 

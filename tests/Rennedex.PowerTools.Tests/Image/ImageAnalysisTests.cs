@@ -16,11 +16,11 @@ public class ImageAnalysisTests : BunitContext
 
     private const int Size = 8;
 
-    /// <summary>An 8×8 picture: black on the left half, white on the right.</summary>
-    private static JsonElement HalfBlack()
+    /// <summary>A size×size picture: black on the left half (or above the diagonal x + y = size), white on the rest.</summary>
+    private static JsonElement HalfBlack(int size = Size, bool diagonal = false)
     {
-        var pixels = Enumerable.Range(0, Size * Size).SelectMany(i => i % Size < Size / 2 ? new[] { 0, 0, 0, 255 } : new[] { 255, 255, 255, 255 });
-        return JsonSerializer.SerializeToElement(new { width = Size, height = Size, pixels });
+        var pixels = Enumerable.Range(0, size * size).SelectMany(i => (diagonal ? i % size + i / size < size : i % size < size / 2) ? new[] { 0, 0, 0, 255 } : new[] { 255, 255, 255, 255 });
+        return JsonSerializer.SerializeToElement(new { width = size, height = size, pixels });
     }
 
     private List<JsonElement> Pushes() => _bridge.Invocations["setProps"]
@@ -28,7 +28,7 @@ public class ImageAnalysisTests : BunitContext
 
     private byte[] Composite() => Pushes().Last(p => p.TryGetProperty("composited", out _)).GetProperty("composited").GetProperty("pixels").GetBytesFromBase64();
 
-    private static byte[] Pixel(byte[] rgba, int x, int y) => rgba[((y * Size + x) * 4)..((y * Size + x) * 4 + 4)];
+    private static byte[] Pixel(byte[] rgba, int x, int y, int width = Size) => rgba[((y * width + x) * 4)..((y * width + x) * 4 + 4)];
 
     private static readonly byte[] SobelGreen = [0x90, 0xEE, 0x90, 255];
 
@@ -88,5 +88,19 @@ public class ImageAnalysisTests : BunitContext
         Assert.Equal(SobelGreen, Pixel(Composite(), 4, 3));
         cut.Render(p => p.Add(a => a.LineDetectEnabled, false).Add(a => a.CannyEdgeDetectEnabled, true).Add(a => a.Transparency, 10));
         Assert.NotEqual(SobelGreen, Pixel(Composite(), 4, 3));
+    }
+
+    [Fact]
+    public async Task Lasso_SelectionIsRebuiltForALargerPictureLoadedAfterIt()
+    {
+        var cut = Render<RennedexImageAnalysis>(p => p.Add(a => a.Src, "img/house.png").Add(a => a.LineDetectEnabled, true));
+        await cut.InvokeAsync(() => cut.Instance.HandleImageLoaded(HalfBlack()));
+        var band = JsonSerializer.SerializeToElement(new { points = new[] { new { x = 0, y = 0 }, new { x = 15, y = 0 }, new { x = 15, y = 3 }, new { x = 0, y = 3 } } });
+        await cut.InvokeAsync(() => cut.Instance.HandleLassoComplete(band));
+
+        await cut.InvokeAsync(() => cut.Instance.HandleImageLoaded(HalfBlack(16)));
+        var pixels = Composite();
+        Assert.Equal(SobelGreen, Pixel(pixels, 8, 1, 16));
+        Assert.NotEqual(SobelGreen, Pixel(pixels, 8, 10, 16));
     }
 }
