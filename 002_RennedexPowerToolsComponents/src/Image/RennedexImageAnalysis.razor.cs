@@ -2059,8 +2059,8 @@ public partial class RennedexImageAnalysis : ComponentBase, IAsyncDisposable
                 }
                 else if (angle < 3 * MathF.PI / 8)
                 {
-                    neighbour1 = gradMag[(y - 1) * width + (x + 1)];
-                    neighbour2 = gradMag[(y + 1) * width + (x - 1)];
+                    neighbour1 = gradMag[(y - 1) * width + (x - 1)];
+                    neighbour2 = gradMag[(y + 1) * width + (x + 1)];
                 }
                 else if (angle < 5 * MathF.PI / 8)
                 {
@@ -2069,8 +2069,8 @@ public partial class RennedexImageAnalysis : ComponentBase, IAsyncDisposable
                 }
                 else
                 {
-                    neighbour1 = gradMag[(y - 1) * width + (x - 1)];
-                    neighbour2 = gradMag[(y + 1) * width + (x + 1)];
+                    neighbour1 = gradMag[(y - 1) * width + (x + 1)];
+                    neighbour2 = gradMag[(y + 1) * width + (x - 1)];
                 }
 
                 // Ties count as maxima, so a plateau two pixels wide keeps both pixels.

@@ -103,4 +103,17 @@ public class ImageAnalysisTests : BunitContext
         Assert.Equal(SobelGreen, Pixel(pixels, 8, 1, 16));
         Assert.NotEqual(SobelGreen, Pixel(pixels, 8, 10, 16));
     }
+
+    [Fact]
+    public async Task Canny_KeepsADiagonalEdgeThinAlongTheDiagonal()
+    {
+        var cut = Render<RennedexImageAnalysis>(p => p.Add(a => a.Src, "img/house.png").Add(a => a.CannyEdgeDetectEnabled, true));
+        await cut.InvokeAsync(() => cut.Instance.HandleImageLoaded(HalfBlack(diagonal: true)));
+        var pixels = Composite();
+        // x + y of every Canny pixel: the edge runs between x + y = 7 (black) and x + y = 8 (white).
+        var sums = Enumerable.Range(0, Size * Size).Where(i => Pixel(pixels, i % Size, i / Size).SequenceEqual(new byte[] { 0, 206, 209, 255 }))
+            .Select(i => i % Size + i / Size).ToList();
+        Assert.Equal(11, sums.Count);
+        Assert.All(sums, s => Assert.InRange(s, Size - 1, Size));
+    }
 }
