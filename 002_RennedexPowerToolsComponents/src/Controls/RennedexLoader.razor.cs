@@ -91,6 +91,8 @@ public partial class RennedexLoader : ComponentBase, IAsyncDisposable
     private string _canvasId = $"rennedex-loader-{Guid.NewGuid():N}";
     private bool _webGLInitialized;
     private bool _needsWebGLInit;
+    /// <summary>Whether the last render drew the canvas rather than the CSS element.</summary>
+    private bool _canvasRendered;
     private string _prevColor = string.Empty;
     private RennedexLoaderShape _prevShape;
     private RennedexLoaderAnimationType _prevAnimationType;
@@ -101,6 +103,7 @@ public partial class RennedexLoader : ComponentBase, IAsyncDisposable
     {
         if (!IsLoading) return;
 
+        _canvasRendered = UseWebGL;
         if (UseWebGL)
         {
             // Wrap the canvas in overlay / container markup so sizing and
@@ -292,6 +295,15 @@ public partial class RennedexLoader : ComponentBase, IAsyncDisposable
                         StateHasChanged();
                         return;
                     }
+                }
+
+                // Another loader may have found support after this one drew the CSS element, so
+                // the canvas is rendered first and initialised on the next render.
+                if (UseWebGL && !_canvasRendered)
+                {
+                    _needsWebGLInit = true;
+                    StateHasChanged();
+                    return;
                 }
 
                 // WebGL3D is supported — initialize the 3D canvas

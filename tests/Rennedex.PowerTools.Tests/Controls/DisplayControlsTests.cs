@@ -1,4 +1,6 @@
+using System.Reflection;
 using System.Text.Json;
+using Microsoft.JSInterop;
 using Rennedex.PowerTools.Components.Controls;
 
 namespace Rennedex.PowerTools.Tests.Controls;
@@ -54,4 +56,36 @@ public class DisplayControlsTests : BunitContext
         Assert.Equal(1, ended);
         Assert.Empty(cut.FindAll("rennedex-loader"));
     }
+
+    [Fact]
+    public async Task Loader_InitialisesEachCanvasItShows_AlsoWhenAnotherLoaderFoundWebGLMeanwhile()
+    {
+        const string path = "./_content/Rennedex.PowerTools.Blazor/js/rennedexLoader.js";
+        var supported = typeof(RennedexLoader).GetField("_webGLSupported", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var js = JSInterop.SetupModule(path);
+        var check = js.Setup<bool>("checkWebGLSupport");
+        var module = await JSInterop.JSRuntime.InvokeAsync<IJSObjectReference>("import", path);
+        supported.SetValue(null, null);
+        try
+        {
+            Render<RennedexLoader>();
+            var import = new LateImport(path);
+            JSInterop.AddInvocationHandler(import);
+            var cut = Render<RennedexLoader>(p => p.Add(l => l.IsLoading, false));
+            cut.Render(p => p.Add(l => l.IsLoading, true));
+            // The first loader finds WebGL while the second still draws the CSS element.
+            check.SetResult(true);
+            import.SetResult(module);
+            cut.WaitForAssertion(() => Assert.Single(js.Invocations["init"], i => Equals(i.Arguments[0], cut.Find("canvas").Id)));
+
+            var shown = cut.Find("canvas").Id;
+            cut.Render(p => p.Add(l => l.IsLoading, false));
+            cut.Render(p => p.Add(l => l.IsLoading, true));
+            cut.WaitForAssertion(() => Assert.Equal(2, js.Invocations["init"].Count(i => Equals(i.Arguments[0], cut.Find("canvas").Id))));
+            Assert.Single(js.Invocations["dispose"], i => Equals(i.Arguments[0], shown));
+        }
+        finally { supported.SetValue(null, null); }
+    }
+
+    private sealed class LateImport(string path) : JSRuntimeInvocationHandler<IJSObjectReference>(i => i.Identifier == "import" && Equals(i.Arguments[0], path), false);
 }
