@@ -345,10 +345,12 @@ public partial class RennedexLoader : ComponentBase, IAsyncDisposable
         catch
         {
             // Any failure (import, support check, init or bridge) switches every instance to the
-            // CSS path, and the re-render swaps the canvas for the CSS element.
+            // CSS path, and a re-render swaps a drawn canvas for the CSS element. When the CSS
+            // element is already drawn there is nothing to swap, so a failing bridge is tried
+            // again only on the next render instead of in an endless render loop.
             _webGLSupported = false; // Fall back gracefully
             _needsWebGLInit = false;
-            StateHasChanged();
+            if (_canvasRendered) StateHasChanged();
         }
     }
 

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Rennedex.PowerTools.Components.Controls;
 
@@ -87,5 +88,30 @@ public class DisplayControlsTests : BunitContext
         finally { supported.SetValue(null, null); }
     }
 
+    [Fact]
+    public async Task Loader_TriesAFailingBridgeOncePerRender_NotInAnEndlessRenderLoop()
+    {
+        var js = new FailingBridge();
+        Services.AddSingleton<IJSRuntime>(js);
+        var cut = Render<RennedexLoader>();
+        await Task.Delay(300);
+        Assert.InRange(js.EnsureCalls, 1, 2);
+        Assert.Single(cut.FindAll("rennedex-loader"));
+    }
+
     private sealed class LateImport(string path) : JSRuntimeInvocationHandler<IJSObjectReference>(i => i.Identifier == "import" && Equals(i.Arguments[0], path), false);
+
+    /// <summary>Answers every call a moment later; ensureCore fails and WebGL is absent.</summary>
+    private sealed class FailingBridge : IJSRuntime, IJSObjectReference
+    {
+        public int EnsureCalls;
+        public async ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args)
+        {
+            await Task.Yield();
+            if (identifier == "ensureCore") { EnsureCalls++; throw new JSException("bridge failed"); }
+            return identifier == "import" ? (TValue)(object)this : default!;
+        }
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<TValue>(identifier, args);
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
 }
