@@ -1,4 +1,7 @@
+using System.Reflection;
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.JSInterop;
 using Rennedex.PowerTools.Components.Controls;
 
 namespace Rennedex.PowerTools.Tests.Controls;
@@ -53,5 +56,62 @@ public class DisplayControlsTests : BunitContext
         cut.Render(p => p.Add(l => l.IsLoading, false));
         Assert.Equal(1, ended);
         Assert.Empty(cut.FindAll("rennedex-loader"));
+    }
+
+    [Fact]
+    public async Task Loader_InitialisesEachCanvasItShows_AlsoWhenAnotherLoaderFoundWebGLMeanwhile()
+    {
+        const string path = "./_content/Rennedex.PowerTools.Blazor/js/rennedexLoader.js";
+        var supported = typeof(RennedexLoader).GetField("_webGLSupported", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var js = JSInterop.SetupModule(path);
+        var check = js.Setup<bool>("checkWebGLSupport");
+        var module = await JSInterop.JSRuntime.InvokeAsync<IJSObjectReference>("import", path);
+        supported.SetValue(null, null);
+        try
+        {
+            Render<RennedexLoader>();
+            var import = new LateImport(path);
+            JSInterop.AddInvocationHandler(import);
+            var cut = Render<RennedexLoader>(p => p.Add(l => l.IsLoading, false));
+            cut.Render(p => p.Add(l => l.IsLoading, true));
+            // The first loader finds WebGL while the second still draws the CSS element.
+            check.SetResult(true);
+            import.SetResult(module);
+            cut.WaitForAssertion(() => Assert.Single(js.Invocations["init"], i => Equals(i.Arguments[0], cut.Find("canvas").Id)));
+
+            var shown = cut.Find("canvas").Id;
+            cut.Render(p => p.Add(l => l.IsLoading, false));
+            cut.Render(p => p.Add(l => l.IsLoading, true));
+            cut.WaitForAssertion(() => Assert.Equal(2, js.Invocations["init"].Count(i => Equals(i.Arguments[0], cut.Find("canvas").Id))));
+            Assert.Single(js.Invocations["dispose"], i => Equals(i.Arguments[0], shown));
+        }
+        finally { supported.SetValue(null, null); }
+    }
+
+    [Fact]
+    public async Task Loader_TriesAFailingBridgeOncePerRender_NotInAnEndlessRenderLoop()
+    {
+        var js = new FailingBridge();
+        Services.AddSingleton<IJSRuntime>(js);
+        var cut = Render<RennedexLoader>();
+        await Task.Delay(300);
+        Assert.InRange(js.EnsureCalls, 1, 2);
+        Assert.Single(cut.FindAll("rennedex-loader"));
+    }
+
+    private sealed class LateImport(string path) : JSRuntimeInvocationHandler<IJSObjectReference>(i => i.Identifier == "import" && Equals(i.Arguments[0], path), false);
+
+    /// <summary>Answers every call a moment later; ensureCore fails and WebGL is absent.</summary>
+    private sealed class FailingBridge : IJSRuntime, IJSObjectReference
+    {
+        public int EnsureCalls;
+        public async ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args)
+        {
+            await Task.Yield();
+            if (identifier == "ensureCore") { EnsureCalls++; throw new JSException("bridge failed"); }
+            return identifier == "import" ? (TValue)(object)this : default!;
+        }
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<TValue>(identifier, args);
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 }
