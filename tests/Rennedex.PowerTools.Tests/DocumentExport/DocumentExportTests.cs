@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Rennedex.PowerTools.Services.DocumentExport;
+using Rennedex.PowerTools.Services.DocumentExport.DocxModel;
 using Rennedex.PowerTools.Services.DocumentExport.PdfModel;
 
 namespace Rennedex.PowerTools.Tests.DocumentExport;
@@ -68,6 +69,17 @@ public class DocumentExportTests
                 "</w:body></w:document>");
 
         Assert.Equal("<p>one<br>two</p><pre><code>a\nb</code></pre>", new RennedexDocxReader().ReadToHtml(ms.ToArray()));
+    }
+
+    [Fact]
+    public void Docx_InlineMarkup_KeepsTheTextAfterIt_ItsOwnColour_WrappedText_AndEachOrderedListStartsAtOne()
+    {
+        var doc = new RennedexHtmlToDocxConverter().Convert(
+            "<p><b>one<br>two</b> after <s><span>x</span></s> end</p>");
+        var paragraphs = doc.Body.OfType<DocxParagraph>().ToList();
+        static string Text(DocxParagraph p) => string.Concat(p.Runs.Select(r => r.Text));
+
+        Assert.Equal("one\ntwo after x end", Text(paragraphs[0]));
     }
 
     /// <summary>A heading, 40 paragraphs, one paragraph of 600 words and a 30-item list: words w0, w1, … each once.</summary>

@@ -535,12 +535,16 @@ public partial class RennedexHtmlToDocxConverter
         // Depth counting finds the close tag that matches this opening, so
         // "<span>a<span>b</span></span>" ends after the outer close, not the inner one.
         var closeTag = $"</{tagName}>";
+        // The name must end at ">", whitespace or "/", so "<br" is no opening of "b" and "<span"
+        // none of "s".
+        var openTag = new Regex($@"<{Regex.Escape(tagName)}[\s/>]", RegexOptions.IgnoreCase);
         int depth = 1;
         int searchPos = openEnd + 1;
 
         while (depth > 0 && searchPos < html.Length)
         {
-            int nextOpen = html.IndexOf($"<{tagName}", searchPos, StringComparison.OrdinalIgnoreCase);
+            var openMatch = openTag.Match(html, searchPos);
+            int nextOpen = openMatch.Success ? openMatch.Index : -1;
             int nextClose = html.IndexOf(closeTag, searchPos, StringComparison.OrdinalIgnoreCase);
 
             // With no close tag left, the element runs to the end of the input and takes the rest
