@@ -75,11 +75,13 @@ public class DocumentExportTests
     public void Docx_InlineMarkup_KeepsTheTextAfterIt_ItsOwnColour_WrappedText_AndEachOrderedListStartsAtOne()
     {
         var doc = new RennedexHtmlToDocxConverter().Convert(
-            "<p><b>one<br>two</b> after <s><span>x</span></s> end</p>");
+            "<p><b>one<br>two</b> after <s><span>x</span></s> end</p>" +
+            "<p><span style=\"background-color: #ffff00; color: #ff0000\">red</span></p>");
         var paragraphs = doc.Body.OfType<DocxParagraph>().ToList();
         static string Text(DocxParagraph p) => string.Concat(p.Runs.Select(r => r.Text));
 
         Assert.Equal("one\ntwo after x end", Text(paragraphs[0]));
+        Assert.Equal(("FF0000", "FFFF00"), (paragraphs[1].Runs[0].Color, paragraphs[1].Runs[0].HighlightColor));
     }
 
     /// <summary>A heading, 40 paragraphs, one paragraph of 600 words and a 30-item list: words w0, w1, … each once.</summary>

@@ -638,9 +638,10 @@ public partial class RennedexHtmlToDocxConverter
         var styleMatch = Regex.Match(attrs, @"style\s*=\s*[""']([^""']*)[""']", RegexOptions.IgnoreCase);
         if (!styleMatch.Success) return null;
 
-        // The value stops at ";" or a quote, so 'text-align: center; color: red' gives "center"
-        // for text-align.
-        var propMatch = Regex.Match(styleMatch.Groups[1].Value, $@"{property}\s*:\s*([^;""']+)", RegexOptions.IgnoreCase);
+        // The name starts a declaration, so "color" is not found inside "background-color". The
+        // value stops at ";" or a quote, so 'text-align: center; color: red' gives "center" for
+        // text-align.
+        var propMatch = Regex.Match(styleMatch.Groups[1].Value, $@"(?:^|;)\s*{property}\s*:\s*([^;""']+)", RegexOptions.IgnoreCase);
         return propMatch.Success ? propMatch.Groups[1].Value.Trim() : null;
     }
 
