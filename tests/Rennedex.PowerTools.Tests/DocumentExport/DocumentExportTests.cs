@@ -76,12 +76,15 @@ public class DocumentExportTests
     {
         var doc = new RennedexHtmlToDocxConverter().Convert(
             "<p><b>one<br>two</b> after <s><span>x</span></s> end</p>" +
-            "<p><span style=\"background-color: #ffff00; color: #ff0000\">red</span></p>");
+            "<p><span style=\"background-color: #ffff00; color: #ff0000\">red</span></p>" +
+            "<ul><li><p>item</p></li></ul><table><tr><td><p>cell</p></td></tr></table>");
         var paragraphs = doc.Body.OfType<DocxParagraph>().ToList();
         static string Text(DocxParagraph p) => string.Concat(p.Runs.Select(r => r.Text));
 
         Assert.Equal("one\ntwo after x end", Text(paragraphs[0]));
         Assert.Equal(("FF0000", "FFFF00"), (paragraphs[1].Runs[0].Color, paragraphs[1].Runs[0].HighlightColor));
+        Assert.Equal("item", Text(paragraphs[2]));
+        Assert.Equal("cell", Text(doc.Body.OfType<DocxTable>().Single().Rows[0].Cells[0].Paragraphs[0]));
     }
 
     /// <summary>A heading, 40 paragraphs, one paragraph of 600 words and a 30-item list: words w0, w1, … each once.</summary>

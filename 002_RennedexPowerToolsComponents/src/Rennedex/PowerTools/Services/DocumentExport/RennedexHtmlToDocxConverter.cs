@@ -328,9 +328,14 @@ public partial class RennedexHtmlToDocxConverter
     private void ParseInlineTag(string html, DocxParagraph p, bool boldOverride)
     {
         var tagMatch = InlineTagRegex().Match(html);
-        // A segment that is not one of the listed inline tags, such as a stray close tag, adds
-        // nothing.
-        if (!tagMatch.Success) return;
+        // A segment that is not one of the listed inline tags, such as a <p> wrapping a list
+        // item's text, keeps its text as a plain run. A stray close tag has none and adds nothing.
+        if (!tagMatch.Success)
+        {
+            var text = StripHtml(html);
+            if (text.Length > 0) p.AddRun(text).Bold = boldOverride;
+            return;
+        }
 
         var tag = tagMatch.Groups[1].Value.ToLowerInvariant();
         var attrs = tagMatch.Groups[2].Value;
