@@ -164,10 +164,9 @@ public partial class RennedexHtmlToDocxConverter
         int listId;
         if (ordered)
         {
-            // 0 means no definition exists yet. After that, all ordered lists in one document
-            // share one definition, and all unordered lists share another.
-            if (_currentOrderedListId == 0)
-                _currentOrderedListId = _doc.CreateNumberingDefinition(ordered: true);
+            // Each ordered list gets a definition of its own, so its numbering starts again at 1.
+            // For unordered lists 0 means no definition exists yet; after that they all share one.
+            _currentOrderedListId = _doc.CreateNumberingDefinition(ordered: true);
             listId = _currentOrderedListId;
         }
         else
