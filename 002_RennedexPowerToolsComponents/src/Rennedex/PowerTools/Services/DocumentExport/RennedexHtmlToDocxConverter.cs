@@ -339,43 +339,43 @@ public partial class RennedexHtmlToDocxConverter
         var tag = tagMatch.Groups[1].Value.ToLowerInvariant();
         var attrs = tagMatch.Groups[2].Value;
         // Nested tags are stripped here, so "<b><i>x</i></b>" yields one bold run and the italic
-        // is lost.
+        // is lost. StripHtml also decodes the entities, so the text is not decoded again.
         var innerContent = StripHtml(tagMatch.Groups[3].Value);
 
         switch (tag)
         {
             // The run is bold already, so boldOverride has nothing to add.
             case "strong" or "b":
-                p.AddRun(DecodeHtmlEntities(innerContent)).Bold = true;
+                p.AddRun(innerContent).Bold = true;
                 break;
             case "em" or "i":
-                var emRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var emRun = p.AddRun(innerContent);
                 emRun.Italic = true;
                 if (boldOverride) emRun.Bold = true;
                 break;
             case "u":
-                var uRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var uRun = p.AddRun(innerContent);
                 uRun.Underline = true;
                 if (boldOverride) uRun.Bold = true;
                 break;
             case "strike" or "del" or "s":
-                var strikeRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var strikeRun = p.AddRun(innerContent);
                 strikeRun.Strikethrough = true;
                 if (boldOverride) strikeRun.Bold = true;
                 break;
             case "sup":
-                var supRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var supRun = p.AddRun(innerContent);
                 supRun.Superscript = true;
                 if (boldOverride) supRun.Bold = true;
                 break;
             case "sub":
-                var subRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var subRun = p.AddRun(innerContent);
                 subRun.Subscript = true;
                 if (boldOverride) subRun.Bold = true;
                 break;
             case "a":
                 var href = ExtractAttribute(attrs, "href");
-                var linkRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var linkRun = p.AddRun(innerContent);
                 // Without an href the run is still coloured and underlined, but it links nowhere.
                 if (href != null) linkRun.HyperlinkUrl = href;
                 linkRun.Color = "0563C1";
@@ -383,13 +383,13 @@ public partial class RennedexHtmlToDocxConverter
                 if (boldOverride) linkRun.Bold = true;
                 break;
             case "code":
-                var codeRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var codeRun = p.AddRun(innerContent);
                 codeRun.FontFamily = "Consolas";
                 codeRun.HighlightColor = "F5F5F5";
                 if (boldOverride) codeRun.Bold = true;
                 break;
             case "span":
-                var spanRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var spanRun = p.AddRun(innerContent);
                 var spanColor = ExtractStyleValue(attrs, "color");
                 if (spanColor != null) spanRun.Color = NormalizeColor(spanColor);
                 var bgColor = ExtractStyleValue(attrs, "background-color");
@@ -411,7 +411,7 @@ public partial class RennedexHtmlToDocxConverter
                 // Render inner content as plain text
                 if (!string.IsNullOrEmpty(innerContent))
                 {
-                    var run = p.AddRun(DecodeHtmlEntities(innerContent));
+                    var run = p.AddRun(innerContent);
                     if (boldOverride) run.Bold = true;
                 }
                 break;
@@ -618,14 +618,14 @@ public partial class RennedexHtmlToDocxConverter
     private static string DecodeHtmlEntities(string text)
     {
         // Only these six named entities are decoded. Numeric ones such as "&#169;" stay as
-        // written.
+        // written. "&amp;" comes last, so a typed "&lt;" (written "&amp;lt;") stays "&lt;".
         return text
-            .Replace("&amp;", "&")
             .Replace("&lt;", "<")
             .Replace("&gt;", ">")
             .Replace("&quot;", "\"")
             .Replace("&#39;", "'")
-            .Replace("&nbsp;", " ");
+            .Replace("&nbsp;", " ")
+            .Replace("&amp;", "&");
     }
 
     private static string? ExtractAttribute(string attrs, string name)
