@@ -72,14 +72,14 @@ public class DocumentExportTests
     }
 
     [Fact]
-    public void Docx_InlineMarkup_KeepsTheTextAfterIt_ItsOwnColour_WrappedText_AndEachOrderedListStartsAtOne()
+    public void Docx_Conversion_KeepsTextAfterNestedTags_WrappedText_TypedEntities_TheSpansOwnColour_AndRestartsEachOrderedList()
     {
         var doc = new RennedexHtmlToDocxConverter().Convert(
             "<p><b>one<br>two</b> after <s><span>x</span></s> end</p>" +
             "<p><span style=\"background-color: #ffff00; color: #ff0000\">red</span></p>" +
             "<ul><li><p>item</p></li></ul><table><tr><td><p>cell</p></td></tr></table>" +
             "<ol><li>a</li></ol><ol><li>b</li></ol>" +
-            "<p>&amp;lt; <b>&amp;amp;</b></p>");
+            "<p>&amp;lt; <b>&amp;amp;</b> <a href=\"https://example.com/?a=1&amp;b=2\">link</a></p>");
         var paragraphs = doc.Body.OfType<DocxParagraph>().ToList();
         static string Text(DocxParagraph p) => string.Concat(p.Runs.Select(r => r.Text));
 
@@ -89,7 +89,8 @@ public class DocumentExportTests
         Assert.Equal("cell", Text(doc.Body.OfType<DocxTable>().Single().Rows[0].Cells[0].Paragraphs[0]));
         // A definition of its own is a w:abstractNum of its own, whose count starts at 1.
         Assert.NotEqual(paragraphs[3].NumberingId, paragraphs[4].NumberingId);
-        Assert.Equal("&lt; &amp;", Text(paragraphs[5]));
+        Assert.Equal("&lt; &amp; link", Text(paragraphs[5]));
+        Assert.Equal("https://example.com/?a=1&b=2", paragraphs[5].Runs[^1].HyperlinkUrl);
     }
 
     /// <summary>A heading, 40 paragraphs, one paragraph of 600 words and a 30-item list: words w0, w1, … each once.</summary>

@@ -377,7 +377,8 @@ public partial class RennedexHtmlToDocxConverter
                 var href = ExtractAttribute(attrs, "href");
                 var linkRun = p.AddRun(innerContent);
                 // Without an href the run is still coloured and underlined, but it links nowhere.
-                if (href != null) linkRun.HyperlinkUrl = href;
+                // The attribute's "&amp;" is the URL's "&".
+                if (href != null) linkRun.HyperlinkUrl = DecodeHtmlEntities(href);
                 linkRun.Color = "0563C1";
                 linkRun.Underline = true;
                 if (boldOverride) linkRun.Bold = true;
