@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Rennedex.PowerTools.Services.DocumentExport;
+using Rennedex.PowerTools.Services.DocumentExport.DocxModel;
 using Rennedex.PowerTools.Services.DocumentExport.PdfModel;
 
 namespace Rennedex.PowerTools.Tests.DocumentExport;
@@ -68,6 +69,28 @@ public class DocumentExportTests
                 "</w:body></w:document>");
 
         Assert.Equal("<p>one<br>two</p><pre><code>a\nb</code></pre>", new RennedexDocxReader().ReadToHtml(ms.ToArray()));
+    }
+
+    [Fact]
+    public void Docx_Conversion_KeepsTextAfterNestedTags_WrappedText_TypedEntities_TheSpansOwnColour_AndRestartsEachOrderedList()
+    {
+        var doc = new RennedexHtmlToDocxConverter().Convert(
+            "<p><b>one<br>two</b> after <s><span>x</span></s> end</p>" +
+            "<p><span style=\"background-color: #ffff00; color: #ff0000\">red</span></p>" +
+            "<ul><li><p>item</p></li></ul><table><tr><td><p>cell</p></td></tr></table>" +
+            "<ol><li>a</li></ol><ol><li>b</li></ol>" +
+            "<p>&amp;lt; <b>&amp;amp;</b> <a href=\"https://example.com/?a=1&amp;b=2\">link</a></p>");
+        var paragraphs = doc.Body.OfType<DocxParagraph>().ToList();
+        static string Text(DocxParagraph p) => string.Concat(p.Runs.Select(r => r.Text));
+
+        Assert.Equal("one\ntwo after x end", Text(paragraphs[0]));
+        Assert.Equal(("FF0000", "FFFF00"), (paragraphs[1].Runs[0].Color, paragraphs[1].Runs[0].HighlightColor));
+        Assert.Equal("item", Text(paragraphs[2]));
+        Assert.Equal("cell", Text(doc.Body.OfType<DocxTable>().Single().Rows[0].Cells[0].Paragraphs[0]));
+        // A definition of its own is a w:abstractNum of its own, whose count starts at 1.
+        Assert.NotEqual(paragraphs[3].NumberingId, paragraphs[4].NumberingId);
+        Assert.Equal("&lt; &amp; link", Text(paragraphs[5]));
+        Assert.Equal("https://example.com/?a=1&b=2", paragraphs[5].Runs[^1].HyperlinkUrl);
     }
 
     /// <summary>A heading, 40 paragraphs, one paragraph of 600 words and a 30-item list: words w0, w1, … each once.</summary>

@@ -164,10 +164,9 @@ public partial class RennedexHtmlToDocxConverter
         int listId;
         if (ordered)
         {
-            // 0 means no definition exists yet. After that, all ordered lists in one document
-            // share one definition, and all unordered lists share another.
-            if (_currentOrderedListId == 0)
-                _currentOrderedListId = _doc.CreateNumberingDefinition(ordered: true);
+            // Each ordered list gets a definition of its own, so its numbering starts again at 1.
+            // For unordered lists 0 means no definition exists yet; after that they all share one.
+            _currentOrderedListId = _doc.CreateNumberingDefinition(ordered: true);
             listId = _currentOrderedListId;
         }
         else
@@ -328,64 +327,70 @@ public partial class RennedexHtmlToDocxConverter
     private void ParseInlineTag(string html, DocxParagraph p, bool boldOverride)
     {
         var tagMatch = InlineTagRegex().Match(html);
-        // A segment that is not one of the listed inline tags, such as a stray close tag, adds
-        // nothing.
-        if (!tagMatch.Success) return;
+        // A segment that is not one of the listed inline tags, such as a <p> wrapping a list
+        // item's text, keeps its text as a plain run. A stray close tag has none and adds nothing.
+        if (!tagMatch.Success)
+        {
+            var text = StripHtml(html);
+            if (text.Length > 0) p.AddRun(text).Bold = boldOverride;
+            return;
+        }
 
         var tag = tagMatch.Groups[1].Value.ToLowerInvariant();
         var attrs = tagMatch.Groups[2].Value;
         // Nested tags are stripped here, so "<b><i>x</i></b>" yields one bold run and the italic
-        // is lost.
+        // is lost. StripHtml also decodes the entities, so the text is not decoded again.
         var innerContent = StripHtml(tagMatch.Groups[3].Value);
 
         switch (tag)
         {
             // The run is bold already, so boldOverride has nothing to add.
             case "strong" or "b":
-                p.AddRun(DecodeHtmlEntities(innerContent)).Bold = true;
+                p.AddRun(innerContent).Bold = true;
                 break;
             case "em" or "i":
-                var emRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var emRun = p.AddRun(innerContent);
                 emRun.Italic = true;
                 if (boldOverride) emRun.Bold = true;
                 break;
             case "u":
-                var uRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var uRun = p.AddRun(innerContent);
                 uRun.Underline = true;
                 if (boldOverride) uRun.Bold = true;
                 break;
             case "strike" or "del" or "s":
-                var strikeRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var strikeRun = p.AddRun(innerContent);
                 strikeRun.Strikethrough = true;
                 if (boldOverride) strikeRun.Bold = true;
                 break;
             case "sup":
-                var supRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var supRun = p.AddRun(innerContent);
                 supRun.Superscript = true;
                 if (boldOverride) supRun.Bold = true;
                 break;
             case "sub":
-                var subRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var subRun = p.AddRun(innerContent);
                 subRun.Subscript = true;
                 if (boldOverride) subRun.Bold = true;
                 break;
             case "a":
                 var href = ExtractAttribute(attrs, "href");
-                var linkRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var linkRun = p.AddRun(innerContent);
                 // Without an href the run is still coloured and underlined, but it links nowhere.
-                if (href != null) linkRun.HyperlinkUrl = href;
+                // The attribute's "&amp;" is the URL's "&".
+                if (href != null) linkRun.HyperlinkUrl = DecodeHtmlEntities(href);
                 linkRun.Color = "0563C1";
                 linkRun.Underline = true;
                 if (boldOverride) linkRun.Bold = true;
                 break;
             case "code":
-                var codeRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var codeRun = p.AddRun(innerContent);
                 codeRun.FontFamily = "Consolas";
                 codeRun.HighlightColor = "F5F5F5";
                 if (boldOverride) codeRun.Bold = true;
                 break;
             case "span":
-                var spanRun = p.AddRun(DecodeHtmlEntities(innerContent));
+                var spanRun = p.AddRun(innerContent);
                 var spanColor = ExtractStyleValue(attrs, "color");
                 if (spanColor != null) spanRun.Color = NormalizeColor(spanColor);
                 var bgColor = ExtractStyleValue(attrs, "background-color");
@@ -407,7 +412,7 @@ public partial class RennedexHtmlToDocxConverter
                 // Render inner content as plain text
                 if (!string.IsNullOrEmpty(innerContent))
                 {
-                    var run = p.AddRun(DecodeHtmlEntities(innerContent));
+                    var run = p.AddRun(innerContent);
                     if (boldOverride) run.Bold = true;
                 }
                 break;
@@ -535,12 +540,16 @@ public partial class RennedexHtmlToDocxConverter
         // Depth counting finds the close tag that matches this opening, so
         // "<span>a<span>b</span></span>" ends after the outer close, not the inner one.
         var closeTag = $"</{tagName}>";
+        // The name must end at ">", whitespace or "/", so "<br" is no opening of "b" and "<span"
+        // none of "s".
+        var openTag = new Regex($@"<{Regex.Escape(tagName)}[\s/>]", RegexOptions.IgnoreCase);
         int depth = 1;
         int searchPos = openEnd + 1;
 
         while (depth > 0 && searchPos < html.Length)
         {
-            int nextOpen = html.IndexOf($"<{tagName}", searchPos, StringComparison.OrdinalIgnoreCase);
+            var openMatch = openTag.Match(html, searchPos);
+            int nextOpen = openMatch.Success ? openMatch.Index : -1;
             int nextClose = html.IndexOf(closeTag, searchPos, StringComparison.OrdinalIgnoreCase);
 
             // With no close tag left, the element runs to the end of the input and takes the rest
@@ -610,14 +619,14 @@ public partial class RennedexHtmlToDocxConverter
     private static string DecodeHtmlEntities(string text)
     {
         // Only these six named entities are decoded. Numeric ones such as "&#169;" stay as
-        // written.
+        // written. "&amp;" comes last, so a typed "&lt;" (written "&amp;lt;") stays "&lt;".
         return text
-            .Replace("&amp;", "&")
             .Replace("&lt;", "<")
             .Replace("&gt;", ">")
             .Replace("&quot;", "\"")
             .Replace("&#39;", "'")
-            .Replace("&nbsp;", " ");
+            .Replace("&nbsp;", " ")
+            .Replace("&amp;", "&");
     }
 
     private static string? ExtractAttribute(string attrs, string name)
@@ -634,9 +643,10 @@ public partial class RennedexHtmlToDocxConverter
         var styleMatch = Regex.Match(attrs, @"style\s*=\s*[""']([^""']*)[""']", RegexOptions.IgnoreCase);
         if (!styleMatch.Success) return null;
 
-        // The value stops at ";" or a quote, so 'text-align: center; color: red' gives "center"
-        // for text-align.
-        var propMatch = Regex.Match(styleMatch.Groups[1].Value, $@"{property}\s*:\s*([^;""']+)", RegexOptions.IgnoreCase);
+        // The name starts a declaration, so "color" is not found inside "background-color". The
+        // value stops at ";" or a quote, so 'text-align: center; color: red' gives "center" for
+        // text-align.
+        var propMatch = Regex.Match(styleMatch.Groups[1].Value, $@"(?:^|;)\s*{property}\s*:\s*([^;""']+)", RegexOptions.IgnoreCase);
         return propMatch.Success ? propMatch.Groups[1].Value.Trim() : null;
     }
 
