@@ -393,8 +393,9 @@ public partial class RennedexHtmlToPdfConverter
     }
 
     /// <summary>
-    /// Breaks only on spaces and never inside a word, so a word wider than maxWidth stays on its
-    /// own line and runs past the edge. Repeated spaces collapse to one.
+    /// Breaks only on white space (spaces, tabs and line breaks) and never inside a word, so a word
+    /// wider than maxWidth stays on its own line and runs past the edge. A run of white space
+    /// collapses to one space.
     /// </summary>
     private List<string> WrapText(string text, string fontName, float fontSize, float maxWidth)
     {
@@ -402,7 +403,7 @@ public partial class RennedexHtmlToPdfConverter
         // measuring never fails for lack of registration.
         var font = _doc.Fonts.GetValueOrDefault(fontName) ?? new PdfFont { BaseFontName = fontName };
         var lines = new List<string>();
-        var words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var words = text.Split([' ', '\t', '\n', '\r', '\f'], StringSplitOptions.RemoveEmptyEntries);
         var currentLine = "";
 
         foreach (var word in words)
