@@ -170,8 +170,11 @@ public partial class RennedexHtmlToPdfConverter
         _cursorY -= spaceAfter;
 
         var fontName = PdfFont.ResolveBuiltInName("Courier");
-        var text = StripInlineHtml(block.InnerHtml);
-        var lines = WrapText(text, fontName, fontSize, ContentWidth - padding * 2);
+        // Tags are stripped without trimming spaces, so each source line keeps its indent and
+        // becomes one line; only a line too wide for the block is wrapped.
+        var text = System.Web.HttpUtility.HtmlDecode(InlineTagRegex().Replace(block.InnerHtml, "")).Trim('\r', '\n');
+        var lines = text.Split('\n').SelectMany(l => _doc.Fonts[fontName].MeasureText(l, fontSize) <= ContentWidth - padding * 2
+            ? [l] : WrapText(l, fontName, fontSize, ContentWidth - padding * 2)).ToList();
 
         // The whole block is sized up front so the background can be drawn before the text. For
         // example, 3 lines give 3 × 15 + 2 × 8 = 61 points.
