@@ -124,6 +124,22 @@ public class DocumentExportTests
     }
 
     [Fact]
+    public void Pdf_TextBrokenByTabsAndNewlinesWraps_AndAPreKeepsEachLineAndIndent_OverAsManyPagesAsItNeeds()
+    {
+        var words = Enumerable.Range(0, 60).Select(i => "word" + i).ToList();
+        var code = Enumerable.Range(0, 100).Select(i => "  line " + i).ToList();
+
+        var doc = new RennedexHtmlToPdfConverter().Convert($"<p>{string.Join("\t\n", words)}</p><pre>\n{string.Join("\n", code)}\n</pre>", "Code");
+
+        var lines = doc.Pages.SelectMany(p => TextLines(p).Select(l => (p, l.Y, l.Text))).ToList();
+        Assert.All(lines, l => Assert.InRange(l.Y, l.p.MarginBottom, l.p.Height - l.p.MarginTop));
+        var paragraph = lines.Where(l => l.Text.StartsWith("word")).Select(l => l.Text).ToList();
+        Assert.True(paragraph.Count > 1, string.Join(" | ", paragraph));
+        Assert.Equal(words, paragraph.SelectMany(t => t.Split(' ')));
+        Assert.Equal(code, lines.Where(l => l.Text.Contains("line")).Select(l => l.Text));
+    }
+
+    [Fact]
     public void Pdf_Bytes_StartWithTheHeader_EndWithEof_AndEveryXrefOffsetPointsAtItsObject()
     {
         var (html, _) = LongDocument();

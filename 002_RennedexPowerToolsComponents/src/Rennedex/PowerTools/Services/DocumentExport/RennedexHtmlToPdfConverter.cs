@@ -177,37 +177,49 @@ public partial class RennedexHtmlToPdfConverter
             ? [l] : WrapText(l, fontName, fontSize, ContentWidth - padding * 2)).ToList();
 
         // The whole block is sized up front so the background can be drawn before the text. For
-        // example, 3 lines give 3 × 15 + 2 × 8 = 61 points.
+        // example, 3 lines give 3 × 15 + 2 × 8 = 61 points. A block taller than a page starts on a
+        // new page and goes on page by page, each piece with the lines that fit on it and its own
+        // background.
         var blockHeight = lines.Count * lineHeight + padding * 2;
-        EnsureSpace(blockHeight);
+        EnsureSpace(Math.Min(blockHeight, _currentPage.Height - _currentPage.MarginTop - _currentPage.MarginBottom - spaceAfter));
 
-        // Draw background
-        var content = _currentPage.ContentStream;
-        content.SetFillColor(0.96f, 0.96f, 0.96f);
-        content.Rectangle(ContentLeft, _cursorY - blockHeight, ContentWidth, blockHeight);
-        content.Fill();
-
-        // Draw text
-        content.BeginText();
-        content.SetFont(fontName, fontSize);
-        content.SetLeading(lineHeight);
-        content.SetFillColor(0.2f, 0.2f, 0.2f);
-        content.MoveTextTo(ContentLeft + padding, _cursorY - padding - fontSize);
-
-        for (var i = 0; i < lines.Count; i++)
+        var count = 0;
+        for (var first = 0; first < lines.Count; first += count)
         {
-            if (i == 0)
+            if (first > 0) NewPage();
+            count = Math.Min(lines.Count - first, Math.Max(1, (int)((_cursorY - _currentPage.MarginBottom - padding * 2) / lineHeight)));
+            blockHeight = count * lineHeight + padding * 2;
+
+            // Draw background
+            var content = _currentPage.ContentStream;
+            content.SetFillColor(0.96f, 0.96f, 0.96f);
+            content.Rectangle(ContentLeft, _cursorY - blockHeight, ContentWidth, blockHeight);
+            content.Fill();
+
+            // Draw text
+            content.BeginText();
+            content.SetFont(fontName, fontSize);
+            content.SetLeading(lineHeight);
+            content.SetFillColor(0.2f, 0.2f, 0.2f);
+            content.MoveTextTo(ContentLeft + padding, _cursorY - padding - fontSize);
+
+            for (var i = first; i < first + count; i++)
             {
-                content.ShowText(lines[i]);
+                if (i == first)
+                {
+                    content.ShowText(lines[i]);
+                }
+                else
+                {
+                    content.NextLineShowText(lines[i]);
+                }
             }
-            else
-            {
-                content.NextLineShowText(lines[i]);
-            }
+
+            content.EndText();
+            _cursorY -= blockHeight;
         }
 
-        content.EndText();
-        _cursorY -= blockHeight + spaceAfter;
+        _cursorY -= spaceAfter;
     }
 
     private void RenderList(HtmlBlock block, bool ordered)
