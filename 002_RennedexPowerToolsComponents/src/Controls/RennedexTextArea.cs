@@ -69,6 +69,7 @@ namespace Rennedex.PowerTools.Components.Controls
         private bool IsOverLimit => MaxLength.HasValue && CurrentLength > MaxLength.Value;
 
         private ElementReference _elementRef;
+        private string? _writtenDivId;
 
         // Autoscale toggle state
         private bool _fontScaleAutoActive;
@@ -225,9 +226,12 @@ namespace Rennedex.PowerTools.Components.Controls
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            // The div has no rendered child content, so the initial Value is written into the DOM
-            // once, on first render only. Later Value changes are not written here.
-            if (firstRender && RenderMode == TextAreaRenderMode.Div && !string.IsNullOrEmpty(Value))
+            // The div has no rendered child content, so Value is written into the DOM once each
+            // time the div is rendered anew (a new element gets a new reference id), for example
+            // on first render or when Enabled turns true. Later Value changes are not written here.
+            var divIsNew = RenderMode == TextAreaRenderMode.Div && _elementRef.Id != _writtenDivId;
+            if (divIsNew) _writtenDivId = _elementRef.Id;
+            if (divIsNew && !string.IsNullOrEmpty(Value))
             {
                 // Defensive first-paint: set nested textContent only (no outer innerText,
                 // which would wipe line-break-only markup via auto-stripping).

@@ -188,6 +188,20 @@ public class FormControlsTests : BunitContext
     }
 
     [Fact]
+    public void TextArea_DivEnabledLater_ShowsItsValue()
+    {
+        Services.AddSingleton<IJavascriptService>(new RecordingJavascriptService());
+        var area = Render<RennedexTextArea>(p => p
+            .Add(t => t.RenderMode, TextAreaRenderMode.Div)
+            .Add(t => t.Enabled, false)
+            .Add(t => t.Value, "Hello"));
+        area.Render(p => p.Add(t => t.Enabled, true));
+        // The value is written into the div that is now shown.
+        var id = area.Find("div[role=textbox]").GetAttribute("blazor:elementReference");
+        Assert.Contains(JSInterop.Invocations["eval"], i => (i.Arguments[0] as string)!.Contains($"[_bl_{id}]'); if(el) el.textContent = 'Hello'"));
+    }
+
+    [Fact]
     public void Tab_RemovingATabBeforeTheSelectedOne_KeepsThatTabSelected()
     {
         var bridge = JSInterop.SetupModule("./_content/Rennedex.PowerTools.Blazor/js/rennedexCoreBridge.js");
