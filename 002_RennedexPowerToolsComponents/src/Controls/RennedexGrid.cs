@@ -454,7 +454,6 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
         // A column without an expression leaves the query unsorted.
         if (col.Property is null) return query;
 
-        var param = Expression.Parameter(typeof(T), "x");
         Expression body = col.Property.Body;
 
         // Strip UnaryExpression (value-type boxing: (object)x.Age)
@@ -467,12 +466,11 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
         // query unsorted.
         if (body is MemberExpression member)
         {
-            var propertyType = (member.Member as PropertyInfo)!.PropertyType;
-            // The key lambda is rebuilt with the property's own type, so OrderBy<T, TKey> gets a
-            // typed key instead of a boxed object. Only the member's name is reused, applied to
-            // the new parameter.
-            var lambda = Expression.Lambda(
-                Expression.Property(param, member.Member.Name), param);
+            var propertyType = member.Type;
+            // The key lambda is rebuilt with the member's own type, so OrderBy<T, TKey> gets a
+            // typed key instead of a boxed object. The whole member access is reused on the
+            // column's own parameter, so a nested path such as s.Dept.Name sorts too.
+            var lambda = Expression.Lambda(member, col.Property.Parameters);
 
             var methodName = _sortDirection == RennedexGridSortDirection.Ascending
                 ? "OrderBy"

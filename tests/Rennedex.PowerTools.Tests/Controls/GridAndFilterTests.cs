@@ -121,6 +121,18 @@ public class GridAndFilterTests : BunitContext
     }
 
     [Fact]
+    public void Queryable_SortsByANestedMember()
+    {
+        var people = People(12);
+        var cut = Render<RennedexGrid<Staff>>(p => p
+            .Add(g => g.Queryable, people.AsQueryable())
+            .AddChildContent<RennedexGridColumn<Staff>>(c => c.Add(x => x.Title, "Day").Add(x => x.Property, s => s.Joined.Day)));
+        ClickHeader(cut, "Day");
+        ClickHeader(cut, "Day");
+        Assert.Equal("13", Column(cut, 0)[0]);
+    }
+
+    [Fact]
     public void Tiles_ShowOneCardPerRow_SizedByTheTileSize()
     {
         RennedexGridTileSize? picked = null;
