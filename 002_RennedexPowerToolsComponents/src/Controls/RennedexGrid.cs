@@ -979,10 +979,11 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
                 }
                 else
                 {
-                    // The number input posts a string, which is converted here using the current
-                    // culture. A mismatch such as "12.5" for an int property throws, the catch
-                    // below swallows it, and the property keeps its old value.
-                    converted = Convert.ChangeType(value, targetType);
+                    // The number input posts invariant text ("12.5" whatever the culture), which
+                    // is converted here with the invariant culture. A mismatch such as "12.5" for
+                    // an int property throws, the catch below swallows it, and the property keeps
+                    // its old value.
+                    converted = Convert.ChangeType(value, targetType, System.Globalization.CultureInfo.InvariantCulture);
                 }
 
                 // A row first shown after edit mode began (another page) is snapshotted before its
@@ -1109,7 +1110,8 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
         {
             builder.OpenElement(0, "input");
             builder.AddAttribute(1, "type", "number");
-            builder.AddAttribute(2, "value", value);
+            // The number input reads and posts invariant text, so the value is written that way.
+            builder.AddAttribute(2, "value", Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
             builder.AddAttribute(3, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, cb => SetPropertyValue(item, col, cb.Value, rowIndex)));
             builder.CloseElement();
         }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Text.Json;
 using Rennedex.PowerTools.Components.Controls;
@@ -21,6 +22,7 @@ public class GridAndFilterTests : BunitContext
         public int Level { get; set; }
         public bool Active { get; set; }
         public DateTime Joined { get; set; }
+        public double Score { get; set; }
     }
 
     private static List<Staff> People(int count) =>
@@ -121,15 +123,28 @@ public class GridAndFilterTests : BunitContext
     }
 
     [Fact]
-    public void Queryable_SortsByANestedMember()
+    public void Queryable_SortsByANestedMember_AndANumberEditIsReadAsInvariantTextUnderACommaCulture()
     {
         var people = People(12);
         var cut = Render<RennedexGrid<Staff>>(p => p
-            .Add(g => g.Queryable, people.AsQueryable())
-            .AddChildContent<RennedexGridColumn<Staff>>(c => c.Add(x => x.Title, "Day").Add(x => x.Property, s => s.Joined.Day)));
+            .Add(g => g.Queryable, people.AsQueryable()).Add(g => g.IsEditable, true)
+            .AddChildContent<RennedexGridColumn<Staff>>(c => c.Add(x => x.Title, "Day").Add(x => x.Property, s => s.Joined.Day).Add(x => x.Editable, false))
+            .AddChildContent<RennedexGridColumn<Staff>>(c => c.Add(x => x.Title, "Score").Add(x => x.Property, s => s.Score)));
         ClickHeader(cut, "Day");
         ClickHeader(cut, "Day");
         Assert.Equal("13", Column(cut, 0)[0]);
+
+        // The number input posts and shows "2.5" whatever the page's culture.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            cut.Find(".rennedex-grid-toolbar-btn").Click();
+            cut.Find(".rennedex-grid-body tr input[type=number]").Change("2.5");
+            Assert.Equal("2.5", cut.Find(".rennedex-grid-body tr input[type=number]").GetAttribute("value"));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+        Assert.Equal(2.5, people[11].Score);
     }
 
     [Fact]
