@@ -1773,8 +1773,31 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
     /// </summary>
     private async Task ForwardInputDirect(TerminalSession session, string containerId, string data)
     {
+        // Tab, arrows and other control keys let the shell edit the line (history, completion),
+        // after which the typed keys no longer are the line. The screen line is asked for before
+        // these keys go out, so it still shows the prompt followed by the typed keys.
+        if (session.LineBeforeEdit == null && _jsModule != null
+            && data.Any(c => c < ' ' && c is not ('\r' or '\n' or '\x08' or '\x03')))
+        {
+            session.LineBeforeEdit = (_jsModule.InvokeAsync<string?>("getCursorLine", containerId).AsTask(), session.InputBuffer.TrimEnd());
+        }
+
         // Track the command for history and blocked-command checks
         var completedCommand = TrackInputBuffer(session, data);
+        var lineTakenWhole = false;
+
+        if (completedCommand != null && session.LineBeforeEdit is (var before, var typed) && _jsModule != null)
+        {
+            // The shell edited this line: the command is what the screen shows after the prompt.
+            // A line shown without that prompt (reverse search shows its own) is taken whole, and
+            // a blocked command counts anywhere in it as a word.
+            session.LineBeforeEdit = null;
+            var prompt = await before ?? "";
+            prompt = prompt.EndsWith(typed, StringComparison.Ordinal) ? prompt[..^typed.Length] : prompt;
+            var line = await _jsModule.InvokeAsync<string?>("getCursorLine", containerId) ?? "";
+            lineTakenWhole = !line.StartsWith(prompt, StringComparison.Ordinal);
+            completedCommand = (lineTakenWhole ? line : line[prompt.Length..]).Trim() is { Length: > 0 } shown ? shown : null;
+        }
 
         if (completedCommand != null)
         {
@@ -1783,7 +1806,8 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             {
                 var blocked = BlockedCommands.FirstOrDefault(b =>
                     completedCommand.Equals(b, StringComparison.OrdinalIgnoreCase)
-                    || completedCommand.StartsWith(b + " ", StringComparison.OrdinalIgnoreCase));
+                    || completedCommand.StartsWith(b + " ", StringComparison.OrdinalIgnoreCase)
+                    || (lineTakenWhole && $" {completedCommand} ".Contains($" {b} ", StringComparison.OrdinalIgnoreCase)));
                 if (blocked != null)
                 {
                     // Cancel partial input in ConPTY by sending Ctrl+C
@@ -2292,7 +2316,8 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
                 // Command submitted
                 var command = session.InputBuffer.Trim();
                 session.InputBuffer = string.Empty;
-                if (!string.IsNullOrEmpty(command))
+                // A line the shell edited is submitted even with no typed keys (read back by the caller).
+                if (!string.IsNullOrEmpty(command) || session.LineBeforeEdit != null)
                 {
                     completedCommand = command;
                 }
@@ -2313,6 +2338,7 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
             if (ch == '\x03')
             {
                 session.InputBuffer = string.Empty;
+                session.LineBeforeEdit = null;
                 continue;
             }
 
@@ -2740,6 +2766,10 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
         public Process? Process { get; set; }
         public CancellationTokenSource? OutputCts { get; set; }
         public string InputBuffer { get; set; } = string.Empty;
+
+        // PTY mode: once a key let the shell edit the line, the screen line read just before it
+        // and the keys typed until then; null while the typed keys are the line.
+        public (Task<string?> Line, string Typed)? LineBeforeEdit { get; set; }
 
         /// <summary>
         /// Non-null when the session is running in sandbox mode — input is routed

@@ -101,6 +101,19 @@ export function loadOutputBuffer(containerId) {
     return saved;
 }
 
+// The text of the line the cursor is on, wrapped rows joined: the C# side reads back a line the
+// shell has edited (history, completion) from what the terminal shows.
+export function getCursorLine(containerId) {
+    const entry = terminals.get(containerId);
+    if (!entry) return null;
+    const buffer = entry.term.buffer.active;
+    let y = buffer.baseY + buffer.cursorY;
+    while (y > 0 && buffer.getLine(y)?.isWrapped) y--;
+    let text = buffer.getLine(y)?.translateToString() ?? '';
+    while (buffer.getLine(y + 1)?.isWrapped) text += buffer.getLine(++y).translateToString();
+    return text.trimEnd();
+}
+
 export function destroyTerminal(containerId, discardBuffer) {
     const entry = terminals.get(containerId);
     if (entry) {

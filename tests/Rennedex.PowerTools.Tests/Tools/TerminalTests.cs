@@ -61,8 +61,19 @@ public sealed class TerminalTests : BunitContext
 
         await Type("curl http://example.invalid\r");
         await WaitUntil(() => Output(_module, id).Contains("[blocked] 'curl' is not supported"));
+
+        // A line the shell completed (Tab) is read back from the screen, so a completed blocked command is refused too.
+        var screenLine = _module.Setup<string?>("getCursorLine", _ => true);
+        screenLine.SetResult("$ cur");
+        await Type("cur");
+        await Type("\t");
+        await Type("--version");
+        await WaitUntil(() => Output(_module, id).EndsWith("--version"));
+        screenLine.SetResult("$ curl --version");
+        await Type("\r");
+        await WaitUntil(() => Output(_module, id).Split("[blocked] 'curl'").Length == 3);
         Assert.Equal(new[] { "echo he''llo", "stty size" }, commands.Take(2));
-        Assert.DoesNotContain(commands, c => c.StartsWith("curl"));
+        Assert.DoesNotContain(commands, c => c.StartsWith("cur"));
     }
 
     [Fact]
