@@ -1880,11 +1880,14 @@ public class RennedexTerminalClient : RennedexResponsiveComponentBase, IAsyncDis
                 session.InputBuffer = string.Empty;
                 session.HistoryIndex = -1;
 
-                if (!string.IsNullOrEmpty(cmd))
+                // A blocked command never reaches the shell, only its line break (it is reported below).
+                var isBlocked = BlockedCommands?.Any(b => cmd.Equals(b, StringComparison.OrdinalIgnoreCase)
+                    || cmd.StartsWith(b + " ", StringComparison.OrdinalIgnoreCase)) == true;
+                if (!string.IsNullOrEmpty(cmd) && !isBlocked)
                 {
                     session.PendingEcho = cmd;
                 }
-                await ForwardInput(session, containerId, cmd + "\r\n");
+                await ForwardInput(session, containerId, isBlocked ? "\r\n" : cmd + "\r\n");
 
                 if (!string.IsNullOrEmpty(cmd))
                 {
