@@ -454,7 +454,6 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
         // A column without an expression leaves the query unsorted.
         if (col.Property is null) return query;
 
-        var param = Expression.Parameter(typeof(T), "x");
         Expression body = col.Property.Body;
 
         // Strip UnaryExpression (value-type boxing: (object)x.Age)
@@ -467,12 +466,11 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
         // query unsorted.
         if (body is MemberExpression member)
         {
-            var propertyType = (member.Member as PropertyInfo)!.PropertyType;
-            // The key lambda is rebuilt with the property's own type, so OrderBy<T, TKey> gets a
-            // typed key instead of a boxed object. Only the member's name is reused, applied to
-            // the new parameter.
-            var lambda = Expression.Lambda(
-                Expression.Property(param, member.Member.Name), param);
+            var propertyType = member.Type;
+            // The key lambda is rebuilt with the member's own type, so OrderBy<T, TKey> gets a
+            // typed key instead of a boxed object. The whole member access is reused on the
+            // column's own parameter, so a nested path such as s.Dept.Name sorts too.
+            var lambda = Expression.Lambda(member, col.Property.Parameters);
 
             var methodName = _sortDirection == RennedexGridSortDirection.Ascending
                 ? "OrderBy"
@@ -981,10 +979,11 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
                 }
                 else
                 {
-                    // The number input posts a string, which is converted here using the current
-                    // culture. A mismatch such as "12.5" for an int property throws, the catch
-                    // below swallows it, and the property keeps its old value.
-                    converted = Convert.ChangeType(value, targetType);
+                    // The number input posts invariant text ("12.5" whatever the culture), which
+                    // is converted here with the invariant culture. A mismatch such as "12.5" for
+                    // an int property throws, the catch below swallows it, and the property keeps
+                    // its old value.
+                    converted = Convert.ChangeType(value, targetType, System.Globalization.CultureInfo.InvariantCulture);
                 }
 
                 // A row first shown after edit mode began (another page) is snapshotted before its
@@ -1111,7 +1110,8 @@ public class RennedexGrid<T> : ComponentBase, IAsyncDisposable
         {
             builder.OpenElement(0, "input");
             builder.AddAttribute(1, "type", "number");
-            builder.AddAttribute(2, "value", value);
+            // The number input reads and posts invariant text, so the value is written that way.
+            builder.AddAttribute(2, "value", Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
             builder.AddAttribute(3, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, cb => SetPropertyValue(item, col, cb.Value, rowIndex)));
             builder.CloseElement();
         }
