@@ -10,14 +10,12 @@ public partial class RennedexHtmlToDocxConverter
     /// instance runs one conversion at a time.
     /// </summary>
     private DocxDocument _doc = null!;
-    private int _currentOrderedListId;
     private int _currentUnorderedListId;
 
     public DocxDocument Convert(string html, string title = "Document")
     {
         _doc = new DocxDocument { Title = title };
         // Reset so numbering definitions from an earlier call are not reused.
-        _currentOrderedListId = 0;
         _currentUnorderedListId = 0;
 
         var blocks = ParseBlocks(html);
@@ -165,12 +163,11 @@ public partial class RennedexHtmlToDocxConverter
         if (ordered)
         {
             // Each ordered list gets a definition of its own, so its numbering starts again at 1.
-            // For unordered lists 0 means no definition exists yet; after that they all share one.
-            _currentOrderedListId = _doc.CreateNumberingDefinition(ordered: true);
-            listId = _currentOrderedListId;
+            listId = _doc.CreateNumberingDefinition(ordered: true);
         }
         else
         {
+            // 0 means no definition exists yet; after that all unordered lists share one.
             if (_currentUnorderedListId == 0)
                 _currentUnorderedListId = _doc.CreateNumberingDefinition(ordered: false);
             listId = _currentUnorderedListId;
